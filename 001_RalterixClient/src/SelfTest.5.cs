@@ -1,0 +1,6 @@
+namespace Ralterix.Client;
+
+/// <summary>Самопроверка из самой игры.</summary>
+internal static partial class SelfTest
+{
+}
