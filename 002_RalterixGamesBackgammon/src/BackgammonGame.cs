@@ -135,8 +135,8 @@ public sealed class BackgammonGame : IGameModule
     public IReadOnlyList<GameAction> Actions { get; } =
         new[]
         {
-            GameAction.Special("act", "Бросить кости и пойти", KeyCode.Confirm, "Первый раз — бросок, потом выбор шашки и ход."),
-            GameAction.Special("cancel", "Снять выбор", KeyCode.Cancel, ""),
+            GameAction.Special("act", "Бросить кости и пойти", KeyCode.Enter, "Первый раз — бросок, потом выбор шашки и ход."),
+            GameAction.Special("cancel", "Снять выбор", KeyCode.Space, ""),
             GameAction.Special("board", "Вся доска", KeyCode.F2, ""),
             GameAction.Special("mine", "Свои шашки и ходы", KeyCode.F3, ""),
             GameAction.Special("score", "Счёт партии", KeyCode.F4, ""),
@@ -333,10 +333,10 @@ public sealed class BackgammonGame : IGameModule
                 case KeyCode.Left:
                     MoveCursor(-1, k.Shift);
                     break;
-                case KeyCode.Confirm:
+                case KeyCode.Enter:
                     Act();
                     break;
-                case KeyCode.Cancel:
+                case KeyCode.Space:
                     Cancel();
                     break;
                 case KeyCode.F2:

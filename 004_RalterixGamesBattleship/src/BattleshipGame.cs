@@ -469,12 +469,12 @@ public sealed class BattleshipGame : IGameModule
                 case KeyCode.F4: SayScore(); return;
                 case KeyCode.F5: NextUnknown(); return;
                 case KeyCode.F1 or KeyCode.F6: SayToMe(Help); return;
-                case KeyCode.Letter when k.Ch is 'n' or 'н':
+                case KeyCode.Char when k.Ch is 'n' or 'н':
                     // Online, only seat 0 can start a new game. Otherwise one player could
                     // reshuffle both fleets in the middle of the other's turn.
                     if (_online && Me != 0) { CueMe(GameCue.Wrong); SayToMe("Новую партию начинает хозяин стола."); return; }
                     NewGame(); return;
-                case KeyCode.Letter when k.Ch is 'p' or 'п':
+                case KeyCode.Char when k.Ch is 'p' or 'п':
                     Shuffle(); return;
             }
         }
@@ -626,8 +626,8 @@ public sealed class BattleshipGame : IGameModule
                 case KeyCode.F2: SayPlacedFleet(); break;
                 case KeyCode.F3: SayToMe("Чужое поле откроется, когда начнётся игра."); break;
                 case KeyCode.F4: SayScore(); break;
-                case KeyCode.Letter when k.Ch is 'a' or 'а': AutoPlaceRest(); break;
-                case KeyCode.Letter when k.Ch is 'n' or 'н':
+                case KeyCode.Char when k.Ch is 'a' or 'а': AutoPlaceRest(); break;
+                case KeyCode.Char when k.Ch is 'n' or 'н':
                     if (_online && Me != 0) { CueMe(GameCue.Wrong); SayToMe("Новую партию начинает хозяин стола."); }
                     else NewGame();
                     break;

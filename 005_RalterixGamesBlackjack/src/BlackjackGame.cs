@@ -118,12 +118,12 @@ public sealed class BlackjackGame : IGameModule
     private static readonly IReadOnlyList<GameAction> actions =
         new[]
         {
-            GameAction.Special("hit",   "Взять карту",              KeyCode.Enter, hint: ""),
-            GameAction.Special("stand", "Хватит, дилер доигрывает", KeyCode.Space, hint: ""),
-            GameAction.Letter("new",   "Новая раздача",           'n', hint: ""),
-            GameAction.Special("player","Свои карты и сумма",     KeyCode.F2,    hint: ""),
-            GameAction.Special("dealer","Карты дилера",           KeyCode.F3,    hint: ""),
-            GameAction.Special("score", "Счёт партий",            KeyCode.F4,    hint: "")
+            GameAction.Special("hit",   "Взять карту",              KeyCode.Enter, note: ""),
+            GameAction.Special("stand", "Хватит, дилер доигрывает", KeyCode.Space, note: ""),
+            GameAction.Letter("new",   "Новая раздача",           'n', note: ""),
+            GameAction.Special("player","Свои карты и сумма",     KeyCode.F2,    note: ""),
+            GameAction.Special("dealer","Карты дилера",           KeyCode.F3,    note: ""),
+            GameAction.Special("score", "Счёт партий",            KeyCode.F4,    note: "")
         };
 
     public IReadOnlyList<GameAction> Actions => actions;
@@ -374,10 +374,10 @@ public sealed class BlackjackGame : IGameModule
                     SayScore();
                     return;
                 case KeyCode.F1:
-                case KeyCode.Question:
+                case KeyCode.Help:
                     ToAsk(Help);
                     return;
-                case KeyCode.Letter:
+                case KeyCode.Char:
                     break;
                 default:
                     return;

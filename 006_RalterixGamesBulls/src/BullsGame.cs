@@ -433,7 +433,7 @@ public sealed class BullsGame : IGameModule
 					Hint();
 					break;
 				case KeyCode.F1:
-				case KeyCode.M:
+				case KeyCode.Help:
 					_host.Say(Help);
 					break;
 				case KeyCode.Char:

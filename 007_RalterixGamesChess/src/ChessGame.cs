@@ -284,7 +284,7 @@ public sealed class ChessGame : IGameModule
                     case KeyCode.Enter:
                         TakePromo(5);
                         return;
-                    case KeyCode.Digit when k.Ch is >= '1' and <= '4':
+                    case KeyCode.Char when k.Ch is >= '1' and <= '4':
                         // Digits map to queen, knight, bishop, rook. These values are the piece
                         // types (5, 2, 3, 4), not the order used by AddPawn.
                         TakePromo(k.Ch switch { '1' => (sbyte)5, '2' => 2, '3' => 3, _ => 4 });

@@ -299,7 +299,7 @@ public sealed class BeastHunt : IGameModule
         {
             // Only the letter o is handled; other letters still flush pending speech but do
             // nothing else.
-            if (k.Code == KeyCode.Letter)
+            if (k.Code == KeyCode.Char)
             {
                 switch (char.ToLowerInvariant(k.Ch))
                 {

@@ -284,7 +284,7 @@ public sealed class Nursery : IGameModule
 
         public void Key(GameKey k)
         {
-            if (k.Code == KeyCode.Action)
+            if (k.Code == KeyCode.Char)
             {
                 // Letters are matched after lower-casing, so Shift or Caps Lock does not matter.
                 // Unknown letters do nothing, but speech and status are still refreshed.

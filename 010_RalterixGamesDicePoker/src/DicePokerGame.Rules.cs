@@ -37,7 +37,7 @@ public sealed partial class DicePokerGame {
 
     // «Раунд два из пяти.»
     internal static string RoundLine(int round, int rounds) =>
-        $"Раунд {Numbers.Word(round)} из {Numbers.Genitive(rounds, masc: false)}.";
+        $"Раунд {Numbers.Word(round)} из {Numbers.Genitive(rounds)}.";
 
     // Падежные формы «единица/двойка/…/шестёрка» — чтобы пары говорились естественно:
     // «две пятёрки», «пара троек», «три шестёрки».
@@ -54,7 +54,7 @@ public sealed partial class DicePokerGame {
         var (one, few, many) = PipForms(v);
         // A single die uses the bare nominative; larger counts go through Numbers.Items with
         // feminine agreement.
-        return n == 1 ? one : Numbers.Items(n, one, few, many, f: true);
+        return n == 1 ? one : Numbers.Items(n, one, few, many, feminine: true);
     }
 
     // Пять кубиков в класс комбинации и ключ для сравнения: сначала класс, потом номиналы

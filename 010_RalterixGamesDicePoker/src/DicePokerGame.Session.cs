@@ -297,7 +297,7 @@ public sealed partial class DicePokerGame {
                 case KeyCode.Enter: RollNow(); break;
                 case KeyCode.Space: HoldToggle(); break;
                 // Only lowercase 's' stops rolling; any other letter falls through.
-                case KeyCode.Letter when k.Ch is 's': StopRolling(); break;
+                case KeyCode.Char when k.Ch is 's': StopRolling(); break;
                 case KeyCode.Help: Talk(Help); break;
                 case KeyCode.F2: SayTable(); break;
                 case KeyCode.F3: Talk(MyDiceSpeech()); break;

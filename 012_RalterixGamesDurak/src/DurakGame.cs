@@ -335,7 +335,7 @@ public sealed class DurakGame : IGameModule
         /// и Эскейп доступны всем в любой момент.
         /// </summary>
         private static bool ActionKey(GameKey k) => k.Code is KeyCode.Enter or KeyCode.Space
-            || k.Code == KeyCode.Letter && k.Ch == 's';
+            || k.Code == KeyCode.Char && k.Ch == 's';
 
         private void Handle(GameKey k)
         {
@@ -386,7 +386,7 @@ public sealed class DurakGame : IGameModule
                 // Ф1 — справка, общая клавиша всех игр.
                 case KeyCode.F1: case KeyCode.Help: ToAsk(Help); return;
 
-                case KeyCode.Letter: break;
+                case KeyCode.Char: break;
                 default: return;
             }
 
@@ -921,7 +921,7 @@ public sealed class DurakGame : IGameModule
             _host.Status(Status);
             _host.Log(result);
             // A win is credited only when the game is neither a draw nor a loss for the player.
-            _host.AwardPoints(GameId, pts, pct, evName, wins: draw || loses ? 0 : 1, draws: draw ? 1 : 0, loss: !draw && loses ? 1 : 0);
+            _host.AwardPoints(GameId, pts, pct, evName, wins: draw || loses ? 0 : 1, draws: draw ? 1 : 0, losses: !draw && loses ? 1 : 0);
             _host.AskContinue("Сыграть ещё партию?", again =>
             {
                 // В окне продолжения: Энтер — новая партия, Эскейп — выйти в меню игр.
@@ -977,7 +977,7 @@ public sealed class DurakGame : IGameModule
                 // Online, every seat is credited on its own; the scores by seat persist between
                 // games in this session.
                 _host.AwardTo(i, GameId, pts, pct, evName, wins: !draw && !loses ? 1 : 0,
-                    draws: draw ? 1 : 0, loss: loses ? 1 : 0);
+                    draws: draw ? 1 : 0, losses: loses ? 1 : 0);
             }
 
             Talk("Открылось окно продолжения: Энтер — сыграть ещё, Эскейп — выйти из-за стола.");

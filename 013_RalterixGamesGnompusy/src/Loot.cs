@@ -25,7 +25,7 @@ public static class Loot
     public const int MaxPick = 30;
 
     /// <summary>
-    /// Any potion without its own arm, including Boost, falls to the last arm. A newly added potion
+    /// Any potion without its own arm, including Vigour, falls to the last arm. A newly added potion
     /// would be named "бодрость" until it gets an arm of its own.
     /// </summary>
     public static string PotionWord(Potion p) => p switch
@@ -56,7 +56,7 @@ public static class Loot
         p is Potion.Paralysis or Potion.Weakness or Potion.Rust;
 
     /// <summary>
-    /// Lamp and any gear without its own arm share the last arm.
+    /// Lantern and any gear without its own arm share the last arm.
     /// </summary>
     public static string GearWord(Gear g) => g switch
     {
@@ -173,13 +173,13 @@ public static class Loot
         (Find.Gear, (int)Gear.Boots, 5),
         (Find.Gear, (int)Gear.Pick, 5),
         (Find.Gear, (int)Gear.Helmet, 5),
-        (Find.Gear, (int)Gear.Lamp, 5),
+        (Find.Gear, (int)Gear.Lantern, 5),
         (Find.Potion, (int)Potion.Weakness, 5),
         (Find.Potion, (int)Potion.Rust, 5),
         (Find.Potion, (int)Potion.Paralysis, 5),
         (Find.Potion, (int)Potion.Firmness, 5),
         (Find.Potion, (int)Potion.Healing, 5),
-        (Find.Potion, (int)Potion.Boost, 5),
+        (Find.Potion, (int)Potion.Vigour, 5),
         (Find.Monster, 0, 10),
         (Find.Boss, 0, 5),
         (Find.Empty, 0, 15),

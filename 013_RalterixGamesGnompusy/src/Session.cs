@@ -815,7 +815,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
             case KeyCode.F5:     Hint(_online ? _host.Seat : _turn); break;
             case KeyCode.F7:     WhereAll(_online ? _host.Seat : _turn); break;
             case KeyCode.F8:     Talk(_last.Length > 0 ? "Последнее: " + _last : "Пока ничего не было."); break;
-            case KeyCode.Letter: Letter(k.Ch); break;
+            case KeyCode.Char: Letter(k.Ch); break;
         }
         Flush();
         _host.Status(Status);

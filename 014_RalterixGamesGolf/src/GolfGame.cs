@@ -399,14 +399,14 @@ public sealed class GolfGame : IGameModule
             }
             // Буквы сброса, поля, счёта и хода работают в любой момент. С Шифтом Дэ берёт
             // карту из сброса, а Вэ открывает поле следующего соперника.
-            if (k.Code == KeyCode.K && k.Ch is 'd' or 'в') { if (k.Shift) { _viewSeat = -1; TakeDiscardKey(); } else SayPile(); return; }
-            if (k.Code == KeyCode.K && k.Ch is 'v' or 'м') { OpenFieldView(k.Shift); return; }
-            if (k.Code == KeyCode.K && k.Ch is 's' or 'ы') { SayScore(); return; }
-            if (k.Code == KeyCode.K && k.Ch is 't' or 'е') { SayTurn(); return; }
+            if (k.Code == KeyCode.Char && k.Ch is 'd' or 'в') { if (k.Shift) { _viewSeat = -1; TakeDiscardKey(); } else SayPile(); return; }
+            if (k.Code == KeyCode.Char && k.Ch is 'v' or 'м') { OpenFieldView(k.Shift); return; }
+            if (k.Code == KeyCode.Char && k.Ch is 's' or 'ы') { SayScore(); return; }
+            if (k.Code == KeyCode.Char && k.Ch is 't' or 'е') { SayTurn(); return; }
 
             // При открытом просмотре Энтер, Пробел и Икс закрывают его и идут в ход;
             // остальные клавиши работают в просмотре.
-            if (_viewSeat >= 0 && (k.Code is KeyCode.Enter or KeyCode.Space || (k.Code == KeyCode.K && k.Ch is 'x' or 'ч'))) _viewSeat = -1;
+            if (_viewSeat >= 0 && (k.Code is KeyCode.Enter or KeyCode.Space || (k.Code == KeyCode.Char && k.Ch is 'x' or 'ч'))) _viewSeat = -1;
             else if (_viewSeat >= 0) { BrowseFieldKey(k); return; }
 
             if (!Human(_turn))
@@ -528,7 +528,7 @@ public sealed class GolfGame : IGameModule
                 case KeyCode.Down: MoveCursor(0, 1, wrap: k.Shift); break;
                 case KeyCode.Enter: case KeyCode.Space: Place(); break;
                 default:
-                    if (k.Code == KeyCode.K && k.Ch is 'x' or 'ч') Dump();
+                    if (k.Code == KeyCode.Char && k.Ch is 'x' or 'ч') Dump();
                     else ToTurn("Куда положить взятую карту? Стрелки выбирают, Энтер кладёт. " + (_fromDiscard ? "Взятую из сброса сбросить нельзя." : "Икс — сбросить взятую карту и перевернуть скрытую."));
                     break;
             }

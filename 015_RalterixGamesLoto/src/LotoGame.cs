@@ -710,8 +710,8 @@ public sealed class LotoGame : IGameModule
                 case KeyCode.Backspace: SayCell(); break;
                 // The Cyrillic letter on the same key as the Latin one is also accepted, so the
                 // key works whatever keyboard layout is active.
-                case KeyCode.Letter when k.Ch is 'p' or 'п': SayNo(); break;    // нет такого
-                case KeyCode.Letter when k.Ch is 'k' or 'л': NextCard(); break; // следующая карточка
+                case KeyCode.Char when k.Ch is 'p' or 'п': SayNo(); break;    // нет такого
+                case KeyCode.Char when k.Ch is 'k' or 'л': NextCard(); break; // следующая карточка
                 case KeyCode.F2: RepeatBarrel(); break;
                 case KeyCode.F3: SayCard(); break;                 // карточка на курсоре
                 case KeyCode.F4: SayScore(); break;
@@ -728,7 +728,7 @@ public sealed class LotoGame : IGameModule
             // Offline single play: only seat 0 picks cards by key; computer seats are handled
             // automatically in AskCards.
             if (!_online && !_hotseat && _dealSeat != 0) { ToAsk("Карточки берёт соперник.", true); return; }
-            if (k.Code == KeyCode.Letter && k.Ch is >= '1' and <= '3')
+            if (k.Code == KeyCode.Char && k.Ch is >= '1' and <= '3')
             {
                 if (_online) _host.CueTo(AskSeat, GameCue.ActivateItem); else _host.Cue(GameCue.ActivateItem);
                 // Subtracting '0' turns the digit into the count 1..3.
@@ -743,7 +743,7 @@ public sealed class LotoGame : IGameModule
             // Offline single play: only the human closer chooses by key; computer closers choose
             // in BottomLine.
             if (!_online && !_hotseat && _closer != 0) { ToAsk("Выбор делает соперник.", true); return; }
-            if (k.Code == KeyCode.Letter && k.Ch is '1' or '2')
+            if (k.Code == KeyCode.Char && k.Ch is '1' or '2')
             {
                 if (_online) _host.CueTo(AskSeat, GameCue.ActivateItem); else _host.Cue(GameCue.ActivateItem);
                 ApplyChoice(k.Ch == '1');
@@ -1249,7 +1249,7 @@ public sealed class LotoGame : IGameModule
             if (_current > 0)
             {
                 s.Circle(w / 2, 100, 34, 0xFFE8B33A, 0xFFE9EEF6, 2);
-                s.Text(w / 2, 88, _current.ToString(), 0xFF20242C, 24, centered: true, bold: true);
+                s.Text(w / 2, 88, _current.ToString(), 0xFF20242C, 24, center: true, bold: true);
             }
             else
             {

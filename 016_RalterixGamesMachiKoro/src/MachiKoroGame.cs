@@ -715,6 +715,7 @@ void BotRoll(bool two) => Roll(two);
                 case KeyCode.Char when k.Ch is 't' or 'е': ToTurn("Два кубика бросают во время хода, а сейчас стройка."); break;
                  case KeyCode.Char: CueTurn(GameCue.Boundary); ToTurn("Стройка: вверх и вниз — разделы, влево и вправо — заведения внутри раздела, Энтер — построить, Кэ — рынок, Дэ — достопримечательности, Пэ — закончить ход."); break; } }
       public void Dispose() { }
+      public void Tick(double dt) { }
  public void Render(IVisualSurface s, double time)
  {
  s.Clear(0xFF161A22);

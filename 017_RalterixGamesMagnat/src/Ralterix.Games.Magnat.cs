@@ -1232,7 +1232,7 @@ public sealed class MagnatGame : IGameModule
                 Flush();
                 return;
             }
-            if (k.Code == KeyCode.Press)
+            if (k.Code == KeyCode.Char)
             {
                 // Letters are lower-cased, so upper-case input also matches. These are Latin
                 // letters, as in the action table.

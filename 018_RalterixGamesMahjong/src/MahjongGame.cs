@@ -660,7 +660,7 @@ public sealed class MahjongGame : IGameModule
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F1:
                 case KeyCode.Help: host.Say(Help); break;
-                case KeyCode.Letter:
+                case KeyCode.Char:
                     // Any letter key cancels a pending new-deal request. Only a second N in a row
                     // confirms it, because AskNew sees _askNew still set only when nothing else
                     // intervened.

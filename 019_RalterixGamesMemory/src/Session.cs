@@ -198,48 +198,48 @@ internal sealed class Session : IGameSession, ITurnGame
     {
         switch (k.Code)
         {
-            case KeyCode.Back:
+            case KeyCode.Escape:
                 g.Say("Выходим из меморины.");
                 g.Exit();
                 break;
-            case KeyCode.First:
+            case KeyCode.Home:
                 SetCursor(0);
                 break;
-            case KeyCode.Last:
+            case KeyCode.End:
                 SetCursor(Cells - 1);
                 break;
-            case KeyCode.MoveLeft:
+            case KeyCode.Left:
                 Move(0, -1, k.Shift);
                 break;
-            case KeyCode.MoveRight:
+            case KeyCode.Right:
                 Move(0, 1, k.Shift);
                 break;
-            case KeyCode.MoveUp:
+            case KeyCode.Up:
                 Move(-1, 0, k.Shift);
                 break;
-            case KeyCode.MoveDown:
+            case KeyCode.Down:
                 Move(1, 0, k.Shift);
                 break;
-            case KeyCode.Activate:
-            case KeyCode.Interact:
+            case KeyCode.Enter:
+            case KeyCode.Space:
                 Press();
                 break;
-            case KeyCode.Info:
+            case KeyCode.F2:
                 SayBoard();
                 break;
-            case KeyCode.Status:
+            case KeyCode.F3:
                 SayPairs();
                 break;
-            case KeyCode.Score:
+            case KeyCode.F4:
                 SayScore();
                 break;
-            case KeyCode.Hint:
+            case KeyCode.F5:
                 Hint();
                 break;
-            case KeyCode.Repeat:
+            case KeyCode.F7:
                 g.Say(_last.Length > 0 ? _last : "Пока ничего не произошло.");
                 break;
-            case KeyCode.New:
+            case KeyCode.F1:
             case KeyCode.Help:
                 g.Say(Help);
                 break;

@@ -512,7 +512,7 @@ public sealed class MunchkinGame : IGameModule
         }
 
         /// <summary>Неприятность: уровень, вещь, карта из руки или пропуск хода.</summary>
-        private void ApplyBad(MBad bad, int seat, string why)
+        private void ApplyBad(BadStuffEffect bad, int seat, string why)
         {
             // Мудрый класс отменяет первую неприятность за партию.
             if (MunchkinSets.Sage(_klass[seat]) && !_sageUsed)
@@ -524,16 +524,16 @@ public sealed class MunchkinGame : IGameModule
             }
             switch (bad)
             {
-                case MBad.Level:
+                case BadStuffEffect.Level:
                     // The level never drops below one.
                     if (_lvl[seat] > 1) { _lvl[seat]--; Talk($"{CapName(seat)} теряет уровень: теперь {Num(_lvl[seat])} {Lv(_lvl[seat])}."); }
                     else Talk(CapName(seat) + " и так на первом уровне — терять нечего.");
                     break;
-                case MBad.Item:
+                case BadStuffEffect.Item:
                     var lost = TakeBest(seat);
                     Talk(lost == null ? CapName(seat) + " ничего не носит — терять нечего." : CapName(seat) + " теряет вещь: " + lost.Name + ".");
                     break;
-                case MBad.Turn:
+                case BadStuffEffect.Turn:
                     _skip[seat] = true;
                     Talk(CapName(seat) + " пропустит следующий ход.");
                     break;
@@ -1098,7 +1098,7 @@ public sealed class MunchkinGame : IGameModule
             }
             if (k.Code == KeyCode.Up) { MoveSel(-1); return; }
             if (k.Code == KeyCode.Down) { MoveSel(1); return; }
-            if (k.Code == KeyCode.Return) { Use(); return; }
+            if (k.Code == KeyCode.Enter) { Use(); return; }
             if (k.Code == KeyCode.Space) { Pass(); return; }
             if (k.Code == KeyCode.F2) { SayTable(); return; }
             if (k.Code == KeyCode.F3) { SayHand(); return; }

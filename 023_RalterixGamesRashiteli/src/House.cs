@@ -255,28 +255,28 @@ public static class House
     /// </summary>
     public static readonly (int Room, Ralterix.Shared.KeyCode Side, int To)[] Exits =
     {
-        (Park, Ralterix.Shared.KeyCode.S, Hall),
-        (Park, Ralterix.Shared.KeyCode.D, Kitchen),
-        (Hall, Ralterix.Shared.KeyCode.W, Park),
-        (Hall, Ralterix.Shared.KeyCode.A, Servants),
-        (Hall, Ralterix.Shared.KeyCode.D, Kitchen),
-        (Hall, Ralterix.Shared.KeyCode.S, Corridor),
-        (Kitchen, Ralterix.Shared.KeyCode.A, Hall),
-        (Kitchen, Ralterix.Shared.KeyCode.W, Park),
-        (Kitchen, Ralterix.Shared.KeyCode.D, Dining),
-        (Dining, Ralterix.Shared.KeyCode.A, Kitchen),
-        (Dining, Ralterix.Shared.KeyCode.W, Servants),
-        (Servants, Ralterix.Shared.KeyCode.D, Hall),
-        (Servants, Ralterix.Shared.KeyCode.S, Dining),
-        (Corridor, Ralterix.Shared.KeyCode.W, Hall),
-        (Corridor, Ralterix.Shared.KeyCode.A, Study),
-        (Corridor, Ralterix.Shared.KeyCode.D, Bedroom),
-        (Corridor, Ralterix.Shared.KeyCode.S, Library),
-        (Study, Ralterix.Shared.KeyCode.D, Corridor),
-        (Bedroom, Ralterix.Shared.KeyCode.A, Corridor),
-        (Bedroom, Ralterix.Shared.KeyCode.S, Bath),
-        (Library, Ralterix.Shared.KeyCode.W, Corridor),
-        (Bath, Ralterix.Shared.KeyCode.W, Bedroom),
+        (Park, Ralterix.Shared.KeyCode.Down, Hall),
+        (Park, Ralterix.Shared.KeyCode.Right, Kitchen),
+        (Hall, Ralterix.Shared.KeyCode.Up, Park),
+        (Hall, Ralterix.Shared.KeyCode.Left, Servants),
+        (Hall, Ralterix.Shared.KeyCode.Right, Kitchen),
+        (Hall, Ralterix.Shared.KeyCode.Down, Corridor),
+        (Kitchen, Ralterix.Shared.KeyCode.Left, Hall),
+        (Kitchen, Ralterix.Shared.KeyCode.Up, Park),
+        (Kitchen, Ralterix.Shared.KeyCode.Right, Dining),
+        (Dining, Ralterix.Shared.KeyCode.Left, Kitchen),
+        (Dining, Ralterix.Shared.KeyCode.Up, Servants),
+        (Servants, Ralterix.Shared.KeyCode.Right, Hall),
+        (Servants, Ralterix.Shared.KeyCode.Down, Dining),
+        (Corridor, Ralterix.Shared.KeyCode.Up, Hall),
+        (Corridor, Ralterix.Shared.KeyCode.Left, Study),
+        (Corridor, Ralterix.Shared.KeyCode.Right, Bedroom),
+        (Corridor, Ralterix.Shared.KeyCode.Down, Library),
+        (Study, Ralterix.Shared.KeyCode.Right, Corridor),
+        (Bedroom, Ralterix.Shared.KeyCode.Left, Corridor),
+        (Bedroom, Ralterix.Shared.KeyCode.Down, Bath),
+        (Library, Ralterix.Shared.KeyCode.Up, Corridor),
+        (Bath, Ralterix.Shared.KeyCode.Up, Bedroom),
     };
 
     /// <summary>
@@ -421,14 +421,14 @@ public static class House
     }
 
     /// <summary>
-    /// Maps S to W and W to S, and A to D. D and any other key map to A.
+    /// Maps Down to Up and Up to Down, and Left to Right. Right and any other key map to Left.
     /// </summary>
     public static Ralterix.Shared.KeyCode Opposite(Ralterix.Shared.KeyCode dir) => dir switch
     {
-        Ralterix.Shared.KeyCode.S => Ralterix.Shared.KeyCode.W,
-        Ralterix.Shared.KeyCode.W => Ralterix.Shared.KeyCode.S,
-        Ralterix.Shared.KeyCode.A => Ralterix.Shared.KeyCode.D,
-        _ => Ralterix.Shared.KeyCode.A,
+        Ralterix.Shared.KeyCode.Down => Ralterix.Shared.KeyCode.Up,
+        Ralterix.Shared.KeyCode.Up => Ralterix.Shared.KeyCode.Down,
+        Ralterix.Shared.KeyCode.Left => Ralterix.Shared.KeyCode.Right,
+        _ => Ralterix.Shared.KeyCode.Left,
     };
 
     // ---------- истории комнат и письма ----------

@@ -1,5 +1,8 @@
 namespace Ralterix.Games.Rashiteli;
 
+/// <summary>Какая клетка в комнате: обычная, обязательная, трудная или тайник.</summary>
+public enum CellKind { Simple, Must, Hard, Secret }
+
 public sealed class Cell
 {
     public CellKind Kind;

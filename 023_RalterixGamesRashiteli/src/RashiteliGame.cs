@@ -536,7 +536,7 @@ public sealed class RashiteliGame : IGameModule
                 case KeyCode.Enter:
                     Look();
                     break;
-                case KeyCode.Letter:
+                case KeyCode.Char:
                     if ('d' == key.Ch) Say(key.Shift ? ReadNeighbours(_turn) : ReadHands(_turn));
                     else if ('g' == key.Ch) Say(key.Shift ? ReadMap(_turn) : Where(_turn));
                     else if ('s' == key.Ch) Say(ReadScore());
@@ -554,7 +554,7 @@ public sealed class RashiteliGame : IGameModule
         /// <summary>Не ваш ход: только смотреть на свои руки и на дом.</summary>
         private void ReadOnly(GameKey key)
         {
-            if (key.Code != KeyCode.Letter) return;
+            if (key.Code != KeyCode.Char) return;
             int seat = host.Seat;
             if ('d' == key.Ch) Say(ReadHands(seat));
             else if ('g' == key.Ch) Say(key.Shift ? ReadMap(seat) : Where(seat));
@@ -1430,7 +1430,7 @@ public sealed class RashiteliGame : IGameModule
             double w = surface.Width, h = surface.Height;
             // The screen is a 12 by 8 grid. Each room is drawn from its plan coordinates.
             double col = w / 12, row = h / 8;
-            if (_artHouse.Length > 0) surface.Picture(_artHouse, 0, 0, w, h, fit: true);
+            if (_artHouse.Length > 0) surface.Picture(_artHouse, 0, 0, w, h, cover: true);
             foreach (int r in _rooms)
             {
                 Room room = House.Rooms[r];

@@ -838,7 +838,7 @@ public sealed class ReversiGame : IGameModule
                 case KeyCode.Help:
                     Talk(Help);
                     break;
-                case KeyCode.Letter:
+                case KeyCode.Char:
                     if (k.Ch == 'm') Next();
                     else if (k.Ch == 'z') Undo();
                     break;

@@ -609,7 +609,7 @@ public sealed partial class SaperGame
                 case KeyCode.F4: SayScore(); break;
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F1:
-                case KeyCode.H:
+                case KeyCode.Help:
                     d.Say(Help, true);
                     break;
                 default:

@@ -219,8 +219,8 @@ public sealed class SolitaireGame : IGameModule
                 case KeyCode.F3: SayMoves(); break;
                 case KeyCode.F4: SayScore(); break;
                 case KeyCode.F5: Hint(); break;
-                case KeyCode.F1: case KeyCode.Info: _host.Say(Help, true); break;
-                case KeyCode.Letter:
+                case KeyCode.F1: case KeyCode.Help: _host.Say(Help, true); break;
+                case KeyCode.Char:
                 {
                     switch (k.Ch)
                     {

@@ -310,7 +310,7 @@ public sealed class SudokuGame : IGameModule
             h.Say($"Судоку. Поле {SizeText}, пустых клеток {Num(Empties)}. "
                 + $"Цифры ставятся клавишами от одного до {WordOf(_n)}, Бэкспейс стирает. "
                 + "Эф2 читает строку, Эф3 — столбец, Эф4 — квадрат, Эф5 — подсказка, Эф1 — справка. "
-                + CellSpeech(), flush: true);
+                + CellSpeech(), interrupt: true);
             h.Status(Status);
             h.Log($"Новое судоку {_n} на {_n}, пустых {Empties}.");
         }
@@ -481,26 +481,26 @@ public sealed class SudokuGame : IGameModule
             if (r < 0 || r >= _n || c < 0 || c >= _n) { h.Cue(GameCue.Error); return; }
             _cur = r * _n + c;
             h.Cue(GameCue.Move);
-            h.Say(CellSpeech(), flush: true);
+            h.Say(CellSpeech(), interrupt: true);
             h.Status(Status);
         }
 
         /// <summary>Ставит цифру. Фиксированные и не сработавшие правилами не стираются.</summary>
         private void Put(int d)
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", flush: true); return; }
+            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
             // Keys run from 1 to 9, so on 4×4 and 6×6 grids the higher digits are rejected here.
             if (d > _n)
             {
                 h.Cue(GameCue.Error);
-                h.Say($"На поле {SizeText} есть только цифры от одного до {WordOf(_n)}.", flush: true);
+                h.Say($"На поле {SizeText} есть только цифры от одного до {WordOf(_n)}.", interrupt: true);
                 return;
             }
             if (_given[_cur])
             {
                 h.Cue(GameCue.Error);
                 h.Say("Здесь цифра " + Word(_val[_cur]) + " дана с самого начала — это условие задачи, её не меняют. "
-                    + "Перейдите стрелками на пустую клетку.", flush: true);
+                    + "Перейдите стрелками на пустую клетку.", interrupt: true);
                 return;
             }
 
@@ -516,13 +516,13 @@ public sealed class SudokuGame : IGameModule
                 // а поле и счёт не трогаем: повтор проверяется Пробелом.
                 h.Cue(GameCue.Error);
                 h.Say($"Поставил {Word(d)}. {char.ToUpperInvariant(clash[0][0])}{clash[0][1..]} "
-                    + "Проверьте Пробелом.", flush: true);
+                    + "Проверьте Пробелом.", interrupt: true);
             }
             else
             {
                 h.Cue(GameCue.Good);
                 h.Say($"Поставил {Word(d)}: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. "
-                    + $"Пустых осталось {Num(Empties)}. {CellSpeech()}", flush: true);
+                    + $"Пустых осталось {Num(Empties)}. {CellSpeech()}", interrupt: true);
             }
 
             // A win is judged by the rules through Solved, not by comparison with the generated
@@ -533,13 +533,13 @@ public sealed class SudokuGame : IGameModule
 
         private void Erase()
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", flush: true); return; }
-            if (_given[_cur]) { h.Cue(GameCue.Error); h.Say("Это цифра из условия задачи — её стереть нельзя.", flush: true); return; }
-            if (_val[_cur] == 0) { h.Say("Клетка и так пуста. " + CellSpeech(), flush: true); return; }
+            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
+            if (_given[_cur]) { h.Cue(GameCue.Error); h.Say("Это цифра из условия задачи — её стереть нельзя.", interrupt: true); return; }
+            if (_val[_cur] == 0) { h.Say("Клетка и так пуста. " + CellSpeech(), interrupt: true); return; }
             _val[_cur] = 0;
             _asked[_cur] = false;
             h.Cue(GameCue.Select);
-            h.Say($"Стёр: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. {CellSpeech()}", flush: true);
+            h.Say($"Стёр: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. {CellSpeech()}", interrupt: true);
         }
 
         /// <summary>Что конфликтует в указанной клетке — по строке, столбцу и квадрату.</summary>
@@ -621,7 +621,7 @@ public sealed class SudokuGame : IGameModule
             var dup = Repeats(row, fixedIndex);
             // Only the first repeat is spoken here; Space lists them all.
             if (dup.Count > 0) text += " " + dup[0];
-            h.Say(text, flush: true);
+            h.Say(text, interrupt: true);
         }
 
         private List<string> Repeats(bool row, int fixedIndex)
@@ -662,7 +662,7 @@ public sealed class SudokuGame : IGameModule
                 }
                 rows.Add(RowWord(r) + " строка — " + string.Join(", ", line));
             }
-            h.Say("Квадрат " + Place(b) + ": " + string.Join("; ", rows) + ".", flush: true);
+            h.Say("Квадрат " + Place(b) + ": " + string.Join("; ", rows) + ".", interrupt: true);
         }
 
         private void SayCheck()
@@ -697,7 +697,7 @@ public sealed class SudokuGame : IGameModule
                 h.Say($"Повторов нет: ни в строках, ни в столбцах, ни в квадратах одна и та же цифра "
                     + $"дважды не стоит. Заполнено {Count - Empties} клеток из {Count}, "
                     + $"пустых {Num(Empties)}. Напоминаю: повтор ловится, а вот одиночная цифра "
-                    + "может стоять не на своём месте — повторов при этом не будет.", flush: true);
+                    + "может стоять не на своём месте — повторов при этом не будет.", interrupt: true);
             }
             else
             {
@@ -705,7 +705,7 @@ public sealed class SudokuGame : IGameModule
                 h.Say("Есть повторы, " + Num(notes.Count) + ". "
                     + string.Join(" ", notes.Take(4))
                     + (notes.Count > 4 ? " И ещё " + Num(notes.Count - 4) + "." : "")
-                    + " Эф2, Эф3 и Эф4 читают строку, столбец и квадрат целиком.", flush: true);
+                    + " Эф2, Эф3 и Эф4 читают строку, столбец и квадрат целиком.", interrupt: true);
             }
         }
 
@@ -715,7 +715,7 @@ public sealed class SudokuGame : IGameModule
         {
             h.Say($"Партия {_deals}. Поле {SizeText}. Заполнено {Count - Empties} клеток из {Count}, "
                 + $"пустых {Empties}, подсказок {_hints}, проверок повторов {_checks}, "
-                + $"время {Time()}. Решено судоку {_wins}.", flush: true);
+                + $"время {Time()}. Решено судоку {_wins}.", interrupt: true);
         }
 
         private string Time()
@@ -740,7 +740,7 @@ public sealed class SudokuGame : IGameModule
         /// </summary>
         private void Hint()
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", flush: true); return; }
+            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
 
             // 1. Клетка, в которой подходит только одна цифра.
             for (var i = 0; i < Count; i++)
@@ -780,7 +780,7 @@ public sealed class SudokuGame : IGameModule
             h.Say("Из правил сейчас ничего не следует: ни одной клетки с единственной подходящей цифрой "
                 + "и ни одной цифры с единственным местом. Такой расклад требует перебора — откройте "
                 + "клетку, где подходит меньше всего цифр, и попробуйте одну из них. "
-                + $"Пустых клеток {Empties}, подсказок потрачено {_hints}.", flush: true);
+                + $"Пустых клеток {Empties}, подсказок потрачено {_hints}.", interrupt: true);
         }
 
         private IEnumerable<int> BoxCells(int box)
@@ -830,7 +830,7 @@ public sealed class SudokuGame : IGameModule
             _asked[i] = true;
             h.Cue(GameCue.Save);
             h.Say($"Подсказка: {RowWord(R(i))} строка, {Place(C(i))} столбец — цифра {Word(d)}{why}. "
-                + $"Подсказок за партию {_hints}, каждая оставляет меньше очков.", flush: true);
+                + $"Подсказок за партию {_hints}, каждая оставляет меньше очков.", interrupt: true);
             h.Status(Status);
             // A hint can fill the last cell, so the win is checked here as well.
             if (Solved()) Win();
@@ -861,7 +861,7 @@ public sealed class SudokuGame : IGameModule
             h.Cue(GameCue.Win);
             h.Say($"Судоку решено! Поле {SizeText}, время {Time()}, подсказок {Num(_hints)}, очков {award}. "
                 + $"Решено судоку {Num(_wins)}. "
-                + "Открылось окно продолжения: Энтер — новое, Эскейп — выйти в список игр.", flush: true);
+                + "Открылось окно продолжения: Энтер — новое, Эскейп — выйти в список игр.", interrupt: true);
             h.Status(Status);
             h.Log($"Судоку {_n} на {_n} решено за {_time:0} с, подсказок {_hints}.");
             h.AwardPoints(GameId, award, exp, "решённое судоку");
@@ -872,7 +872,7 @@ public sealed class SudokuGame : IGameModule
             {
                 _askNew = false;
                 if (again) Generate(h.Setup.Get("level", 0));
-                else { h.Say("Выходим из судоку.", flush: true); h.Exit(); }
+                else { h.Say("Выходим из судоку.", interrupt: true); h.Exit(); }
             });
         }
 
@@ -891,7 +891,7 @@ public sealed class SudokuGame : IGameModule
                 case KeyCode.Right: Move(0, 1); break;
                 case KeyCode.Enter:
                     if (awaiting) { _askNew = false; Generate(h.Setup.Get("level", 0)); break; }
-                    h.Say(CellSpeech(), flush: true);
+                    h.Say(CellSpeech(), interrupt: true);
                     break;
                 case KeyCode.Backspace:
                 case KeyCode.Delete: Erase(); break;
@@ -908,15 +908,15 @@ public sealed class SudokuGame : IGameModule
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F7: SayScore(); break;
                 case KeyCode.Help:
-                case KeyCode.F1: h.Say(Help, flush: true); break;
-                case KeyCode.Character:
+                case KeyCode.F1: h.Say(Help, interrupt: true); break;
+                case KeyCode.Char:
                     // Latin n and the Cyrillic т and д all mean "new". They start a deal only
                     // while a new deal is being offered; otherwise they only give a warning below.
                     if (awaiting && k.Ch is 'n' or 'т' or 'д') { _askNew = false; Generate(h.Setup.Get("level", 0)); break; }
                     if (k.Ch == 'x') { Erase(); break; }
                     // Any digit key is passed on; Put rejects digits larger than the grid size.
                     if (k.Ch is >= '1' and <= '9') { Put(k.Ch - '0'); break; }
-                    if (k.Ch is 'n' or 'т' or 'д') { h.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно.", flush: true); break; }
+                    if (k.Ch is 'n' or 'т' or 'д') { h.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно.", interrupt: true); break; }
                     break;
             }
         }

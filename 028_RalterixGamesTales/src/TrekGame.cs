@@ -850,7 +850,7 @@ public abstract class TrekGame : IGameModule {
                 return;
             }
 
-            if (k.Code == KeyCode.Letter) {
+            if (k.Code == KeyCode.Char) {
                 char letter = char.ToLowerInvariant(k.Ch);
                 switch (letter) {
                     case 'r':

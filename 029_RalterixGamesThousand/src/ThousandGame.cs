@@ -106,6 +106,12 @@ public sealed class ThousandGame : IGameModule
     /// <summary>Добавка к взятке за объявленный брак: за червы 100, бубны 80, трефы 60, пики 40.</summary>
     internal static int MarriageValue(int suit) => suit switch { Cards.Hearts => 100, Cards.Diamonds => 80, Cards.Clubs => 60, _ => 40 };
 
+    /// <summary>Уровни компьютера — те же числа, что <see cref="GameSetup.BotLevel"/>.</summary>
+    private static class Levels
+    {
+        public const int One = 1, Two = 2, Three = 3;
+    }
+
     /// <summary>Сессия одной партии: торг за заказ (фаза 0), взятки без козыря в масть (фаза 1), браки, подсказки через F5 и счёт без бочки до выбранной суммы. Без сети за соперника играет компьютер.</summary>
     private sealed class Session : IGameSession, ITurnGame
     {
@@ -789,7 +795,7 @@ public sealed class ThousandGame : IGameModule
                 case KeyCode.Up: if (InAuction) DraftBy(20); else MoveSuit(-1); break;
                 case KeyCode.Down: if (InAuction) DraftBy(-20); else MoveSuit(1); break;
                 case KeyCode.Enter: case KeyCode.Space: Choose(); break;
-                case KeyCode.Letter:
+                case KeyCode.Char:
                     switch (k.Ch)
                     {
                         case 'p': PassNow(); break;
@@ -801,7 +807,7 @@ public sealed class ThousandGame : IGameModule
                 case KeyCode.F4: SayScore(); break;
                 case KeyCode.F5: DoHint(); break;
                 case KeyCode.F7: Talk(_last.Count == 0 ? "Ходов ещё не было." : $"Последние ходы. {string.Join(". ", _last)}."); break;
-                case KeyCode.F1: case KeyCode.H: Talk(Help); break;
+                case KeyCode.F1: case KeyCode.Help: Talk(Help); break;
             }
             Flush();
         }

@@ -270,8 +270,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                 : $"{_p1}, крестики-нолики. Вы играете крестиками, компьютер — ноликами. " +
                   $"Сложность: {GameSetup.BotLevelName(_setup.BotLevel)}. {BoardLine} " +
                   "Стрелки — выбор клетки, Энтер — поставить; одиночный щелчок выбирает клетку, двойной ставит знак. " +
-                  "Эф1 — справка. Эф3 — состояние, Эф4 — участники, Эф5 — свободные клетки. Ваш ход.",
-                queue: true);
+                  "Эф1 — справка. Эф3 — состояние, Эф4 — участники, Эф5 — свободные клетки. Ваш ход.");
             host.Status(Status);
             host.Log(HotSeat ? "Новая партия вдвоём." : "Новая партия с компьютером.");
         }
@@ -495,7 +494,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                 case KeyCode.F1:
                     host.Say(Help, true);
                     break;
-                case KeyCode.Character when k.Ch is 'n' or 'н':
+                case KeyCode.Char when k.Ch is 'n' or 'н':
                     NewGame();
                     break;
             }
@@ -655,7 +654,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
             host.Say(string.IsNullOrEmpty(movesText) ? tail : $"{movesText}\n{tail}", true);
             host.Status(Status);
             host.Log(FinishSpeech(winner));
-            host.AwardPoints(GameId, points, fake, title, Win: myWin ? 1 : 0, Draw: draw ? 1 : 0, Loss: !draw && !myWin ? 1 : 0);
+            host.AwardPoints(GameId, points, fake, title, wins: myWin ? 1 : 0, draws: draw ? 1 : 0, losses: !draw && !myWin ? 1 : 0);
             host.AskContinue("Сыграть ещё партию?", again =>
             {
                 if (again) NewGame();

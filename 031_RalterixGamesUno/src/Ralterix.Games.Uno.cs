@@ -225,7 +225,7 @@ public sealed class UnoGame : IGameModule
 
         /// <summary>Клавиши, которые в сетевой игре работают и не в свой ход: они только читают стол и руку.</summary>
         private static bool ReadingKey(KeyCode code) => code is KeyCode.F1 or KeyCode.Help or KeyCode.F2 or KeyCode.F3
-            or KeyCode.F4 or KeyCode.F5 or KeyCode.Up or KeyCode.Down or KeyCode.Left or KeyCode.Right or KeyCode.Cancel;
+            or KeyCode.F4 or KeyCode.F5 or KeyCode.Up or KeyCode.Down or KeyCode.Left or KeyCode.Right or KeyCode.Space;
 
         private static string Plural(int n) => Cards.Plural(n, "карта", "карты", "карт");
 
@@ -446,14 +446,13 @@ public sealed class UnoGame : IGameModule
             {
                 // These keys are swallowed on purpose. Up and Down count as reading keys, yet they
                 // do nothing here.
-                case KeyCode.W: case KeyCode.S: case KeyCode.A: case KeyCode.D:
-                case KeyCode.Up: case KeyCode.Down: case KeyCode.Tab: case KeyCode.BackTab: return;
+                case KeyCode.Up: case KeyCode.Down: case KeyCode.Tab: return;
                 case KeyCode.Left: Move(-1, k.Shift); return;
                 case KeyCode.Right: Move(1, k.Shift); return;
-                case KeyCode.Action: Act(); return;
-                case KeyCode.Cancel: Cancel(); return;
-                case KeyCode.Letter when k.Ch is 'b' or 'б': DrawCard(); return;
-                case KeyCode.Letter when k.Ch is 'p' or 'п': PassTurn(); return;
+                case KeyCode.Enter: Act(); return;
+                case KeyCode.Space: Cancel(); return;
+                case KeyCode.Char when k.Ch is 'b' or 'б': DrawCard(); return;
+                case KeyCode.Char when k.Ch is 'p' or 'п': PassTurn(); return;
                 case KeyCode.F2: SayTable(); return;
                 case KeyCode.F3: SayHand(); return;
                 case KeyCode.F4: SayScore(); return;

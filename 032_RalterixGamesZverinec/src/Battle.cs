@@ -106,7 +106,7 @@ public sealed class Battle
         // A seed makes dodges, spread, crits and opponent choices repeatable.
         _rng = seed is { } s ? new Random(s) : new Random();
         Me.Moves = MoveBook.Equipped(me.Z);
-        Foe.Moves = MoveBook.Fill(foe.Z);
+        Foe.Moves = MoveBook.Fill(foe.Z, foe.Z.Equipped);
     }
 
     /// <summary>Ход игрока указанным приёмом (0…4). Соперник ходит сам.</summary>
@@ -359,7 +359,7 @@ public sealed class Battle
         }
 
         b.Hp -= dmg;
-        var school = m.School == MoveSchool.Fizik ? "броне" : "воле";
+        var school = m.School == MoveSchool.Physical ? "броне" : "воле";
         lines.Add($"{a.Name}: «{m.Name}» — {dmg} урона по {school}{(crit ? ", точный удар!" : ".")} У {b.Name} осталось {Math.Max(0, Math.Round(b.Hp))}.");
         if (b.Down)
         {
@@ -412,11 +412,11 @@ public sealed class Battle
     /// <summary>Урон: сила × сила приёма × стихия × школа × разброс, минус защитная школа.</summary>
     private int Damage(Fighter a, Fighter b, Move m, out bool crit)
     {
-        var defence = m.School == MoveSchool.Fizik ? b.Armor : b.Will;
+        var defence = m.School == MoveSchool.Physical ? b.Armor : b.Will;
         var element = m.Neutral ? 1 : Species.Vs(m.Element, b.Z.Element);
         var school = a.Z.School switch
         {
-            School.Fizik => m.School == MoveSchool.Fizik ? 1.1 : 1.0,
+            School.Fizik => m.School == MoveSchool.Physical ? 1.1 : 1.0,
             School.Mental => m.School == MoveSchool.Mental ? 1.1 : 1.0,
             _ => 1.0,
         };
@@ -596,11 +596,11 @@ public sealed class Battle
     /// <summary>Ожидаемый урон приёма без разброса.</summary>
     private double Estimate(Fighter a, Fighter b, Move m)
     {
-        var defence = m.School == MoveSchool.Fizik ? b.Armor : b.Will;
+        var defence = m.School == MoveSchool.Physical ? b.Armor : b.Will;
         var element = m.Neutral ? 1 : Species.Vs(m.Element, b.Z.Element);
         var school = a.Z.School switch
         {
-            School.Fizik => m.School == MoveSchool.Fizik ? 1.1 : 1.0,
+            School.Fizik => m.School == MoveSchool.Physical ? 1.1 : 1.0,
             School.Mental => m.School == MoveSchool.Mental ? 1.1 : 1.0,
             _ => 1.0,
         };

@@ -135,9 +135,9 @@ public static class MoveBook
         if (move.School == MoveSchool.Support) return true;
         if (move.Neutral) return true;
         // A physical move is barred only for the Mental style, and the next line bars a mental
-        // move only for the Armor style. Any other style can take both kinds.
+        // move only for the Fizik style. Any other style can take both kinds.
         if (move.School == MoveSchool.Physical) return school != School.Mental;
-        return school != School.Armor;
+        return school != School.Fizik;
     }
 
     /// <summary>

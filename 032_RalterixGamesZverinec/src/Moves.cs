@@ -3,23 +3,20 @@ namespace Ralterix.Games.Zverinec;
 public enum Effect
 {
     None,
-    Focus,
-    BigToll,
-    RealTrade,
-    Calmness,
-    Rush,
-    Armor,
-    Steadfast,
-    Heal
+    Heal,
+    Shield,
+    Poison,
+    Stun,
+    Break,
+    Haste,
+    Drain
 }
 
 public enum MoveSchool
 {
-    Knuckle,
-    Claw,
-    Tail,
-    Bind,
-    Arcane
+    Physical,
+    Mental,
+    Support
 }
 
 public sealed class Move

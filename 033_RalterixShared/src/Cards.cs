@@ -29,6 +29,10 @@ public readonly record struct PlayingCard(int Rank, int Suit)
 
 public static class Cards
 {
+    /// <summary>Достоинства карт (туз — 14) и масти в порядке пики, черви, бубны, трефы.</summary>
+    public const int Nine = 9, Ten = 10, Jack = 11, Queen = 12, King = 13, Ace = 14;
+    public const int Hearts = 1, Diamonds = 2, Clubs = 3;
+
     /// <summary>
     /// Any rank outside 2–13, including 14, falls through to the ace name.
     /// </summary>
