@@ -162,7 +162,21 @@ public sealed partial class MainWindow : Window
         _problems.Text = string.Join("\n", _loaded.Problems);
         _problems.IsVisible = _loaded.Problems.Count > 0;
         Show(new Menu("Игры", () => Games().Select(m => new MenuItem(() => GameLine(m), () => ShowSetup(m))).ToList(),
-            null, _loaded.Problems.Count > 0 ? "Не загрузились: " + string.Join("; ", _loaded.Problems) : ""));
+            ShowMainMenu, _loaded.Problems.Count > 0 ? "Не загрузились: " + string.Join("; ", _loaded.Problems) : ""));
+    }
+
+    // ---------- главное меню ----------
+
+    private void ShowMainMenu()
+    {
+        Show(new Menu("Главное меню", () =>
+        [
+            new(() => "Игры", ShowGames),
+            new(() => "Профиль", ShowProfile),
+            new(() => "Настройки", ShowSettings),
+            new(() => "Вход и игры по сети", ShowSignIn),
+            new(() => "Выход", Close),
+        ], ShowGames));
     }
 
     // ---------- настройка партии ----------
@@ -258,6 +272,11 @@ public sealed partial class MainWindow : Window
 
     private void StartGame(IGameModule module, GameSetup setup)
     {
+        if (setup.IsOnline)
+        {
+            ShowOnline(module, setup);
+            return;
+        }
         var host = new GameHost(module, setup, _store);
         Attach(host);
         _list.IsVisible = false;
