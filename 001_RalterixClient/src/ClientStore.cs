@@ -12,7 +12,7 @@ public sealed class ClientStore
 
     public ClientStore(string? folder = null)
     {
-        Folder = folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ralterix");
+        Folder = folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Ralterix");
         Profile = Read<PlayerProfile>("profile.json") ?? new PlayerProfile();
         Settings = Read<AccessibilitySettings>("settings.json") ?? new AccessibilitySettings();
     }

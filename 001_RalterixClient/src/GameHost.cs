@@ -36,6 +36,8 @@ public sealed class GameHost : IGameHost
     public event Action<string>? Logged;
     public event Action<string, Action<bool>>? Asked;
     public event Action? Exited;
+    /// <summary>Награда легла в профиль этого компьютера.</summary>
+    public event Action? Awarded;
     /// <summary>Награда пришла месту, чей игрок сидит не здесь (игра по сети).</summary>
     public event Action<int, string, int, int, string, int, int, int>? RemoteAward;
     /// <summary>Место, чьи награды и речь уходят по сети; без сети — никто.</summary>
@@ -82,6 +84,7 @@ public sealed class GameHost : IGameHost
             return;
         }
         SayTo(seat, Award(Profile, gameId, points, coins, reason, wins, draws, losses));
+        Awarded?.Invoke();
         _store.Save();
     }
 

@@ -96,9 +96,12 @@ public sealed partial class MainWindow : Window
         Console.WriteLine(text);
     }
 
-    private static void SoundLine(string line)
+    /// <summary>Последняя сказанная строка.</summary>
+    internal string LastSpoken => _speech.Text ?? "";
+
+    private void SoundLine(string line)
     {
-        Console.WriteLine("[" + line + "]");
+        if (_store.Settings.Sounds) Console.WriteLine("[" + line + "]");
     }
 
     // ---------- списки ----------
@@ -153,16 +156,35 @@ public sealed partial class MainWindow : Window
     // ---------- список игр ----------
 
     private List<IGameModule> Games() =>
-        GameOrder.Arrange(_loaded.Modules, _store.Settings.GamesSort, _store.Profile, _store.Settings.FavoritesFirst);
+        GameOrder.Arrange(_loaded.Modules.Where(m => _store.Settings.GamesFilter != 1 || _store.Profile.IsFavorite(m.Info.Id)),
+            _store.Settings.GamesSort, _store.Profile, _store.Settings.FavoritesFirst);
 
-    internal static string GameLine(IGameModule m) => $"{m.Info.Title}, {m.Info.PlayersMark}. {m.Info.Summary}";
+    internal string GameLine(IGameModule m) =>
+        $"{m.Info.Title}, {m.Info.PlayersMark}{(_store.Profile.IsFavorite(m.Info.Id) ? ", в избранном" : "")}. {m.Info.Summary}";
+
+    /// <summary>Названия отбора списка игр по номеру в настройках.</summary>
+    internal static readonly string[] Filters = ["все игры", "только избранные"];
 
     private void ShowGames()
     {
         _problems.Text = string.Join("\n", _loaded.Problems);
         _problems.IsVisible = _loaded.Problems.Count > 0;
         Show(new Menu("Игры", () => Games().Select(m => new MenuItem(() => GameLine(m), () => ShowSetup(m))).ToList(),
-            ShowMainMenu, _loaded.Problems.Count > 0 ? "Не загрузились: " + string.Join("; ", _loaded.Problems) : ""));
+            ShowMainMenu, _loaded.Problems.Count > 0 ? "Не загрузились: " + string.Join("; ", _loaded.Problems) : "")
+        {
+            Extra = key =>
+            {
+                if (key != Key.F5 || _menu.Items.Count == 0) return false;
+                var game = Games()[_menu.Index];
+                bool on = _store.Profile.ToggleFavorite(game.Info.Id);
+                _store.Save();
+                Speak(game.Info.Title + (on ? " — в избранном." : " — убрана из избранного."));
+                _menu.Refresh();
+                _menu.Index = Math.Max(0, Games().IndexOf(game));
+                Render();
+                return true;
+            },
+        });
     }
 
     // ---------- главное меню ----------
@@ -284,6 +306,7 @@ public sealed partial class MainWindow : Window
         _surface.IsVisible = true;
         _title.Text = module.Info.Title;
         _surface.ResetTime();
+        _history.Clear();
         try
         {
             _surface.Session = host.Begin();
@@ -302,7 +325,12 @@ public sealed partial class MainWindow : Window
     private void Attach(GameHost host)
     {
         _game = host;
-        host.Spoken += (_, text, _) => Speak(text);
+        host.Spoken += (_, text, _) =>
+        {
+            Speak(text);
+            if (_store.Settings.RecordGameNotifications) _history.Record(text);
+        };
+        host.Awarded += CheckAchievements;
         host.Sounded += (_, line) => SoundLine(line);
         host.StatusChanged += text => _status.Text = text;
         host.Logged += text => GameLog(text);
@@ -390,6 +418,11 @@ public sealed partial class MainWindow : Window
         {
             _store.Settings.AccessibilityMode = true;
             Speak("Речь включена.");
+            return;
+        }
+        if (_edit != null)
+        {
+            EditKey(e, key);
             return;
         }
         if (_binding is { } bind)

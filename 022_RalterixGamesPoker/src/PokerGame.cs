@@ -241,7 +241,7 @@ public sealed class PokerGame : IGameModule
         }
     }
 
-    private sealed class Session : IGameSession, IDisposable, ITurnGame
+    private sealed class Session : IGameSession, IDisposable, ITurnGame, IGameInlineEscape
     {
         private IGameHost _host;
         private readonly List<string> _said = new();
@@ -273,6 +273,8 @@ public sealed class PokerGame : IGameModule
 
         private string _focus = "hand";             // "hand" — свои карты, "table" — общие
         private bool _editing;
+        /// <summary>Эскейп в окне ставки отменяет ставку, а не выходит из игры.</summary>
+        public bool HandlesEscape => _editing;
         private int _raiseTo;                       // на какое число поднимаются ставки
         private double _t;
 

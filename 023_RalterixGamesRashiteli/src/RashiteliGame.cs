@@ -155,7 +155,7 @@ public sealed class RashiteliGame : IGameModule
             "у меня, Эф4 — письма и карты, Эф5 — подсказка, Эф7 — последнее событие.",
     };
 
-    public sealed class Session : IGameSession, ITurnGame
+    public sealed class Session : IGameSession, ITurnGame, IGameInlineEscape
     {
         internal const string Wire = "проволока";
         internal const string Cutters = "кусачки";
@@ -270,6 +270,9 @@ public sealed class RashiteliGame : IGameModule
 
         /// <summary>Чей ход; при выборе удара и после конца партии ничей.</summary>
         public int TurnSeat => _over || _pick.Count > 0 ? -1 : _turn;
+
+        /// <summary>Эскейп при выборе цели отменяет выбор, а не выходит из игры.</summary>
+        public bool HandlesEscape => _pick.Count > 0;
 
         // --- Ход ---------------------------------------------------------------
         public void Start()
