@@ -945,7 +945,7 @@ public sealed class BackgammonGame : IGameModule
             return true;
         }
 
-        private static IEnumerable<Move> Single(sbyte[] p, int side, int die, bool headUsed, bool blockRule)
+        private IEnumerable<Move> Single(sbyte[] p, int side, int die, bool headUsed, bool blockRule)
         {
             // The head check uses the caller's flag, so a sequence that already moved from the
             // head cannot do so a second time.
@@ -959,7 +959,7 @@ public sealed class BackgammonGame : IGameModule
                 }
 
                 // С головы за один ход снимается только одна шашка.
-                if (from == head && headUsed)
+                if (from == head && headUsed && _headRule)
                 {
                     continue;
                 }
@@ -993,7 +993,7 @@ public sealed class BackgammonGame : IGameModule
         /// Ходы, с которыми сыграется больше всего костей. Если сыграть можно обе кости, обе и
         /// сыграются; если только одну — ту, что старше.
         /// </summary>
-        private static List<Move> Legal(sbyte[] p, int side, List<int> dice, bool headUsed, bool blockRule,
+        private List<Move> Legal(sbyte[] p, int side, List<int> dice, bool headUsed, bool blockRule,
             out int usedDice)
         {
             usedDice = 0;
@@ -1065,7 +1065,7 @@ public sealed class BackgammonGame : IGameModule
             return moves.Distinct().ToList();
         }
 
-        private static int MaxUsed(sbyte[] p, int side, List<int> dice, bool headUsed, bool blockRule,
+        private int MaxUsed(sbyte[] p, int side, List<int> dice, bool headUsed, bool blockRule,
             Dictionary<string, int> memo, ref int nodes)
         {
             if (dice.Count == 0)
@@ -1394,7 +1394,8 @@ public sealed class BackgammonGame : IGameModule
             // stand.
             var gammon = Off(_p, side) == 0;
 
-            var win = !_online || winner == _turn;
+            // Against the computer only white's win is the player's; in hot seat a side always wins.
+            var win = _hotseat || winner > 0;
 
             // A gammon pays 5 chips and 8 experience; a plain win pays 3 and 5.
             var chips = gammon ? 5 : 3;
@@ -1408,9 +1409,10 @@ public sealed class BackgammonGame : IGameModule
                     : (winner > 0 ? "Белые выиграли." : "Чёрные выиграли."))
                 : (_hotseat ? (gammon ? "Марс! Победили " + (winner > 0 ? "белые" : "чёрные") + "."
                     : "Победили " + (winner > 0 ? "белые" : "чёрные") + ".")
+                    : !win ? (gammon ? "Марс! Компьютер выиграл." : "Компьютер выиграл.")
                     : (gammon ? "Марс! Вы выиграли!" : "Вы выиграли!"));
 
-            host.Cue(GameCue.Win);
+            host.Cue(win ? GameCue.Win : GameCue.Lose);
             host.Say($"{result} Выброшено: белых {Off(_p, 1)}, чёрных {Off(_p, -1)}."
                 + (_online ? "" : $" Счёт: побед {_wins}, поражений {_losses}.")
                 + " Открылось окно продолжения: Энтер — сыграть ещё, Эскейп — выйти в список игр.", true);
@@ -1433,7 +1435,7 @@ public sealed class BackgammonGame : IGameModule
             }
             else
             {
-                host.AwardPoints(GameId, chips, xp, howLost, win ? 1 : 0, 0, win ? 0 : 1);
+                host.AwardPoints(GameId, win ? chips : 0, win ? xp : 1, win ? howLost : "поражение", win ? 1 : 0, 0, win ? 0 : 1);
             }
 
             // The callback either resets the board through NewGame or leaves the game. Game

@@ -106,9 +106,9 @@ namespace Ralterix.Games.Bastion
             _growth = setup.Get("growth", 1);
             _income = setup.Get("income", 1) switch { 0 => 2, 2 => 10, _ => 5 };
             _hard = setup.Get("hard", 1) == 1;
-            // Hard mode takes one coin off income, but never from the lowest setting. So income 5
-            // becomes 4, 10 becomes 9, and 2 stays 2.
-            if (_hard && _income > 2) _income--;
+            // Hard mode takes a fifth off income, but never from the lowest setting. So income 5
+            // becomes 4, 10 becomes 8, and 2 stays 2.
+            if (_hard && _income > 2) _income -= _income / 5;
             _art.Clear();
             foreach (var kv in setup.Text)
                 if (kv.Key.StartsWith("bastion.", StringComparison.Ordinal)) _art[kv.Key.Substring("bastion.".Length)] = kv.Value;
@@ -904,14 +904,14 @@ namespace Ralterix.Games.Bastion
             var flawlessPay = flawless && !_hard;
             // Income plus one coin for a flawless wave, except in hard mode. For example, normal
             // income 5 with a clean wave pays 6, and hard mode with income 4 pays 4.
-            var pay = _income + (flawlessPay ? 1 : 0);
+            var pay = _income + (flawlessPay ? CleanBonus : 0);
             _money += pay;
             // The next wave is planned now, so Recon and WaveSize can report its cards during
             // hiring.
             PlanWave();
             _host.Cue(GameCue.Victory);
             _host.Say(sb.ToString() + "Волна " + OrdinalFem(_wave) + " отбита! " +
-                (flawless ? (flawlessPay ? "Ни один враг не прорвался — награда за чистую оборону " + Numbers.Items(1, "монета", "монеты", "монет") + " сверх дохода. " : "Ни один враг не прорвался, но в жёстком режиме доплаты за чистую оборону нет. ") : "") +
+                (flawless ? (flawlessPay ? "Ни один враг не прорвался — награда за чистую оборону " + Numbers.Items(CleanBonus, "монета", "монеты", "монет") + " сверх дохода. " : "Ни один враг не прорвался, но в жёстком режиме доплаты за чистую оборону нет. ") : "") +
                 (_income > 0 | flawlessPay ? $"В казну пришло {Numbers.Items(pay, "монета", "монеты", "монет")}, в казне {Money()}. " : "") +
                 "Отрядов осталось " + Numbers.Word(Alive()) + ". " +
                 (_bridge ? "Подъёмный мост цел. " : "Подъёмный мост разбит — Эф7 поднимет его заново. ") +

@@ -932,7 +932,8 @@ public sealed class BattleshipGame : IGameModule
             {
                 // The bot plays before anything is said, so its shots go into the same sentence as
                 // the player's result.
-                string botLine = BotTurn();           // компьютер может пострелять несколько раз подряд
+                // Компьютер, подорвавшийся на мине, свой ход пропускает.
+                string botLine = _p == 1 ? BotTurn() : "Компьютер пропускает ход — сработала мина. Ваш ход.";   // компьютер может пострелять несколько раз подряд
                 // If the bot won, Finish has already spoken and opened the continue prompt.
                 // Nothing else may be said here.
                 if (_over) return;                    // победу уже объявил Finish
@@ -1046,7 +1047,8 @@ public sealed class BattleshipGame : IGameModule
                 if (!_repeat || res is not (Shot.Hit or Shot.Sunk)) break;
             }
             NextTurn();
-            return "Компьютер: " + string.Join(". Компьютер: ", parts) + ". Ваш ход.";
+            // Игрок, подорвавшийся на мине, пропускает ход, и компьютер стреляет снова.
+            return "Компьютер: " + string.Join(". Компьютер: ", parts) + (_p == 1 ? ". Вы пропускаете ход — сработала мина. " + BotTurn() : ". Ваш ход.");
         }
 
         /// <summary>На «легко» — почти наугад; на «трудно» — добивает раненое и идёт шахматкой.</summary>

@@ -146,7 +146,7 @@ public sealed class BlackjackGame : IGameModule
         private int _ace;
         // С какой карты начинается колода: с шестёрки или с двойки.
         private int _deckLow = 6;
-        // До какого очка дилер добирает карты: столько и меньше — ещё карту.
+        // До какого очка дилер добирает карты: меньше — ещё карту.
         private int _dealerLimit = 16;
         private bool _over;
         private bool _stood;                 // дилер уже открыл карты
@@ -207,7 +207,7 @@ public sealed class BlackjackGame : IGameModule
 
         public string Help =>
             $"Очко и блэкджек. Колода {(_deckLow == 2 ? "пятьдесят две карты" : "тридцать шесть карт")}, " +
-            $"дилер добирает до {_dealerLimit + 1}. " +
+            $"дилер добирает до {_dealerLimit}. " +
             (_five ? "Пять карт без перебора — победа. " : "") +
             (_online ? $"Играете по сети, за столом {_n} человека, дилер один на всех. " +
                        "Свою руку слышите только вы. " : "") +
@@ -242,7 +242,7 @@ public sealed class BlackjackGame : IGameModule
                 Talk($"Очко по сети. За столом: {string.Join(", ", _host.Players)}. " +
                      $"Колода {(_deckLow == 2 ? "пятьдесят две карты" : "тридцать шесть карт")}. " +
                      "Каждому по две карты, у дилера одна карта закрыта. " +
-                     $"Дилер добирает до {_dealerLimit + 1}. " +
+                     $"Дилер добирает до {_dealerLimit}. " +
                      (_five ? "Пять карт без перебора — победа. " : "") +
                      "Свою руку слышит только её хозяин. Энтер — взять ещё карту, " +
                      "пробел — хватит. Эф2 — свои карты и сумма.");
@@ -539,10 +539,9 @@ public sealed class BlackjackGame : IGameModule
         {
             _stood = true;
             Talk($"Дилер открывает карты: {Cards.List(_dealer)}, у него {Total(_dealer)}.");
-            // _dealerLimit + 1 makes the dealer draw while the total is at most the limit. With a
-            // limit of 16 the dealer hits on 16 and stops on 17; with 17 the dealer hits on 17 and
-            // stops on 18. The six-card cap also stops the loop even if the total is still low.
-            while (Total(_dealer) < _dealerLimit + 1 && _dealer.Count < 6)
+            // The dealer draws while the total is below the limit: with 16 it stops on 16, with 17
+            // on 17. The six-card cap also stops the loop even if the total is still low.
+            while (Total(_dealer) < _dealerLimit && _dealer.Count < 6)
             {
                 var card = Take();
                 _dealer.Add(card);

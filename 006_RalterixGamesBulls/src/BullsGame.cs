@@ -420,6 +420,10 @@ public sealed class BullsGame : IGameModule
 				case KeyCode.Backspace:
 					Clear();
 					break;
+				case KeyCode.Space:
+					if (_askNew) { _askNew = false; _host.Say("Хорошо, число прежнее."); }
+					else Clear();
+					break;
 				case KeyCode.F2:
 					SayTry();
 					break;

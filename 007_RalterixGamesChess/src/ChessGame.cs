@@ -1581,7 +1581,7 @@ public sealed class ChessGame : IGameModule
                     // A square where row + col is even is the light square of the standard
                     // pattern; a1 (row 7, col 0) comes out dark.
                     var light = (r + c) % 2 == 0;
-                    s.Rect(x, y, cell, cell, light ? 0xFF6F5844u : 0xFFE6DCC6u, 0xFF2A2118u, 1);
+                    s.Rect(x, y, cell, cell, light ? 0xFFE6DCC6u : 0xFF6F5844u, 0xFF2A2118u, 1);
                 }
             }
 

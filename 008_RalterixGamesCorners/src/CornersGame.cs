@@ -288,18 +288,21 @@ public sealed class CornersGame : IGameModule
             return _turn == _human ? "Ваш ход." : "Ход соперника.";
         }
 
+        /// <summary>Чьими глазами говорится: вдвоём — того, чей ход, с компьютером — человека.</summary>
+        private int Me => _hotseat ? _turn : _human;
+
         /// <summary>Что на курсорной клетке.</summary>
         private string CellSpeech()
         {
             int v = _b[_cur];
             string what = v == 0 ? "пусто"
-                : _b[_cur] == _turn + 1 ? _sel == _cur ? "ваша шашка, выбрана" : "ваша шашка"
+                : _b[_cur] == Me + 1 ? _sel == _cur ? "ваша шашка, выбрана" : "ваша шашка"
                 : "шашка соперника";
             string extra = "";
-            // _home and _goal are fixed to White and Black, not to the viewer, so Black is told
-            // White's corner is "ваш угол".
-            if (_home.Contains(_cur)) extra = " Это ваш угол.";
-            else if (_goal.Contains(_cur)) extra = " Это угол напротив — сюда шашки и идут.";
+            // _home and _goal are fixed to White and Black, so the viewer's own corner is picked
+            // by the viewer's colour.
+            if ((Me == White ? _home : _goal).Contains(_cur)) extra = " Это ваш угол.";
+            else if ((Me == White ? _goal : _home).Contains(_cur)) extra = " Это угол напротив — сюда шашки и идут.";
             return $"{Cap(Where(_cur))}: {what}.{extra}";
         }
 
@@ -849,7 +852,7 @@ public sealed class CornersGame : IGameModule
             {
                 int v = _b[_cur];
                 string th = v == 0 ? "пусто"
-                    : _b[_cur] == _turn + 1 ? "ваша шашка"
+                    : _b[_cur] == Me + 1 ? "ваша шашка"
                     : "шашка соперника";
                 return $"Уголки. В углу у белых {Numbers.Word(InGoal(_b, White))}, " +
                        $"у чёрных {Numbers.Word(InGoal(_b, Black))}, нужно {Numbers.Word(_big)}. " +

@@ -292,7 +292,7 @@ public sealed class BeastHunt : IGameModule
             _wins++;
             host.Cue(GameCue.GameStart);
             Talk($"Новый поход: снова {Numbers.Word(_days)} дней и новая сеть крепостью {Numbers.Word(_net)}. " +
-                 $"На «{Spots[_cursor].Name}» — Энтер ищет зверя.");
+                 $"На «{Spots[_cursor].On}» — Энтер ищет зверя.");
         }
 
         public void Key(GameKey k)

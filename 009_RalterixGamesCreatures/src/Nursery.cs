@@ -253,9 +253,9 @@ public sealed class Nursery : IGameModule
             if (_over) return;
             _over = true;
             int score = Score();
-            // The game counts as won from stage 3 upward. That stage 3 threshold decides the cue,
-            // the awarded result and the spoken text.
-            bool grown = _stage >= 3;
+            // The game counts as won from stage 2, the adult, upward. That threshold decides the
+            // cue, the awarded result and the spoken text.
+            bool grown = _stage >= 2;
             Talk("Дни кончились. " + PetLine() + " " + (grown
                 ? $"{_pet} вырос до {StageWords[_stage]} — славный питомец!"
                 : $"{_pet} остался {StageWordsBy[_stage]}: опыта мало, а без заботы он не растёт."));

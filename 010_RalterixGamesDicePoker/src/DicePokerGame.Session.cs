@@ -4,8 +4,8 @@ namespace Ralterix.Games.DicePoker;
 
 public sealed partial class DicePokerGame {
     /// <summary>
-    /// Session state is indexed by seat 0 and 1; _human is the local player's seat, and offline the
-    /// other seat always belongs to the computer.
+    /// Session state is indexed by seat 0 and 1; _human is the local player's seat, and against the
+    /// computer the other seat belongs to it. In hot seat both seats play from one keyboard.
     /// </summary>
     sealed class Session : IGameSession, ITurnGame {
         /// <summary>
@@ -33,7 +33,7 @@ public sealed partial class DicePokerGame {
         int _phase = PhaseOver;
         int _round, _rounds = 5, _turn, _human, _sel;
         int _hints;
-        bool _online, _over, _botThinking;
+        bool _online, _hot, _over, _botThinking;
         double _botAt, _time;
         int _level = 2;
 
@@ -54,17 +54,24 @@ public sealed partial class DicePokerGame {
         }
 
         string Name(int seat) {
+            if (_hot) return seat == 0 ? "Первый игрок" : "Второй игрок";
             if (!_online) return seat == _human ? "Вы" : "Соперник";
             var names = Host.Players;
             return seat < names.Count && names[seat].Length > 0 ? names[seat] : seat == 0 ? "Первый игрок" : "Второй игрок";
         }
 
-        string NameCap(int seat) => _online ? Name(seat) : seat == _human ? "Вы" : "Соперник";
+        string NameCap(int seat) => Named ? Name(seat) : seat == _human ? "Вы" : "Соперник";
         /// <summary>
         /// The seat whose view the cursor and speech follow; online the host seat is clamped so an
-        /// out-of-range seat still indexes the arrays.
+        /// out-of-range seat still indexes the arrays; in hot seat it is the seat whose turn it is.
         /// </summary>
-        int Reader => _online ? Math.Clamp(Host.Seat, 0, 1) : _human;
+        int Reader => _online ? Math.Clamp(Host.Seat, 0, 1) : _hot ? Math.Max(_turn, 0) : _human;
+
+        /// <summary>Чьи кубики и фишки зовутся «ваши»: вдвоём — того, чей бросок.</summary>
+        int Mine => _hot ? Reader : _human;
+
+        /// <summary>Игроков называют по именам: по сети и вдвоём за одним компьютером.</summary>
+        bool Named => _online || _hot;
 
         /// <summary>
         /// -1 tells the host that nobody may move once the match is over.
@@ -73,6 +80,7 @@ public sealed partial class DicePokerGame {
 
         public void Start() {
             _online = Host.Setup.IsOnline;
+            _hot = Host.Setup.HotSeat;
             _human = Host.Setup.Get("first") == 1 ? 1 : 0;
             _rounds = Host.Setup.Get("rounds") == 1 ? 3 : 5;
             _level = Host.Setup.BotLevel;
@@ -83,7 +91,7 @@ public sealed partial class DicePokerGame {
                  "Комбинации от младшей к старшей: пара, две пары, тройка, стрит, фулл-хаус, каре, покер — пять одинаковых. " +
                  $"Отложи кубики пробелом и перебрось остальные энтером; кто взял раунд — забирает две фишки. " +
                  $"Партия идёт {(_rounds == 3 ? "три раунда" : "пять раундов")}. " +
-                 (_human == 0 ? "Первый бросок в партии ваш. " : "Первым бросает компьютер. ") +
+                 (_hot ? "Играете вдвоём, первым бросает первый игрок. " : _human == 0 ? "Первый бросок в партии ваш. " : "Первым бросает компьютер. ") +
                  "Стрелки ведут по кубикам, пробел откладывает, энтер бросает, С — хватит.");
             Host.Log($"Новая партия в покер на костях: {_rounds} раундов.");
             NewRound();
@@ -107,10 +115,10 @@ public sealed partial class DicePokerGame {
             _sel = 0;
             _botThinking = false;
             Talk($"{RoundLine(_round, _rounds)} " +
-                 (_online ? $"Первым бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")));
+                 (Named ? $"Первым бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")));
             // Offline the bot's first throw is only scheduled here; Tick runs it after the delay,
             // so the round announcement is spoken first.
-            if (!_online && _turn != _human) { BotThrow(); Host.Status(Status); return; }
+            if (!Named && _turn != _human) { BotThrow(); Host.Status(Status); return; }
             if (_online) Tell(_turn, "Ваш бросок: энтер бросает кубики.");
             Host.Cue(GameCue.MenuOpen);
             Host.Status(Status);
@@ -165,13 +173,13 @@ public sealed partial class DicePokerGame {
             _last.Add($"{NameCap(seat)}: {string.Join(", ", _dice[seat].Select(Numbers.Word))}");
             // Caps the F7 history at ten entries, dropping the oldest.
             if (_last.Count > 10) _last.RemoveAt(0);
-            string name = _online ? NameCap(seat) + " бросает" : seat == _human ? "Вы бросаете" : "Соперник бросает";
+            string name = Named ? NameCap(seat) + " бросает" : seat == _human ? "Вы бросаете" : "Соперник бросает";
             Talk($"{name}: {DiceSpeech(seat)}. {Describe(_dice[seat])}.");
             if (_rolls[seat] < MaxRolls) {
-                if (seat == _human && !_online) Talk("Стрелки ведут по кубикам, пробел откладывает, энтер бросает ещё раз, С — хватит.");
+                if (seat == Reader && !_online) Talk("Стрелки ведут по кубикам, пробел откладывает, энтер бросает ещё раз, С — хватит.");
             }
             else {
-                Talk(seat == _human && !_online ? "Три броска вышли — сравниваем." : "Три броска вышли.");
+                Talk(seat == Reader && !_online ? "Три броска вышли — сравниваем." : "Три броска вышли.");
                 // The third throw ends the turn automatically, so RollNow's MaxRolls guard is only
                 // reached if the turn was not handed over.
                 EndTurnFor(seat);
@@ -190,9 +198,9 @@ public sealed partial class DicePokerGame {
                 Host.Status(Status);
                 return;
             }
-            if (_turn == _human) {
+            if (_turn == _human || _hot) {
                 Host.Cue(GameCue.MenuOpen);
-                Talk("Ваш бросок: энтер бросает кубики.");
+                Talk((_hot ? Name(_turn) + ", ваш" : "Ваш") + " бросок: энтер бросает кубики.");
             }
             else BotThrow();
             Host.Status(Status);
@@ -228,12 +236,15 @@ public sealed partial class DicePokerGame {
             // higher face: counts 2,2 for fives and threes pick five.
             for (int v = 6; v >= 1; v--) if (count[v] > bestN) { bestN = count[v]; best = v; }
             var (start, len) = BestRun(_dice[s]);
-            // A run of four or more is held for a straight; otherwise only the most frequent face,
-            // e.g. 1,2,3,4,6 holds 1 to 4 and rerolls the six.
+            // A run of four or more is held for a straight, one die per value; otherwise only the
+            // most frequent face, e.g. 1,2,3,4,6 holds 1 to 4 and rerolls the six, and 1,2,2,3,4
+            // rerolls one of the twos.
             bool runFully = len >= 4;
+            bool[] kept = new bool[7];
             for (int i = 0; i < Dice; i++) {
                 int v = _dice[s][i];
-                _held[s][i] = runFully ? v >= start && v < start + len : v == best;
+                _held[s][i] = runFully ? v >= start && v < start + len && !kept[v] : v == best;
+                kept[v] |= _held[s][i];
             }
             BotThrow();
         }
@@ -251,9 +262,10 @@ public sealed partial class DicePokerGame {
             // Chips: two to the round winner, or one to each seat on a tie, so every round adds
             // two chips in total.
             if (winner < 0) { _cash[0]++; _cash[1]++; Talk("Ничья в раунде: каждому по фишке."); }
-            else { _cash[winner] += 2; Talk($"Раунд за {(_online ? Name(winner) : winner == _human ? "вами" : "соперником")}: две фишки."); }
+            else { _cash[winner] += 2; Talk($"Раунд за {(Named ? Name(winner) : winner == _human ? "вами" : "соперником")}: две фишки."); }
             Host.Cue(winner < 0 ? GameCue.Turn : winner == _human ? GameCue.Win : GameCue.Lose);
-            Talk($"Фишки: у вас {Numbers.Word(_cash[_human])}, у соперника {Numbers.Word(_cash[Other(_human)])}.");
+            Talk(_hot ? $"Фишки: {Name(0)} — {Numbers.Word(_cash[0])}, {Name(1)} — {Numbers.Word(_cash[1])}."
+                : $"Фишки: у вас {Numbers.Word(_cash[_human])}, у соперника {Numbers.Word(_cash[Other(_human)])}.");
             Host.Status(Status);
             // After the last round GameOver awards the result; otherwise the host asks whether to
             // continue.
@@ -263,7 +275,8 @@ public sealed partial class DicePokerGame {
         void AskNextRound() {
             _phase = PhaseOver;
             Host.AskContinue("Следующий раунд?", ok => {
-                if (ok) { NewRound(); Flush(); return; }
+                // После конца партии новая партия начинается с нуля: фишки и раунды сброшены.
+                if (ok) { if (_over) { _cash[0] = _cash[1] = 0; _round = 0; } NewRound(); Flush(); return; }
                 Host.Say($"Выходим из покера на костях. Фишки: {_cash[_human]} — {_cash[Other(_human)]}.", interrupt: true);
                 Host.Exit();
             });
@@ -281,12 +294,11 @@ public sealed partial class DicePokerGame {
             int coins = s == 1 ? 6 : d == 1 ? 3 : 0;
             Host.Cue(s == 1 ? GameCue.Win : d == 1 ? GameCue.Turn : GameCue.Lose);
             Talk($"Партия окончена. Фишки: {Numbers.Word(mine)} против {Numbers.Word(theirs)}. " +
-                 (d == 1 ? "Ничья." : s == 1 ? "Вы выиграли партию." : "Вы проиграли партию.") +
+                 (d == 1 ? "Ничья." : _hot ? $"Партию выиграл {Name(s == 1 ? _human : Other(_human))}." : s == 1 ? "Вы выиграли партию." : "Вы проиграли партию.") +
                  (d == 1 || s == 1 ? $" Очков {xp}, монет {coins}." : " Очков за проигранную партию не начисляю."));
             Host.AwardPoints(GameId, xp, coins, s == 1 ? "выигранный покер на костях" : d == 1 ? "ничья в покер на костях" : "проигранный покер на костях", s, d, l);
             Flush();
-            // The continue prompt after a finished match still calls NewRound, which continues
-            // _round past _rounds.
+            // The continue prompt after a finished match starts a new match from round one.
             AskNextRound();
         }
 
@@ -313,7 +325,7 @@ public sealed partial class DicePokerGame {
         void MoveSel(int delta) {
             if (!InRoll) { Talk("Сейчас бросок не ваш."); return; }
             if (_botThinking) { Talk("Соперник бросает — подождите."); return; }
-            int s = _online ? Host.Seat : _human;
+            int s = Reader;
             // Before the first throw there is nothing to navigate; dice are zero until thrown.
             if (_turn != s || _dice[s][0] == 0) { Talk("Сначала бросок: энтер."); return; }
             int next = _sel + delta;
@@ -329,7 +341,7 @@ public sealed partial class DicePokerGame {
         void HoldToggle() {
             if (!InRoll) { Talk("Откладывать кубики можно только в свой бросок."); return; }
             if (_botThinking) { Talk("Соперник бросает — подождите."); return; }
-            int s = _online ? Host.Seat : _human;
+            int s = Reader;
             if (_turn != s) { Talk("Сейчас бросает соперник."); return; }
             if (_dice[s][_sel] == 0) { Talk("Сначала бросок: энтер."); return; }
             _held[s][_sel] = !_held[s][_sel];
@@ -342,7 +354,7 @@ public sealed partial class DicePokerGame {
             if (_over) { Talk("Партия кончена. Энтер — следующий раунд, Эскейп — выход."); return; }
             if (!InRoll) { Talk("Сейчас не бросок — раунд сравнивается."); return; }
             if (_botThinking) { Talk("Соперник бросает — подождите."); return; }
-            int s = _online ? Host.Seat : _human;
+            int s = Reader;
             if (_turn != s) { Talk("Сейчас бросает соперник."); return; }
             if (_rolls[s] >= MaxRolls) { Talk("Три броска вышли — сравниваем."); return; }
             Throw(s);
@@ -351,7 +363,7 @@ public sealed partial class DicePokerGame {
         void StopRolling() {
             if (!InRoll) { Talk("Сейчас не бросок."); return; }
             if (_botThinking) { Talk("Соперник бросает — подождите."); return; }
-            int s = _online ? Host.Seat : _human;
+            int s = Reader;
             if (_turn != s) { Talk("Сейчас бросает соперник."); return; }
             if (_dice[s][0] == 0) { Talk("Сначала бросок: энтер."); return; }
             Talk("Хватит. Ваш бросок: " + Describe(_dice[s]) + ".");
@@ -361,14 +373,14 @@ public sealed partial class DicePokerGame {
         void SayTable() {
             if (_over) { Talk("Партия кончена."); return; }
             Talk($"{RoundLine(_round, _rounds)} " +
-                 (_online ? $"Бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")) +
-                 $" Ваши кубики: {DiceSpeech(_human)}." +
-                 (_phase == PhaseCompare ? $" Кубики соперника: {DiceSpeech(Other(_human))}." : "") +
-                 $" Бросков сделано: {Numbers.Word(_rolls[_human])} из {Numbers.Genitive(MaxRolls, false)}.");
+                 (Named ? $"Бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")) +
+                 $" Ваши кубики: {DiceSpeech(Mine)}." +
+                 (_phase == PhaseCompare ? $" Кубики соперника: {DiceSpeech(Other(Mine))}." : "") +
+                 $" Бросков сделано: {Numbers.Word(_rolls[Mine])} из {Numbers.Genitive(MaxRolls, false)}.");
         }
 
         void SayScore() {
-            Talk($"Счёт по фишкам: у вас {Numbers.Word(_cash[_human])}, у соперника {Numbers.Word(_cash[Other(_human)])}. " +
+            Talk($"Счёт по фишкам: у вас {Numbers.Word(_cash[Mine])}, у соперника {Numbers.Word(_cash[Other(Mine)])}. " +
                  $"{RoundLine(_round, _rounds)}");
         }
 
@@ -376,10 +388,10 @@ public sealed partial class DicePokerGame {
         void DoHint() {
             // Hints need a throw this round; reading _dice before the InRoll check is harmless
             // because index 0 always exists.
-            if (!InRoll || _dice[_online ? Host.Seat : _human][0] == 0) {
+            if (!InRoll || _dice[Reader][0] == 0) {
                 Talk("Подсказка: сначала бросьте кубики."); return;
             }
-            int s = _online ? Host.Seat : _human;
+            int s = Reader;
             _hints++;
             int[] mine = _dice[s];
             var (type, _) = Evaluate(mine);
@@ -412,14 +424,14 @@ public sealed partial class DicePokerGame {
         public string Status {
             get {
                 string phase = _phase switch {
-                    PhaseRoll => _turn >= 0 ? "бросок " + (_online ? Name(_turn) : _turn == _human ? "ваш" : "соперника") : "бросок",
+                    PhaseRoll => _turn >= 0 ? "бросок " + (Named ? Name(_turn) : _turn == _human ? "ваш" : "соперника") : "бросок",
                     PhaseCompare => "сравнение",
                     _ => _over ? "партия кончена" : "раунд"
                 };
                 return $"Покер на костях. Раунд {_round} из {_rounds}, {phase}. " +
-                       $"Фишки: {_cash[_human]} — {_cash[Other(_human)]}. " +
-                       $"Ваши кубики: {string.Join(", ", _dice[_human].Select(Numbers.Word))}. " +
-                       $"Бросков: {_rolls[_human]}.";
+                       $"Фишки: {_cash[Mine]} — {_cash[Other(Mine)]}. " +
+                       $"Ваши кубики: {string.Join(", ", _dice[Mine].Select(Numbers.Word))}. " +
+                       $"Бросков: {_rolls[Mine]}.";
             }
         }
 
@@ -442,7 +454,7 @@ public sealed partial class DicePokerGame {
 
             double rowY = 96;
             for (int s2 = 0; s2 < 2; s2++) {
-                string label = _online ? Name(s2) : s2 == _human ? "Вы" : "Соперник";
+                string label = Named ? Name(s2) : s2 == _human ? "Вы" : "Соперник";
                 string combo = _dice[s2][0] == 0 ? "ещё не бросал" : Describe(_dice[s2]);
                 s.Text(20, rowY, $"{label}: {combo}", 0xFFC7A6B8, 15, false, true);
                 rowY += 24;

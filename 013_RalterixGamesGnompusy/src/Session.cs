@@ -52,6 +52,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
     private double _mobAt;
     private double _botAt;
     private int _games;
+    private int _lives = 3, _pick = 10;       // жизни и кирка из настроек
     private string _last = "";
     private readonly List<string> _said = new();
     private readonly Dictionary<string, string> _art = new();
@@ -105,6 +106,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         int pick = setup.Get("pick", 0) switch { 1 => 15, 2 => 20, _ => 10 };
         int lives = setup.Get("lives", 0) switch { 1 => 5, 2 => 8, _ => 3 };
         _gnomes.Clear();
+        (_lives, _pick) = (lives, pick);
         for (int i = 0; i < _count; i++) _gnomes.Add(new Gnome { Lives = lives, Pick = pick });
         _art.Clear();
         foreach (var (key, value) in setup.Text)
@@ -588,10 +590,9 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         _mine = Mine.Deal(_rng);
         foreach (var g in _gnomes)
         {
-            // Restart sets lives to 3 and pick to 10, the default choices, rather than the setup
-            // values chosen in Start.
-            g.Lives = 3;
-            g.Pick = 10;
+            // Lives and pick come back to the setup values chosen in Start.
+            g.Lives = _lives;
+            g.Pick = _pick;
             g.Rubies = g.Emeralds = g.Diamonds = g.Sapphires = 0;
             g.Helmet = g.Lantern = g.Boots = g.Firm = g.NoDig = g.Skip = g.Vigour = false;
             g.Alive = true;
@@ -714,9 +715,8 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         else
         {
             int other = RivalNear(seat, 2);
-            // RivalNear returns -1 when no rival is within two cells, and Name then speaks it as
-            // nobody.
-            parts.Add("Рядом ходит " + Name(other) + " — сойдётесь вплотную, бой завяжется сам.");
+            // RivalNear returns -1 when no rival is within two cells, and then nothing is said.
+            if (other >= 0) parts.Add("Рядом ходит " + Name(other) + " — сойдётесь вплотную, бой завяжется сам.");
         }
         Tell(seat, string.Join(" ", parts));
     }
@@ -796,10 +796,9 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         {
             case KeyCode.Space:
             case KeyCode.Enter:
-                // The aim phase takes Enter from anyone before the turn check; Teleport uses the
-                // turn seat's sapphires.
-                if (_phase == "aim") Teleport();
-                else if (!CanAct()) Refused();
+                // The turn check comes first, so only the turn seat teleports with its sapphires.
+                if (!CanAct()) Refused();
+                else if (_phase == "aim") Teleport();
                 else if (_phase == "roll") RollDice();
                 else if (_phase == "step") StepHere();
                 break;
@@ -1705,16 +1704,15 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
             case 5: Talk(mob.Name + " шарит по мешку, но гном успевает заслонить добро."); break;
             default:
             {
-                int theirs = Roll();
-                // The mob's duel strength is its own die, always six on this branch, so the gnome
-                // can only tie with a six and never wins.
-                Talk($"Дуэль: {mob.Name} — {Numbers.Word(die)}, {Name(seat)} — {Numbers.Word(theirs)}.");
-                if (die > theirs)
+                // The six only chose the duel; the mob's strength is a fresh die, like the gnome's.
+                int strength = Roll(), theirs = Roll();
+                Talk($"Дуэль: {mob.Name} — {Numbers.Word(strength)}, {Name(seat)} — {Numbers.Word(theirs)}.");
+                if (strength > theirs)
                 {
                     Hurt(g, seat, 1, "проигранная дуэль со зверем");
                     if (mob.Boss) BossToll(seat);
                 }
-                else if (theirs > die)
+                else if (theirs > strength)
                 {
                     mob.Lives--;
                     // Killing the mob ends the turn here, as the clash is gone and the gnome's
@@ -1744,7 +1742,9 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
                 BotAim();
                 break;
             case "roll":
-                RollDice();
+                // С сапфиром и соперником в двух клетках компьютер уходит телепортом.
+                if (_clash == null && _gnomes[_turn].Sapphires > 0 && RivalNear(_turn, 2) >= 0) { _phase = "aim"; BotAim(); }
+                else RollDice();
                 break;
             case "step":
             {
@@ -1790,8 +1790,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         {
             for (int c = 0; c < 5; c++)
             {
-                // BotAim keeps its own cell if every cell is too close, and Teleport then refuses
-                // it, leaving the aim phase in place for the next tick.
+                // Cells too close to any gnome are skipped; with none left the bot rolls instead.
                 if (AimWhy(r, c).StartsWith("Слишком", StringComparison.Ordinal)) continue;
                 int score = _rng.Next(2);
                 if (_mine.At(r, c).CanDig) score += 2;
@@ -1804,6 +1803,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
                 }
             }
         }
+        if (best == int.MinValue) { _phase = "roll"; RollDice(); return; }
         _aimRow = row;
         _aimCol = col;
         Teleport();

@@ -227,7 +227,8 @@ public sealed class LotoGame : IGameModule
         static string BotGen(int seat) => seat == 1 ? "компьютера" : OrdGen[seat - 1] + " компьютера";
 
         /// <summary>
-        /// Spells out 0..999 in Russian words; negatives come out as "пусто" for an empty cell.
+        /// Spells out numbers in Russian words, thousands through Numbers.Word; negatives come out
+        /// as "пусто" for an empty cell.
         /// Example: 47 → "сорок семь", 90 → "девяносто".
         /// </summary>
         static string Num(int n)
@@ -238,6 +239,7 @@ public sealed class LotoGame : IGameModule
             string[] hundreds = { "", "сто", "двести", "триста", "четыреста", "пятьсот", "шестьсот", "семьсот", "восемьсот", "девятьсот" };
             if (n < 0) return "пусто";
             if (n == 0) return "ноль";
+            if (n >= 1000) return Numbers.Word(n);
             // Hundreds recurse on the remainder, e.g. 125 → "сто" + Num(25) = "сто двадцать пять".
             // Chip totals in bank mode can go past 99.
             if (n >= 100) { int r = n % 100; string h = hundreds[n / 100]; return r == 0 ? h : h + " " + Num(r); }
