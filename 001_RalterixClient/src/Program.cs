@@ -221,15 +221,15 @@ namespace Ralterix.Client
                     // with the match id.
                     return createCalls == 1
                         ? new HttpResponseMessage(HttpStatusCode.Unauthorized)
-                        : JsonResponse(HttpStatusCode.Created, new CreatePublicMatchResponse { MatchId = "lobby-123" });
+                        : JsonResponse(HttpStatusCode.Created, new CreatePublicMatchResponse { MatchId = "lobby-123", Status = "waiting", GameId = "tictactoe", RulesVersion = "1" });
                 }
                 if (path.StartsWith("/api/matches/open?", StringComparison.Ordinal))
                 {
-                    return JsonResponse(HttpStatusCode.OK, new[] { new MatchLobbySummary { OccupiedSeats = 1 } });
+                    return JsonResponse(HttpStatusCode.OK, new[] { new MatchLobbySummary { MatchId = "lobby-123", GameId = "tictactoe", RulesVersion = "1", OccupiedSeats = 1 } });
                 }
                 if (path.EndsWith("/join", StringComparison.Ordinal))
                 {
-                    return JsonResponse(HttpStatusCode.OK, new JoinPublicMatchResponse { Seat = 1 });
+                    return JsonResponse(HttpStatusCode.OK, new JoinPublicMatchResponse { MatchId = "lobby/id", Status = "ready", Seat = 1 });
                 }
                 return new HttpResponseMessage(HttpStatusCode.NotFound);
             });

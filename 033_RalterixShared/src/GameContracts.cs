@@ -62,6 +62,20 @@ public sealed record MatchCommandRequest
     public System.Text.Json.JsonElement Arguments { get; init; }
 }
 
+/// <summary>
+/// Server reply to a MatchCommandRequest. Outcome is "accepted" the first time a commandId arrives
+/// and "duplicate" when the same commandId is sent again.
+/// </summary>
+public sealed record MatchCommandReceipt
+{
+    [JsonPropertyName("matchId")]
+    public required string MatchId { get; init; }
+    [JsonPropertyName("commandId")]
+    public required string? CommandId { get; init; }
+    [JsonPropertyName("outcome")]
+    public required string Outcome { get; init; }
+}
+
 public sealed record TicTacToePlaceMarkArguments
 {
     [JsonPropertyName("row")]

@@ -33,4 +33,6 @@ public sealed class AccessibilitySettings
     public int GamesSort { get; set; }
     public bool FavoritesFirst { get; set; } = true;
     public bool RecordGameNotifications { get; set; }
+    /// <summary>Сервер учётных записей и партий; по умолчанию — заглушка на этой машине.</summary>
+    public string ServerAddress { get; set; } = "http://127.0.0.1:5080/";
 }
