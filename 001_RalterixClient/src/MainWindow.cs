@@ -74,9 +74,11 @@ public sealed partial class MainWindow : Window
         DockPanel.SetDock(_title, Dock.Top);
         DockPanel.SetDock(_speech, Dock.Bottom);
         DockPanel.SetDock(_status, Dock.Bottom);
+        DockPanel.SetDock(_field, Dock.Top);
         root.Children.Add(_title);
         root.Children.Add(_speech);
         root.Children.Add(_status);
+        root.Children.Add(_field);
         root.Children.Add(center);
         Content = root;
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
@@ -384,6 +386,7 @@ public sealed partial class MainWindow : Window
 
     private void OnKey(object? sender, KeyEventArgs e)
     {
+        if (_fieldDone != null) { FieldKey(e); return; }
         var key = KeyMap.Translate(e.Key, e.KeyModifiers, e.KeySymbol);
         e.Handled = true;
         if (key is { Code: KeyCode.F12 })

@@ -17,6 +17,9 @@ internal sealed class PasswordTextBox : TextBox
 		TextInputOptions.SetIsSensitive(this, true);
 	}
 
+	// Drawn with the TextBox's own theme; a subclass has no template of its own.
+	protected override Type StyleKeyOverride => typeof(TextBox);
+
 	protected override AutomationPeer OnCreateAutomationPeer()
 	{
 		return new PasswordTextBoxAutomationPeer(this);
