@@ -63,8 +63,8 @@ public sealed record MatchCommandRequest
 }
 
 /// <summary>
-/// Server reply to a MatchCommandRequest. Outcome is "accepted" the first time a commandId arrives
-/// and "duplicate" when the same commandId is sent again.
+/// Server reply to a MatchCommandRequest: which command of which match, and what became of it
+/// (the stand-in server answers "accepted", or "duplicate" for a commandId it has already seen).
 /// </summary>
 public sealed record MatchCommandReceipt
 {
