@@ -62,6 +62,20 @@ public sealed record MatchCommandRequest
     public System.Text.Json.JsonElement Arguments { get; init; }
 }
 
+/// <summary>
+/// Server reply to a MatchCommandRequest: which command of which match, and what became of it
+/// (the stand-in server answers "accepted", or "duplicate" for a commandId it has already seen).
+/// </summary>
+public sealed record MatchCommandReceipt
+{
+    [JsonPropertyName("matchId")]
+    public required string MatchId { get; init; }
+    [JsonPropertyName("commandId")]
+    public required string? CommandId { get; init; }
+    [JsonPropertyName("outcome")]
+    public required string Outcome { get; init; }
+}
+
 public sealed record TicTacToePlaceMarkArguments
 {
     [JsonPropertyName("row")]
