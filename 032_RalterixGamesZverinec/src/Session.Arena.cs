@@ -82,7 +82,7 @@ internal sealed partial class ZverinecSession
         StartDuel(new Entrant(Name(seat), guest, seat));
     }
 
-    private string Name(int seat) => seat >= 0 && seat < _host.Players.Count ? _host.Players[seat] : "Гость";
+    private string Name(int seat) => seat >= 0 && seat < _host.Players.Count ? _host.Players[seat] : seat == 0 ? _host.PlayerName : "Гость";
 
     private void StartDuel(Entrant rival)
     {

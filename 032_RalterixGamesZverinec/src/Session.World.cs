@@ -281,7 +281,7 @@ internal sealed partial class ZverinecSession
         {
             _save.Released.Add(z);
             Save();
-            _host.Say($"{z.Name} ушёл в мир. На прогулке его можно встретить снова.", true);
+            _host.Say($"{z.Name} ушёл в мир — на прогулке его можно встретить снова.", true);
             return;
         }
         _save.Centre.Add(z);

@@ -225,7 +225,11 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
     private void Sleep()
     {
         var z = _zver!;
-        var asleep = z.ToggleSleep();
+        var was = z.Sleeping;
+        // Выспавшийся зверь просыпается сам при пересчёте — тогда клавиша его не укладывает снова.
+        z.Catch(World.Ease(_save.Towers.Count));
+        if (!was && z.Energy >= 99.9) { _host.Say($"{z.Name} бодр и спать не хочет.", true); return; }
+        var asleep = was && !z.Sleeping ? false : z.ToggleSleep();
         Save();
         _host.Say(asleep
             ? $"{z.Name} свернулся и уснул. Во сне энергия прибавляется, а есть хочется вдвое меньше. С — разбудить."

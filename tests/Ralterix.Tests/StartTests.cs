@@ -10,7 +10,7 @@ public class StartTests
     {
         var loaded = Games.All;
         Assert.Empty(loaded.Problems);
-        Assert.Equal(34, loaded.Modules.Count);
+        Assert.Equal(35, loaded.Modules.Count);
         Assert.All(loaded.Modules, m => Assert.False(string.IsNullOrWhiteSpace(m.Info.Title)));
     }
 
