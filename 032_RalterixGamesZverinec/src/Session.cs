@@ -60,18 +60,19 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
 
     private void OfferFirst()
     {
+        var names = NameCards.Common.OrderBy(_ => _rng.Next()).ToList();
         _first =
         [
-            Zver.New(Element.Water, School.Mixed, Bend.Even, Species.Of(Element.Water, Form.Cub)),
-            Zver.New(Element.Fire, School.Fizik, Bend.Fighter, Species.Of(Element.Fire, Form.Cub)),
-            Zver.New(Element.Grass, School.Mental, Bend.Tank, Species.Of(Element.Grass, Form.Cub)),
+            Zver.New(Element.Water, School.Mixed, Bend.Even, names[0]),
+            Zver.New(Element.Fire, School.Fizik, Bend.Fighter, names[1]),
+            Zver.New(Element.Grass, School.Mental, Bend.Tank, names[2]),
         ];
         Open(Menu.First, _first.Select(Describe).ToList(),
             "Добро пожаловать в «Зверинец»! Зверя у тебя пока нет — надо выбрать одного из трёх. Num8 и Num2 — листать, Num5 — взять.");
     }
 
     private static string Describe(Zver z) =>
-        $"{z.Name}: стихия {Species.Word(z.Element)}, {Species.Word(z.School)}, {Species.Word(z.Bend)}, {z.Level} уровня.";
+        $"{z.Name}, {z.Kind.ToLowerInvariant()}: стихия {Species.Word(z.Element)}, {Species.Word(z.School)}, {Species.Word(z.Bend)}, {z.Level} уровня.";
 
     public int TurnSeat => _duel?.Turn ?? -1;
 

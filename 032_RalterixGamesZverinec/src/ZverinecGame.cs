@@ -36,6 +36,8 @@ public sealed class ZverinecGame : IGameModule
         GameAction.Letter("play", "Поиграть", 'и'),
         GameAction.Letter("sleep", "Спать или проснуться", 'с'),
         GameAction.Letter("arena", "Арена", 'д'),
+        GameAction.Letter("walk", "Прогулка", 'г'),
+        GameAction.Letter("fight", "Бой", 'б'),
         GameAction.Special("state", "Состояние зверя", KeyCode.F6),
     ];
 
