@@ -666,8 +666,9 @@ public sealed class MagnatGame : IGameModule
             // Being jailed ends the turn at once, even if a double had granted another roll.
             if (_jailedNow) { _jailedNow = false; EndTurn(); return; }
             if (_phase == PhaseBuy) { ContinueBot(); return; }
-            // The extra roll is given only if the player was not jailed during this move.
-            if (_extraRoll && !_jail[_turn])
+            // The extra roll is given only if the player was neither jailed nor bankrupted during
+            // this move.
+            if (_extraRoll && !_jail[_turn] && _alive[_turn])
             {
                 _extraRoll = false;
                 _phase = PhaseRoll;

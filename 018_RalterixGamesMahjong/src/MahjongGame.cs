@@ -661,10 +661,10 @@ public sealed class MahjongGame : IGameModule
                 case KeyCode.F1:
                 case KeyCode.Help: host.Say(Help); break;
                 case KeyCode.Char:
-                    // Any letter key cancels a pending new-deal request. Only a second N in a row
-                    // confirms it, because AskNew sees _askNew still set only when nothing else
+                    // Any other letter key cancels a pending new-deal request. Only a second N in a
+                    // row confirms it, because AskNew sees _askNew still set only when nothing else
                     // intervened.
-                    _askNew = false;
+                    if (k.Ch != 'n') _askNew = false;
                     switch (k.Ch)
                     {
                         case 's': SayList(); break;

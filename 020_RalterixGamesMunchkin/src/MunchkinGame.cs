@@ -74,7 +74,8 @@ public sealed class MunchkinGame : IGameModule
         private readonly HashSet<int> _refused = [];
         private int _games, _fights, _discarded;
         private double _time, _botAt;
-        private bool _over, _sageUsed;
+        private bool _over;
+        private bool[] _sageUsed = [];
         private Phase _phase = Phase.Kick;
         private MCard? _monster;
         private int _boost, _helper = -1, _share, _monsterSeat = -1;
@@ -103,7 +104,7 @@ public sealed class MunchkinGame : IGameModule
             0 => "ноль карт",
             1 => "одна карта",
             2 => "две карты",
-            _ => Num(n) + " " + (n % 10 < 3 || n % 10 > 4 || n % 100 is >= 12 and <= 14 ? "карт" : "карты")
+            _ => Numbers.Fem(n) + " " + Cd(n)
         };
         /// <summary>
         /// Single and double treasures have their own wording. From three on, the genitive plural
@@ -226,7 +227,7 @@ public sealed class MunchkinGame : IGameModule
             // starts at seat zero.
             _turn = _games % _n;
             for (int s = 0; s < _n; s++) _sel[s] = 0;
-            _games++; _fights = 0; _discarded = 0; _time = 0; _over = false; _sageUsed = false;
+            _games++; _fights = 0; _discarded = 0; _time = 0; _over = false; _sageUsed = new bool[_n];
             _phase = Phase.Kick; _monster = null; _monsterSeat = -1; _boost = 0; _helper = -1; _jabbed = false;
             _helpAsked = -1; _helpShare = 0; _offerFrom = -1; _refused.Clear(); _spent.Clear();
             CueTo(_turn, GameCue.YourTurn);
@@ -514,10 +515,10 @@ public sealed class MunchkinGame : IGameModule
         /// <summary>Неприятность: уровень, вещь, карта из руки или пропуск хода.</summary>
         private void ApplyBad(BadStuffEffect bad, int seat, string why)
         {
-            // Мудрый класс отменяет первую неприятность за партию.
-            if (MunchkinSets.Sage(_klass[seat]) && !_sageUsed)
+            // Мудрый класс отменяет первую неприятность за партию — у каждого игрока своя.
+            if (MunchkinSets.Sage(_klass[seat]) && !_sageUsed[seat])
             {
-                _sageUsed = true;
+                _sageUsed[seat] = true;
                 CueTo(seat, GameCue.GetCard);
                 Talk(CapName(seat) + " — " + _klass[seat] + ": неприятность отменяется. Это можно сделать раз за партию.");
                 return;
@@ -1127,7 +1128,7 @@ public sealed class MunchkinGame : IGameModule
         private void Pass()
         {
             if (_over) return;
-            if (_online && _turn != Me) { Whisper(Me, "Сейчас ходит не вы."); return; }
+            if (_turn != Me) { Whisper(Me, "Сейчас ходит не вы."); return; }
             if (_phase == Phase.Fight) { Whisper(Me, "От боя так просто не уйти: бейте (Жэ) или бегите (Эр)."); return; }
             Talk(_online ? $"{CapName(Me)} пропускает ход без сокровищ." : "Ход закончен без сокровищ.");
             EndTurn();

@@ -167,7 +167,7 @@ public sealed class PatnashkiGame : IGameModule
         void NewBoard()
         {
             // The board is rebuilt solved: tiles 1..Count-1 in order, 0 for the gap in the last
-            // cell, which ScrambleOnce relies on.
+            // cell.
             _cell = new int[Count];
             for (int i = 0; i < Count - 1; i++) _cell[i] = i + 1;
             _cell[Count - 1] = 0;
@@ -202,17 +202,16 @@ public sealed class PatnashkiGame : IGameModule
         }
 
         /// <summary>
-        /// One scramble pass: a random walk of the empty cell from the solved layout, Count*24
+        /// One scramble pass: a random walk of the empty cell from the current layout, Count*24
         /// steps (384 on a 4x4 board). Every step is a legal slide, so any result can be slid back
         /// to solved.
         /// </summary>
         void ScrambleOnce()
         {
             int steps = Count * 24;
-            // The walk assumes the gap starts in the last cell, which holds because NewBoard and
-            // every successful scramble leave or start from a solved board; DoShuffle scrambles
-            // the current board, so the gap may be elsewhere there.
-            int empty = Count - 1;
+            // The walk starts from wherever the gap is: NewBoard leaves it in the last cell, while
+            // DoShuffle scrambles the current board, where the gap may be elsewhere.
+            int empty = Empty();
             // The cell the gap just left; excluding it stops a step from undoing the previous one.
             // On a corner at least one neighbour remains besides it, so the move list is never
             // empty.

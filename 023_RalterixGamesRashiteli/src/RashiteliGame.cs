@@ -169,7 +169,9 @@ public sealed class RashiteliGame : IGameModule
         private readonly IGameHost host;
         public Session(IGameHost host) => this.host = host;
 
-        void Say(string text) => host.Say(text, interrupt: true);
+        void Say(string text) { _last = text; host.Say(text, interrupt: true); }
+        /// <summary>Справка и чтение по клавишам Эф: говорятся, но последним событием для Эф7 не становятся.</summary>
+        void Read(string text) => host.Say(text, interrupt: true);
 
         internal sealed class Spot
         {
@@ -507,19 +509,19 @@ public sealed class RashiteliGame : IGameModule
         {
             if (_over)
             {
-                if (key.Code == KeyCode.F1) Say(host.Setup.IsSolo ? "" : "");
+                if (key.Code == KeyCode.F1) Read(Help);
                 return;
             }
             // While a target is being chosen, every key goes to PickKey, including F1.
             if (_pick.Count > 0) { PickKey(key); return; }
-            if (key.Code == KeyCode.F1) { Say(Help); return; }
-            // F2 reads the room of the local seat when the host gives one from 0 to 5. Otherwise
-            // it reads the room of the seat whose turn it is.
-            if (key.Code == KeyCode.F2) { Say(ReadRoom(host.Seat is >= 0 and < 6 ? host.Seat : _turn)); return; }
-            if (key.Code == KeyCode.F3) { Say(ReadHands(_turn)); return; }
-            if (key.Code == KeyCode.F4) { Say(ReadPapers(_turn)); return; }
-            if (key.Code == KeyCode.F5) { Say(Hint()); return; }
-            if (key.Code == KeyCode.F7) { Say(_last.Length > 0 ? _last : "Пока ничего не случилось."); return; }
+            if (key.Code == KeyCode.F1) { Read(Help); return; }
+            // Online, F2 reads the room of the local seat when the host gives one from 0 to 5.
+            // Otherwise it reads the room of the seat whose turn it is.
+            if (key.Code == KeyCode.F2) { Read(ReadRoom(_online && host.Seat is >= 0 and < 6 ? host.Seat : _turn)); return; }
+            if (key.Code == KeyCode.F3) { Read(ReadHands(_turn)); return; }
+            if (key.Code == KeyCode.F4) { Read(ReadPapers(_turn)); return; }
+            if (key.Code == KeyCode.F5) { Read(Hint()); return; }
+            if (key.Code == KeyCode.F7) { Read(_last.Length > 0 ? _last : "Пока ничего не случилось."); return; }
             // Locally, keys from a seat no human plays are ignored. Online, the check is against
             // host.Seat instead.
             if (!Human(_turn) && !_online) return;
@@ -900,6 +902,8 @@ public sealed class RashiteliGame : IGameModule
                 if (_p[seat].Room == here) Caught(seat);
             if (_keeperStay > 0) { _keeperStay--; return; }
             _keeperAt++;
+            // Rooms this house lacks are passed over, and so is a stop in the room he is leaving.
+            while (_keeperAt < Route.Length && (!_rooms.Contains(Route[_keeperAt]) || Route[_keeperAt] == here)) _keeperAt++;
             // Once he reaches the end of the route he goes back to sleep and the noise resets to
             // zero.
             if (_keeperAt >= Route.Length)
@@ -910,7 +914,7 @@ public sealed class RashiteliGame : IGameModule
                 return;
             }
             _keeperStay = 1;
-            Say("Смотритель в " + House.Rooms[Route[_keeperAt]].Name + ".");
+            Say("Смотритель " + House.Rooms[Route[_keeperAt]].In + ".");
         }
 
         private void Caught(int seat)
@@ -937,7 +941,7 @@ public sealed class RashiteliGame : IGameModule
             int go = _keeperMode == 2 ? 2 : 3;
             if (_keeperMode == 0) return $"Смотрителя нет: дом тихий. Шум в доме {Numbers.Word(_noise)}.";
             string where = _keeperAt < 0 ? "смотритель спит в парке"
-                : "смотритель в " + House.Rooms[Route[Math.Clamp(_keeperAt, 0, Route.Length - 1)]].Name;
+                : "смотритель " + House.Rooms[Route[Math.Clamp(_keeperAt, 0, Route.Length - 1)]].In;
             return $"Шум в доме {Numbers.Word(_noise)} из {Numbers.Word(go)}: на столько он " +
                    $"выйдет. Сейчас {where}.";
         }

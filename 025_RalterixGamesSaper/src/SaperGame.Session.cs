@@ -497,7 +497,7 @@ public sealed partial class SaperGame
                   + $"Разминировано полей {_wins}, подорвался {_losses}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
             d.Status(Status);
-            d.Log($"Сапёр: подорвался на {Place(Row(_cur))} ряду, {PlaceIn(Col(_cur))} столбце.");
+            d.Log($"Сапёр: подорвался на {PlaceIn(Row(_cur))} ряду, {PlaceIn(Col(_cur))} столбце.");
             d.AwardPoints(GameId, 0, 1, "подорвался на мине", 0, 0, 1);
             d.AskContinue("Новое поле?", again =>
             {

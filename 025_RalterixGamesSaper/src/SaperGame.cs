@@ -92,10 +92,11 @@ public sealed partial class SaperGame : IGameModule
     [
         "ноль", "один", "два", "три", "четыре", "пять", "шесть", "семь", "восемь", "девять",
         "десять", "одиннадцать", "двенадцать", "тринадцать", "четырнадцать", "пятнадцать",
+        "шестнадцать", "семнадцать", "восемнадцать", "девятнадцать",
     ];
     /// <summary>
-    /// Indices 0 and 1 are empty because 0 to 15 come from Ones, so Num only indexes Tens for
-    /// values from 16 upward.
+    /// Indices 0 and 1 are empty because 0 to 19 come from Ones, so Num only indexes Tens for
+    /// values from 20 upward.
     /// </summary>
     private static readonly string[] Tens =
     [
@@ -127,14 +128,12 @@ public sealed partial class SaperGame : IGameModule
         // Negative numbers are spoken as zero rather than throwing on a negative array index.
         if (n < 0) return "ноль";
         if (n < Ones.Length) return Ones[n];
-        // Numbers 16 to 19 also pass through here: 17 gives tens 1 and units 7, and Tens[1] is
-        // empty. The result is then a leading space before "семь".
         int tens = n / 10, units = n % 10;
         // Only numbers up to 79 have words. Above that, digits are returned, because Tens ends at
         // "семьдесят".
         if (tens >= Tens.Length) return n.ToString();
         if (units == 0) return Tens[tens];
-        // For example, 42 becomes "сорок два". Numbers under 16 never reach this line, so
+        // For example, 42 becomes "сорок два". Numbers under 20 never reach this line, so
         // Ones[units] is always within range.
         return Tens[tens] + " " + Ones[units];
     }

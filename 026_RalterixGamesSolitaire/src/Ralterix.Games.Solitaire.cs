@@ -552,7 +552,7 @@ public sealed class SolitaireGame : IGameModule
             }
             _moves++;
             _host.Cue(GameCue.Move);
-            _host.Say($"Сдал{(n > 1 ? " три карты" : " карту")}: {Cards.List(taken)}. " +
+            _host.Say($"Сдал{(n == 3 ? " три карты" : n == 2 ? " две карты" : " карту")}: {Cards.List(taken)}. " +
                   $"Верхняя — {_waste[^1]}. В колоде осталось {_stock.Count}.", true);
             _host.Status(Status);
             // The loss check runs only after a real deal. A redeal returns earlier without
@@ -566,13 +566,21 @@ public sealed class SolitaireGame : IGameModule
         {
             if (_over) { _host.Say("Расклад закончен.", true); return; }
             var count = 0;
+            var opened = "";
             // At most 52 iterations, one card per step, because there are 52 cards in the deck.
             for (; count < 52; count++)
             {
                 var step = FirstToHome();
                 if (step == null) break;
+                // The card leaves its column or the waste the same way a manual move takes it.
+                _selFrom = step.Value.From;
+                _selDepth = 0;
+                TakeSelection(out _);
+                _selFrom = -1;
                 _home[step.Value.Suit].Add(step.Value.Card);
                 _moves++;
+                var flip = FlipTopSpeech();
+                if (flip.Length > 0) opened += " " + flip;
             }
             if (_home.All(h => h.Count == 13))
             {
@@ -585,7 +593,7 @@ public sealed class SolitaireGame : IGameModule
             {
                 _host.Cue(GameCue.Success);
                 _host.Say($"Убрал в дома {count} {Cards.Plural(count, "карту", "карты", "карт")}. " +
-                      string.Join(" ", Enumerable.Range(0, 4).Where(s => _home[s].Count > 0).Select(s => $"Дом {Cards.SuitName(s)} — {_home[s].Count}")) + ".", true);
+                      string.Join(" ", Enumerable.Range(0, 4).Where(s => _home[s].Count > 0).Select(s => $"Дом {Cards.SuitName(s)} — {_home[s].Count}")) + "." + opened, true);
             }
             // After homing, one deal or redeal is attempted. Draw itself decides between the two.
             if (_stock.Count > 0 || (_waste.Count > 0 && _redeals < _redealMax))
@@ -603,7 +611,7 @@ public sealed class SolitaireGame : IGameModule
             }
         }
 
-        private (int Suit, PlayingCard Card)? FirstToHome()
+        private (int Suit, PlayingCard Card, int From)? FirstToHome()
         {
             for (var c = 0; c < Cols; c++)
             {
@@ -611,9 +619,9 @@ public sealed class SolitaireGame : IGameModule
                 var card = _col[c][^1];
                 // Each card is tested only against its own suit's home, so the first playable card
                 // in column order wins, and the waste top comes last.
-                if (CanOnHome(card, card.Suit, out _)) return (card.Suit, card);
+                if (CanOnHome(card, card.Suit, out _)) return (card.Suit, card, c);
             }
-            if (_waste.Count > 0 && CanOnHome(_waste[^1], _waste[^1].Suit, out _)) return (_waste[^1].Suit, _waste[^1]);
+            if (_waste.Count > 0 && CanOnHome(_waste[^1], _waste[^1].Suit, out _)) return (_waste[^1].Suit, _waste[^1], FromWaste);
             return null;
         }
 
@@ -636,8 +644,9 @@ public sealed class SolitaireGame : IGameModule
             // Rank 13 is the king, the only card allowed onto an empty column.
             if (col.Count == 0) return card.Rank == 13;
             var top = col[^1];
-            // Colours must differ: one card is red and the other is not.
-            return card.Rank == top.Rank - 1 && Cards.IsRed(card.Suit) != Cards.IsRed(top.Suit);
+            // Colours must differ: one card is red and the other is not. Nothing goes on an ace,
+            // though its rank 14 is one above the king's.
+            return top.Rank != 14 && card.Rank == top.Rank - 1 && Cards.IsRed(card.Suit) != Cards.IsRed(top.Suit);
         }
 
         private bool CanOnColumn(PlayingCard card, int c) => CanOnColumn(card, _col[c]);

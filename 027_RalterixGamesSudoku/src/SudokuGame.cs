@@ -881,8 +881,10 @@ public sealed class SudokuGame : IGameModule
         public void Key(GameKey k)
         {
             // The flag is captured before the switch, because Generate clears _askNew during the
-            // same key press.
+            // same key press. Mid-game any key answers a pending question: N or Enter confirms it,
+            // any other key drops it.
             var awaiting = _askNew;
+            if (!_over) _askNew = false;
             switch (k.Code)
             {
                 case KeyCode.Up: Move(-1, 0); break;
@@ -911,12 +913,12 @@ public sealed class SudokuGame : IGameModule
                 case KeyCode.F1: h.Say(Help, interrupt: true); break;
                 case KeyCode.Char:
                     // Latin n and the Cyrillic т and д all mean "new". They start a deal only
-                    // while a new deal is being offered; otherwise they only give a warning below.
+                    // while a new deal is being offered; otherwise they warn and ask below.
                     if (awaiting && k.Ch is 'n' or 'т' or 'д') { _askNew = false; Generate(h.Setup.Get("level", 0)); break; }
                     if (k.Ch == 'x') { Erase(); break; }
                     // Any digit key is passed on; Put rejects digits larger than the grid size.
                     if (k.Ch is >= '1' and <= '9') { Put(k.Ch - '0'); break; }
-                    if (k.Ch is 'n' or 'т' or 'д') { h.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно.", interrupt: true); break; }
+                    if (k.Ch is 'n' or 'т' or 'д') { _askNew = true; h.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно. Энтер или Н — начать, другая клавиша — отказ.", interrupt: true); break; }
                     break;
             }
         }

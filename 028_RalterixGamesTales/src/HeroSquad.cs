@@ -13,8 +13,8 @@ public sealed class HeroSquad : TrekGame
     /// </summary>
     private const int BossPower = 10;
     /// <summary>
-    /// Passed to Back after a lost boss fight. Changing it changes where a beaten seat lands
-    /// relative to the finish cell.
+    /// The cell Back sends a beaten seat to after a lost boss fight: six cells before the lair, as
+    /// the rules say.
     /// </summary>
     private const int Throwback = 27;
 
@@ -28,6 +28,7 @@ public sealed class HeroSquad : TrekGame
     internal override string RestWord => "подлечиться";
     internal override int StartHp => 12;
     internal override int StartGold => 8;
+    internal override bool GateSpends => true;
 
     internal override string OpeningLine =>
         "Тридцать четыре клетки до логова: собирайте силу отряда на перевалах и готовьтесь к последней схватке с владыкой.";
@@ -119,7 +120,7 @@ public sealed class HeroSquad : TrekGame
             return;
         }
 
-        s.Say("Владыка устоял. Отряд отступает к последнему привалу.");
+        s.Say("Владыка устоял. Отряд отступает на шесть клеток.");
         // Damage comes before the move back, because the move depends on the health left
         // afterward.
         s.HurtSeat(seat, 4);

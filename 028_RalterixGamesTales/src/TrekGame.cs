@@ -90,6 +90,13 @@ public abstract class TrekGame : IGameModule {
         }
     }
 
+    /// <summary>Тратит ли преграда то, что требует, по умолчанию нет: пройденная даёт плюс один.</summary>
+    internal virtual bool GateSpends {
+        get {
+            return false;
+        }
+    }
+
     /// <summary>Что происходит, когда игрок доходит до последней клетки; по умолчанию — его победа.</summary>
     internal virtual void OnFinish(Session s, int seat) {
         s.Win(seat);
@@ -518,7 +525,10 @@ public abstract class TrekGame : IGameModule {
                     Talk(ChoicePrompt());
                     break;
                 case CellKind.Gate:
-                    if (_main[seat] >= cell.Amount) {
+                    if (_main[seat] >= cell.Amount && _game.GateSpends) {
+                        _main[seat] -= cell.Amount;
+                        Talk($"Преграда «{cell.Name}» позади: потрачено {Numbers.Word(cell.Amount)} ({_game.MainWord}), осталось {Numbers.Word(_main[seat])}.");
+                    } else if (_main[seat] >= cell.Amount) {
                         _main[seat]++;
                         Talk($"Преграда «{cell.Name}» позади: счёт {Numbers.Word(cell.Amount)} набран, плюс один сверху.");
                     } else {

@@ -214,6 +214,8 @@ public sealed class ThousandGame : IGameModule
 
         private void DealHand()
         {
+            // A deal after game over starts a new match from zero.
+            if (_over) _scores[0] = _scores[1] = 0;
             _deal++;
             _dealer = Other(_dealer);
             _hand[0].Clear();
@@ -249,7 +251,7 @@ public sealed class ThousandGame : IGameModule
             _botThinking = false;
             if (_online)
             {
-                for (int s = 0; s < 2; s++) Tell(s, $"Раздача {_deal}. Сдаёт {Name(Other(s))}. {HandSpeech(s)}");
+                for (int s = 0; s < 2; s++) Tell(s, $"Раздача {_deal}. Сдаёт {Name(_dealer)}. {HandSpeech(s)}");
                 Talk($"Раздача {_deal}. Торг открывает {Name(_turn)}.");
             }
             else
@@ -610,12 +612,12 @@ public sealed class ThousandGame : IGameModule
         {
             int led = _trick[0].Card.Suit;
             // Only cards of the led suit can win the trick; an off-suit card never beats the lead,
-            // whatever its rank.
+            // whatever its rank. Within the suit the card value gives the order 9, В, Д, К, 10, Т.
             var (bestSeat, bestCard) = _trick[0];
             foreach (var (seat, card) in _trick)
             {
                 if (card.Suit != led) continue;
-                if (card.Rank > bestCard.Rank) { bestSeat = seat; bestCard = card; }
+                if (Value(card) > Value(bestCard)) { bestSeat = seat; bestCard = card; }
             }
             int value = 0;
             var sb = new List<string>();
@@ -749,8 +751,8 @@ public sealed class ThousandGame : IGameModule
                 }
                 else
                 {
-                    int beat = _trick[0].Card.Rank;
-                    var better = _legal.Where(i => hand[i].Suit == led && hand[i].Rank > beat).ToList();
+                    int beat = Value(_trick[0].Card);
+                    var better = _legal.Where(i => hand[i].Suit == led && Value(hand[i]) > beat).ToList();
                     // Below level three, the bot beats the lead only if the first beating card in
                     // hand order is worth at least 2. Because suits are sorted high to low, that
                     // is its highest beating card.
@@ -884,8 +886,8 @@ public sealed class ThousandGame : IGameModule
             int pick = _legal.OrderBy(i => Value(hand[i])).First();
             if (_trick.Count > 0)
             {
-                int led = _trick[0].Card.Suit, beat = _trick[0].Card.Rank;
-                var better = _legal.Where(i => hand[i].Suit == led && hand[i].Rank > beat).ToList();
+                int led = _trick[0].Card.Suit, beat = Value(_trick[0].Card);
+                var better = _legal.Where(i => hand[i].Suit == led && Value(hand[i]) > beat).ToList();
                 if (better.Count > 0) pick = better.OrderBy(i => Value(hand[i])).First();
             }
             _sel = pick;

@@ -307,11 +307,6 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                 for (var c = 0; c < _n; c++)
                     foreach (var d in directions)
                     {
-                        var startR = r - d[0];
-                        var startC = c - d[1];
-                        // A cell that has a neighbour before it in this direction is not a
-                        // starting point, so it is skipped.
-                        if (startR >= 0 && startR < _n && startC >= 0 && startC < _n) continue;
                         var cells = new List<int>();
                         for (var s = 0; s < _k; s++)
                         {
