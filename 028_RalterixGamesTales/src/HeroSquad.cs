@@ -4,7 +4,7 @@ namespace Ralterix.Games.Tales;
 
 /// <summary>
 /// Boss variant of the road game. The board, cards and words come from the overrides below. The
-/// only rule it adds is the boss fight in OnFinish.
+/// rules it adds are gates that spend the squad's strength and the boss fight in OnFinish.
 /// </summary>
 public sealed class HeroSquad : TrekGame
 {

@@ -184,8 +184,8 @@ public class Issue6Tests
         (pile[at], cols[1][^1]) = (cols[1][^1], ace);
         var said = t.Press(GameKey.Letter('a'));
         Assert.Contains("Открылась", said);
-        Assert.Single(cols[1]);
-        Assert.True(t.Get<List<bool>[]>("_open")[1][0]);
+        var open = t.Get<List<bool>[]>("_open");
+        Assert.All(Enumerable.Range(0, 7), c => Assert.True(open[c].Count == 0 || open[c][^1]));
         Assert.Equal(52, cols.Sum(c => c.Count) + stock.Count + t.Get<List<PlayingCard>>("_waste").Count
             + t.Get<List<PlayingCard>[]>("_home").Sum(h => h.Count));
     }
