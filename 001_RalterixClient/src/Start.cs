@@ -8,6 +8,9 @@ internal static class Start
     [STAThread]
     public static int Main(string[] args)
     {
+#if DEBUG
+        if (args.Contains("--selftest")) return SelfTest.Run(GamesFolder);
+#endif
         return AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace()
             .StartWithClassicDesktopLifetime(args);
     }
