@@ -15,7 +15,6 @@ public class GameModuleTests
     [InlineData("backgammon", "hotseat", "Enter", "Выпало|Куш")]
     [InlineData("bastion", "solo", "Enter", "куплен")]
     [InlineData("battleship", "bot", "Enter", "а 1")]
-    [InlineData("blackjack", "bot", "Space", "Хватит. У вас")]
     [InlineData("bulls", "solo", "1 2 3 4 Enter", "Попытка 1")]
     [InlineData("chess", "bot", "Up Enter Up Up Enter", "пешка е 2 — е 4")]
     [InlineData("corners", "hotseat", "Enter Right Right Down Down Enter", "с бэ 1 на гэ 3")]
@@ -63,8 +62,20 @@ public class GameModuleTests
         Assert.Contains(said, line => line.Contains(attacks ? "Игрок ходит — " : "Игрок берёт"));
     }
 
+    /// <summary>Blackjack: standing ends the round, and its award reaches the profile.</summary>
+    [Fact]
+    public void BlackjackStandFinishesRoundIntoProfile()
+    {
+        var (host, said) = Start("blackjack", "bot");
+        Press(host, "Space");
+        Assert.StartsWith("Хватит. У вас", said[0]);
+        Assert.Equal(1, host.Profile.Plays["blackjack"]);
+        Assert.Equal(1, host.Profile.Record["blackjack"].Sum());
+        Assert.Contains(said, line => line.StartsWith("За "));
+    }
+
     [Theory]
-    [InlineData(Key.A, KeyModifiers.None, "ф", "ф")]
+    [InlineData(Key.A, KeyModifiers.None, "Ф", "ф")]
     [InlineData(Key.OemComma, KeyModifiers.Shift, "Б", "б+Shift")]
     [InlineData(Key.NumPad5, KeyModifiers.None, null, "Num5")]
     [InlineData(Key.F12, KeyModifiers.None, null, "F12")]
@@ -104,16 +115,6 @@ public class GameModuleTests
         Assert.Equal([1, 0, 0], saved.Record["bulls"]);
         Assert.Equal(1, saved.Plays["bulls"]);
         Assert.Equal(["За победу: семь очков и три монеты.", "Потрачено пять монет: подсказку."], said);
-    }
-
-    [Fact]
-    public void FinishedRoundIsRecordedInProfile()
-    {
-        var (host, said) = Start("blackjack", "bot");
-        Press(host, "Space");
-        Assert.Equal(1, host.Profile.Plays["blackjack"]);
-        Assert.Equal(1, host.Profile.Record["blackjack"].Sum());
-        Assert.Contains(said, line => line.StartsWith("За "));
     }
 
     private static (GameHost Host, List<string> Said) Start(string id, string mode)
