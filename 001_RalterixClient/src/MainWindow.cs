@@ -270,14 +270,14 @@ public sealed partial class MainWindow : Window
 
     // ---------- партия ----------
 
-    private void StartGame(IGameModule module, GameSetup setup)
+    private void StartGame(IGameModule module, GameSetup setup, GameHost? host = null)
     {
-        if (setup.IsOnline)
+        if (setup.IsOnline && host is null)
         {
             ShowOnline(module, setup);
             return;
         }
-        var host = new GameHost(module, setup, _store);
+        host ??= new GameHost(module, setup, _store);
         Attach(host);
         _list.IsVisible = false;
         _problems.IsVisible = false;
@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window
         _surface.ResetTime();
         try
         {
-            _surface.Session = host.Begin();
+            _surface.Session = _table?.Begin(host) ?? host.Begin();
         }
         catch (Exception e)
         {
@@ -302,8 +302,8 @@ public sealed partial class MainWindow : Window
     private void Attach(GameHost host)
     {
         _game = host;
-        host.Spoken += (_, text, _) => Speak(text);
-        host.Sounded += (_, line) => SoundLine(line);
+        host.Spoken += (seat, text, _) => { if (!host.IsRemote(seat)) Speak(text); };
+        host.Sounded += (seat, line) => { if (!host.IsRemote(seat)) SoundLine(line); };
         host.StatusChanged += text => _status.Text = text;
         host.Logged += text => GameLog(text);
         host.Asked += (q, a) => { _ask = (q, a); Speak(q + " Энтер — да, Эскейп — нет."); };
@@ -313,6 +313,7 @@ public sealed partial class MainWindow : Window
 
     private void LeaveGame()
     {
+        CloseNet();
         if (_game is null) return;
         _timer.Stop();
         var session = _game.Session;
@@ -395,6 +396,11 @@ public sealed partial class MainWindow : Window
         if (_binding is { } bind)
         {
             if (key is { } k) bind(k);
+            return;
+        }
+        if (_guest != null)
+        {
+            if (key is { } g) GuestKey(g);
             return;
         }
         if (_game != null)
