@@ -750,7 +750,15 @@ public sealed class CornersGame : IGameModule
             Talk($"Партия окончена. У белых в углу {PieceCount(InGoal(_b, White))}, " +
                 $"у чёрных {PieceCount(InGoal(_b, Black))}. {line} " +
                 $"Время {Time()}, подсказок {_hints}.{award}");
-            j.AwardPoints(GameId, pts, gold, res, points, coins, lost);
+            // По сети каждому месту — своя награда: место 0 играет белыми, место 1 — чёрными.
+            if (_online)
+                for (int seat = 0; seat < 2; seat++)
+                {
+                    int w = winner == seat ? 1 : 0, d = winner < 0 ? 1 : 0, p = w == 1 ? Math.Max(1, 5 - _hints) : d == 1 ? Math.Max(1, 2 - _hints) : 0;
+                    j.AwardTo(seat, GameId, p, w + d == 0 ? 1 : p + 2,
+                        w == 1 ? "выигранная партия в уголки" : d == 1 ? "ничья в уголки" : "проигранная партия в уголки", w, d, 1 - w - d);
+                }
+            else j.AwardPoints(GameId, pts, gold, res, points, coins, lost);
             j.Status(Status);
             j.AskContinue("Сыграть ещё партию в уголки?", ok =>
             {

@@ -269,6 +269,12 @@ internal sealed class Session : IGameSession, ITurnGame
                 g.Say("Ход компьютера.");
                 return;
         }
+        if (Online && g.Seat != _turn)
+        {
+            g.CueTo(g.Seat, GameCue.Invalid);
+            g.SayTo(g.Seat, $"Сейчас ходит {NameOf(_turn)}.");
+            return;
+        }
         // This is reached only in Play, so the computer's cursor moves and the player's presses
         // never overlap.
         Flip(_cur);

@@ -392,6 +392,11 @@ public sealed class ReversiGame : IGameModule
                 Talk("Компьютер ещё не сходил — подождите.");
                 return;
             }
+            if (_online && g.Seat != TurnSeat)
+            {
+                g.SayTo(g.Seat, "Сейчас ход " + Name(TurnSeat) + ".", true);
+                return;
+            }
             if (_cell[_cur] != 0)
             {
                 g.Cue(GameCue.Wrong);
@@ -797,6 +802,17 @@ public sealed class ReversiGame : IGameModule
                  + ((wins == 1 || draws == 1)
                      ? $" Очков {score}, монет {coins}."
                      : " Очков за проигранную партию не начисляю."));
+            // По сети каждому месту — своя награда: место 0 играет чёрными, место 1 — белыми.
+            if (_online)
+                for (int seat = 0; seat < 2; seat++)
+                {
+                    int my = seat == 0 ? blackN : whiteN, their = seat == 0 ? whiteN : blackN;
+                    int pts = my > their ? Math.Max(1, 5 - _hints - _undos) : my == their ? Math.Max(1, 2 - _hints - _undos) : 0;
+                    g.AwardTo(seat, GameId, pts, my < their ? 1 : pts + 2,
+                        my > their ? "выигранная партия в реверси" : my == their ? "ничья в реверси" : "проигранная партия в реверси",
+                        my > their ? 1 : 0, my == their ? 1 : 0, my < their ? 1 : 0);
+                }
+            else
             g.AwardPoints(GameId, score, coins,
                 wins == 1 ? "выигранная партия в реверси"
                           : (draws == 1 ? "ничья в реверси" : "проигранная партия в реверси"),

@@ -187,6 +187,9 @@ public sealed class ThousandGame : IGameModule
         /// </summary>
         private int Reader => _online ? Math.Clamp(p.Seat, 0, 1) : _human;
         public int TurnSeat => _over ? -1 : _turn;
+        /// <summary>Очки обоих: без сети — «у вас … у соперника», по сети — по именам.</summary>
+        private string Both(int[] v) => _online ? $"у {Name(0)} {Numbers.Points(v[0])}, у {Name(1)} {Numbers.Points(v[1])}"
+            : $"у вас {Numbers.Points(v[_human])}, у соперника {Numbers.Points(v[Other(_human)])}";
 
         public void Start()
         {
@@ -531,6 +534,7 @@ public sealed class ThousandGame : IGameModule
             if (_over) { Talk("Партия кончена."); return; }
             if (!InPlay) { Talk("Брак объявляют в игре, а не в торге."); return; }
             int me = _online ? p.Seat : _human;
+            if (me != _turn) { p.Cue(GameCue.Deny); Talk("Сейчас не ваш ход."); return; }
             if (_trick.Count > 0) { Talk("Брак объявляют перед ходом, пока стол пуст."); return; }
             // Only the declarer may declare, which matches the rule that marriages count only for
             // the contract holder.
@@ -643,7 +647,7 @@ public sealed class ThousandGame : IGameModule
             string who = _online ? $"Взятка {Name(bestSeat)}." : (bestSeat == _human ? "Взятка ваша." : "Взятка соперника.");
             Talk($"Взятка {_trickNo}: {string.Join(", ", sb)}. {who} " +
                 $"За взятку {Numbers.Points(value)}.{marriageLine} " +
-                $"В раздаче у вас {Numbers.Points(_taken[_human])}, у соперника {Numbers.Points(_taken[Other(_human)])}.");
+                $"В раздаче {Both(_taken)}.");
             _trick.Clear();
             _turn = bestSeat;
             _lastWinner = bestSeat;
@@ -677,7 +681,7 @@ public sealed class ThousandGame : IGameModule
                 $"заказывал {(_online ? NameCap(declarer) : declarer == _human ? "вы" : "соперник")}. " +
                 (ok ? $"Заказ выполнен: набрано {Numbers.Points(taken)} — они {(_online ? Name(declarer) : declarer == _human ? "вам" : "сопернику")}, защитнику {Numbers.Points(_taken[def])}."
                     : $"Заказ не выполнен: набрано {Numbers.Points(taken)}, и {Numbers.Points(_contract)} достаются {(_online ? Name(def) : def == _human ? "вам" : "сопернику")}.") +
-                $" Счёт партии: у вас {Numbers.Points(_scores[_human])}, у соперника {Numbers.Points(_scores[Other(_human)])}.");
+                $" Счёт партии: {Both(_scores)}.");
             p.Status(Status);
             // Either player reaching the target ends the game after the deal. Both can cross it in
             // the same deal, and equal totals count as a draw.
@@ -707,10 +711,19 @@ public sealed class ThousandGame : IGameModule
             int points = draw == 1 ? 4 : win == 1 ? 8 : 1;
             int coins = win == 1 ? 6 : draw == 1 ? 3 : 0;
             p.Cue(win == 1 ? GameCue.Win : draw == 1 ? GameCue.Draw : GameCue.Lose);
-            Talk($"Партия окончена. Счёт {Numbers.Points(me)} против {Numbers.Points(bot)}. " +
+            Talk(_online ? $"Партия окончена. Счёт: {Both(_scores)}. " + (draw == 1 ? "Ничья." : $"Победил {Name(win == 1 ? _human : Other(_human))}.") :
+                $"Партия окончена. Счёт {Numbers.Points(me)} против {Numbers.Points(bot)}. " +
                 (draw == 1 ? "Ничья." : win == 1 ? $"Вы выиграли партию в тысячу." : $"Вы проиграли партию.") +
                 (win == 1 || draw == 1 ? $" Очков {points}, монет {coins}." : " Очков за проигранную партию не начисляю."));
-            p.AwardPoints(GameId, points, coins,
+            // По сети каждому месту — своя награда.
+            if (_online)
+                for (int seat = 0; seat < 2; seat++)
+                {
+                    int w = _scores[seat] > _scores[Other(seat)] ? 1 : 0, l = _scores[seat] < _scores[Other(seat)] ? 1 : 0, d = 1 - w - l;
+                    p.AwardTo(seat, GameId, d == 1 ? 4 : w == 1 ? 8 : 1, w == 1 ? 6 : d == 1 ? 3 : 0,
+                        w == 1 ? "выигранная партия в тысячу" : d == 1 ? "ничья в тысячу" : "проигранная партия в тысячу", w, d, l);
+                }
+            else p.AwardPoints(GameId, points, coins,
                 win == 1 ? "выигранная партия в тысячу" : draw == 1 ? "ничья в тысячу" : "проигранная партия в тысячу",
                 win, draw, loss);
             Flush();
@@ -855,16 +868,14 @@ public sealed class ThousandGame : IGameModule
         private void SayTable()
         {
             p.Cue(GameCue.Move);
-            Talk($"{TableSpeech()} Взятки: у вас {Numbers.Points(_taken[_human])}, " +
-                $"у соперника {Numbers.Points(_taken[Other(_human)])}." +
+            Talk($"{TableSpeech()} Взятки: {Both(_taken)}." +
                 (_declarer >= 0 ? $" Заказ {Numbers.Word(_contract)} у {(_online ? Name(_declarer) : _declarer == _human ? "вас" : "соперника")}." : " Торг ещё идёт."));
         }
 
         private void SayScore()
         {
             p.Cue(GameCue.Move);
-            Talk($"Счёт партии до {TargetSpeech}: у вас {Numbers.Points(_scores[_human])}, " +
-                $"у соперника {Numbers.Points(_scores[Other(_human)])}. " +
+            Talk($"Счёт партии до {TargetSpeech}: {Both(_scores)}. " +
                 $"Взятки в этой раздаче: {Numbers.Points(_taken[_human])} против {Numbers.Points(_taken[Other(_human)])}. " +
                 (_bidder >= 0 ? $"Текущая ставка {Numbers.Word(_bid)}." : "Торг не открыт."));
         }

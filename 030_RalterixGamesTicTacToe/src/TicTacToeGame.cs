@@ -542,6 +542,12 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
 
         private void Place(int i)
         {
+            if (Online && host.Seat != TurnSeat)
+            {
+                host.CueTo(host.Seat, GameCue.Error);
+                host.SayTo(host.Seat, $"Сейчас ходит {NameOf(_turn)}.", true);
+                return;
+            }
             if (_b[i] == Blocked)
             {
                 host.Cue(GameCue.Error);
@@ -654,7 +660,13 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
             host.Say(string.IsNullOrEmpty(movesText) ? tail : $"{movesText}\n{tail}", true);
             host.Status(Status);
             host.Log(FinishSpeech(winner));
-            host.AwardPoints(GameId, points, fake, title, wins: myWin ? 1 : 0, draws: draw ? 1 : 0, losses: !draw && !myWin ? 1 : 0);
+            // По сети каждому месту — своя награда: место 0 играет крестиками, место 1 — ноликами.
+            if (Online)
+                foreach (var (seat, mark) in new[] { (0, Cross), (1, Nought) })
+                    host.AwardTo(seat, GameId, draw ? 1 : winner == mark ? 3 : 0, draw ? 2 : winner == mark ? 5 : 1,
+                        draw ? "ничью" : winner == mark ? "победу в партии по сети" : "поражение в партии по сети",
+                        wins: winner == mark ? 1 : 0, draws: draw ? 1 : 0, losses: !draw && winner != mark ? 1 : 0);
+            else host.AwardPoints(GameId, points, fake, title, wins: myWin ? 1 : 0, draws: draw ? 1 : 0, losses: !draw && !myWin ? 1 : 0);
             host.AskContinue("Сыграть ещё партию?", again =>
             {
                 if (again) NewGame();

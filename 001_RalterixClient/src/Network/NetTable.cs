@@ -114,6 +114,8 @@ public sealed class NetTable : IDisposable
         var key = new GameKey(m.Code, m.Ch, m.Shift);
         if (key.Code == KeyCode.F1) Host.SayTo(seat, session.Help);
         else Host.Key(key, seat);
+        // Щелчок мышью по полю — всегда от места стола.
+        Host.Seat = 0;
     }
 
     private void Gone(int seat, NetLink link)
