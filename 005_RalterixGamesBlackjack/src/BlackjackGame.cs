@@ -218,11 +218,11 @@ public sealed class BlackjackGame : IGameModule
         public void Start()
         {
             _setup = _host.Setup;
-            _online = _setup.IsOnline;
-            // Online the table is clamped to two to four seats, so every per-seat array below has
-            // at least two entries; a single networked player still gets a second, empty-named
-            // seat that must act before the dealer plays. Locally the size is one and seat 0 is
-            // the only index ever used.
+            // Online the table has two to four seats, so every per-seat array below has at least
+            // two entries; a lone player at an online setup plays the local game, so no empty seat
+            // has to act before the dealer plays. Locally the size is one and seat 0 is the only
+            // index ever used.
+            _online = _setup.IsOnline && _host.Players.Count > 1;
             _n = _online ? Math.Clamp(_host.Players.Count, 2, 4) : 1;
             _deckLow = _setup.Get("deck", 0) == 1 ? 2 : 6;
             _ace = _setup.Get("ace", 0);

@@ -779,7 +779,7 @@ namespace Ralterix.Games.Domino
                 _host.Say($"На столе {_table.Count} "
                     + Cards.Plural(_table.Count, "костяшка", "костяшки", "костяшек")
                     + $": {List(_table)}. {EndsLine()} "
-                    + $"В руке {Hand.Count}, {(_hotseat ? Whose(1 - _turn) : "у компьютера")} {_hands[1 - _turn].Count}, "
+                    + $"{(_online ? Whose(_turn) : "В руке")} {Hand.Count}, {(_hotseat || _online ? Whose(1 - _turn) : "у компьютера")} {_hands[1 - _turn].Count}, "
                     + $"в базаре {_bazaar.Count}.", true);
             }
 

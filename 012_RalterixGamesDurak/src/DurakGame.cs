@@ -216,7 +216,8 @@ public sealed class DurakGame : IGameModule
         public void Start()
         {
             _setup = _host.Setup;
-            _online = _setup.IsOnline;
+            // Один за сетевым столом играет с компьютером, а не ждёт пустое место.
+            _online = _setup.IsOnline && _host.Players.Count > 1;
             // Игра за одним компьютером вдвоём не поддерживается — вместо неё играют с компьютером.
             if (_setup.HotSeat) _setup.Mode = "bot";
             ReadOptions();

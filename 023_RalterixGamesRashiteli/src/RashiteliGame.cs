@@ -516,8 +516,10 @@ public sealed class RashiteliGame : IGameModule
             // F2 reads the room of the local seat when the host gives one from 0 to 5. Otherwise
             // it reads the room of the seat whose turn it is.
             if (key.Code == KeyCode.F2) { Say(ReadRoom(host.Seat is >= 0 and < 6 ? host.Seat : _turn)); return; }
-            if (key.Code == KeyCode.F3) { Say(ReadHands(_turn)); return; }
-            if (key.Code == KeyCode.F4) { Say(ReadPapers(_turn)); return; }
+            // По сети Эф3 и Эф4 читают руки и письма того, кто спросил, и только ему.
+            int asker = _online ? host.Seat : _turn;
+            if (key.Code == KeyCode.F3) { Tell(asker, ReadHands(asker)); return; }
+            if (key.Code == KeyCode.F4) { Tell(asker, ReadPapers(asker)); return; }
             if (key.Code == KeyCode.F5) { Say(Hint()); return; }
             if (key.Code == KeyCode.F7) { Say(_last.Length > 0 ? _last : "Пока ничего не случилось."); return; }
             // Locally, keys from a seat no human plays are ignored. Online, the check is against
@@ -537,7 +539,7 @@ public sealed class RashiteliGame : IGameModule
                     Look();
                     break;
                 case KeyCode.Char:
-                    if ('d' == key.Ch) Say(key.Shift ? ReadNeighbours(_turn) : ReadHands(_turn));
+                    if ('d' == key.Ch) { if (key.Shift) Say(ReadNeighbours(_turn)); else Tell(_turn, ReadHands(_turn)); }
                     else if ('g' == key.Ch) Say(key.Shift ? ReadMap(_turn) : Where(_turn));
                     else if ('s' == key.Ch) Say(ReadScore());
                     else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}. Очков у него {Numbers.Word(_p[_turn].Points)}.");
@@ -556,7 +558,7 @@ public sealed class RashiteliGame : IGameModule
         {
             if (key.Code != KeyCode.Char) return;
             int seat = host.Seat;
-            if ('d' == key.Ch) Say(ReadHands(seat));
+            if ('d' == key.Ch) Tell(seat, ReadHands(seat));
             else if ('g' == key.Ch) Say(key.Shift ? ReadMap(seat) : Where(seat));
             else if ('s' == key.Ch) Say(ReadScore());
             else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}.");
