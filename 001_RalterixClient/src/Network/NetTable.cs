@@ -121,9 +121,11 @@ public sealed class NetTable : IDisposable
     private void Gone(int seat, NetLink link)
     {
         if (_closed || _links[seat] != link) return;
+        var name = _names[seat];
         _links[seat] = null;
+        _names[seat] = "";
         link.Dispose();
-        Left?.Invoke(seat, _names[seat]);
+        Left?.Invoke(seat, name);
     }
 
     /// <summary>
