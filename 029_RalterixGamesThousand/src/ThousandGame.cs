@@ -188,7 +188,7 @@ public sealed class ThousandGame : IGameModule
         private int Reader => _online ? Math.Clamp(p.Seat, 0, 1) : _human;
         public int TurnSeat => _over ? -1 : _turn;
         /// <summary>Очки обоих: без сети — «у вас … у соперника», по сети — по именам.</summary>
-        private string Both(int[] v) => _online ? $"у {Name(0)} {Numbers.Points(v[0])}, у {Name(1)} {Numbers.Points(v[1])}"
+        private string Both(int[] v) => _online ? $"у игрока {Name(0)} {Numbers.Points(v[0])}, у игрока {Name(1)} {Numbers.Points(v[1])}"
             : $"у вас {Numbers.Points(v[_human])}, у соперника {Numbers.Points(v[Other(_human)])}";
 
         public void Start()

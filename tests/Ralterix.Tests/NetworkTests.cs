@@ -145,6 +145,16 @@ public class NetworkTests
         Assert.Contains("у игрока Боря", line);
     }
 
+    [Fact]
+    public void OnlineThousandScoreNamesBothPlayers()
+    {
+        var (host, said) = Online("thousand");
+        host.Key(GameKey.Of(KeyCode.F4), 1);
+        var line = Assert.Single(said).Text;
+        Assert.Contains("у игрока Аня ноль очков, у игрока Боря ноль очков", line);
+        Assert.DoesNotContain("у вас", line);
+    }
+
     [Theory]
     [InlineData("durak")]
     [InlineData("blackjack")]
