@@ -12,7 +12,8 @@ public sealed class ClientStore
 
     public ClientStore(string? folder = null)
     {
-        Folder = folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ralterix");
+        // DoNotVerify: пока папки нет, без него путь пустой и профиль лёг бы в текущую папку.
+        Folder = folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Ralterix");
         Profile = Read<PlayerProfile>("profile.json") ?? new PlayerProfile();
         Settings = Read<AccessibilitySettings>("settings.json") ?? new AccessibilitySettings();
     }
