@@ -85,7 +85,7 @@ public sealed partial class MainWindow
             {
                 var host = new GameHost(module, setup, _store);
                 table.Attach(host);
-                table.Left += (_, gone) => { LeaveGame(); Speak($"{gone} вышел из игры. Игра окончена."); };
+                table.Left += (_, gone) => { LeaveGame(); Speak($"Из игры вышел игрок {gone}. Игра окончена."); };
                 StartGame(module, setup, host);
                 return;
             }
@@ -96,7 +96,7 @@ public sealed partial class MainWindow
         {
             if (table.Host != null) return;
             Show(_menu, false);
-            Speak($"{name} ушёл из-за стола.");
+            Speak($"Из-за стола ушёл игрок {name}.");
         };
         Show(new Menu("Стол открыт", () =>
         [

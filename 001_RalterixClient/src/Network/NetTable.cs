@@ -136,6 +136,8 @@ public sealed class NetTable : IDisposable
     {
         Host = host;
         _names[0] = host.PlayerName;
+        for (int i = 1; i < _names.Length; i++)
+            if (_names[i] == _names[0]) _names[i] += " " + (i + 1);
         host.Players = [.. _names];
         host.IsRemote = seat => seat > 0 && seat < _links.Length;
         host.Spoken += (seat, text, interrupt) => To(seat, new NetMessage { T = "say", Text = text, Interrupt = interrupt });
