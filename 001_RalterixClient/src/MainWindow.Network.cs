@@ -17,7 +17,7 @@ public sealed partial class MainWindow
     {
         var info = module.Info;
         int least = Math.Max(2, info.MinPlayers), most = Math.Max(least, info.MaxPlayers);
-        Show(new Menu(info.Title + " по сети", () =>
+        Show(new Menu("Игра по сети: " + info.Title, () =>
         {
             var items = new List<MenuItem> { new(() => "Открыть стол на этом компьютере", () => OpenTable(module, setup, setup.Get("net.seats", least))) };
             if (most > least)

@@ -799,7 +799,8 @@ public sealed class ReversiGame : IGameModule
             g.Cue(wins == 1 ? GameCue.Win : (losses == 1 ? GameCue.Lose : GameCue.Draw));
             Talk($"Партия окончена. Чёрных {blackN}, белых {whiteN}. {line} "
                  + $"Время {Time()}, подсказок {_hints}, отмен {_undos}."
-                 + ((wins == 1 || draws == 1)
+                 + (_online ? ""
+                   : (wins == 1 || draws == 1)
                      ? $" Очков {score}, монет {coins}."
                      : " Очков за проигранную партию не начисляю."));
             // По сети каждому месту — своя награда: место 0 играет чёрными, место 1 — белыми.
@@ -812,8 +813,7 @@ public sealed class ReversiGame : IGameModule
                         my > their ? "выигранная партия в реверси" : my == their ? "ничья в реверси" : "проигранная партия в реверси",
                         my > their ? 1 : 0, my == their ? 1 : 0, my < their ? 1 : 0);
                 }
-            else
-            g.AwardPoints(GameId, score, coins,
+            else g.AwardPoints(GameId, score, coins,
                 wins == 1 ? "выигранная партия в реверси"
                           : (draws == 1 ? "ничья в реверси" : "проигранная партия в реверси"),
                 wins, draws, losses);
