@@ -244,7 +244,7 @@ public sealed class RashiteliGame : IGameModule
         private void Tell(int seat, string text)
         {
             if (_online) host.SayTo(seat, text, interrupt: true);
-            else Say(seat == _turn || _hotseat || seat == _human ? text : text);
+            else Read(text);
         }
         private Player Me => _p[_turn];
         private Spot Cur => _spots[Me.Room][Me.Cell];
@@ -521,8 +521,10 @@ public sealed class RashiteliGame : IGameModule
             // Online, F2 reads the room of the local seat when the host gives one from 0 to 5.
             // Otherwise it reads the room of the seat whose turn it is.
             if (key.Code == KeyCode.F2) { Read(ReadRoom(_online && host.Seat is >= 0 and < 6 ? host.Seat : _turn)); return; }
-            if (key.Code == KeyCode.F3) { Read(ReadHands(_turn)); return; }
-            if (key.Code == KeyCode.F4) { Read(ReadPapers(_turn)); return; }
+            // По сети Эф3 и Эф4 читают руки и письма того, кто спросил, и только ему.
+            int asker = _online ? host.Seat : _turn;
+            if (key.Code == KeyCode.F3) { Tell(asker, ReadHands(asker)); return; }
+            if (key.Code == KeyCode.F4) { Tell(asker, ReadPapers(asker)); return; }
             if (key.Code == KeyCode.F5) { Read(Hint()); return; }
             if (key.Code == KeyCode.F7) { Read(_last.Length > 0 ? _last : "Пока ничего не случилось."); return; }
             // Locally, keys from a seat no human plays are ignored. Online, the check is against
@@ -542,7 +544,7 @@ public sealed class RashiteliGame : IGameModule
                     Look();
                     break;
                 case KeyCode.Char:
-                    if ('d' == key.Ch) Say(key.Shift ? ReadNeighbours(_turn) : ReadHands(_turn));
+                    if ('d' == key.Ch) { if (key.Shift) Say(ReadNeighbours(_turn)); else Tell(_turn, ReadHands(_turn)); }
                     else if ('g' == key.Ch) Say(key.Shift ? ReadMap(_turn) : Where(_turn));
                     else if ('s' == key.Ch) Say(ReadScore());
                     else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}. Очков у него {Numbers.Word(_p[_turn].Points)}.");
@@ -561,7 +563,7 @@ public sealed class RashiteliGame : IGameModule
         {
             if (key.Code != KeyCode.Char) return;
             int seat = host.Seat;
-            if ('d' == key.Ch) Say(ReadHands(seat));
+            if ('d' == key.Ch) Tell(seat, ReadHands(seat));
             else if ('g' == key.Ch) Say(key.Shift ? ReadMap(seat) : Where(seat));
             else if ('s' == key.Ch) Say(ReadScore());
             else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}.");
