@@ -30,14 +30,14 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Клавиша, пока открыта история; false — история закрылась и клавиша уходит игре.</summary>
-    private bool HistoryKey(KeyEventArgs e)
+    private bool HistoryKey(Key raw, KeyModifiers mods)
     {
         int count = _history.Count;
-        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
-        switch (e.Key)
+        bool ctrl = mods.HasFlag(KeyModifiers.Control);
+        switch (raw)
         {
             case Key.Tab:
-                _historyAt = GameHistoryNavigation.MoveByTab(count, _historyAt, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+                _historyAt = GameHistoryNavigation.MoveByTab(count, _historyAt, mods.HasFlag(KeyModifiers.Shift));
                 break;
             case Key.Up or Key.Left:
                 _historyAt = Math.Max(0, _historyAt - 1);

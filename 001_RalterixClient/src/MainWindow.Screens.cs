@@ -62,10 +62,10 @@ public sealed partial class MainWindow
         Speak($"{prompt}: {(text.Length > 0 ? text : "пусто")}. Наберите текст, Энтер — сохранить, Эскейп — отменить.");
     }
 
-    private void EditKey(KeyEventArgs e, GameKey? key)
+    private void EditKey(Key raw, GameKey? key, string? typed)
     {
         var (prompt, text, done) = _edit!.Value;
-        switch (e.Key)
+        switch (raw)
         {
             case Key.Enter:
                 _edit = null;
@@ -91,7 +91,7 @@ public sealed partial class MainWindow
                 Speak(text.Length > 0 ? text : "пусто");
                 return;
         }
-        if (key is { Code: KeyCode.Char } k && e.KeySymbol is { Length: 1 } typed)
+        if (key is { Code: KeyCode.Char } && typed is { Length: 1 })
         {
             _edit = (prompt, text + typed, done);
             Speak(typed);

@@ -82,6 +82,8 @@ public sealed partial class MainWindow : Window
         root.Children.Add(center);
         Content = root;
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
+        AddHandler(TextInputEvent, OnText, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
         _timer.Tick += (_, _) => Tick();
         Opened += (_, _) => Focus();
         Closing += (_, _) => { LeaveGame(); _store.Save(); };
@@ -211,8 +213,8 @@ public sealed partial class MainWindow : Window
         var modes = new List<string>();
         if (info.HasBot) modes.Add("bot");
         if (info.HotSeatAllowed) modes.Add("hotseat");
-        if (info.Online) modes.Add("online");
         if (info.Solo || info.MinPlayers <= 1 && !info.HasBot) modes.Add("solo");
+        if (info.Online) modes.Add("online");
         return modes;
     }
 
@@ -414,11 +416,40 @@ public sealed partial class MainWindow : Window
 
     // ---------- клавиатура ----------
 
+    /// <summary>Печатная клавиша ждёт набранного знака раскладки (TextInput), а если его нет — отпускания.</summary>
+    private (GameKey? Key, Key Raw, KeyModifiers Mods)? _typing;
+
     private void OnKey(object? sender, KeyEventArgs e)
     {
         if (_fieldDone != null) { FieldKey(e); return; }
         var key = KeyMap.Translate(e.Key, e.KeyModifiers, e.KeySymbol);
+        if (key is { Code: KeyCode.Char } || key is null && e.Key == Key.None)
+        {
+            _typing = (key, e.Key, e.KeyModifiers);
+            return;
+        }
+        e.Handled = key != null;
+        Dispatch(key, e.Key, e.KeyModifiers, e.KeySymbol);
+    }
+
+    private void OnText(object? sender, TextInputEventArgs e)
+    {
+        if (_fieldDone != null || e.Text is not { Length: 1 } text || char.IsControl(text[0])) return;
+        var (_, raw, mods) = _typing ?? (null, Key.None, KeyModifiers.None);
+        _typing = null;
         e.Handled = true;
+        Dispatch(GameKey.Letter(text[0], mods.HasFlag(KeyModifiers.Shift)), raw, mods, text);
+    }
+
+    private void OnKeyUp(object? sender, KeyEventArgs e)
+    {
+        if (_typing is not { Key: { } key } typing) return;
+        _typing = null;
+        Dispatch(key, typing.Raw, typing.Mods, e.KeySymbol);
+    }
+
+    private void Dispatch(GameKey? key, Key raw, KeyModifiers mods, string? typed)
+    {
         if (key is { Code: KeyCode.F12 })
         {
             _store.Settings.AccessibilityMode = true;
@@ -427,7 +458,7 @@ public sealed partial class MainWindow : Window
         }
         if (_edit != null)
         {
-            EditKey(e, key);
+            EditKey(raw, key, typed);
             return;
         }
         if (_binding is { } bind)
@@ -442,10 +473,10 @@ public sealed partial class MainWindow : Window
         }
         if (_game != null)
         {
-            if (_historyAt >= 0 && HistoryKey(e)) return;
+            if (_historyAt >= 0 && HistoryKey(raw, mods)) return;
             if (key is { } k) GameKeyDown(k);
             return;
         }
-        MenuKey(e.Key);
+        MenuKey(raw);
     }
 }
