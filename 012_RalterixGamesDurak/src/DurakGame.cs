@@ -738,7 +738,13 @@ public sealed class DurakGame : IGameModule
             }
             else
             {
-                // «Бито» — только когда всё отбито.
+                // «Бито» — только когда на столе есть карты и все отбиты.
+                if (_table.Count == 0)
+                {
+                    CueAsk(GameCue.Denied);
+                    ToAsk("Стол пуст — сначала сходите картой.");
+                    return;
+                }
                 if (Unbeaten() != null)
                 {
                     CueAsk(GameCue.Denied);

@@ -648,6 +648,8 @@ public sealed class UnoGame : IGameModule
         {
             // A finished round stops the chain, so bots never move after a win.
             if (_over) return;
+            // The turn has moved on: the selection is pulled inside the new seat's hand.
+            _sel = Math.Clamp(_sel, 0, Math.Max(0, _hands[_turn].Count - 1));
             if (Mine)
             {
                 if (_online)

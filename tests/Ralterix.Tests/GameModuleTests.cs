@@ -58,8 +58,24 @@ public class GameModuleTests
     {
         var (host, said) = Start("durak", "bot");
         bool attacks = host.Session!.Status.StartsWith("Игрок ходит");
+        if (attacks)
+        {
+            Press(host, "Space");
+            Assert.Equal("Стол пуст — сначала сходите картой.", said[^1]);
+        }
         Press(host, attacks ? "Enter" : "Space");
         Assert.Contains(said, line => line.Contains(attacks ? "Игрок ходит — " : "Игрок берёт"));
+    }
+
+    /// <summary>Uno at one computer: the turn passing on pulls the selection inside the next player's hand.</summary>
+    [Fact]
+    public void UnoTurnPassingKeepsTheSelectionInsideTheNextHand()
+    {
+        var (host, said) = Start("uno", "hotseat");
+        var session = host.Session!;
+        session.GetType().GetField("_sel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(session, 20);
+        session.GetType().GetMethod("Advance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(session, null);
+        Assert.Contains("7 из 7:", said[^1]);
     }
 
     /// <summary>Blackjack: standing ends the round, and its award reaches the profile.</summary>
