@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -62,6 +63,7 @@ public sealed partial class MainWindow : Window
         Title = "Игротека";
         Width = 1000;
         Height = 720;
+        _list.ItemTemplate = new FuncDataTemplate<string>((text, _) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
         AutomationProperties.SetLiveSetting(_speech, AutomationLiveSetting.Assertive);
         AutomationProperties.SetName(_speech, "Речь");
         var center = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -117,13 +119,14 @@ public sealed partial class MainWindow : Window
         _title.Text = menu.Title;
         Render();
         if (announce)
-            Speak(menu.Title + ". " + (menu.Items.Count > 0 ? menu.Items[menu.Index].Text : "Пусто.") + (menu.Hint.Length > 0 ? " " + menu.Hint : ""));
+            Speak(menu.Title + (menu.Title.EndsWith('.') ? " " : ". ") + (menu.Items.Count > 0 ? menu.Items[menu.Index].Text : "Пусто.") + (menu.Hint.Length > 0 ? " " + menu.Hint : ""));
     }
 
     private void Render()
     {
         _list.ItemsSource = _menu.Items.Select(i => i.Text).ToList();
         _list.SelectedIndex = _menu.Index;
+        if (_menu.Index < _menu.Items.Count) _list.ScrollIntoView(_menu.Index);
     }
 
     private void MenuKey(Key key)
