@@ -283,7 +283,10 @@ public sealed class BattleshipGame : IGameModule
                 Say(Intro() + $"За столом: {Names()}. У каждого своё поле, чужое скрыто. Свой флот читается по " +
                     "Эф2 и вслух не называется: его слышит только хозяин. Стрелки — прицел, Энтер — выстрел. Эф1 — справка.");
                 for (int s = 0; s < 2; s++)
+                {
+                    CueTo(s, GameCue.Start);
                     SayTo(s, $"{_names[s]}, ваш флот: {FleetSpeech(_boards[s])}.");
+                }
                 AnnounceTurn();
                 host.Status(Status);
                 host.Log("Новая партия в морской бой по сети.");
@@ -309,7 +312,7 @@ public sealed class BattleshipGame : IGameModule
                 int c = _aim[_p];
                 SayTo(_p, $"{_names[_p]}, ваш ход. Прицел {Coord(c)} — {MarkOf(_boards[1 - _p], c)}. " +
                      "Стрелки — прицел, Энтер или пробел — выстрел.");
-                CueTo(_p, GameCue.Turn);
+                CueTo(_p, GameCue.FirePrepare);
             }
             else
             {
@@ -889,14 +892,14 @@ public sealed class BattleshipGame : IGameModule
             _shots++;
             (string result, Shot res) = Shoot(target, cell, me);
             host.Log($"{NameOf(me)}: {Coord(cell)} — {ShortName(res)}");
-            // По сети стреляющий слышит итог звуком, а попадание слышно и второму игроку.
+            // По сети стреляющий слышит, что выстрел разыгран, а тот, по чьему кораблю попали, — попадание.
             GameCue cue = res is Shot.Hit or Shot.Sunk ? GameCue.Good : GameCue.Wrong;
             if (_online)
             {
-                CueTo(me, cue);
+                CueTo(me, GameCue.FireResolved);
                 // Online, only a hit is cued to the other seat. A miss or mine cue goes to the
                 // shooter alone.
-                if (cue == GameCue.Good) CueTo(1 - me, GameCue.Good);
+                if (cue == GameCue.Good) CueTo(1 - me, GameCue.Hit);
             }
             else host.Cue(cue);
 
@@ -909,7 +912,7 @@ public sealed class BattleshipGame : IGameModule
             if (_repeat && res is Shot.Hit or Shot.Sunk)
             {
                 // Попал — стреляет дальше тот, кто стрелял; второму игроку об этом тоже слышно.
-                if (_online) { Say($"{Who(me)}: {result}."); SayTo(me, "Стреляйте ещё."); CueTo(me, GameCue.Turn); }
+                if (_online) { Say($"{Who(me)}: {result}."); SayTo(me, "Стреляйте ещё."); CueTo(me, GameCue.FirePrepare); }
                 else host.Say($"{Who(me)}: {result}. Стреляйте ещё.");
                 host.Status(Status);
                 return;
@@ -1202,8 +1205,8 @@ public sealed class BattleshipGame : IGameModule
                 $"Побед {_seatWins[winner]}, поражений {_seatLosses[winner]}.");
             SayTo(loser, $"{NameOf(loser)}, ваш флот потоплен — поражение. " +
                 $"Побед {_seatWins[loser]}, поражений {_seatLosses[loser]}.");
-            CueTo(winner, GameCue.Win);
-            CueTo(loser, GameCue.Lose);
+            CueTo(winner, GameCue.Victory);
+            CueTo(loser, GameCue.Defeat);
             host.Status(Status);
             host.Log($"{NameOf(winner)} топит весь чужой флот.");
             // Each seat gets its own award. The values match the offline win and loss.

@@ -974,7 +974,7 @@ public sealed class DurakGame : IGameModule
                             : loses ? "вы остались с картами — поражение. "
                                     : "вы вышли из игры без карт — победа! ")
                     + $"Побед {_seatWins[i]}, ничьих {_seatDraws[i]}, поражений {_seatLosses[i]}.");
-                CueSeat(i, draw ? GameCue.Attention : loses ? GameCue.Close : GameCue.Success);
+                CueSeat(i, draw ? GameCue.Attention : loses ? GameCue.Defeat : GameCue.Victory);
                 // Online, every seat is credited on its own; the scores by seat persist between
                 // games in this session.
                 _host.AwardTo(i, GameId, pts, pct, evName, wins: !draw && !loses ? 1 : 0,
@@ -1042,7 +1042,7 @@ public sealed class DurakGame : IGameModule
             if (_over) return;
             int seat = Acting();
             ToSeat(seat, TurnPrompt(seat));
-            CueSeat(seat, GameCue.Message);
+            CueSeat(seat, seat == _defender ? GameCue.FirePrepare : GameCue.Message);
         }
 
         /// <summary>Полная подсказка по своим картам: что есть на руках и что нажимать.</summary>
