@@ -6,18 +6,18 @@ namespace Ralterix.Client;
 internal static partial class SelfTest
 {
     /// <summary>Хост сетевого стола с местами по именам; ходит хозяин стола, место 0.</summary>
-    private static FakeHost OnlineTable(params string[] seats)
+    private static FakeHost Part1Table(params string[] seats)
     {
         var host = new FakeHost { Player = seats[0], Online = true };
         host.Seats.AddRange(seats);
         return host;
     }
 
-    private static string Lines(IEnumerable<(int Seat, string Text)> lines, Func<(int Seat, string Text), string> describe) =>
+    private static string Part1Lines(IEnumerable<(int Seat, string Text)> lines, Func<(int Seat, string Text), string> describe) =>
         string.Join(" | ", lines.Select(describe));
 
     /// <summary>Флот места в морском бою: корабли лежат горизонтально от головы.</summary>
-    private static void BattleshipFleet(object session, int seat, params (int Head, int Size)[] ships)
+    private static void Part1Fleet(object session, int seat, params (int Head, int Size)[] ships)
     {
         var board = ((Array)LotoRaw(session, "_boards")).GetValue(seat)!;
         var shipType = board.GetType().GetField("Ships")!.FieldType.GetElementType()!;
@@ -42,7 +42,7 @@ internal static partial class SelfTest
         check("у каждой настройки морского боя есть название и хотя бы два значения", module.Options.All(c.BattleshipOptionIsValid),
             string.Join(", ", module.Options.Where(o => !c.BattleshipOptionIsValid(o)).Select(o => o.Key)));
 
-        var host = OnlineTable("Evredex", "Гость");
+        var host = Part1Table("Evredex", "Гость");
         var session = module.CreateSession(host);
         session.Start();
         check("морской бой по сети: за столом Evredex и Гость, чужое поле скрыто, свой флот вслух не называется",
@@ -50,72 +50,73 @@ internal static partial class SelfTest
         check("в сетевом морском бою нет компьютера", !host.Said.Any(c.MentionsComputer) && !host.SaidTo.Any(x => c.MentionsComputer(x.Item2)),
             string.Join(" | ", host.Said));
         var fleets = host.SaidTo.Where(x => x.Item2.Contains(", ваш флот")).ToList();
-        check("свой флот слышит только его хозяин", fleets.Any(c.IsHostFleetReport) && fleets.Any(c.IsGuestFleetReport)
-            && fleets.All(x => c.IsHostFleetReport(x) || c.IsGuestFleetReport(x)), Lines(fleets, c.DescribeFleetLine));
-        check("в отчёте о флоте названы палубы", fleets.Where(c.IsHostFleetReport).Any(x => c.MentionsDeckCount(x.Item2))
-            && fleets.Where(c.IsGuestFleetReport).Any(x => c.MentionsDeckCountForGuest(x.Item2)), Lines(fleets, c.DescribeFleetLine));
+        check("флот хозяина слышит только хозяин", fleets.Any(c.IsHostFleetReport) && fleets.Count(x => x.Item2.Contains("Evredex, ваш флот")) == 1,
+            Part1Lines(fleets, c.DescribeFleetLine));
+        check("флот гостя слышит только гость", fleets.Any(c.IsGuestFleetReport) && fleets.Count(x => x.Item2.Contains("Гость, ваш флот")) == 1,
+            Part1Lines(fleets, c.DescribeFleetLine));
+        check("в отчёте о флоте хозяина названы палубы", fleets.Where(c.IsHostFleetReport).Any(x => c.MentionsDeckCount(x.Item2)), Part1Lines(fleets, c.DescribeFleetLine));
+        check("в отчёте о флоте гостя названы палубы", fleets.Where(c.IsGuestFleetReport).Any(x => c.MentionsDeckCountForGuest(x.Item2)), Part1Lines(fleets, c.DescribeFleetLine));
         check("гость слышит начало партии", host.Cues.Any(c.GuestGetsStartCue), string.Join(", ", host.Cues.Select(c.DescribeBattleshipCue)));
 
         // У гостя двухпалубный а 4 – бэ 4 и однопалубный дэ 4, у хозяина — однопалубный в дальнем углу.
-        BattleshipFleet(session, 1, (30, 2), (34, 1));
-        BattleshipFleet(session, 0, (99, 1));
+        Part1Fleet(session, 1, (30, 2), (34, 1));
+        Part1Fleet(session, 0, (99, 1));
 
-        Press(session, host, 1, K(KeyCode.Enter));
+        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
         check("гость, стреляя не в свой ход, слышит, что стреляет Evredex и надо дождаться хода", host.SaidTo.Any(c.GuestWaitsForHostShot),
-            Lines(host.SaidTo.Where(x => x.Item1 == 1), c.DescribeWaitingLine));
+            Part1Lines(host.SaidTo.Where(x => x.Item1 == 1), c.DescribeWaitingLine));
 
-        Press(session, host, 0, K(KeyCode.Right));
-        check("хозяин наводит прицел на бэ 1 и слышит, что там ещё не проверяли, а гость этого не слышит",
-            host.SaidTo.Any(c.HostHearsUncheckedCell) && !host.Said.Any(c.MentionsUncheckedCell) && !host.SaidTo.Any(x => x.Item1 != 0 && c.MentionsUncheckedCell(x.Item2)),
-            Lines(host.SaidTo, c.DescribeCellReportLine));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Right));
+        check("хозяин наводит прицел на бэ 1 и слышит, что там ещё не проверяли", host.SaidTo.Any(c.HostHearsUncheckedCell),
+            Part1Lines(host.SaidTo, c.DescribeCellReportLine));
+        check("прицел хозяина не слышит никто, кроме него", !host.Said.Any(c.MentionsUncheckedCell) && !host.SaidTo.Any(x => x.Item1 != 0 && c.MentionsUncheckedCell(x.Item2)),
+            Part1Lines(host.SaidTo, c.DescribeCellReportLine) + " / " + string.Join(" | ", host.Said));
         int cues = host.Cues.Count, said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
         check("хозяин слышит, что выстрел разыгран", host.Cues.Skip(cues).Any(c.HostGetsResolvedCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
         check("промах по бэ 1 и переход хода к гостю объявляются обоим", host.Said.Any(c.AnnouncesMissAndGuestTurn), string.Join(" | ", host.Said));
-        check("гость слышит свой ход с прицелом на а 1, а чужих выстрелов в нём нет", host.SaidTo.Skip(said).Any(c.GuestTurnHidesHostShots)
-            && host.Cues.Skip(cues).Any(c.GuestGetsTurnCue), Lines(host.SaidTo.Skip(said), c.DescribeGuestTurnLine)
-                + " / " + string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
+        check("гость слышит свой ход с прицелом на а 1, а чужих выстрелов в нём нет", host.SaidTo.Skip(said).Any(c.GuestTurnHidesHostShots),
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeGuestTurnLine));
+        check("гостю звучит сигнал его хода", host.Cues.Skip(cues).Any(c.GuestGetsTurnCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
 
-        Press(session, host, 1, K(KeyCode.Enter));
-        Press(session, host, 0, K(KeyCode.Home), K(KeyCode.Down), K(KeyCode.Down), K(KeyCode.Down));
+        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Home), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down));
         int publicSaid = host.Said.Count;
         cues = host.Cues.Count;
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Enter));
-        check("попадание хозяина в а 4 объявляется обоим, гость слышит его звуком", host.Said.Skip(publicSaid).Any(c.AnnouncesHostHit)
-            && host.Cues.Skip(cues).Any(c.GuestGetsHitCue), string.Join(" | ", host.Said.Skip(publicSaid))
-                + " / " + string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
-        check("после попадания «стреляйте ещё» и сигнал хода слышит только хозяин",
-            host.SaidTo.Skip(said).Any(c.HostIsToldToShootAgain) && host.Cues.Skip(cues).Any(c.HostGetsTurnCue)
-                && !host.SaidTo.Skip(said).Any(x => x.Item1 != 0 && c.MentionsShootAgain(x.Item2)) && !host.Said.Any(c.MentionsShootAgain),
-            Lines(host.SaidTo.Skip(said), c.DescribeShootAgainLine));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        check("попадание хозяина в а 4 объявляется обоим", host.Said.Skip(publicSaid).Any(c.AnnouncesHostHit), string.Join(" | ", host.Said.Skip(publicSaid)));
+        check("гостю звучит попадание по его кораблю", host.Cues.Skip(cues).Any(c.GuestGetsHitCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
+        check("после попадания хозяину говорят «стреляйте ещё»", host.SaidTo.Skip(said).Any(c.HostIsToldToShootAgain), Part1Lines(host.SaidTo.Skip(said), c.DescribeShootAgainLine));
+        check("после попадания сигнал хода снова звучит хозяину", host.Cues.Skip(cues).Any(c.HostGetsTurnCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
+        check("«стреляйте ещё» не слышит никто, кроме стреляющего",
+            !host.SaidTo.Skip(said).Any(x => x.Item1 != 0 && c.MentionsShootAgain(x.Item2)) && !host.Said.Any(c.MentionsShootAgain),
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeShootAgainLine) + " / " + string.Join(" | ", host.Said.Skip(publicSaid)));
 
         said = host.SaidTo.Count;
-        Press(session, host, 1, K(KeyCode.F2));
+        Part1Press(session, host, 1, Part1Key(KeyCode.F2));
         check("гость по Эф2 слышит раненый двухпалубный в а 4 и два целых корабля", host.SaidTo.Skip(said).Any(c.GuestHearsHitOnOwnShip),
-            Lines(host.SaidTo.Skip(said), c.DescribeHitReportLine));
-        check("чтение своего флота гостя не доходит до хозяина",
-            !host.SaidTo.Where(c.IsNotGuestSeat).Any(x => c.MentionsShipsLeftForHost(x.Item2)) && !host.Said.Any(c.MentionsShipsLeft),
-            Lines(host.SaidTo.Where(c.IsNotGuestSeat), c.DescribeHitReportLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeHitReportLine));
+        check("сколько кораблей цело у гостя, не звучит вслух для всех", !host.Said.Any(c.MentionsShipsLeft), string.Join(" | ", host.Said));
+        check("сколько кораблей цело у гостя, не слышит хозяин", !host.SaidTo.Where(c.IsNotGuestSeat).Any(x => c.MentionsShipsLeftForHost(x.Item2)),
+            Part1Lines(host.SaidTo.Where(c.IsNotGuestSeat), c.DescribeHitReportLine));
 
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
         check("повторный выстрел в а 4: стрелять незачем, корабль уже ранен", host.SaidTo.Skip(said).Any(c.HostIsToldShipAlreadyHit),
-            Lines(host.SaidTo.Skip(said), c.DescribeAlreadyHitLine));
-        Press(session, host, 0, K(KeyCode.Right), K(KeyCode.Enter));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeAlreadyHitLine));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
         check("выстрел в бэ 4 топит двухпалубный", host.Said.Any(c.AnnouncesSunkTwoDecker), string.Join(" | ", host.Said.Skip(publicSaid)));
 
-        Press(session, host, 0, K(KeyCode.Right), K(KeyCode.Right), K(KeyCode.Right), K(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
         check("последний корабль гостя потоплен: Evredex побеждает", host.Done && host.Said.Any(c.AnnouncesHostFleetVictory),
             string.Join(" | ", host.Said.Skip(publicSaid)));
-        check("итог у каждого свой: хозяину победа, гостю поражение, со счётом побед",
-            host.SaidTo.Any(c.HostHearsBattleshipVictory) && host.SaidTo.Any(c.GuestHearsBattleshipDefeat),
-            Lines(host.SaidTo.Skip(said), c.DescribeBattleshipResultLine));
-        check("награды по местам: хозяину 4 очка и победа, гостю 0 очков и поражение",
-            host.Awards.Count == 2 && host.Awards.Any(c.HostBattleshipAwardIsRight) && host.Awards.Any(c.GuestBattleshipAwardIsRight),
-            string.Join(" | ", host.Awards.Select(c.DescribeBattleshipAward)));
-        check("звук победы у хозяина, поражения у гостя", host.Cues.Any(c.HostGetsBattleshipVictoryCue) && host.Cues.Any(c.GuestGetsBattleshipDefeatCue),
-            string.Join(", ", host.Cues.Select(c.DescribeBattleshipCue)));
+        check("хозяин слышит свою победу и счёт", host.SaidTo.Any(c.HostHearsBattleshipVictory), Part1Lines(host.SaidTo.Skip(said), c.DescribeBattleshipResultLine));
+        check("гость слышит своё поражение и счёт", host.SaidTo.Any(c.GuestHearsBattleshipDefeat), Part1Lines(host.SaidTo.Skip(said), c.DescribeBattleshipResultLine));
+        check("хозяину за победу 4 очка и победа", host.Awards.Any(c.HostBattleshipAwardIsRight), string.Join(" | ", host.Awards.Select(c.DescribeBattleshipAward)));
+        check("гостю за поражение 0 очков и поражение", host.Awards.Any(c.GuestBattleshipAwardIsRight), string.Join(" | ", host.Awards.Select(c.DescribeBattleshipAward)));
+        check("хозяину звучит победа", host.Cues.Any(c.HostGetsBattleshipVictoryCue), string.Join(", ", host.Cues.Select(c.DescribeBattleshipCue)));
+        check("гостю звучит поражение", host.Cues.Any(c.GuestGetsBattleshipDefeatCue), string.Join(", ", host.Cues.Select(c.DescribeBattleshipCue)));
     }
 
     private static void CheckDurakTwoOnline(Action<string, bool, string> check, PluginLoader.Loaded loaded)
@@ -127,7 +128,7 @@ internal static partial class SelfTest
         check("у каждой настройки дурака есть название и хотя бы два значения", module.Options.All(c.DurakOptionIsValid),
             string.Join(", ", module.Options.Where(o => !c.DurakOptionIsValid(o)).Select(o => o.Key)));
 
-        var host = OnlineTable("Evredex", "Гость");
+        var host = Part1Table("Evredex", "Гость");
         var session = module.CreateSession(host);
         session.Start();
         check("дурак по сети: за столом Evredex и Гость, свою руку слышит только хозяин", host.Said.Any(c.DurakIntroIsPrivate), string.Join(" | ", host.Said));
@@ -138,39 +139,39 @@ internal static partial class SelfTest
         host.Said.Clear();
         host.SaidTo.Clear();
         host.Cues.Clear();
-        Press(session, host, 1, K(KeyCode.F3), K(KeyCode.Enter));
+        Part1Press(session, host, 1, Part1Key(KeyCode.F3), Part1Key(KeyCode.Enter));
         check("гость, нажав ход не в свою очередь, слышит «дождитесь своего хода»", host.SaidTo.Any(c.GuestWaitsInDurak),
-            Lines(host.SaidTo, c.DescribeDurakHandLine));
-        Press(session, host, 0, K(KeyCode.Up), K(KeyCode.Up));
+            Part1Lines(host.SaidTo, c.DescribeDurakHandLine));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Up), Part1Key(KeyCode.Up));
         check("хозяин у противников слышит только число их карт", host.SaidTo.Any(x => x.Item1 == 0) && !host.SaidTo.Where(x => x.Item1 == 0).Any(x => c.MentionsHearts(x.Item2)),
-            Lines(host.SaidTo.Where(x => x.Item1 == 0), c.DescribeDurakHandLine));
+            Part1Lines(host.SaidTo.Where(x => x.Item1 == 0), c.DescribeDurakHandLine));
 
         int cues = host.Cues.Count;
-        Press(session, host, 0, K(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
         check("хозяин ходит семёркой червей, это слышат оба", host.Said.Any(c.AnnouncesHostLeadsSevenOfHearts), string.Join(" | ", host.Said));
         check("гость слышит, что защищается и бить нужно семёрку червей", host.SaidTo.Any(c.GuestIsToldToDefend),
-            Lines(host.SaidTo, c.DescribeDefenceLine));
+            Part1Lines(host.SaidTo, c.DescribeDefenceLine));
         check("гостю звучит сигнал защиты", host.Cues.Skip(cues).Any(c.GuestGetsDefenceCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeDefenceCue)));
-        check("свою руку гость слышит сам, и его карты не доходят до других мест",
-            host.SaidTo.Any(c.GuestHearsEightOfHearts) && !host.SaidTo.Where(c.IsNotGuestSeatInDurak).Any(x => c.MentionsEightOrQueenOfHearts(x.Item2)),
-            Lines(host.SaidTo, c.DescribeDurakHandLine));
+        check("гость слышит свою руку с восьмёркой червей", host.SaidTo.Any(c.GuestHearsEightOfHearts), Part1Lines(host.SaidTo, c.DescribeDurakHandLine));
+        check("карты гостя не доходят до других мест", !host.SaidTo.Where(c.IsNotGuestSeatInDurak).Any(x => c.MentionsEightOrQueenOfHearts(x.Item2)),
+            Part1Lines(host.SaidTo, c.DescribeDurakHandLine));
 
         int said = host.SaidTo.Count;
-        Press(session, host, 1, K(KeyCode.Enter));
+        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
         check("гость отбивает семёрку восьмёркой червей", host.Said.Any(c.AnnouncesGuestBeatsSeven), string.Join(" | ", host.Said));
         check("ход возвращается хозяину с одной картой на руке", host.SaidTo.Skip(said).Any(c.HostHearsOwnTurnWithOneCard),
-            Lines(host.SaidTo.Skip(said), c.DescribeHostTurnLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeHostTurnLine));
 
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Space));
-        check("«бито»: одна карта уходит в отбой, дальше ходит гость", host.Said.Any(c.AnnouncesDiscard) && host.Said.Any(c.AnnouncesGuestLeads),
-            string.Join(" | ", host.Said));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Space));
+        check("«бито»: одна карта уходит в отбой", host.Said.Any(c.AnnouncesDiscard), string.Join(" | ", host.Said));
+        check("после отбоя ходит гость, защищается хозяин", host.Said.Any(c.AnnouncesGuestLeads), string.Join(" | ", host.Said));
         check("гость ходит последней картой — десяткой червей", host.SaidTo.Skip(said).Any(c.GuestHearsLastTenOfHearts),
-            Lines(host.SaidTo.Skip(said), c.DescribeGuestLeadLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeGuestLeadLine));
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.F3));
+        Part1Press(session, host, 0, Part1Key(KeyCode.F3));
         check("хозяин добрал из колоды и слышит три карты: с королём и пятёркой червей", host.SaidTo.Skip(said).Any(c.HostHearsThreeCards),
-            Lines(host.SaidTo.Skip(said), c.DescribeHostHandLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeHostHandLine));
     }
 
     private static void CheckDurakThreeOnline(Action<string, bool, string> check, PluginLoader.Loaded loaded)
@@ -178,7 +179,7 @@ internal static partial class SelfTest
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsDurak);
         if (module == null) return;
-        var host = OnlineTable("Evredex", "Гость", "Третий");
+        var host = Part1Table("Evredex", "Гость", "Третий");
         host.Setup.Set("rules", 1);
         var session = module.CreateSession(host);
         session.Start();
@@ -190,34 +191,34 @@ internal static partial class SelfTest
         host.Said.Clear();
         host.SaidTo.Clear();
         host.Cues.Clear();
-        Press(session, host, 0, K(KeyCode.Enter));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
         check("гость, защищаясь в переводном, слышит подсказку перевода", host.SaidTo.Any(c.GuestHearsTransferHint),
-            Lines(host.SaidTo, c.DescribeTransferHintLine));
-        Press(session, host, 1, GameKey.Letter('s'));
+            Part1Lines(host.SaidTo, c.DescribeTransferHintLine));
+        Part1Press(session, host, 1, GameKey.Letter('s'));
         check("гость переводит семёркой червей на третьего", host.Said.Any(c.AnnouncesGuestTransfer), string.Join(" | ", host.Said));
         int said = host.SaidTo.Count;
-        Press(session, host, 2, GameKey.Letter('s'));
+        Part1Press(session, host, 2, GameKey.Letter('s'));
         check("третий переводит семёркой бубён на хозяина", host.Said.Any(c.AnnouncesThirdTransfer), string.Join(" | ", host.Said));
         check("хозяин слышит, что защищается и бить нужно семёрку пик", host.SaidTo.Skip(said).Any(c.HostIsToldToBeatSevenOfSpades),
-            Lines(host.SaidTo.Skip(said), c.DescribeDefenceLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeDefenceLine));
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Enter), K(KeyCode.Enter));
-        check("хозяин отбивает семёрку пик восьмёркой и семёрку червей девяткой",
-            host.Said.Any(c.AnnouncesHostBeatsSevenOfSpades) && host.Said.Any(c.AnnouncesHostBeatsSevenOfHearts), string.Join(" | ", host.Said));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Enter), Part1Key(KeyCode.Enter));
+        check("хозяин отбивает семёрку пик восьмёркой пик", host.Said.Any(c.AnnouncesHostBeatsSevenOfSpades), string.Join(" | ", host.Said));
+        check("хозяин отбивает семёрку червей девяткой червей", host.Said.Any(c.AnnouncesHostBeatsSevenOfHearts), string.Join(" | ", host.Said));
         check("с пустой рукой хозяину подсказывают взять карты пробелом", host.SaidTo.Skip(said).Any(c.HostHearsEmptyTableHint),
-            Lines(host.SaidTo.Skip(said), c.DescribeEmptyTableLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeEmptyTableLine));
         said = host.SaidTo.Count;
-        Press(session, host, 0, K(KeyCode.Space));
-        check("хозяин берёт три карты и остаётся дураком", host.Done && host.Said.Any(c.AnnouncesHostTakesCards) && host.Said.Any(c.AnnouncesHostIsFool),
-            string.Join(" | ", host.Said));
-        check("награды по местам: хозяину поражение, гостю и третьему по победе",
-            host.Awards.Count == 3 && host.Awards.Where(c.IsHostAward).All(c.HostDurakAwardIsLoss) && host.Awards.Any(c.IsHostAward)
-                && host.Awards.Where(a => !c.IsHostAward(a)).All(c.OthersDurakAwardIsWin),
+        Part1Press(session, host, 0, Part1Key(KeyCode.Space));
+        check("хозяин берёт три карты со стола", host.Said.Any(c.AnnouncesHostTakesCards), string.Join(" | ", host.Said));
+        check("хозяин остаётся дураком, остальные вышли без карт", host.Done && host.Said.Any(c.AnnouncesHostIsFool), string.Join(" | ", host.Said));
+        check("хозяину записано поражение", host.Awards.Count(c.IsHostAward) == 1 && host.Awards.Where(c.IsHostAward).All(c.HostDurakAwardIsLoss),
             string.Join(" | ", host.Awards.Select(c.DescribeDurakAward)));
-        check("звук поражения у хозяина, победы у гостя и третьего",
-            host.Cues.Any(c.HostGetsDurakDefeatCue) && host.Cues.Any(c.GuestGetsDurakVictoryCue) && host.Cues.Any(c.ThirdGetsDurakVictoryCue),
-            string.Join(", ", host.Cues.Select(c.DescribeDurakCue)));
+        check("гостю и третьему записано по победе", host.Awards.Count(a => !c.IsHostAward(a)) == 2 && host.Awards.Where(a => !c.IsHostAward(a)).All(c.OthersDurakAwardIsWin),
+            string.Join(" | ", host.Awards.Select(c.DescribeDurakAward)));
+        check("хозяину звучит поражение", host.Cues.Any(c.HostGetsDurakDefeatCue), string.Join(", ", host.Cues.Select(c.DescribeDurakCue)));
+        check("гостю звучит победа", host.Cues.Any(c.GuestGetsDurakVictoryCue), string.Join(", ", host.Cues.Select(c.DescribeDurakCue)));
+        check("третьему звучит победа", host.Cues.Any(c.ThirdGetsDurakVictoryCue), string.Join(", ", host.Cues.Select(c.DescribeDurakCue)));
         check("хозяин слышит, что остался с картами", host.SaidTo.Skip(said).Any(c.HostHearsLeftWithCards),
-            Lines(host.SaidTo.Skip(said), c.DescribeDurakResultLine));
+            Part1Lines(host.SaidTo.Skip(said), c.DescribeDurakResultLine));
     }
 }

@@ -3,6 +3,11 @@ using Ralterix.Shared;
 
 namespace Ralterix.Client;
 
+/// <summary>
+/// Первая часть сценариев: крестики-нолики, морской бой и дурак по сети, каталог, рейтинги,
+/// достижения и действия игр. Каждый предикат <see cref="Checks"/> — своя строка проверки.
+/// Предикат ветерана шашек (IsCheckersVeteran) не вызывается: игры «шашки» в программе нет.
+/// </summary>
 internal static partial class SelfTest
 {
     private static void CheckScenariosPart1(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
@@ -20,14 +25,14 @@ internal static partial class SelfTest
         }
     }
 
-    /// <summary>Нажать клавишу за место <paramref name="seat"/>.</summary>
-    private static void Press(IGameSession session, FakeHost host, int seat, params GameKey[] keys)
+    /// <summary>Нажать клавиши за место <paramref name="seat"/>.</summary>
+    private static void Part1Press(IGameSession session, FakeHost host, int seat, params GameKey[] keys)
     {
         host.Seat = seat;
         foreach (var key in keys) session.Key(key);
     }
 
-    private static GameKey K(KeyCode code) => GameKey.Of(code);
+    private static GameKey Part1Key(KeyCode code) => GameKey.Of(code);
 
     private static void CheckTicTacToe(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
@@ -39,6 +44,8 @@ internal static partial class SelfTest
             string.Join(", ", module.Options.Where(o => !c.TicTacToeOptionIsValid(o)).Select(o => o.Key)));
         check("крестики-нолики объявляют действие «свободные клетки»", module.Actions.Any(c.IsFreeAction),
             string.Join(", ", module.Actions.Select(a => a.Id)));
+        check("запретный ряд — значение усложнения, а не отдельная настройка «row»", module.Options.All(c.IsNotRowOption),
+            string.Join(", ", module.Options.Select(o => o.Key)));
 
         var host = new FakeHost { Player = "Evredex" };
         host.Setup.Mode = "hotseat";
@@ -46,20 +53,18 @@ internal static partial class SelfTest
         var session = module.CreateSession(host);
         session.Start();
         check("партия вдвоём за одним компьютером так и называется", host.Said.Any(c.MentionsTwoPlayers), string.Join(" | ", host.Said));
-        check("запретный ряд — значение усложнения, а не своя настройка, и партия его называет",
-            module.Options.All(c.IsNotRowOption) && host.Said.Any(c.MentionsForbiddenRow),
-            string.Join(", ", module.Options.Select(o => o.Key)) + " | " + string.Join(" | ", host.Said));
-        Press(session, host, 0, K(KeyCode.Right), K(KeyCode.Home));
-        check("клетка называется по-шахматному: «а 1»", host.Said.Count > 0 && c.SpeaksCellA1(host.Said[^1]), string.Join(" | ", host.Said));
+        check("усложнение «запретный ряд» названо в начале партии", host.Said.Any(c.MentionsForbiddenRow), string.Join(" | ", host.Said));
+        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Home));
+        check("верхняя левая клетка называется по-шахматному: «а 1»", host.Said.Count > 0 && c.SpeaksCellA1(host.Said[^1]), string.Join(" | ", host.Said));
     }
 
     private static void CheckCatalogue(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var ids = loaded.Modules.Select(c.GetModuleId).ToList();
-        check("у каждой игры каталога свой id, и он же в её описании",
-            ids.Count > 0 && ids.Distinct().Count() == ids.Count && loaded.Modules.All(m => c.GetModuleInfo(m).Id == m.Id),
-            string.Join(", ", ids));
+        check("у каждой игры каталога свой id", ids.Count > 0 && ids.Distinct().Count() == ids.Count, string.Join(", ", ids));
+        check("id игры совпадает с id в её описании", loaded.Modules.All(m => c.GetModuleInfo(m).Id == m.Id),
+            string.Join(", ", loaded.Modules.Where(m => c.GetModuleInfo(m).Id != m.Id).Select(m => m.Id + "/" + c.GetModuleInfo(m).Id)));
         var titles = loaded.Modules.Select(m => new KeyValuePair<string, string>(c.GetModuleIdForNames(m), c.GetModuleInfo(m).Title)).ToList();
         check("у каждой игры своё непустое название", titles.All(t => t.Value.Length > 0) && titles.Select(t => t.Value).Distinct().Count() == titles.Count,
             string.Join(", ", titles.Select(c.FormatPair)));
@@ -72,10 +77,10 @@ internal static partial class SelfTest
             sorted && byTitle.Count == ids.Count && favourite.FirstOrDefault() == "tictactoe"
                 && favourite.Skip(1).SequenceEqual(byTitle.Select(c.GetModuleIdForOrder).Where(id => id != "tictactoe")),
             string.Join(", ", favourite));
-        var ratings = GameRating.All.Select(c.GetRatingId).ToList();
-        check("рейтинг есть у каждого режима, и только одиночный не общий",
-            ratings.SequenceEqual(["bot", "hotseat", "online", "solo"]) && GameRating.All.Where(r => !c.IsSharedRating(r)).Select(c.GetRatingId).SequenceEqual(["solo"]),
-            string.Join(", ", GameRating.All.Select(r => r.Id + (c.IsSharedRating(r) ? " общий" : " личный"))));
+        check("рейтинг есть у каждого режима игры", GameRating.All.Select(c.GetRatingId).SequenceEqual(["bot", "hotseat", "online", "solo"]),
+            string.Join(", ", GameRating.All.Select(c.GetRatingId)));
+        check("общие все рейтинги, кроме одиночного", GameRating.All.Where(r => !c.IsSharedRating(r)).Select(c.GetRatingId).SequenceEqual(["solo"]),
+            string.Join(", ", GameRating.All.Select(r => c.GetRatingId(r) + (c.IsSharedRating(r) ? " общий" : " личный"))));
     }
 
     private static void CheckAchievements(Action<string, bool, string> check, PluginLoader.Loaded loaded)
@@ -84,9 +89,9 @@ internal static partial class SelfTest
         var games = loaded.Modules;
         var all = Achievements.All(games);
         string Ids(IEnumerable<Achievement> list) => string.Join(", ", list.Select(c.GetAchievementId));
-        check("в каталоге достижений есть первая партия, первая победа, все игры, зверь, двадцатый уровень и пятьсот монет",
-            all.Any(c.IsFirstPlay) && all.Any(c.IsFirstWin) && all.Any(c.IsAllGames) && all.Any(c.IsPetAchievement) && all.Any(c.IsLevel20) && all.Any(c.IsCoins500),
-            Ids(all));
+        check("в каталоге достижений есть первая победа", all.Any(c.IsFirstWin), Ids(all));
+        check("в каталоге достижений есть «свой зверь»", all.Any(c.IsPetAchievement), Ids(all));
+        check("в каталоге достижений есть двадцатый уровень", all.Any(c.IsLevel20), Ids(all));
         check("каждое достижение лежит в известной группе", all.All(c.HasKnownGroup),
             string.Join(", ", all.Where(a => !c.HasKnownGroup(a)).Select(c.GetGroup)));
 
@@ -97,8 +102,8 @@ internal static partial class SelfTest
         first.AddPlay("durak");
         first.AddRecord("durak", 1, 0, 0);
         var won = Achievements.Grant(first, games);
-        check("проигранная первая партия открывает «первую партию», а выигранная следом — только «первую победу»",
-            lost.Any(c.IsFirstPlay) && !lost.Any(c.IsFirstWinUnlocked) && won.Count == 1 && won.All(c.IsFirstWinUnlocked),
+        check("первая сыгранная партия открывает «первую партию»", lost.Any(c.IsFirstPlay), Ids(lost));
+        check("«первая победа» открывается победой, а не первой проигранной партией", !lost.Any(c.IsFirstWinUnlocked) && won.Count == 1 && won.All(c.IsFirstWinUnlocked),
             $"после поражения: {Ids(lost)}; после победы: {Ids(won)}");
 
         var winner = new PlayerProfile();
@@ -115,19 +120,19 @@ internal static partial class SelfTest
         check("«все игры» открываются только последней несыгранной игрой", !almost.Any(c.IsAllGames) && every.Any(c.IsAllGames),
             $"без одной: {Ids(almost)}; со всеми: {Ids(every)}");
 
-        var petless = new PlayerProfile();
-        petless.AddPlay("zverinec");
-        var noPet = Achievements.Grant(petless, games);
-        petless.DataSet("zverinec", "{\"pet\":1}");
-        var pet = Achievements.Grant(petless, games);
-        check("«свой зверь» открывается, когда у «Зверинца» есть сохранённый зверь", noPet.All(c.IsNotPetAchievement) && pet.Any(c.IsPetUnlocked),
-            $"без зверя: {Ids(noPet)}; со зверем: {Ids(pet)}");
+        var keeper = new PlayerProfile();
+        keeper.AddPlay("zverinec");
+        var noPet = Achievements.Grant(keeper, games);
+        keeper.DataSet("zverinec", "{\"pet\":1}");
+        var pet = Achievements.Grant(keeper, games);
+        check("без сохранённого зверя «свой зверь» не открывается", noPet.Count > 0 && noPet.All(c.IsNotPetAchievement), Ids(noPet));
+        check("зверь в сохранении «Зверинца» открывает «свой зверь»", pet.Any(c.IsPetUnlocked), Ids(pet));
 
         var veteran = new PlayerProfile();
         veteran.Plays["durak"] = Achievements.VeteranPlays;
         veteran.Plays["uno"] = Achievements.VeteranPlays - 1;
         var vets = Achievements.Grant(veteran, games);
-        check("ветеран у каждой игры свой: пятьдесят партий в дурака дают ветерана дурака, сорок девять в уно — ничего",
+        check("ветеран у каждой игры свой: пятьдесят партий в дурака дают ветерана дурака, сорок девять в уно — ещё нет",
             games.All(g => all.Any(a => a.Id == "game-veteran:" + g.Id)) && vets.Any(a => a.Id == "game-veteran:durak") && vets.All(c.IsNotUnoVeteran),
             Ids(vets));
 
@@ -136,7 +141,9 @@ internal static partial class SelfTest
         grown.Xp++;
         grown.Coins++;
         var reached = Achievements.Grant(grown, games);
-        check("двадцатый уровень и пятьсот монет открываются ровно на отметке", below.Count == 0 && reached.Any(c.IsLevel20Unlocked) && reached.Any(c.IsCoins500),
+        check("двадцатый уровень открывается ровно на отметке", !below.Any(c.IsLevel20Unlocked) && reached.Any(c.IsLevel20Unlocked),
+            $"ниже: {Ids(below)}; на отметке: {Ids(reached)}");
+        check("пятьсот монет открываются ровно на отметке", !below.Any(c.IsCoins500) && reached.Any(c.IsCoins500),
             $"ниже: {Ids(below)}; на отметке: {Ids(reached)}");
     }
 

@@ -897,8 +897,7 @@ public sealed class BattleshipGame : IGameModule
             if (_online)
             {
                 CueTo(me, GameCue.FireResolved);
-                // Online, only a hit is cued to the other seat. A miss or mine cue goes to the
-                // shooter alone.
+                // Online, the other seat is cued only when its ship is hit.
                 if (cue == GameCue.Good) CueTo(1 - me, GameCue.Hit);
             }
             else host.Cue(cue);
