@@ -383,7 +383,7 @@ internal static partial class SelfTest
 
     private static void GfPlayTurn(object session)
     {
-        ((IGameSession)session).Key(GameKey.Of(KeyCode.F1));
+        ((IGameSession)session).Key(GameKey.Of(KeyCode.Enter));
         ((IGameSession)session).Key(GameKey.Letter('x'));
         ((IGameSession)session).Key(GameKey.Of(KeyCode.Enter));
     }
@@ -422,7 +422,7 @@ internal static partial class SelfTest
             if (stuck > 40) break;
             var key = GfStage(session) switch
             {
-                "Draw" => GameKey.Of(KeyCode.F1),
+                "Draw" => GameKey.Of(KeyCode.Enter),
                 "Place" when GfHidden(session, 0) > 0 => GameKey.Letter('x'),
                 _ => GameKey.Of(KeyCode.Enter),
             };
@@ -441,7 +441,7 @@ internal static partial class SelfTest
     private static int MkTotal(object session) => LotoRaw<int>(session, "_total");
 
     private static int MkNeeded(object session)
-        => LotoRaw<int>(session, "_set") switch { 0 => 4, 3 => 8, 7 => 10, _ => 6 };
+        => LotoRaw<int>(session, "_set") switch { 0 => 4, 1 or 2 or 4 => 6, 7 => 10, _ => 8 };
 
     private static System.Collections.Generic.HashSet<string> MkOwn(object session, int seat)
         => LotoRaw<System.Collections.Generic.HashSet<string>[]>(session, "_built")[seat];

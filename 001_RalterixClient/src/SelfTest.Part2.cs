@@ -11,6 +11,11 @@ internal static partial class SelfTest
         {
             ("шахматы", CheckChess), ("нарды", CheckBackgammon), ("косынка", CheckSolitaire),
             ("очко", CheckBlackjack), ("покер", CheckPoker), ("дро-покер по сети", CheckDrawPoker),
+            ("лото", CheckLoto), ("меморина", CheckMemory), ("гольф", CheckGolf), ("Мачи Коро", CheckMachiKoro),
+            ("уно", CheckUno), ("домино", CheckDomino), ("дурак", CheckDurak),
+#if DEBUG
+            ("сказки", CheckTales),
+#endif
         })
         {
             try { group(check, loaded); }
