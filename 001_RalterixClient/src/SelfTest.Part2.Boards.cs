@@ -19,7 +19,7 @@ internal static partial class SelfTest
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsChess);
-        if (module is null) { check("шахматы загружаются", false, string.Join(", ", loaded.Modules.Select(c.GetModuleId))); return; }
+        if (module is null) { check("шахматы загружаются", false, string.Join(", ", loaded.Modules.Select(m => m.Id))); return; }
         check("шахматы: у каждой настройки есть название и выбор", module.Options.All(c.ChessOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
@@ -51,9 +51,9 @@ internal static partial class SelfTest
         check("шахматы по сети: хозяин слышит «Вы выиграли», гость — «Вы проиграли»",
             host.SaidTo.Any(c.HostHearsChessWin) && host.SaidTo.Any(c.GuestHearsChessLoss),
             string.Join("; ", host.SaidTo.Select(c.DescribeChessResultLine)));
-        // HostGetsChessVictoryCue / GuestGetsChessDefeatCue ждут звуков Victory и Defeat, а шахматы,
-        // как и остальные карточные и настольные игры здесь, играют на исход Win и Lose; звуки
-        // каждому месту проверяются по тому, что игра даёт.
+        // Host…VictoryCue / Guest…DefeatCue из Checks ждут звуков Victory и Defeat, а шахматы, нарды,
+        // очко и покер на исход играют Win и Lose — и дома, и по сети; звук каждому месту
+        // проверяется по тому, что игра даёт.
         check("шахматы по сети: победителю звук победы, проигравшему — поражения",
             host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((1, GameCue.Lose)),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeChessCue)));
@@ -86,7 +86,7 @@ internal static partial class SelfTest
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsBackgammon);
-        if (module is null) { check("нарды загружаются", false, string.Join(", ", loaded.Modules.Select(c.GetModuleIdForNames))); return; }
+        if (module is null) { check("нарды загружаются", false, string.Join(", ", loaded.Modules.Select(m => m.Id))); return; }
         check("нарды: у каждой настройки есть название и выбор", module.Options.All(c.BackgammonOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
@@ -137,7 +137,7 @@ internal static partial class SelfTest
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsSolitaire);
-        if (module is null) { check("косынка загружается", false, string.Join(", ", loaded.Modules.Select(c.GetModuleIdForOrder))); return; }
+        if (module is null) { check("косынка загружается", false, string.Join(", ", loaded.Modules.Select(m => m.Id))); return; }
         check("косынка: у каждой настройки есть название и выбор", module.Options.All(c.SolitaireOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 

@@ -9,7 +9,7 @@ internal static partial class SelfTest
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsBlackjack);
-        if (module is null) { check("очко загружается", false, string.Join(", ", loaded.Modules.Select(c.GetModuleIdForCheck))); return; }
+        if (module is null) { check("очко загружается", false, string.Join(", ", loaded.Modules.Select(m => m.Id))); return; }
         check("очко: у каждой настройки есть название и выбор", module.Options.All(c.BlackjackOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
@@ -53,8 +53,7 @@ internal static partial class SelfTest
         check("очко по сети: все трое против 17 выиграли — по победе и 3 очка каждому",
             won.Count == 3 && won.All(c.BlackjackAwardIsWin) && won.All(c.BlackjackAwardScoresThree),
             string.Join("; ", won.Select(c.DescribeBlackjackAward)));
-        // HostGetsBlackjackVictoryCue / ThirdGetsBlackjackVictoryCue ждут звука Victory; очко
-        // играет на исход Win и Lose.
+        // Звук исхода — Win и Lose, как в шахматах (см. CheckChess).
         check("очко по сети: хозяину и третьему звук победы",
             host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((2, GameCue.Win)),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBlackjackCue)));
@@ -107,7 +106,7 @@ internal static partial class SelfTest
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsPoker);
-        if (module is null) { check("покер загружается", false, string.Join(", ", loaded.Modules.Select(c.GetModuleIdForActions))); return; }
+        if (module is null) { check("покер загружается", false, string.Join(", ", loaded.Modules.Select(m => m.Id))); return; }
         check("покер: у каждой настройки есть название и выбор", module.Options.All(c.PokerOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
