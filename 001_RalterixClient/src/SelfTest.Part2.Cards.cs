@@ -5,7 +5,7 @@ namespace Ralterix.Client;
 /// <summary>Сценарии второй части: очко на троих по сети, покер против компьютера и дро-покер по сети.</summary>
 internal static partial class SelfTest
 {
-    private static void CheckBlackjack(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void Part2Blackjack(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsBlackjack);
@@ -53,7 +53,7 @@ internal static partial class SelfTest
         check("очко по сети: все трое против 17 выиграли — по победе и 3 очка каждому",
             won.Count == 3 && won.All(c.BlackjackAwardIsWin) && won.All(c.BlackjackAwardScoresThree),
             string.Join("; ", won.Select(c.DescribeBlackjackAward)));
-        // Звук исхода — Win и Lose, как в шахматах (см. CheckChess).
+        // Звук исхода — Win и Lose, как в шахматах (см. Part2Chess).
         check("очко по сети: хозяину и третьему звук победы",
             host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((2, GameCue.Win)),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBlackjackCue)));
@@ -102,7 +102,7 @@ internal static partial class SelfTest
             $"у дилера {Cards.List(dealer)}; {localHost.Said[^1]}");
     }
 
-    private static void CheckPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void Part2Poker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsPoker);
@@ -158,7 +158,7 @@ internal static partial class SelfTest
             Part2Since(showHost, mark));
     }
 
-    private static void CheckDrawPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void Part2DrawPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var (s, host) = Part2Start(loaded, "poker", "online", new() { ["variant"] = 1 }, "Evredex", "Гость");

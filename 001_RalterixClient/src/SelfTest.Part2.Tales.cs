@@ -6,7 +6,7 @@ namespace Ralterix.Client;
 /// <summary>Сценарий второй части для походов («Сказки»): виды клеток дороги — константы Tk*.</summary>
 internal static partial class SelfTest
 {
-    private static void CheckTales(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void Part2Tales(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var kinds = new (string Name, int Value)[]
         {

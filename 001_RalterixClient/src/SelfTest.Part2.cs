@@ -9,12 +9,12 @@ internal static partial class SelfTest
         // Каждая группа — своя партия; сбой одной не обрывает остальные.
         foreach (var (name, group) in new (string, Action<Action<string, bool, string>, PluginLoader.Loaded>)[]
         {
-            ("шахматы", CheckChess), ("нарды", CheckBackgammon), ("косынка", CheckSolitaire),
-            ("очко", CheckBlackjack), ("покер", CheckPoker), ("дро-покер по сети", CheckDrawPoker),
-            ("лото", CheckLoto), ("меморина", CheckMemory), ("гольф", CheckGolf), ("Мачи Коро", CheckMachiKoro),
-            ("уно", CheckUno), ("домино", CheckDomino), ("дурак", CheckDurak),
+            ("шахматы", Part2Chess), ("нарды", Part2Backgammon), ("косынка", Part2Solitaire),
+            ("очко", Part2Blackjack), ("покер", Part2Poker), ("дро-покер по сети", Part2DrawPoker),
+            ("лото", Part2Loto), ("меморина", Part2Memory), ("гольф", Part2Golf), ("Мачи Коро", Part2MachiKoro),
+            ("уно", Part2Uno), ("домино", Part2Domino), ("дурак", Part2Durak),
 #if DEBUG
-            ("сказки", CheckTales),
+            ("сказки", Part2Tales),
 #endif
         })
         {
