@@ -51,11 +51,11 @@ internal static partial class SelfTest
         check("шахматы по сети: хозяин слышит «Вы выиграли», гость — «Вы проиграли»",
             host.SaidTo.Any(c.HostHearsChessWin) && host.SaidTo.Any(c.GuestHearsChessLoss),
             string.Join("; ", host.SaidTo.Select(c.DescribeChessResultLine)));
-        // Host…VictoryCue / Guest…DefeatCue из Checks ждут звуков Victory и Defeat, а шахматы, нарды,
-        // очко и покер на исход играют Win и Lose — и дома, и по сети; звук каждому месту
-        // проверяется по тому, что игра даёт.
-        check("шахматы по сети: победителю звук победы, проигравшему — поражения",
-            host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((1, GameCue.Lose)),
+        check("шахматы по сети: хозяину звук победы",
+            host.Cues.Any(c.HostGetsChessVictoryCue),
+            string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeChessCue)));
+        check("шахматы по сети: гостю звук поражения",
+            host.Cues.Any(c.GuestGetsChessDefeatCue),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeChessCue)));
     }
 
@@ -128,8 +128,11 @@ internal static partial class SelfTest
         check("нарды по сети: хозяин слышит «Вы выиграли», гость — «Вы проиграли»",
             host.SaidTo.Any(c.HostHearsBackgammonWin) && host.SaidTo.Any(c.GuestHearsBackgammonLoss),
             string.Join("; ", host.SaidTo.Select(c.DescribeBackgammonResultLine)));
-        check("нарды по сети: победителю звук победы, проигравшему — поражения",
-            host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((1, GameCue.Lose)),
+        check("нарды по сети: хозяину звук победы",
+            host.Cues.Any(c.HostGetsBackgammonVictoryCue),
+            string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBackgammonCue)));
+        check("нарды по сети: гостю звук поражения",
+            host.Cues.Any(c.GuestGetsBackgammonDefeatCue),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBackgammonCue)));
     }
 

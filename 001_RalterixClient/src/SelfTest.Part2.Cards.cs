@@ -53,9 +53,11 @@ internal static partial class SelfTest
         check("очко по сети: все трое против 17 выиграли — по победе и 3 очка каждому",
             won.Count == 3 && won.All(c.BlackjackAwardIsWin) && won.All(c.BlackjackAwardScoresThree),
             string.Join("; ", won.Select(c.DescribeBlackjackAward)));
-        // Звук исхода — Win и Lose, как в шахматах (см. Part2Chess).
-        check("очко по сети: хозяину и третьему звук победы",
-            host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((2, GameCue.Win)),
+        check("очко по сети: хозяину звук победы",
+            host.Cues.Any(c.HostGetsBlackjackVictoryCue),
+            string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBlackjackCue)));
+        check("очко по сети: третьему звук победы",
+            host.Cues.Any(c.ThirdGetsBlackjackVictoryCue),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribeBlackjackCue)));
 
         // Раздача 2: хозяин берёт к 16 шестёрку — перебор; гость стоит на 18, третий на 19, у дилера 17.
@@ -75,8 +77,11 @@ internal static partial class SelfTest
         check("очко по сети: хозяину поражение без очков, гостю победа на 3, третьему победа",
             bust.Any(c.HostBustAwardIsLoss) && bust.Any(c.GuestAwardIsWinWithThree) && bust.Where(a => a.Seat > 0).All(c.BustRoundAwardIsWin),
             string.Join("; ", bust.Select(c.DescribeBustRoundAward)));
-        check("очко по сети: перебравшему звук поражения, гостю — победы",
-            host.Cues.Skip(cues).Contains((0, GameCue.Lose)) && host.Cues.Skip(cues).Contains((1, GameCue.Win)),
+        check("очко по сети: перебравшему хозяину звук поражения",
+            host.Cues.Skip(cues).Any(c.HostGetsBustDefeatCue),
+            string.Join("; ", host.Cues.Skip(cues).Where(x => x.Seat >= 0).Select(c.DescribeBustRoundCue)));
+        check("очко по сети: гостю звук победы",
+            host.Cues.Skip(cues).Any(c.GuestGetsBustVictoryCue),
             string.Join("; ", host.Cues.Skip(cues).Where(x => x.Seat >= 0).Select(c.DescribeBustRoundCue)));
 
         // Раздача 3: у хозяина двойка и тройка, он берёт три мелкие карты — пять карт без перебора.
@@ -223,8 +228,11 @@ internal static partial class SelfTest
             host.Awards.Count == 2 && host.Awards.Any(c.HostPokerAwardIsWin) && host.Awards.Any(c.GuestPokerAwardIsLoss)
             && host.Awards.Count(c.PokerAwardIsWin) == 1 && host.Done,
             string.Join("; ", host.Awards.Select(c.DescribePokerAward)));
-        check("покер по сети: победителю звук победы, проигравшему — поражения",
-            host.Cues.Contains((0, GameCue.Win)) && host.Cues.Contains((1, GameCue.Lose)),
+        check("покер по сети: хозяину звук победы",
+            host.Cues.Any(c.HostGetsPokerVictoryCue),
+            string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribePokerCue)));
+        check("покер по сети: гостю звук поражения",
+            host.Cues.Any(c.GuestGetsPokerDefeatCue),
             string.Join("; ", host.Cues.Where(x => x.Seat >= 0).Select(c.DescribePokerCue)));
     }
 }

@@ -1426,7 +1426,7 @@ public sealed class BackgammonGame : IGameModule
                     // Seat 0 plays white, so a seat won exactly when its colour matches the sign
                     // of the winner.
                     var won = (winner > 0) == (s == 0);
-                    host.CueTo(s, won ? GameCue.Win : GameCue.Lose);
+                    host.CueTo(s, won ? GameCue.Victory : GameCue.Defeat);
                     host.SayTo(s, won ? (gammon ? "Марс! Вы выиграли!" : "Вы выиграли!") : "Вы проиграли.", true);
                     // The loser still gets 1 experience and no chips.
                     host.AwardTo(s, GameId, won ? chips : 0, won ? xp : 1, won ? howLost : "поражение",

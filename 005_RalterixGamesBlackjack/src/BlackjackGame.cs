@@ -436,7 +436,7 @@ public sealed class BlackjackGame : IGameModule
                     return;
                 }
                 Talk($"{card}. У игрока {Name(seat)} перебор: {total}.");
-                CueSeat(seat, GameCue.Lose);
+                CueSeat(seat, GameCue.Defeat);
                 // Online the busted seat is only flagged; the loss is counted later in
                 // SettleOnline, when the dealer has played.
                 NextSeat();
@@ -456,7 +456,7 @@ public sealed class BlackjackGame : IGameModule
                     _fiveWin[seat] = true;
                     _done[seat] = true;
                     Talk($"У игрока {Name(seat)} пять карт без перебора — победа!");
-                    CueSeat(seat, GameCue.Win);
+                    CueSeat(seat, GameCue.Victory);
                     NextSeat();
                     return;
                 }
@@ -633,13 +633,13 @@ public sealed class BlackjackGame : IGameModule
                 else if (lost)
                 {
                     _losses[i]++;
-                    CueSeat(i, GameCue.Lose);
+                    CueSeat(i, GameCue.Defeat);
                     verdict = $"Игрок {Name(i)} проигрывает.";
                 }
                 else
                 {
                     _wins[i]++;
-                    CueSeat(i, GameCue.Win);
+                    CueSeat(i, GameCue.Victory);
                     verdict = $"Игрок {Name(i)} выигрывает!";
                 }
                 Talk($"{verdict} У игрока {Name(i)} {Cards.List(hand)} — {me}. Итог: {reason}.");

@@ -1532,7 +1532,7 @@ public sealed class ChessGame : IGameModule
                     // Seat 0 is white, so a seat has won when "white won" agrees with "this is
                     // seat 0".
                     var won = !draw && winner > 0 == (s == 0);
-                    _host.CueTo(s, draw ? GameCue.Draw : won ? GameCue.Win : GameCue.Lose);
+                    _host.CueTo(s, draw ? GameCue.Draw : won ? GameCue.Victory : GameCue.Defeat);
                     _host.SayTo(s, draw ? "Ничья." : won ? "Вы выиграли!" : "Вы проиграли.", interrupt: true);
                     _host.AwardTo(s, GameId, draw ? 1 : won ? 3 : 0, draw ? 2 : won ? 5 : 1,
                         draw ? "ничью" : won ? "победу" : "поражение", won ? 1 : 0, draw ? 1 : 0, !won && !draw ? 1 : 0);

@@ -1181,8 +1181,8 @@ public sealed class PokerGame : IGameModule
             if (seat == 0) _wins++; else _losses++;
             if (_online)
             {
-                _host.CueTo(seat, GameCue.Win);
-                _host.CueTo(1 - seat, GameCue.Lose);
+                _host.CueTo(seat, GameCue.Victory);
+                _host.CueTo(1 - seat, GameCue.Defeat);
                 Talk($"Банк {pot} забирает {Name(seat)}: {why}. "
                     + $"У игрока {Name(0)} {_stack[0]} жетонов, у игрока {Name(1)} {_stack[1]}.");
             }
@@ -1220,8 +1220,8 @@ public sealed class PokerGame : IGameModule
             {
                 var done = $"У игрока {Name(loser)} кончились жетоны — игра окончена. "
                     + $"Победу забирает игрок {Name(winner)}. Раздач сыграно: {_hands}.";
-                _host.CueTo(winner, GameCue.Win);
-                _host.CueTo(loser, GameCue.Lose);
+                _host.CueTo(winner, GameCue.Victory);
+                _host.CueTo(loser, GameCue.Defeat);
                 Talk(done);
                 ToSeat(winner, ScoreLine(winner) + " Открылось окно продолжения: Энтер — начать "
                     + "заново, Эскейп — выйти в список игр.");
