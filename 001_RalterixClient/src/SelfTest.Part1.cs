@@ -6,7 +6,8 @@ namespace Ralterix.Client;
 /// <summary>
 /// Первая часть сценариев: крестики-нолики, морской бой и дурак по сети, каталог, рейтинги,
 /// достижения и действия игр. Каждый предикат <see cref="Checks"/> — своя строка проверки.
-/// Предикат ветерана шашек (IsCheckersVeteran) не вызывается: игры «шашки» в программе нет.
+/// Предикаты шашек (IsCheckers, CheckersOptionIsValid, IsCheckersVeteran) не вызываются: игры
+/// «шашки» в программе нет.
 /// </summary>
 internal static partial class SelfTest
 {
