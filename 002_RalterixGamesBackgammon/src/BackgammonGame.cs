@@ -319,6 +319,12 @@ public sealed class BackgammonGame : IGameModule
 
         public void Key(GameKey k)
         {
+            // Online only the seat on turn rolls and moves; the reading keys stay open to both.
+            if (_online && TurnSeat >= 0 && host.Seat != TurnSeat && k.Code is KeyCode.Enter or KeyCode.Space)
+            {
+                host.SayTo(host.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
+                return;
+            }
             switch (k.Code)
             {
                 case KeyCode.Up:

@@ -275,6 +275,12 @@ public sealed class ChessGame : IGameModule
 
         public void Key(GameKey k)
         {
+            // Online only the seat on turn moves; the reading keys stay open to both.
+            if (_online && TurnSeat >= 0 && _host.Seat != TurnSeat && (_promo.Count > 0 || k.Code is KeyCode.Enter or KeyCode.Space))
+            {
+                _host.SayTo(_host.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
+                return;
+            }
             // While a promotion is pending, only the promotion keys are handled. Arrows and other
             // commands just repeat the prompt, so the pending move cannot be lost by accident.
             if (_promo.Count > 0)

@@ -228,7 +228,7 @@ public sealed class CornersGame : IGameModule
             _big = j.Setup.Get("corner", 0) == 1 ? 10 : 12;
             _online = j.Setup.IsOnline;
             // An online table is handled as hot seat: no bot is ever started and both seats act
-            // through this session, with the turn order enforced outside it.
+            // through this session; Key lets only the seat on turn move.
             _hotseat = j.Setup.HotSeat || _online;
             // Only the "corner" option value 1 selects the ten-piece corner; any other stored
             // value falls back to twelve.
@@ -802,6 +802,12 @@ public sealed class CornersGame : IGameModule
 
         public void Key(GameKey k)
         {
+            // Online only the seat on turn moves; the reading keys stay open to both.
+            if (_online && TurnSeat >= 0 && j.Seat != TurnSeat && k.Code is KeyCode.Enter or KeyCode.Space)
+            {
+                j.SayTo(j.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
+                return;
+            }
             switch (k.Code)
             {
                 case KeyCode.Left: Move(0, -1, k.Shift); break;

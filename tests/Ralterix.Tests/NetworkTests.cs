@@ -87,6 +87,9 @@ public class NetworkTests
     [InlineData("tictactoe")]
     [InlineData("memory")]
     [InlineData("reversi")]
+    [InlineData("chess")]
+    [InlineData("backgammon")]
+    [InlineData("corners")]
     public void OnlineMoveFromSeatNotOnTurnIsRefusedToThatSeatOnly(string id)
     {
         var (host, said) = Online(id);
