@@ -441,11 +441,11 @@ public sealed class BullsGame : IGameModule
 					_host.Say(Help);
 					break;
 				case KeyCode.Char:
-					// Any character key cancels a pending new-number request, so 'n' must be
-					// pressed twice in a row to confirm through AskNew.
+					// Any other character key cancels a pending new-number request, so 'n' pressed
+					// twice in a row confirms through AskNew.
+					if (k.Ch is 'n' or 'н') { AskNew(); break; }
 					_askNew = false;
-					if (k.Ch == 'n') AskNew();
-					else if (k.Ch >= '0' && k.Ch <= '9') TypeDigit(k.Ch - '0');
+					if (k.Ch >= '0' && k.Ch <= '9') TypeDigit(k.Ch - '0');
 					break;
 			}
 		}

@@ -131,6 +131,9 @@ public class Issue5Tests
         t.Key(KeyCode.Left);
         t.Key(KeyCode.Space);
         Assert.EndsWith("разряд стёрт.", t.Said[^1]);
+        t.Letter('н');
+        t.Letter('n');
+        Assert.StartsWith("Быки и коровы. Загадал число", t.Said[^1]);
     }
 
     [Fact]
