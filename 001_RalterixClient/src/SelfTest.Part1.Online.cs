@@ -62,29 +62,29 @@ internal static partial class SelfTest
         Part1Fleet(session, 1, (30, 2), (34, 1));
         Part1Fleet(session, 0, (99, 1));
 
-        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 1, Part1Key(KeyCode.Enter));
         check("гость, стреляя не в свой ход, слышит, что стреляет Evredex и надо дождаться хода", host.SaidTo.Any(c.GuestWaitsForHostShot),
             Part1Lines(host.SaidTo.Where(x => x.Item1 == 1), c.DescribeWaitingLine));
 
-        Part1Press(session, host, 0, Part1Key(KeyCode.Right));
+        PressAs(session, host, 0, Part1Key(KeyCode.Right));
         check("хозяин наводит прицел на бэ 1 и слышит, что там ещё не проверяли", host.SaidTo.Any(c.HostHearsUncheckedCell),
             Part1Lines(host.SaidTo, c.DescribeCellReportLine));
         check("прицел хозяина не слышит никто, кроме него", !host.Said.Any(c.MentionsUncheckedCell) && !host.SaidTo.Any(x => x.Item1 != 0 && c.MentionsUncheckedCell(x.Item2)),
             Part1Lines(host.SaidTo, c.DescribeCellReportLine) + " / " + string.Join(" | ", host.Said));
         int cues = host.Cues.Count, said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter));
         check("хозяин слышит, что выстрел разыгран", host.Cues.Skip(cues).Any(c.HostGetsResolvedCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
         check("промах по бэ 1 и переход хода к гостю объявляются обоим", host.Said.Any(c.AnnouncesMissAndGuestTurn), string.Join(" | ", host.Said));
         check("гость слышит свой ход с прицелом на а 1, а чужих выстрелов в нём нет", host.SaidTo.Skip(said).Any(c.GuestTurnHidesHostShots),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeGuestTurnLine));
         check("гостю звучит сигнал его хода", host.Cues.Skip(cues).Any(c.GuestGetsTurnCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
 
-        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
-        Part1Press(session, host, 0, Part1Key(KeyCode.Home), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down));
+        PressAs(session, host, 1, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Home), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down), Part1Key(KeyCode.Down));
         int publicSaid = host.Said.Count;
         cues = host.Cues.Count;
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter));
         check("попадание хозяина в а 4 объявляется обоим", host.Said.Skip(publicSaid).Any(c.AnnouncesHostHit), string.Join(" | ", host.Said.Skip(publicSaid)));
         check("гостю звучит попадание по его кораблю", host.Cues.Skip(cues).Any(c.GuestGetsHitCue), string.Join(", ", host.Cues.Skip(cues).Select(c.DescribeBattleshipCue)));
         check("после попадания хозяину говорят «стреляйте ещё»", host.SaidTo.Skip(said).Any(c.HostIsToldToShootAgain), Part1Lines(host.SaidTo.Skip(said), c.DescribeShootAgainLine));
@@ -94,7 +94,7 @@ internal static partial class SelfTest
             Part1Lines(host.SaidTo.Skip(said), c.DescribeShootAgainLine) + " / " + string.Join(" | ", host.Said.Skip(publicSaid)));
 
         said = host.SaidTo.Count;
-        Part1Press(session, host, 1, Part1Key(KeyCode.F2));
+        PressAs(session, host, 1, Part1Key(KeyCode.F2));
         check("гость по Эф2 слышит раненый двухпалубный в а 4 и два целых корабля", host.SaidTo.Skip(said).Any(c.GuestHearsHitOnOwnShip),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeHitReportLine));
         check("сколько кораблей цело у гостя, не звучит вслух для всех", !host.Said.Any(c.MentionsShipsLeft), string.Join(" | ", host.Said));
@@ -102,13 +102,13 @@ internal static partial class SelfTest
             Part1Lines(host.SaidTo.Where(c.IsNotGuestSeat), c.DescribeHitReportLine));
 
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter));
         check("повторный выстрел в а 4: стрелять незачем, корабль уже ранен", host.SaidTo.Skip(said).Any(c.HostIsToldShipAlreadyHit),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeAlreadyHitLine));
-        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
         check("выстрел в бэ 4 топит двухпалубный", host.Said.Any(c.AnnouncesSunkTwoDecker), string.Join(" | ", host.Said.Skip(publicSaid)));
 
-        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Right), Part1Key(KeyCode.Enter));
         check("последний корабль гостя потоплен: Evredex побеждает", host.Done && host.Said.Any(c.AnnouncesHostFleetVictory),
             string.Join(" | ", host.Said.Skip(publicSaid)));
         check("хозяин слышит свою победу и счёт", host.SaidTo.Any(c.HostHearsBattleshipVictory), Part1Lines(host.SaidTo.Skip(said), c.DescribeBattleshipResultLine));
@@ -139,15 +139,15 @@ internal static partial class SelfTest
         host.Said.Clear();
         host.SaidTo.Clear();
         host.Cues.Clear();
-        Part1Press(session, host, 1, Part1Key(KeyCode.F3), Part1Key(KeyCode.Enter));
+        PressAs(session, host, 1, Part1Key(KeyCode.F3), Part1Key(KeyCode.Enter));
         check("гость, нажав ход не в свою очередь, слышит «дождитесь своего хода»", host.SaidTo.Any(c.GuestWaitsInDurak),
             Part1Lines(host.SaidTo, c.DescribeDurakHandLine));
-        Part1Press(session, host, 0, Part1Key(KeyCode.Up), Part1Key(KeyCode.Up));
+        PressAs(session, host, 0, Part1Key(KeyCode.Up), Part1Key(KeyCode.Up));
         check("хозяин у противников слышит только число их карт", host.SaidTo.Any(x => x.Item1 == 0) && !host.SaidTo.Where(x => x.Item1 == 0).Any(x => c.MentionsHearts(x.Item2)),
             Part1Lines(host.SaidTo.Where(x => x.Item1 == 0), c.DescribeDurakHandLine));
 
         int cues = host.Cues.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter));
         check("хозяин ходит семёркой червей, это слышат оба", host.Said.Any(c.AnnouncesHostLeadsSevenOfHearts), string.Join(" | ", host.Said));
         check("гость слышит, что защищается и бить нужно семёрку червей", host.SaidTo.Any(c.GuestIsToldToDefend),
             Part1Lines(host.SaidTo, c.DescribeDefenceLine));
@@ -157,19 +157,19 @@ internal static partial class SelfTest
             Part1Lines(host.SaidTo, c.DescribeDurakHandLine));
 
         int said = host.SaidTo.Count;
-        Part1Press(session, host, 1, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 1, Part1Key(KeyCode.Enter));
         check("гость отбивает семёрку восьмёркой червей", host.Said.Any(c.AnnouncesGuestBeatsSeven), string.Join(" | ", host.Said));
         check("ход возвращается хозяину с одной картой на руке", host.SaidTo.Skip(said).Any(c.HostHearsOwnTurnWithOneCard),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeHostTurnLine));
 
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Space));
+        PressAs(session, host, 0, Part1Key(KeyCode.Space));
         check("«бито»: одна карта уходит в отбой", host.Said.Any(c.AnnouncesDiscard), string.Join(" | ", host.Said));
         check("после отбоя ходит гость, защищается хозяин", host.Said.Any(c.AnnouncesGuestLeads), string.Join(" | ", host.Said));
         check("гость ходит последней картой — десяткой червей", host.SaidTo.Skip(said).Any(c.GuestHearsLastTenOfHearts),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeGuestLeadLine));
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.F3));
+        PressAs(session, host, 0, Part1Key(KeyCode.F3));
         check("хозяин добрал из колоды и слышит три карты: с королём и пятёркой червей", host.SaidTo.Skip(said).Any(c.HostHearsThreeCards),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeHostHandLine));
     }
@@ -191,24 +191,24 @@ internal static partial class SelfTest
         host.Said.Clear();
         host.SaidTo.Clear();
         host.Cues.Clear();
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter));
         check("гость, защищаясь в переводном, слышит подсказку перевода", host.SaidTo.Any(c.GuestHearsTransferHint),
             Part1Lines(host.SaidTo, c.DescribeTransferHintLine));
-        Part1Press(session, host, 1, GameKey.Letter('s'));
+        PressAs(session, host, 1, GameKey.Letter('s'));
         check("гость переводит семёркой червей на третьего", host.Said.Any(c.AnnouncesGuestTransfer), string.Join(" | ", host.Said));
         int said = host.SaidTo.Count;
-        Part1Press(session, host, 2, GameKey.Letter('s'));
+        PressAs(session, host, 2, GameKey.Letter('s'));
         check("третий переводит семёркой бубён на хозяина", host.Said.Any(c.AnnouncesThirdTransfer), string.Join(" | ", host.Said));
         check("хозяин слышит, что защищается и бить нужно семёрку пик", host.SaidTo.Skip(said).Any(c.HostIsToldToBeatSevenOfSpades),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeDefenceLine));
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Enter), Part1Key(KeyCode.Enter));
+        PressAs(session, host, 0, Part1Key(KeyCode.Enter), Part1Key(KeyCode.Enter));
         check("хозяин отбивает семёрку пик восьмёркой пик", host.Said.Any(c.AnnouncesHostBeatsSevenOfSpades), string.Join(" | ", host.Said));
         check("хозяин отбивает семёрку червей девяткой червей", host.Said.Any(c.AnnouncesHostBeatsSevenOfHearts), string.Join(" | ", host.Said));
         check("с пустой рукой хозяину подсказывают взять карты пробелом", host.SaidTo.Skip(said).Any(c.HostHearsEmptyTableHint),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeEmptyTableLine));
         said = host.SaidTo.Count;
-        Part1Press(session, host, 0, Part1Key(KeyCode.Space));
+        PressAs(session, host, 0, Part1Key(KeyCode.Space));
         check("хозяин берёт три карты со стола", host.Said.Any(c.AnnouncesHostTakesCards), string.Join(" | ", host.Said));
         check("хозяин остаётся дураком, остальные вышли без карт", host.Done && host.Said.Any(c.AnnouncesHostIsFool), string.Join(" | ", host.Said));
         check("хозяину записано поражение", host.Awards.Count(c.IsHostAward) == 1 && host.Awards.Where(c.IsHostAward).All(c.HostDurakAwardIsLoss),

@@ -27,7 +27,7 @@ internal static partial class SelfTest
     }
 
     /// <summary>Нажать клавиши за место <paramref name="seat"/>.</summary>
-    private static void Part1Press(IGameSession session, FakeHost host, int seat, params GameKey[] keys)
+    private static void PressAs(IGameSession session, FakeHost host, int seat, params GameKey[] keys)
     {
         host.Seat = seat;
         foreach (var key in keys) session.Key(key);
@@ -55,7 +55,7 @@ internal static partial class SelfTest
         session.Start();
         check("партия вдвоём за одним компьютером так и называется", host.Said.Any(c.MentionsTwoPlayers), string.Join(" | ", host.Said));
         check("усложнение «запретный ряд» названо в начале партии", host.Said.Any(c.MentionsForbiddenRow), string.Join(" | ", host.Said));
-        Part1Press(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Home));
+        PressAs(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Home));
         check("верхняя левая клетка называется по-шахматному: «а 1»", host.Said.Count > 0 && c.SpeaksCellA1(host.Said[^1]), string.Join(" | ", host.Said));
     }
 

@@ -11,7 +11,7 @@ internal static partial class SelfTest
         foreach (var cell in new[] { from, to })
         {
             LotoField(session, "_cur", (8 - (cell[1] - '0')) * 8 + (cell[0] - 'a'));
-            Part2Key(session, host, seat, GameKey.Of(KeyCode.Enter));
+            PressAs(session, host, seat, GameKey.Of(KeyCode.Enter));
         }
     }
 

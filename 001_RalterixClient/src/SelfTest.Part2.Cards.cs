@@ -21,14 +21,14 @@ internal static partial class SelfTest
         // у третьего десятка и пятёрка (15); у дилера 15, в колоде шестёрка, шестёрка, двойка.
         BlackjackPosition(s, [[141, 70], [131, 40], [100, 50]], [100, 50], deck: [60, 61, 20, 30, 31]);
         int said = host.Said.Count, whispered = host.SaidTo.Count;
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.F2));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.F2));
         check("очко по сети: хозяин слышит свой туз червей", host.SaidTo.Skip(whispered).Any(c.HostHearsAceOfHearts),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Enter));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Enter));
         check("очко по сети: гость не берёт карту в чужой ход", host.SaidTo.Skip(whispered).Any(c.GuestWaitsInBlackjack)
             && ((List<List<PlayingCard>>)CardRaw(s, "_hands"))[1].Count == 2,
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.Space));
         check("очко по сети: хозяин говорит «хватит» на 18 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostStandsAt18), Part2Since(host, said));
         check("очко по сети: ход переходит к гостю", host.SaidTo.Skip(whispered).Any(c.GuestHearsBlackjackTurn),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
@@ -37,13 +37,13 @@ internal static partial class SelfTest
             && !host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.GetText).Any(c.MentionsAceOrKingOfHeartsForOthers),
             Part2Since(host, said) + " / " + string.Join("; ", host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.DescribeBlackjackHandLine)));
         whispered = host.SaidTo.Count;
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Enter));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Enter));
         check("очко по сети: гость взял шестёрку — у него 20, вслух", host.Said.Skip(said).Any(c.AnnouncesGuestAt20), Part2Since(host, said));
         check("очко по сети: гостя лично спрашивают, брать ли ещё", host.SaidTo.Skip(whispered).Any(c.GuestIsAskedForCard),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         int awards = host.Awards.Count;
-        Part2Key(s, host, 2, GameKey.Of(KeyCode.Enter));
+        PressAs(s, host, 2, GameKey.Of(KeyCode.Enter));
         string round = Part2Since(host, said);
         check("очко по сети: у третьего двадцать одно — он останавливается сам", host.Said.Skip(said).Any(c.AnnouncesThirdTwentyOne), round);
         check("очко по сети: дилер открывает карты и добирает до 17",
@@ -66,10 +66,10 @@ internal static partial class SelfTest
         said = host.Said.Count;
         awards = host.Awards.Count;
         int cues = host.Cues.Count;
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.Enter));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
         check("очко по сети: у хозяина перебор 22 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostBust), Part2Since(host, said));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Space));
-        Part2Key(s, host, 2, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 2, GameKey.Of(KeyCode.Space));
         round = Part2Since(host, said);
         check("очко по сети: перебор проигрывает, даже если дилер ещё не играл", host.Said.Skip(said).Any(c.AnnouncesHostLosesOnBust), round);
         check("очко по сети: гость выигрывает 18 против 17", host.Said.Skip(said).Any(c.AnnouncesGuestWins18To17), round);
@@ -89,10 +89,10 @@ internal static partial class SelfTest
         BlackjackPosition(s, [[20, 30], [100, 80], [100, 90]], [100, 50], deck: [40, 21, 31, 20, 30]);
         said = host.Said.Count;
         awards = host.Awards.Count;
-        for (int i = 0; i < 3; i++) Part2Key(s, host, 0, GameKey.Of(KeyCode.Enter));
+        for (int i = 0; i < 3; i++) PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
         check("очко по сети: пять карт без перебора объявлены победой", host.Said.Skip(said).Any(c.AnnouncesFiveCardWin), Part2Since(host, said));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Space));
-        Part2Key(s, host, 2, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 2, GameKey.Of(KeyCode.Space));
         check("очко по сети: хозяин выигрывает по правилу пяти карт", host.Said.Skip(said).Any(c.AnnouncesHostWinsWithFiveCards), Part2Since(host, said));
         check("очко по сети: за пять карт хозяину засчитана победа", host.Awards.Skip(awards).Any(c.HostFiveCardAwardIsWin),
             string.Join("; ", host.Awards.Skip(awards).Select(c.DescribeBlackjackAward)));
@@ -100,7 +100,7 @@ internal static partial class SelfTest
         // Дилер добирает по позиции: у дилера 12, в колоде пятёрка — дилер берёт её и встаёт на 17.
         var (local, localHost) = Part2Start(loaded, "blackjack");
         BlackjackPosition(local, [[100, 80]], [100, 20], deck: [50, 60]);
-        Part2Key(local, localHost, 0, GameKey.Of(KeyCode.Space));
+        PressAs(local, localHost, 0, GameKey.Of(KeyCode.Space));
         var dealer = (List<PlayingCard>)CardRaw(local, "_dealer");
         check("очко: дилер добирает карту до своей границы и останавливается",
             dealer.SequenceEqual(CardList([100, 20, 50])) && localHost.Awards.Count == 1 && localHost.Awards[0].Wins == 1,
@@ -176,8 +176,8 @@ internal static partial class SelfTest
             stack: [290, 30], bet: [10, 10], exchanged: false);
         PokerPrompt(s);
         int said = host.Said.Count, whispered = host.SaidTo.Count;
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.F2));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.F2));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.F2));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.F2));
         var guest = host.SaidTo.Skip(whispered).Where(c.IsGuestSeat).Select(c.GetText).ToList();
         check("покер по сети: хозяин слышит свой туз червей", host.SaidTo.Skip(whispered).Any(c.HostHearsPokerAce),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribePokerHandLine)));
@@ -188,15 +188,15 @@ internal static partial class SelfTest
             !host.Said.Skip(said).Any(c.MentionsPokerAceOrKing) && !guest.Any(c.MentionsPokerAceOrKingForOthers),
             Part2Since(host, said) + " / " + string.Join(" | ", guest));
         whispered = host.SaidTo.Count;
-        Part2Key(s, host, 1, GameKey.Letter('п'));
+        PressAs(s, host, 1, GameKey.Letter('п'));
         check("покер по сети: гость не ходит за хозяина", host.SaidTo.Skip(whispered).Any(c.GuestWaitsInPoker),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribePokerHandLine)));
 
         // Круг торговли: оба пропускают — начинается обмен.
         whispered = host.SaidTo.Count;
-        Part2Key(s, host, 0, GameKey.Letter('п'));
+        PressAs(s, host, 0, GameKey.Letter('п'));
         check("покер по сети: хозяин пропускает — вслух", host.Said.Skip(said).Any(c.AnnouncesHostChecks), Part2Since(host, said));
-        Part2Key(s, host, 1, GameKey.Letter('п'));
+        PressAs(s, host, 1, GameKey.Letter('п'));
         check("покер по сети: обмен начинается с хозяина, и приглашение слышит он",
             host.SaidTo.Skip(whispered).Any(c.HostHearsDrawPrompt),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeDrawPromptLine)));
@@ -204,8 +204,8 @@ internal static partial class SelfTest
         // Хозяин меняет пятую карту (четвёрку) и получает из колоды двойку червей.
         whispered = host.SaidTo.Count;
         LotoField(s, "_handAt", 4);
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.Enter));
-        Part2Key(s, host, 0, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
+        PressAs(s, host, 0, GameKey.Of(KeyCode.Space));
         var fresh = host.SaidTo.Skip(whispered).Where(c.HostHearsNewHand).ToList();
         check("покер по сети: хозяин меняет одну карту — вслух", host.Said.Skip(said).Any(c.AnnouncesHostSwapsOneCard), Part2Since(host, said));
         check("покер по сети: новую руку с тузом червей хозяин слышит сам",
@@ -213,13 +213,13 @@ internal static partial class SelfTest
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeNewHandLine)));
         check("покер по сети: затем обмен у гостя", host.SaidTo.Skip(whispered).Any(c.GuestHearsDrawPrompt),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeGuestDrawLine)));
-        Part2Key(s, host, 1, GameKey.Of(KeyCode.Space));
+        PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         check("покер по сети: гость оставляет все карты — вслух", host.Said.Skip(said).Any(c.AnnouncesGuestKeepsAll), Part2Since(host, said));
 
         // Второй круг: гость идёт в банк на 30, хозяин уравнивает — вскрытие, банк 80 у хозяина.
         said = host.Said.Count;
-        Part2Key(s, host, 1, GameKey.Letter('б'));
-        Part2Key(s, host, 0, GameKey.Letter('у'));
+        PressAs(s, host, 1, GameKey.Letter('б'));
+        PressAs(s, host, 0, GameKey.Letter('у'));
         string end = Part2Since(host, said);
         check("покер по сети: на вскрытии названы обе руки и туз червей",
             host.Said.Skip(said).Any(c.AnnouncesShowdownWithAce) && host.Said.Skip(said).Count(c.MentionsShowdown) == 1, end);

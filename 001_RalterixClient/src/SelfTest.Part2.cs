@@ -37,13 +37,6 @@ internal static partial class SelfTest
         return (session, host);
     }
 
-    /// <summary>Клавиша от места <paramref name="seat"/>.</summary>
-    private static void Part2Key(IGameSession session, FakeHost host, int seat, GameKey key)
-    {
-        host.Seat = seat;
-        session.Key(key);
-    }
-
     /// <summary>Сказанное после отметки — только новые строки.</summary>
     private static string Part2Since(FakeHost host, int from) => string.Join(" | ", host.Said.Skip(from));
 }
