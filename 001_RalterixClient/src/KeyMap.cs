@@ -38,11 +38,6 @@ public static class KeyMap
     /// <summary>Ключ привязки клавиши в профиле: имя кода или сам знак.</summary>
     public static string Name(GameKey key) => key.ToString();
 
-    /// <summary>Клавиша по сохранённому имени привязки.</summary>
-    public static GameKey? Parse(string name) =>
-        name.Length == 1 ? GameKey.Letter(name[0])
-        : Enum.TryParse<KeyCode>(name, out var code) && code != KeyCode.None ? GameKey.Of(code) : null;
-
     /// <summary>
     /// Клавиша, которую игрок назначил действию игры, приходит к игре как клавиша действия по
     /// умолчанию (<see cref="GameAction.Default"/>).

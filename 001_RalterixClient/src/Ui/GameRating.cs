@@ -7,7 +7,4 @@ public sealed record GameRating(string Id)
 {
 	/// <summary>Рейтинги всех режимов <see cref="GameSetup.Mode"/>.</summary>
 	public static readonly GameRating[] All = [new("bot"), new("hotseat"), new("online"), new("solo")];
-
-	/// <summary>Название рейтинга — как режим называется на экране настройки.</summary>
-	public string Title => new GameSetup { Mode = Id }.ModeName;
 }
