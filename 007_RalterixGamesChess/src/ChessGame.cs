@@ -1413,7 +1413,7 @@ public sealed class ChessGame : IGameModule
                 : $" Счёт: побед {_wins}, ничьих {_draws}, поражений {_losses}.";
             _host.Say($"Партий сыграно: {_games}, ход {_full}, сейчас {whose}. "
                       + (InCheck(_b, _turn) ? "Король под шахом. " : "Шаха нет. ")
-                      + $"Взято белыми: {white}. Взято чёрными: {black}. "
+                      + $"Взято белыми: {black}. Взято чёрными: {white}. "
                       + $"Ходов без взятий и без ходов пешкой: {_half} из ста.{score}", interrupt: true);
         }
 
