@@ -99,9 +99,6 @@ namespace Ralterix.Games.Bastion
         public void Start()
         {
             GameSetup setup = _host.Setup;
-            // Setup choices 0, 1 and 2 map to 20, 40 and 60 starting coins. Any other value falls
-            // back to the middle option.
-            _money = setup.Get("coins", 1) switch { 0 => 20, 2 => 60, _ => 40 };
             _totalWaves = setup.Get("waves", 1) switch { 0 => 3, 2 => 7, _ => 5 };
             _growth = setup.Get("growth", 1);
             _income = setup.Get("income", 1) switch { 0 => 2, 2 => 10, _ => 5 };
@@ -117,6 +114,9 @@ namespace Ralterix.Games.Bastion
 
         private void NewGame()
         {
+            // Setup choices 0, 1 and 2 map to 20, 40 and 60 starting coins. Any other value falls
+            // back to the middle option.
+            _money = _host.Setup.Get("coins", 1) switch { 0 => 20, 2 => 60, _ => 40 };
             _garrison.Clear();
             // Every place gets its own list up front. Code that changes a garrison indexes
             // _garrison directly, while Gar() hands back a throwaway empty list for a missing key.
