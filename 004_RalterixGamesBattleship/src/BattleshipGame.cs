@@ -966,11 +966,11 @@ public sealed class BattleshipGame : IGameModule
             }
 
             ship.Hits++;
-            // Only the cell that finishes the ship gets Sunk. The ship's earlier cells keep the
-            // Hit mark they got when they were struck.
-            target.Mark[cell] = ship.Sunk ? Sunk : Hit;
+            target.Mark[cell] = Hit;
             if (!ship.Sunk) return ($"ранил, {Coord(cell)}", Shot.Hit);
 
+            // Every deck of a sunk ship gets Sunk.
+            foreach (int c in ship.Cells) target.Mark[c] = Sunk;
             MarkAround(target, ship);
             string tail = ship.Hidden ? $"убил, {Coord(cell)} — подлодка всплыла и потоплена"
                                       : $"убил, {Coord(cell)} — потоплен {ShipWord(ship.Size)}";
