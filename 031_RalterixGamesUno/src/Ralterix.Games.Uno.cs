@@ -581,10 +581,9 @@ public sealed class UnoGame : IGameModule
             // 4, which never equals _color, so they never block themselves.
             if (c.Wild) return c.Kind == 4 || !_strict || !_hands[seat].Any(x => x.Color == _color);
             if (c.Color == _color) return true;
-            // Value matches only count between two number cards. A skip on a skip of another
-            // colour is not playable here, because specials store 0 in Number and only Kind 0 is
-            // compared.
-            return c.Kind == 0 && _top.Kind == 0 && c.Number == _top.Number;
+            // A value match is the same number on two number cards or the same action on two
+            // specials, which store 0 in Number.
+            return c.Kind == _top.Kind && c.Number == _top.Number;
         }
 
         private bool Playable(Card c) => Playable(c, _turn);
