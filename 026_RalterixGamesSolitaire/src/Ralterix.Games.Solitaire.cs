@@ -594,8 +594,10 @@ public sealed class SolitaireGame : IGameModule
                 _host.Cue(GameCue.Success);
                 _host.Say($"Убрал в дома {count} {Cards.Plural(count, "карту", "карты", "карт")}. " +
                       string.Join(" ", Enumerable.Range(0, 4).Where(s => _home[s].Count > 0).Select(s => $"Дом {Cards.SuitName(s)} — {_home[s].Count}")) + "." + opened, true);
+                return;
             }
-            // After homing, one deal or redeal is attempted. Draw itself decides between the two.
+            // Only when nothing went home, one deal or redeal is attempted. Draw itself decides
+            // between the two.
             if (_stock.Count > 0 || (_waste.Count > 0 && _redeals < _redealMax))
             {
                 Draw();
