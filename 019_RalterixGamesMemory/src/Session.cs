@@ -521,7 +521,7 @@ internal sealed class Session : IGameSession, ITurnGame
     void SayScore()
     {
         var parts = new List<string>();
-        parts.Add(TwoPlayers
+        parts.Add(!Solo
             ? $"Пар у {_p1}: {Numbers.Word(_pairs[0])}, у {_p2}: {Numbers.Word(_pairs[1])}."
             : $"Собрано пар: {Numbers.Word(_pairs[0])} из {Numbers.Word(_pairsTotal)}.");
         parts.Add($"Попыток: {Numbers.Fem(_attempts)}.");
