@@ -859,8 +859,8 @@ public sealed class MunchkinGame : IGameModule
                     var need = card.TwoHands ? 2 : 1;
                     // Lowest-bonus hand items are dropped until the new item fits. Only the first
                     // dropped item is reported as replaced, even if two leave for a two-handed
-                    // weapon.
-                    while (HandCap(Me) - _hands[Me].Count < need && _hands[Me].Count > 0)
+                    // weapon. Nothing is dropped for an item that can never fit.
+                    while (HandCap(Me) >= need && HandCap(Me) - _hands[Me].Count < need && _hands[Me].Count > 0)
                     {
                         var dropped = _hands[Me].OrderBy(c => c.Bonus).First();
                         _hands[Me].Remove(dropped);
