@@ -278,4 +278,91 @@ public class Issue6Tests
         }
         Assert.Contains("Победил", said);
     }
+
+    // Issue 16: seven slips in Bastion, Battleship, Chess, Memory, Munchkin, Solitaire and Uno.
+
+    [Fact]
+    public void BastionPlayAgainStartsWithChosenCoins()
+    {
+        var t = new Table("bastion", "solo", null, ("coins", 2));
+        t.Set("_totalWaves", 1);
+        t.Set("_money", 0);
+        for (int i = 0; i < 50 && t.Answer == null; i++) t.Press(Space);
+        t.Answer!(true);
+        Assert.Equal(60, t.Get<int>("_money"));
+    }
+
+    [Fact]
+    public void BattleshipEveryDeckOfSunkShipIsSunk()
+    {
+        var t = new Table("battleship");
+        var board = t.Get<Array>("_boards").GetValue(1)!;
+        var ship = ((Array)board.GetType().GetField("Ships")!.GetValue(board)!).Cast<object>()
+            .First(s => (int)s.GetType().GetField("Size")!.GetValue(s)! == 3);
+        foreach (var cell in (List<int>)ship.GetType().GetField("Cells")!.GetValue(ship)!)
+        {
+            t.Get<int[]>("_aim")[0] = cell;
+            t.Press(Enter);
+        }
+        Assert.DoesNotContain("Раненые", t.Press(GameKey.Of(KeyCode.F3)));
+    }
+
+    [Fact]
+    public void ChessScoreNamesWhatWhiteTook()
+    {
+        var t = new Table("chess");
+        var b = t.Get<sbyte[]>("_b");
+        b[Array.IndexOf(b, (sbyte)-2)] = 0;
+        Assert.Contains("Взято белыми: конь. Взято чёрными: ничего.", t.Press(GameKey.Of(KeyCode.F4)));
+    }
+
+    [Fact]
+    public void MemoryScoreAgainstComputerNamesBothSides()
+    {
+        Assert.Contains("Пар у", new Table("memory").Press(GameKey.Of(KeyCode.F4)));
+    }
+
+    [Fact]
+    public void MunchkinRefusedTwoHandedItemKeepsWornOne()
+    {
+        var t = new Table("munchkin");
+        var cards = t.Get<IList>("_treasure").Cast<dynamic>()
+            .Concat(t.Get<Array>("_hand").Cast<IList>().SelectMany(h => h.Cast<dynamic>())).ToList();
+        var worn = (IList)t.Get<Array>("_hands").GetValue(0)!;
+        var hand = (IList)t.Get<Array>("_hand").GetValue(0)!;
+        var one = cards.First(c => c.Slot.ToString() == "Hands" && !c.TwoHands);
+        var two = cards.First(c => c.TwoHands);
+        worn.Clear();
+        worn.Add(one);
+        hand.Clear();
+        hand.Add(two);
+        Assert.Contains("Руки заняты", t.Press(Enter));
+        Assert.Same(one, Assert.Single(worn.Cast<object>()));
+    }
+
+    [Fact]
+    public void SolitaireAutoMoveDealsOnlyWhenNothingWentHome()
+    {
+        var t = new Table("solitaire");
+        t.Get<List<PlayingCard>[]>("_col")[0].Add(new PlayingCard(Cards.Ace, Cards.Hearts));
+        t.Get<List<bool>[]>("_open")[0].Add(true);
+        var stock = t.Get<List<PlayingCard>>("_stock");
+        int left = stock.Count;
+        Assert.DoesNotContain("Сдал", t.Press(GameKey.Letter('a')));
+        Assert.Equal(left, stock.Count);
+    }
+
+    [Fact]
+    public void UnoActionCardGoesOnSameActionOfAnotherColour()
+    {
+        var t = new Table("uno", "hotseat");
+        var card = t.Get<object>("_top").GetType();
+        t.Set("_top", Activator.CreateInstance(card, 0, 1, 0)!);
+        t.Set("_color", 0);
+        t.Set("_sel", 0);
+        var skip = Activator.CreateInstance(card, 1, 1, 0)!;
+        ((IList)t.Get<Array>("_hands").GetValue(t.Get<int>("_turn"))!).Insert(0, skip);
+        t.Press(Enter);
+        Assert.Equal(skip, t.Get<object>("_top"));
+    }
 }
