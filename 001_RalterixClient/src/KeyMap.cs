@@ -50,4 +50,8 @@ public static class KeyMap
                 return new GameKey(action.Default.Code, action.Default.Ch, key.Shift);
         return key;
     }
+
+    /// <summary>Стоит ли на клавише действие игры с учётом переназначений игрока.</summary>
+    public static bool Taken(GameKey key, IGameModule module, PlayerProfile profile) =>
+        module.Actions.Any(a => (profile.Binding(module.Info.Id, a.Id) ?? Name(a.Default)) == Name(key));
 }

@@ -31,8 +31,10 @@ public sealed partial class MainWindow
                 _store.Settings.ServerAddress = t.Trim();
                 _store.Save();
             })),
-            new(() => "Войти", SignIn),
+            new(() => "Войти", () => SignIn()),
         ], ShowMainMenu, "Энтер на поле — ввести, ещё раз Энтер — готово, Эскейп — отмена."));
+        // A refresh token kept from an earlier run signs back in without the form.
+        if (new FileRefreshTokenStore(_store.Folder).RefreshToken != null) SignIn(true);
     }
 
     // ---------- поле ввода ----------
@@ -66,17 +68,17 @@ public sealed partial class MainWindow
 
     // ---------- сервер ----------
 
-    private async void SignIn()
+    private async void SignIn(bool stored = false)
     {
-        if (_userName.Length == 0 || _password.Length == 0) { Speak("Введите имя и пароль."); return; }
+        if (!stored && (_userName.Length == 0 || _password.Length == 0)) { Speak("Введите имя и пароль."); return; }
         if (!Uri.TryCreate(_store.Settings.ServerAddress, UriKind.Absolute, out var server)) { Speak("Неверный адрес сервера."); return; }
         var account = new AccountSession(new AccountApiClient(Http, server), new FileRefreshTokenStore(_store.Folder));
         Speak("Вход…");
-        var result = await Call(() => account.LoginAsync(_userName, _password));
+        var result = await Call(() => stored ? account.ResumeAsync() : account.LoginAsync(_userName, _password));
         if (result is null) return;
         if (result.StatusCode != HttpStatusCode.OK)
         {
-            Speak(result.StatusCode == HttpStatusCode.Unauthorized ? "Вход не выполнен: неверное имя или пароль." : Failure(result.StatusCode));
+            Speak(result.StatusCode == HttpStatusCode.Unauthorized && !stored ? "Вход не выполнен: неверное имя или пароль." : Failure(result.StatusCode));
             return;
         }
         _account = account;

@@ -151,7 +151,7 @@ public sealed partial class MainWindow
                 _leaving = true;
                 Speak("Выйти из-за стола? Энтер — да, Эскейп — нет.");
                 return;
-            case KeyCode.F2:
+            case KeyCode.F2 when !KeyMap.Taken(key, module, _store.Profile):
                 Speak(string.Join(". ", module.Actions.Select(a => KeyText(module, a))));
                 return;
         }

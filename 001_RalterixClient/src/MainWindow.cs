@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
         var modes = new List<string>();
         if (info.HasBot) modes.Add("bot");
         if (info.HotSeatAllowed) modes.Add("hotseat");
-        if (info.Solo || info.MinPlayers <= 1 && !info.HasBot) modes.Add("solo");
+        if (info.MinPlayers <= 1) modes.Add("solo");
         if (info.Online) modes.Add("online");
         return modes;
     }
@@ -398,7 +398,7 @@ public sealed partial class MainWindow : Window
             case KeyCode.F1:
                 Speak(game.Session?.Help ?? "");
                 return;
-            case KeyCode.F2:
+            case KeyCode.F2 when !KeyMap.Taken(key, game.Module, _store.Profile):
                 Speak(string.Join(". ", game.Module.Actions.Select(a => KeyText(game.Module, a))));
                 return;
             case KeyCode.Escape when game.Session is not IGameInlineEscape { HandlesEscape: true }:

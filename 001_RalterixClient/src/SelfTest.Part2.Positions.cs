@@ -91,7 +91,7 @@ internal static partial class SelfTest
         check("меморина: два кота — пара за игроком, ход остаётся, счёт это называет",
             oneOpen && MemOwner(s, 0) == 0 && MemOwner(s, 1) == 0 && MemPairs(s)[0] == 1 && MemAttempts(s) == 1
             && MemTurn(s) == 0 && MemOpenList(s).Count == 0 && MemCardSpeech(s, 0).Contains("собрана: кот")
-            && score.Contains("Собрано пар: один") && score.Contains("Попыток: одна"),
+            && score.Contains("у Игрок: один, у Компьютер: ноль") && score.Contains("Попыток: одна"),
             $"{MemCardSpeech(s, 0)}; {score}");
         MemPressAt(s, 2);
         MemPressAt(s, 3);

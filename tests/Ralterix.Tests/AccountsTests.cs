@@ -37,6 +37,27 @@ public class AccountsTests
         Assert.Equal("duplicate", (await boris.SendCommandAsync(Command(lobby.MatchId, "move-1"))).Value!.Outcome);
     }
 
+    [Fact]
+    public async Task AStoredRefreshTokenSignsBackInAndARevokedOneSignsOut()
+    {
+        await using var app = AccountServer.Create(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        using var http = new HttpClient();
+        var folder = Directory.CreateTempSubdirectory("ralterix").FullName;
+        var store = new FileRefreshTokenStore(folder);
+        AccountSession Restarted() => new(new AccountApiClient(http, new Uri(app.Urls.First())), new FileRefreshTokenStore(folder));
+        await Restarted().LoginAsync("anna", "anna-pass");
+        string used = store.RefreshToken!;
+        var again = Restarted();
+        Assert.Equal(HttpStatusCode.OK, (await again.ResumeAsync()).StatusCode);
+        Assert.Equal("anna", again.UserId);
+        store.RefreshToken = used;
+        var revoked = Restarted();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await revoked.ResumeAsync()).StatusCode);
+        Assert.Null(revoked.UserId);
+        Assert.Null(store.RefreshToken);
+    }
+
     /// <summary>Answers login with a token "old" of the given life, refresh with "new1", "new2"… (or a status), commands in turn.</summary>
     private sealed class FakeServer(int loginSeconds, int refreshStatus, int[] commandStatuses) : HttpMessageHandler
     {

@@ -6,7 +6,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Tests;
 
-/// <summary>Issue 6: the rules mended in games 017–031, played through the client's host.</summary>
+/// <summary>Issues 6 and 16: the rules mended in the games, played through the client's host.</summary>
 public class Issue6Tests
 {
     private static readonly GameKey Enter = GameKey.Of(KeyCode.Enter), Space = GameKey.Of(KeyCode.Space);
@@ -279,23 +279,20 @@ public class Issue6Tests
         Assert.Contains("Победил", said);
     }
 
-    // Issue 16: seven slips in Bastion, Battleship, Chess, Memory, Munchkin, Solitaire and Uno.
-
+    /// <summary>Issue 16: seven slips in Bastion, Battleship, Chess, Memory, Munchkin, Solitaire and Uno.</summary>
     [Fact]
-    public void BastionPlayAgainStartsWithChosenCoins()
+    public void Issue16SlipsInSevenGames()
     {
+        // Bastion: «Сыграть ещё раз?» starts with the chosen treasury.
         var t = new Table("bastion", "solo", null, ("coins", 2));
         t.Set("_totalWaves", 1);
         t.Set("_money", 0);
         for (int i = 0; i < 50 && t.Answer == null; i++) t.Press(Space);
         t.Answer!(true);
         Assert.Equal(60, t.Get<int>("_money"));
-    }
 
-    [Fact]
-    public void BattleshipEveryDeckOfSunkShipIsSunk()
-    {
-        var t = new Table("battleship");
+        // Battleship: every deck of a sunk ship is sunk.
+        t = new Table("battleship");
         var board = t.Get<Array>("_boards").GetValue(1)!;
         var ship = ((Array)board.GetType().GetField("Ships")!.GetValue(board)!).Cast<object>()
             .First(s => (int)s.GetType().GetField("Size")!.GetValue(s)! == 3);
@@ -305,27 +302,18 @@ public class Issue6Tests
             t.Press(Enter);
         }
         Assert.DoesNotContain("Раненые", t.Press(GameKey.Of(KeyCode.F3)));
-    }
 
-    [Fact]
-    public void ChessScoreNamesWhatWhiteTook()
-    {
-        var t = new Table("chess");
+        // Chess: a black knight off the board was taken by white.
+        t = new Table("chess");
         var b = t.Get<sbyte[]>("_b");
         b[Array.IndexOf(b, (sbyte)-2)] = 0;
         Assert.Contains("Взято белыми: конь. Взято чёрными: ничего.", t.Press(GameKey.Of(KeyCode.F4)));
-    }
 
-    [Fact]
-    public void MemoryScoreAgainstComputerNamesBothSides()
-    {
+        // Memory: against the computer the score names both sides.
         Assert.Contains("Пар у", new Table("memory").Press(GameKey.Of(KeyCode.F4)));
-    }
 
-    [Fact]
-    public void MunchkinRefusedTwoHandedItemKeepsWornOne()
-    {
-        var t = new Table("munchkin");
+        // Munchkin: a refused two-handed item leaves the worn one.
+        t = new Table("munchkin");
         var cards = t.Get<IList>("_treasure").Cast<dynamic>()
             .Concat(t.Get<Array>("_hand").Cast<IList>().SelectMany(h => h.Cast<dynamic>())).ToList();
         var worn = (IList)t.Get<Array>("_hands").GetValue(0)!;
@@ -338,24 +326,18 @@ public class Issue6Tests
         hand.Add(two);
         Assert.Contains("Руки заняты", t.Press(Enter));
         Assert.Same(one, Assert.Single(worn.Cast<object>()));
-    }
 
-    [Fact]
-    public void SolitaireAutoMoveDealsOnlyWhenNothingWentHome()
-    {
-        var t = new Table("solitaire");
+        // Solitaire: А deals only when nothing went home.
+        t = new Table("solitaire");
         t.Get<List<PlayingCard>[]>("_col")[0].Add(new PlayingCard(Cards.Ace, Cards.Hearts));
         t.Get<List<bool>[]>("_open")[0].Add(true);
         var stock = t.Get<List<PlayingCard>>("_stock");
         int left = stock.Count;
         Assert.DoesNotContain("Сдал", t.Press(GameKey.Letter('a')));
         Assert.Equal(left, stock.Count);
-    }
 
-    [Fact]
-    public void UnoActionCardGoesOnSameActionOfAnotherColour()
-    {
-        var t = new Table("uno", "hotseat");
+        // Uno: a skip goes on a skip of another colour.
+        t = new Table("uno", "hotseat");
         var card = t.Get<object>("_top").GetType();
         t.Set("_top", Activator.CreateInstance(card, 0, 1, 0)!);
         t.Set("_color", 0);

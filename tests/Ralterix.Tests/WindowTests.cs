@@ -21,7 +21,7 @@ public class WindowTests
         window.Show();
         test(window, store);
         window.Close();
-    }, CancellationToken.None);
+    }, CancellationToken.None).GetAwaiter().GetResult();
 
     private static void Press(MainWindow w, params Key[] keys)
     {
@@ -63,6 +63,33 @@ public class WindowTests
     }
 
     [Fact]
+    public void F2ReachesAGameWithAnF2ActionAndListsTheKeysInOneWithout()
+    {
+        OnWindow((w, store) =>
+        {
+            var said = new Dictionary<string, string>();
+            foreach (var id in new[] { "zverinec", "tictactoe" })
+            {
+                store.Profile.Favorites.Clear();
+                store.Profile.ToggleFavorite(id);
+                Press(w, Key.Escape, Key.Home, Key.Enter, Key.Home, Key.Enter, Key.Enter, Key.F2);
+                said[id] = w.LastSpoken;
+                Press(w, Key.Escape, Key.Enter);
+            }
+            Assert.Contains("Состояние зверя: F6", said["zverinec"]);
+            Assert.StartsWith("Ряд 1: а 1 пусто", said["tictactoe"]);
+        });
+    }
+
+    [Fact]
+    public void SoloIsOfferedAfterTheComputerToAGameForOne()
+    {
+        var modes = MainWindow.Modes(Games.Module("memory").Info);
+        Assert.True(modes.IndexOf("solo") > modes.IndexOf("bot"));
+        Assert.Equal("bot", modes[0]);
+    }
+
+    [Fact]
     public void SettingsAreSavedAndReadBack()
     {
         OnWindow((w, store) =>
@@ -70,11 +97,11 @@ public class WindowTests
             Press(w, Key.Escape, Key.Down, Key.Down, Key.Enter);
             Assert.StartsWith("Настройки. Звуки: включено", w.LastSpoken);
             Press(w, Key.Right, Key.Down, Key.Down, Key.Down, Key.Down, Key.Right);
-            Assert.Equal("Порядок списка игр: по числу игроков", w.LastSpoken);
+            Assert.Equal("Порядок списка игр: по популярности", w.LastSpoken);
             Press(w, Key.Escape);
             var again = new ClientStore(store.Folder).Settings;
             Assert.False(again.Sounds);
-            Assert.Equal(2, again.GamesSort);
+            Assert.Equal(1, again.GamesSort);
         });
     }
 

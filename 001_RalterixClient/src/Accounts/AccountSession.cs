@@ -52,6 +52,15 @@ internal sealed class AccountSession(AccountApiClient api, IRefreshTokenStore st
         return result;
     }
 
+    /// <summary>Signs back in with the refresh token kept from an earlier run; a refused one (401) is deleted.</summary>
+    public async Task<AccountApiResult<TokenResponse>> ResumeAsync(CancellationToken cancellationToken = default)
+    {
+        var result = await api.RefreshAsync(store.RefreshToken ?? "", cancellationToken);
+        if (result is { StatusCode: HttpStatusCode.OK, Value: { } token }) Keep(token);
+        else if (result.StatusCode == HttpStatusCode.Unauthorized) SignOut();
+        return result;
+    }
+
     public void SignOut()
     {
         lock (_gate) _token = null;
