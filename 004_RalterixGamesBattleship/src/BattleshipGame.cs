@@ -985,24 +985,23 @@ public sealed class BattleshipGame : IGameModule
             int row = ship.Cells[0] / board.N, col = ship.Cells[0] % board.N;
             int dRow = ship.Horizontal ? 0 : 1, dCol = ship.Horizontal ? 1 : 0;
             int rows = board.N, cols = board.N;
-            // Вдоль корабля и на клетку за каждым его концом смотрим квадрат три на три.
+            // Вдоль корабля и на клетку за каждым его концом смотрим поперёк: клетка и две соседние.
             for (int along = -1; along <= ship.Size; along++)
             {
                 int baseRow = row + dRow * along, baseCol = col + dCol * along;
                 for (int a = -1; a <= 1; a++)
-                    for (int b = -1; b <= 1; b++)
-                    {
-                        int r = baseRow + (ship.Horizontal ? a : b);
-                        int c = baseCol + (ship.Horizontal ? b : a);
-                        if (r < 0 || r >= rows || c < 0 || c >= cols) continue;
-                        int i = r * cols + c;
-                        // Cells of any ship are skipped, so a neighbouring ship is never marked
-                        // empty even when ships touch on a fallback board.
-                        if (board.ShipAt(i) != null) continue;
-                        // Only Unknown cells change. Earlier Miss, Hit or Sunk marks stay as they
-                        // are.
-                        if (board.Mark[i] == Unknown) board.Mark[i] = Miss;
-                    }
+                {
+                    int r = baseRow + (ship.Horizontal ? a : 0);
+                    int c = baseCol + (ship.Horizontal ? 0 : a);
+                    if (r < 0 || r >= rows || c < 0 || c >= cols) continue;
+                    int i = r * cols + c;
+                    // Cells of any ship are skipped, so a neighbouring ship is never marked
+                    // empty even when ships touch on a fallback board.
+                    if (board.ShipAt(i) != null) continue;
+                    // Only Unknown cells change. Earlier Miss, Hit or Sunk marks stay as they
+                    // are.
+                    if (board.Mark[i] == Unknown) board.Mark[i] = Miss;
+                }
             }
         }
 

@@ -296,12 +296,18 @@ public class Issue6Tests
         var board = t.Get<Array>("_boards").GetValue(1)!;
         var ship = ((Array)board.GetType().GetField("Ships")!.GetValue(board)!).Cast<object>()
             .First(s => (int)s.GetType().GetField("Size")!.GetValue(s)! == 3);
-        foreach (var cell in (List<int>)ship.GetType().GetField("Cells")!.GetValue(ship)!)
+        var cells = (List<int>)ship.GetType().GetField("Cells")!.GetValue(ship)!;
+        foreach (var cell in cells)
         {
             t.Get<int[]>("_aim")[0] = cell;
             t.Press(Enter);
         }
         Assert.DoesNotContain("Раненые", t.Press(GameKey.Of(KeyCode.F3)));
+        // Only the ring next to the sunk ship is marked «мимо», not cells two past its ends.
+        var mark = (byte[])board.GetType().GetField("Mark")!.GetValue(board)!;
+        int n = (int)board.GetType().GetField("N")!.GetValue(board)!;
+        Assert.All(Enumerable.Range(0, mark.Length).Where(i => mark[i] == 1),
+            i => Assert.Contains(cells, c => Math.Abs(c / n - i / n) <= 1 && Math.Abs(c % n - i % n) <= 1));
 
         // Chess: a black knight off the board was taken by white.
         t = new Table("chess");
