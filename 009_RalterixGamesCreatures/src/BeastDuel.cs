@@ -631,15 +631,20 @@ namespace Ralterix.Games.Creatures
                     {
                         var b = _hand[seat][i];
                         bool selected = seat == _turn && i == _cursor;
+                        // В сети чужие звери рисуются рубашкой вверх.
+                        bool hidden = _online && seat != _host.Seat;
                         // Cards are spaced 0.13 of the width apart and are 0.11 wide. Six cards
                         // end at 0.06 + 5 × 0.13 + 0.11 = 0.82 of the width.
                         double x = w * 0.06 + i * (w * 0.13);
-                        surface.Rect(x, rowY, w * 0.11, h * 0.16, CardColor(b.Kind),
+                        surface.Rect(x, rowY, w * 0.11, h * 0.16, hidden ? 0xFF22343D : CardColor(b.Kind),
                                      selected ? 0xFFFFE08A : 0xFF33505E, selected ? 4 : 2);
                         // 0.055 of the width is half the card width, which centres the text on the
                         // card.
-                        surface.Text(x + w * 0.055, rowY + 18, b.Name, 0xFF10161A, 15, center: true, bold: true);
-                        surface.Text(x + w * 0.055, rowY + 42, Numbers.Word(b.Power), 0xFF10161A, 20, center: true, bold: true);
+                        if (!hidden)
+                        {
+                            surface.Text(x + w * 0.055, rowY + 18, b.Name, 0xFF10161A, 15, center: true, bold: true);
+                            surface.Text(x + w * 0.055, rowY + 42, Numbers.Word(b.Power), 0xFF10161A, 20, center: true, bold: true);
+                        }
                     }
                 }
 
