@@ -431,7 +431,7 @@ namespace Ralterix.Games.Domino
                 else if (!CanMoveNow())
                     PromptDraw();
                 else
-                    Place(_sel, -1);
+                    Place(Math.Min(_sel, Hand.Count - 1), -1);
             }
 
             private void Cancel()
@@ -555,7 +555,7 @@ namespace Ralterix.Games.Domino
                 else if (!CanMoveNow())
                     PromptDraw();
                 else
-                    Place(_askEnd ? _askTile : _sel, end);
+                    Place(_askEnd ? _askTile : Math.Min(_sel, Hand.Count - 1), end);
             }
 
             private void DrawFromBazaar()
@@ -970,9 +970,10 @@ namespace Ralterix.Games.Domino
                     s.Text(s.Width / 2d, 96d, "Стол пуст", 4287404204u, 15d, true, false);
                 }
 
-                // Offline against the computer the hidden row is always seat 1, while the shown
-                // hand is the one on turn.
-                int other = _hotseat ? 1 - _turn : 1;
+                // Online the hidden row is the other seat's; offline against the computer it is
+                // always seat 1. The shown hand is the remaining seat's.
+                int other = _online ? 1 - AskSeat : _hotseat ? 1 - _turn : 1;
+                List<Tile> own = _hands[1 - other];
                 double step = 24d;
                 double backH = 44d;
                 double rowY = 150d;
@@ -985,11 +986,11 @@ namespace Ralterix.Games.Domino
                 double handY = Math.Max(rowY + backH + 40d, s.Height - 130d);
                 s.Text(20d, handY - 20d, "Ваша рука", 4288391356u, 13d, false, false);
                 // Max(1, ...) avoids dividing by zero when the hand is empty.
-                double tileW = Math.Min(64d, (s.Width - 40d) / Math.Max(1, Hand.Count));
-                for (int i = 0; i < Hand.Count; i++)
+                double tileW = Math.Min(64d, (s.Width - 40d) / Math.Max(1, own.Count));
+                for (int i = 0; i < own.Count; i++)
                 {
-                    bool selected = i == _sel;
-                    DrawTile(s, 20d + i * tileW, handY, tileW * 0.9, tileW * 1.8, Hand[i],
+                    bool selected = i == Cursor;
+                    DrawTile(s, 20d + i * tileW, handY, tileW * 0.9, tileW * 1.8, own[i],
                         selected ? 4294959234u : 4286483104u, selected ? 3d : 1d);
                 }
 
