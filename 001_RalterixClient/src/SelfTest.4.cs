@@ -584,7 +584,7 @@ internal static partial class SelfTest
 
         internal bool AnnouncesDiscard(string t)
         {
-            return t.Contains("Бито. 1 карта уходит в отбой.");
+            return t.Contains("Бито. 2 карты уходят в отбой.");
         }
 
         internal bool AnnouncesGuestLeads(string t)
@@ -735,7 +735,7 @@ internal static partial class SelfTest
 
         internal bool AnnouncesHostTakesCards(string t)
         {
-            return t.Contains("Evredex берёт 3 карты.");
+            return t.Contains("Evredex берёт 5 карт.");
         }
 
         internal bool AnnouncesHostIsFool(string t)

@@ -164,7 +164,7 @@ internal static partial class SelfTest
 
         said = host.SaidTo.Count;
         PressAs(session, host, 0, Part1Key(KeyCode.Space));
-        check("«бито»: одна карта уходит в отбой", host.Said.Any(c.AnnouncesDiscard), string.Join(" | ", host.Said));
+        check("«бито»: обе карты уходят в отбой", host.Said.Any(c.AnnouncesDiscard), string.Join(" | ", host.Said));
         check("после отбоя ходит гость, защищается хозяин", host.Said.Any(c.AnnouncesGuestLeads), string.Join(" | ", host.Said));
         check("гость ходит последней картой — десяткой червей", host.SaidTo.Skip(said).Any(c.GuestHearsLastTenOfHearts),
             Part1Lines(host.SaidTo.Skip(said), c.DescribeGuestLeadLine));
@@ -209,7 +209,7 @@ internal static partial class SelfTest
             Part1Lines(host.SaidTo.Skip(said), c.DescribeEmptyTableLine));
         said = host.SaidTo.Count;
         PressAs(session, host, 0, Part1Key(KeyCode.Space));
-        check("хозяин берёт три карты со стола", host.Said.Any(c.AnnouncesHostTakesCards), string.Join(" | ", host.Said));
+        check("хозяин берёт пять карт со стола", host.Said.Any(c.AnnouncesHostTakesCards), string.Join(" | ", host.Said));
         check("хозяин остаётся дураком, остальные вышли без карт", host.Done && host.Said.Any(c.AnnouncesHostIsFool), string.Join(" | ", host.Said));
         check("хозяину записано поражение", host.Awards.Count(c.IsHostAward) == 1 && host.Awards.Where(c.IsHostAward).All(c.HostDurakAwardIsLoss),
             string.Join(" | ", host.Awards.Select(c.DescribeDurakAward)));

@@ -135,6 +135,8 @@ public sealed class DurakGame : IGameModule
         private readonly List<PlayingCard>[] _hands = { new(), new(), new(), new() };
         // Карты на столе: карта и отбита ли она.
         private readonly List<(PlayingCard Card, bool Beaten)> _table = new();
+        // Карты, которыми защищающийся покрыл атакующие, — тоже лежат на столе.
+        private readonly List<PlayingCard> _covers = new();
         private readonly bool[] _out = new bool[4];
         private GameSetup _setup = new();
         private bool _online;
@@ -286,6 +288,7 @@ public sealed class DurakGame : IGameModule
                 for (int p = 0; p < _players; p++)
                     _hands[p].Add(Take());
             _table.Clear();
+            _covers.Clear();
             _rounds = _taken = _discarded = 0;
             for (int p = 0; p < 4; p++) _handAt[p] = 0;
             _over = false;
@@ -772,6 +775,7 @@ public sealed class DurakGame : IGameModule
                     // returns the first unbeaten card, so the table is always covered in the order
                     // cards were laid.
                     for (int i = 0; i < _table.Count; i++) if (!_table[i].Beaten && _table[i].Card == target.Value) { _table[i] = (_table[i].Card, true); break; }
+                    _covers.Add(card);
                     Talk(_online ? $"{NameOf(seat)} отбивает {CardSpeech(target.Value)} — {CardSpeech(card)}."
                                  : $"{NameOf(seat)} отбил {CardSpeech(target.Value)} — {CardSpeech(card)}.");
                 }
@@ -806,21 +810,24 @@ public sealed class DurakGame : IGameModule
         private void TakeCards()
         {
             int seat = _defender;
-            var pile = _table.Count;
+            var pile = _table.Count + _covers.Count;
             foreach (var (card, _) in _table) _hands[seat].Add(card);
+            _hands[seat].AddRange(_covers);
             _taken += pile;
             Talk($"{NameOf(seat)} берёт {pile} {Plural(pile, "карту", "карты", "карт")}.");
             _table.Clear();
+            _covers.Clear();
             EndRound(took: true);
         }
 
         /// <summary>Все карты со стола уходят в отбой, защищающийся становится атакующим.</summary>
         private void Bito()
         {
-            int pile = _table.Count;
+            int pile = _table.Count + _covers.Count;
             _discarded += pile;
             Talk($"Бито. {pile} {Plural(pile, "карта уходит", "карты уходят", "карт уходят")} в отбой.");
             _table.Clear();
+            _covers.Clear();
             EndRound(took: false);
         }
 
