@@ -131,7 +131,7 @@ GameAction.Special("hint", "Подсказка", KeyCode.F7)
  { IGameHost _host; int[] _coins; List<int>[] _city; HashSet<string>[] _built; int _set; bool _harbor; bool _million;
  bool _fest; bool _vitrine; int _n; int _turn; Stage _stage; bool _over;
  int _die1; int _die2; int _total; int _diceCount; bool _doubles;
- bool _usedPort; bool _usedTower; bool _builtThisTurn; int _extraTurns;
+ bool _usedPort; bool _usedTower; bool _builtThisTurn; int _extraTurns; bool _bonusTurn;
  bool _cityHall => _harbor || _million || _fest;
  int _cursor; int _section; int[] _stock;
  const int CopiesInStack = 6;
@@ -200,7 +200,7 @@ void ToAsk(string text) { if (_online) _host.SayTo(AskSeat, text, true); else _h
 /// Online, the starting seat rotates with each new game: 0, 1, 2, … modulo the player count.
 /// Offline, seat 0, the local human, always starts.
 /// </summary>
-void NewGame() { _over = false; _turn = _online && _n > 0 ? _starts++ % _n : 0; _extraTurns = 0; Start(); }
+void NewGame() { _over = false; _turn = _online && _n > 0 ? _starts++ % _n : 0; _extraTurns = 0; _bonusTurn = false; Start(); }
  int LandCount => SetOf().Count();
  IEnumerable<LandDef> SetOf() => Landmarks.Where(l =>
     l.Set == 0 || (l.Set == 1 && _harbor) || (l.Set == 2 && _million) || (l.Set == 3 && _fest));
@@ -273,9 +273,8 @@ void Reroll() { _usedTower = true; _host.Say(Rerolls(_turn) + " кубики.");
            { _host.Say(Doubles(_turn) + " — парк развлечений даёт ещё один ход."); _extraTurns++;
               // The bonus turn keeps the same seat but clears build and once-per-turn flags, so
               // the harbor and tower can be used again.
-              _stage = Stage.Roll; _builtThisTurn = false; _usedPort = false; _usedTower = false;
-              if (Human(_turn)) { ToTurn("Ещё ход. Бросить кубик — Энтер" + (Has(_turn, "station") ? ", два кубика — Тэ." : ".")); _host.Status(Status); }
-              else BotRoll(_diceCount == 2); }
+              _bonusTurn = true;
+              if (Human(_turn)) BeginBuild(); else { BotBuy(); EndTurn(); } }
           else { _extraTurns = 0; if (Human(_turn)) BeginBuild(); else { BotBuy(); EndTurn(); } } }
  bool Fires(CardDef c) => c.Rolls.Contains(_total);
  /// <summary>
@@ -543,7 +542,7 @@ int[]? _marketCache; int[] MarketList => _marketCache ??= Deck
                    { _coins[_turn] += Slots;
                    _host.Say($"{Nothing(_turn)}, аэропорт приносит десять монет. "
                     + $"Теперь у {Gen(_turn)} {Ru.Coins(_coins[_turn])}."); }
-                  _turn = (_turn + 1) % _n; BeginTurn(); }
+                  if (!_bonusTurn) _turn = (_turn + 1) % _n; _bonusTurn = false; BeginTurn(); }
 bool Won(int seat) => SetOf().Where(l => l.Key != CityHall).All(l => _built[seat].Contains(l.Key));
  /// <summary>
  /// Offline, the local seat 0 gets 12 points and 15 coins for a win, or 2 and 2 for a loss. Online,
