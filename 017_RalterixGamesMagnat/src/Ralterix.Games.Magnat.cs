@@ -1018,8 +1018,15 @@ public sealed class MagnatGame : IGameModule
                     // MoveTo pays the salary only when the target lies behind the current cell,
                     // meaning the move wraps past Start. Going to Start from any other cell pays
                     // 200 here, and landing there pays nothing more.
-                    bool salary = card.Amount < _pos[seat];
-                    JumpTo(seat, card.Amount, salary);
+                    int to = card.Amount;
+                    // A station target means the nearest station ahead of the player.
+                    if (Board[to].Kind == CellKind.Station)
+                    {
+                        to = _pos[seat];
+                        do to = (to + 1) % CellCount; while (Board[to].Kind != CellKind.Station);
+                    }
+                    bool salary = to < _pos[seat];
+                    JumpTo(seat, to, salary);
                     break;
                 }
                 case CardKind.MoveBy:
