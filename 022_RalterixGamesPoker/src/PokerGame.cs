@@ -1285,7 +1285,7 @@ public sealed class PokerGame : IGameModule
             }
             if (strength > 0.82 && _stack[seat] > _bb + toCall)
                 BotRaise(seat, strength);
-            else if (strength > pot + 0.12)
+            else if (strength > pot + 0.12 || _stack[seat] == 0)
                 Call(seat);
             else
                 Fold(seat);
