@@ -688,14 +688,14 @@ public sealed class RashiteliGame : IGameModule
             Spot spot = Cur;
             Player p = _p[_turn];
             // Обязательная клетка — порог: осматривать нечего, проходят сквозь неё.
-            if (cell.Kind == CellKind.Must)
+            if (cell.Kind == CellKind.Must && spot.Floor.Count == 0)
             {
                 Say($"{cell.Name} — обязательная клетка перехода: тут нечего искать. " +
                     "Шифт со стрелкой ведёт через неё в соседнюю локацию. Ход не потрачен.");
                 return;
             }
             // Клетку уже обыскали, а на полу что-то лежит — его можно поднять без удачи.
-            if (spot.Floor.Count > 0 && spot.Taken)
+            if (spot.Floor.Count > 0 && (spot.Taken || cell.Kind == CellKind.Must))
             {
                 if (!RoomFor(p))
                 { Say($"На клетке лежит {spot.Floor[^1]}, но в руках нет места: семь вещей — предел, " +
@@ -1259,7 +1259,7 @@ public sealed class RashiteliGame : IGameModule
             BotChoose();
             // Some bot choices end the turn themselves and others only give a message. This makes
             // sure the bot's turn always passes on.
-            if (!_over && _turn == seat && IsBot(_turn)) EndTurn();
+            if (!_over && _turn == seat && IsBot(_turn) && !_botThinking) EndTurn();
         }
 
         /// <summary>Ход робота: освободить руки, обыскать доступную клетку, ударить соседа, уйти в другую локацию или осмотреть клетку наудачу.</summary>
