@@ -613,8 +613,8 @@ public sealed partial class SaperGame
                     d.Say(Help, true);
                     break;
                 default:
-                    // Only a lower-case 'f' toggles a flag. All other characters are ignored.
-                    if (k.Code == KeyCode.Char && k.Ch == 'f') ToggleFlag();
+                    // The F key toggles a flag in either case, on a Latin or Cyrillic layout. All other characters are ignored.
+                    if (k.Code == KeyCode.Char && (char.ToLowerInvariant(k.Ch) == 'f' || char.ToLowerInvariant(k.Ch) == 'ф')) ToggleFlag();
                     break;
             }
         }
