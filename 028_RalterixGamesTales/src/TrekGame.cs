@@ -352,6 +352,8 @@ public abstract class TrekGame : IGameModule {
                 return;
             }
 
+            // The turn has come round when it goes back to a seat at or before the last one.
+            bool round = seat <= _turn;
             _turn = seat;
             _phase = PhaseRoll;
             _cursor = _pos[seat];
@@ -360,10 +362,15 @@ public abstract class TrekGame : IGameModule {
             if (_game.HasChaser) {
                 // The chase moves before the prompt and can knock out the player or end the match.
                 // That is why _over is checked again right after.
-                ChaserStep(seat);
+                ChaserStep(round);
             }
 
             if (_over) {
+                return;
+            }
+
+            if (!_alive[seat]) {
+                EndTurn();
                 return;
             }
 
@@ -383,17 +390,17 @@ public abstract class TrekGame : IGameModule {
         }
 
         // === Шаг погони ===
-        // Погоня выходит на первом ходу, а дальше на каждом ходу первого места продвигается на одну-две
+        // Погоня выходит на первом ходу, а дальше на каждом новом круге ходов продвигается на одну-две
         // клетки (на суровой дороге на одну больше) и отнимает по силе у каждого, кого настигла.
-        private void ChaserStep(int seat) {
+        private void ChaserStep(bool round) {
             // The first call only puts the chase on cell 0 and does no damage. From then on it
-            // moves only on seat 0's turn, so it advances once per full round.
+            // moves only when the turn has come round, so it advances once per full round.
             if (_chaser < 0) {
                 _chaser = 0;
                 return;
             }
 
-            if (seat != 0) {
+            if (!round) {
                 return;
             }
 
