@@ -212,6 +212,7 @@ public sealed class Zver
         var sytost0 = Sytost;
         // Fullness points lost per hour: 1 asleep, 2 awake, divided by ease.
         var in24 = (Sleeping ? 1 : 2) / ease;
+        var zeroH = sytost0 / in24;
         if (!Sleeping)
         {
             Sytost = Clamp(Sytost - hours * 2 / ease);
@@ -225,6 +226,7 @@ public sealed class Zver
             // at ease 1 it takes 4 h.
             var tosleep = Math.Max(0, (100 - Energy) / gain);
             var slept = Math.Min(hours, tosleep);
+            if (sytost0 > slept / ease) zeroH = slept + (sytost0 - slept / ease) * ease / 2;
             Sytost = Clamp(Sytost - slept * 1 / ease - (hours - slept) * 2 / ease);
             Mood = Clamp(Mood - slept * 0.5 / ease - (hours - slept) * 1.5 / ease);
             Energy = Clamp(Energy + slept * gain);
@@ -238,7 +240,7 @@ public sealed class Zver
         if (Sytost <= 0.01)
         {
             // Черта — когда сытость дошла до нуля; раньше отмеченную не сдвигаем.
-            var at = At + TimeSpan.FromHours(sytost0 / in24);
+            var at = At + TimeSpan.FromHours(zeroH);
             if (ZeroSince is not { } since || at < since) ZeroSince = at;
         }
         else ZeroSince = null;
