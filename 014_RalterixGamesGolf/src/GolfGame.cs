@@ -1164,7 +1164,7 @@ public sealed class GolfGame : IGameModule
                 string stage = _stage switch
                 {
                     Stage.Draw => "взять карту",
-                    Stage.Place => _hasDrawn ? "положить " + GolfGame.CardName(_drawn) : "положить карту",
+                    Stage.Place => _hasDrawn && (!_online || _fromDiscard) ? "положить " + GolfGame.CardName(_drawn) : "положить карту",
                     _ => "перевернуть скрытую",
                 };
                 string last = _ender >= 0 ? $", последних ходов {Ru.Num(Math.Max(0, _left))}" : "";
@@ -1259,7 +1259,9 @@ public sealed class GolfGame : IGameModule
             {
                 double dx = discardX + cw + 16;
                 s.Rect(dx, 64, cw, ch, 0xFF2C3A28, 0xFF8FC47E, 2);
-                s.Text(dx + cw / 2, 76, Face(_drawn), 0xFFE9EEF6, 16, true, true);
+                // Online a card taken from the deck is shown only to the seat that took it.
+                if (!_online || _fromDiscard || AskSeat == _turn)
+                    s.Text(dx + cw / 2, 76, Face(_drawn), 0xFFE9EEF6, 16, true, true);
                 s.Text(dx + cw / 2, 106, "взята", 0xFF9BE3B0, 10, true, false);
             }
 
