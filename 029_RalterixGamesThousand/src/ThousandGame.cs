@@ -944,9 +944,9 @@ public sealed class ThousandGame : IGameModule
         {
             s.Clear(0xFF102018);
             s.Text(s.Width / 2, 12, "Тысяча", 0xFFEAF6EE, 22, true, bold: true);
-            s.Text(20, 44, $"Счёт: вы {_scores[_human]} — соперник {_scores[Other(_human)]}", 0xFFB9D8C4);
-            s.Text(20, 66, $"Взятки: {_taken[_human]} — {_taken[Other(_human)]}   " +
-                (_declarer >= 0 ? $"заказ {_contract} у {(_declarer == _human ? "вас" : "соперника")}" : $"торг, ставка {_bid}"), 0xFFB9D8C4);
+            s.Text(20, 44, $"Счёт: вы {_scores[Reader]} — соперник {_scores[Other(Reader)]}", 0xFFB9D8C4);
+            s.Text(20, 66, $"Взятки: {_taken[Reader]} — {_taken[Other(Reader)]}   " +
+                (_declarer >= 0 ? $"заказ {_contract} у {(_declarer == Reader ? "вас" : "соперника")}" : $"торг, ставка {_bid}"), 0xFFB9D8C4);
 
             double y = 110;
             s.Text(20, y, "Стол", 0xFF8FC7A6, bold: true); y += 24;
@@ -955,7 +955,7 @@ public sealed class ThousandGame : IGameModule
             y += 44;
 
             s.Text(20, y, "Ваша рука", 0xFF8FC7A6, bold: true); y += 22;
-            var hand = _hand[_human];
+            var hand = _hand[Reader];
             // Card width shrinks to fit the hand, with a cap of 74. For example, a surface 1000
             // wide holding 12 cards gives 940 / 12 - 6 ≈ 72.3, and a height of about 101.
             double w = Math.Min(74, (s.Width - 60) / Math.Max(1, hand.Count) - 6), h = w * 1.4;
