@@ -1465,7 +1465,7 @@ public sealed class BattleshipGame : IGameModule
                 }
             }
 
-            s.Text(s.Width / 2, y0 + side + 26, _phase == Phase.Place
+            s.Text(s.Width / 2, y0 + side + 26, _phase == Phase.Place && own
                 ? $"Ставим {(_placeIdx == _placeSub ? "подлодку" : ShipWord(_placeSizes[_placeIdx]))}: " +
                   $"{Coord(_placeCur)}, {(_placeHoriz ? "горизонтально" : "вертикально")}" : _names[_placeP] + ", расставьте флот: Энтер", 0xFFE6ECFFu, 18);
             s.Text(s.Width / 2, y0 + side + 52, "Стрелки — двигать, пробел — повернуть, Энтер — поставить, " +
