@@ -68,6 +68,28 @@ public class Issue6Tests
     }
 
     [Fact]
+    public void MagnatNearestStationCardGoesToTheStationAhead()
+    {
+        var t = new Table("magnat", "hotseat");
+        t.Get<List<int>>("_chance").Insert(0, 9);
+        t.Get<List<int[]>>("Forced").Add([3, 4]);
+        Assert.Contains("Поезжайте на ближайший вокзал.", t.Press(Enter));
+        Assert.Equal(15, t.Get<int[]>("_pos")[0]);
+    }
+
+    [Fact]
+    public void MachiKoroParkDoubleBuildsFirstThenPlaysAgain()
+    {
+        var t = new Table("machikoro");
+        var built = t.Get<HashSet<string>[]>("_built")[0];
+        built.Add("park");
+        built.Add("station");
+        t.Set("_forced", new[] { 3, 3 });
+        Assert.Contains("Строительство", t.Press(GameKey.Letter('t')));
+        Assert.Contains("Ваш ход", t.Press(GameKey.Letter('p')));
+    }
+
+    [Fact]
     public void MahjongSecondNConfirmsNewDealAndOtherLetterCancels()
     {
         var t = new Table("mahjong");
@@ -144,12 +166,29 @@ public class Issue6Tests
     }
 
     [Fact]
+    public void RashiteliItemOnTheDoorCellIsPickedUp()
+    {
+        var t = new Table("rashiteli", "solo");
+        var spot = t.Host.Session!.GetType().GetProperty("Cur", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(t.Host.Session)!;
+        ((List<string>)spot.GetType().GetField("Floor")!.GetValue(spot)!).Add("фонарик");
+        Assert.Contains("Подобрали с полу: фонарик.", t.Press(Enter));
+    }
+
+    [Fact]
     public void RashiteliHotSeatF2ReadsRoomOfSeatWhoseTurnItIs()
     {
         var t = new Table("rashiteli", "hotseat", null, ("players", 0), ("keeper", 0));
         t.Press(GameKey.Of(KeyCode.Right), GameKey.Of(KeyCode.Down, shift: true));
         Assert.Equal(1, t.Get<int>("_turn"));
         Assert.StartsWith("парк вокруг особняка.", t.Press(GameKey.Of(KeyCode.F2)));
+    }
+
+    [Fact]
+    public void SaperFlagKeyIsTheNamedLetterInEitherCase()
+    {
+        var t = new Table("saper", "solo");
+        Assert.Contains("флажок поставлен", t.Press(GameKey.Letter('ф')));
+        Assert.Contains("флажок снят", t.Press(new GameKey(KeyCode.Char, 'F', true)));
     }
 
     [Theory]
@@ -234,6 +273,23 @@ public class Issue6Tests
         var said = t.Press(Enter);
         Assert.Contains("Отряд отступает на шесть клеток.", said);
         Assert.Equal(33 - 6, t.Get<int[]>("_pos")[0]);
+    }
+
+    [Fact]
+    public void RingRoadChaseKnocksOutTheFirstSeatAndGoesOnWithoutIt()
+    {
+        var t = new Table("ringroad", "hotseat", null, ("players", 1));
+        t.Get<List<int[]>>("Forced").AddRange([[1, 2], [1, 2], [1, 2]]);
+        t.Press(Enter, Enter);
+        t.Get<int[]>("_pos")[0] = 0;
+        t.Get<int[]>("_hp")[0] = 1;
+        var said = t.Press(Enter);
+        Assert.Contains("Первый игрок выбывает из похода.", said);
+        Assert.Single(Regex.Matches(said, "погоня подходит"));
+        Assert.Equal(1, ((ITurnGame)t.Host.Session!).TurnSeat);
+        var later = "";
+        for (int i = 0; i < 6 && !later.Contains("погоня подходит"); i++) later += t.Press(Enter);
+        Assert.Contains("погоня подходит", later);
     }
 
     [Fact]
