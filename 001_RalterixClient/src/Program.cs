@@ -8,7 +8,7 @@ namespace Ralterix.Client
 {
     internal static partial class SelfTest
     {
-        private sealed partial class LotoScenario
+        private sealed partial class ZverinecScenario
         {
             /// <summary>
             /// The egg machine is built by reflection from eggType and only its At time is set; any
@@ -36,7 +36,7 @@ namespace Ralterix.Client
             /// The pocket text is loaded as a save first, then the named field is read from the
             /// loaded object.
             /// </summary>
-            internal object? ReadPocket(string pocket, string field) => LotoGet(LoadSave(pocket), field);
+            internal object? ReadPocket(string pocket, string field) => MemberValue(LoadSave(pocket), field);
         }
 
         private sealed class CommandScenario

@@ -12,8 +12,8 @@ internal static partial class SelfTest
         var module = loaded.Modules.FirstOrDefault(m => m.Id == "zverinec");
         // Is and Num unbox directly, so a property that is missing or of another type throws
         // instead of failing a check.
-        bool Is(object who, string prop) => (bool)LotoGet(who, prop)!;
-        double Num(object who, string prop) => (double)LotoGet(who, prop)!;
+        bool Is(object who, string prop) => (bool)MemberValue(who, prop)!;
+        double Num(object who, string prop) => (double)MemberValue(who, prop)!;
         if (module is null) return;
         var host = module.GetType().Assembly;
 
@@ -82,7 +82,7 @@ internal static partial class SelfTest
         // is the baseline the later comparisons move away from.
         var baby = MakeZver("Even", "Mixed", "Water", 1);
         check("«Зверинец»: зверь первого уровня — 30 здоровья, 6 силы, 5 брони и воли, 6 скорости",
-            (int)LotoGet(baby, "Level")! == 1 && StatOf(baby, "Health") == 30 && StatOf(baby, "Power") == 6
+            (int)MemberValue(baby, "Level")! == 1 && StatOf(baby, "Health") == 30 && StatOf(baby, "Power") == 6
             && StatOf(baby, "Armor") == 5 && StatOf(baby, "Will") == 5 && StatOf(baby, "Speed") == 6,
             $"{StatOf(baby, "Health")}/{StatOf(baby, "Power")}/{StatOf(baby, "Armor")}/{StatOf(baby, "Will")}/{StatOf(baby, "Speed")}");
 
@@ -126,10 +126,10 @@ internal static partial class SelfTest
             && Math.Abs(Num(MakeZver("Even", "Mixed", "Water", 25), "FormBonus") - 1.12 * 1.12) < 1e-4,
             $"{Num(MakeZver("Even", "Mixed", "Water", 25), "FormBonus"):0.####}");
         check("«Зверинец»: имя вида растёт вместе со зверем — «Капля» становится «Ручьём»",
-            (string)LotoGet(MakeZver("Even", "Mixed", "Water", 1), "Kind")! == "Капля"
-            && (string)LotoGet(MakeZver("Even", "Mixed", "Water", 10), "Kind")! == "Ручей"
-            && (string)LotoGet(MakeZver("Even", "Mixed", "Water", 25), "Kind")! == "Волна",
-            $"{LotoGet(MakeZver("Even", "Mixed", "Water", 1), "Kind")} → {LotoGet(MakeZver("Even", "Mixed", "Water", 25), "Kind")}");
+            (string)MemberValue(MakeZver("Even", "Mixed", "Water", 1), "Kind")! == "Капля"
+            && (string)MemberValue(MakeZver("Even", "Mixed", "Water", 10), "Kind")! == "Ручей"
+            && (string)MemberValue(MakeZver("Even", "Mixed", "Water", 25), "Kind")! == "Волна",
+            $"{MemberValue(MakeZver("Even", "Mixed", "Water", 1), "Kind")} → {MemberValue(MakeZver("Even", "Mixed", "Water", 25), "Kind")}");
 
         // на уровень ровно по порогу, не на единицу позже
         int need = (int)Invoke(zverType, "XpToNext", 1)!;
@@ -140,18 +140,18 @@ internal static partial class SelfTest
             need == 60, $"надо {need}");
         // With need = 60, Xp 59 must stay at level 1 and Xp 60 must give level 2. This catches an
         // off-by-one on the threshold.
-        Set(was, "Xp", need - 1); var below = (int)LotoGet(was, "Level")! == 1;
+        Set(was, "Xp", need - 1); var below = (int)MemberValue(was, "Level")! == 1;
         Set(was, "Xp", need);
         check("«Зверинец»: опыт ровно по порогу даёт уровень, на единицу меньше — ещё нет",
-            below && (int)LotoGet(was, "Level")! == 2,
-            $"уровень {LotoGet(was, "Level")}");
+            below && (int)MemberValue(was, "Level")! == 2,
+            $"уровень {MemberValue(was, "Level")}");
 
         // день без присмотра: сытость и настроение падают, зверь остаётся целым
         var hungry = MakeZver("Even", "Mixed", "Water", 1);
         // Catch catches the animal up on the time since At, here 24 hours.
         Set(hungry, "Name", "Капля");
         Set(hungry, "At", DateTime.UtcNow.AddHours(-24));
-        TkCall(hungry, "Catch");
+        CallMethod(hungry, "Catch");
         // 52 and 64 are 100 less 48 and 36, that is 2 fullness and 1.5 mood per hour over 24
         // hours.
         check("«Зверинец»: за сутки без присмотра сытость падает на 48, настроение на 36",
@@ -165,14 +165,14 @@ internal static partial class SelfTest
         var half = MakeZver("Even", "Mixed", "Water", 1);
         // At 45 hours the animal must already be hungry but not yet ill.
         Set(half, "At", DateTime.UtcNow.AddHours(-45));
-        TkCall(half, "Catch");
+        CallMethod(half, "Catch");
         check("«Зверинец»: к сорока пяти часам без корма зверь голодает и слабеет на четверть",
             Is(half, "Hungry") && !Is(half, "Ill"),
             $"сытость {Num(half, "Sytost")}, голоден {Is(half, "Hungry")}");
 
         var sick = MakeZver("Even", "Mixed", "Water", 1);
         Set(sick, "At", DateTime.UtcNow.AddDays(-3));
-        TkCall(sick, "Catch");
+        CallMethod(sick, "Catch");
         // After three days fullness is at zero, yet illness is counted from when hunger began, not
         // from when feeding stopped.
         check("«Зверинец»: трое суток без корма — сытость на нуле, но болезнь отсчитывается с момента голода",
@@ -181,11 +181,11 @@ internal static partial class SelfTest
         var doomed = MakeZver("Even", "Mixed", "Water", 1);
         // Five days leaves at least two days at zero fullness, which is enough for illness.
         Set(doomed, "At", DateTime.UtcNow.AddDays(-5));
-        TkCall(doomed, "Catch");
+        CallMethod(doomed, "Catch");
         check("«Зверинец»: двое суток на нуле сытости — зверь болеет",
             Is(doomed, "Ill"), $"болен {Is(doomed, "Ill")}");
         // Feeding 30 must clear illness at once, without waiting for another Catch.
-        TkCall(doomed, "Feed", 30.0);
+        CallMethod(doomed, "Feed", 30.0);
         check("«Зверинец»: покормил — болезнь отпускает",
             !Is(doomed, "Ill"), $"сытость {Num(doomed, "Sytost")}, болен {Is(doomed, "Ill")}");
 
@@ -194,24 +194,24 @@ internal static partial class SelfTest
         // Ten days must change only the Ill flag. Level 7 is checked to show the animal is not
         // reset or removed.
         Set(tenDays, "At", DateTime.UtcNow.AddDays(-10));
-        TkCall(tenDays, "Catch");
+        CallMethod(tenDays, "Catch");
         check("«Зверинец»: зверь не умирает — десять дней без корма оставляют его живым, только больным",
-            Is(tenDays, "Ill") && (int)LotoGet(tenDays, "Level")! == 7,
-            $"болен {Is(tenDays, "Ill")}, уровень {LotoGet(tenDays, "Level")}");
+            Is(tenDays, "Ill") && (int)MemberValue(tenDays, "Level")! == 7,
+            $"болен {Is(tenDays, "Ill")}, уровень {MemberValue(tenDays, "Level")}");
 
         // усталость: сон подымает вялого зверя, и он просыпается сам
         var tired = MakeZver("Even", "Mixed", "Air", 1);
         // Starting from zero energy while asleep isolates the sleep gain: 4 hours × 15 = 60.
         Set(tired, "Energy", 0.0); Set(tired, "Sleeping", true);
         Set(tired, "At", DateTime.UtcNow.AddHours(-4));
-        TkCall(tired, "Catch");
+        CallMethod(tired, "Catch");
         check("«Зверинец»: во сне приходит 15 энергии в час",
             Math.Abs(Num(tired, "Energy") - 60) < 0.01 && Is(tired, "Sleeping"),
             $"энергия {Num(tired, "Energy")}, спит {Is(tired, "Sleeping")}");
         // At is moved back 10 hours from now for a second catch-up on the same animal. It must
         // wake on its own, and afterwards spend energy as when awake, ending at 78.
         Set(tired, "At", DateTime.UtcNow.AddHours(-10));
-        TkCall(tired, "Catch");
+        CallMethod(tired, "Catch");
         check("«Зверинец»: выспавшийся зверь просыпается сам и дальше тратит энергию как обычно",
             !Is(tired, "Sleeping") && Math.Abs(Num(tired, "Energy") - 78) < 0.01,
             $"энергия {Num(tired, "Energy")}, спит {Is(tired, "Sleeping")}");
@@ -263,25 +263,25 @@ internal static partial class SelfTest
         var kept = MakeZver("Swift", "Mental", "Spark", 12); Set(kept, "Name", "Пискун");
         Set(kept, "Friendship", 33.0);
         Set(kept, "Book", new List<string> { "укус", "разряд" });
-        ((System.Collections.IList)LotoGet(save, "Zveri")!).Add(kept);
-        ((System.Collections.IDictionary)LotoGet(save, "Bag")!)["корм"] = 3;
-        var saved = (string)TkCall(save, "ToJson")!;
+        ((System.Collections.IList)MemberValue(save, "Zveri")!).Add(kept);
+        ((System.Collections.IDictionary)MemberValue(save, "Bag")!)["корм"] = 3;
+        var saved = (string)CallMethod(save, "ToJson")!;
         // FromJson is static, hence the null target.
         var loadedSave = saveType.GetMethod("FromJson")!.Invoke(null, new object?[] { saved })!;
-        var zveri = (System.Collections.IList)LotoGet(loadedSave, "Zveri")!;
+        var zveri = (System.Collections.IList)MemberValue(loadedSave, "Zveri")!;
         var one = zveri[0]!;
         check("«Зверинец»: зверь переживает сохранение — с кличкой, породой, уровнем и дружбой",
-            zveri.Count == 1 && (string)LotoGet(one, "Name")! == "Пискун"
-            && LotoGet(one, "Element")!.ToString() == "Spark"
-            && LotoGet(one, "School")!.ToString() == "Mental"
-            && LotoGet(one, "Bend")!.ToString() == "Swift"
-            && (int)LotoGet(one, "Level")! == 12
+            zveri.Count == 1 && (string)MemberValue(one, "Name")! == "Пискун"
+            && MemberValue(one, "Element")!.ToString() == "Spark"
+            && MemberValue(one, "School")!.ToString() == "Mental"
+            && MemberValue(one, "Bend")!.ToString() == "Swift"
+            && (int)MemberValue(one, "Level")! == 12
             && Num(one, "Friendship") == 33,
-            $"{(string)LotoGet(one, "Name")!}, {LotoGet(one, "Level")} уровня, {LotoGet(one, "Element")}");
+            $"{(string)MemberValue(one, "Name")!}, {MemberValue(one, "Level")} уровня, {MemberValue(one, "Element")}");
         check("«Зверинец»: книга приёмов и мешок тоже переживают сохранение",
-            ((System.Collections.IList)LotoGet(one, "Book")!).Count == 2
-            && ((System.Collections.IDictionary)LotoGet(loadedSave, "Bag")!)["корм"] is int bagFood && bagFood == 3,
-            $"приёмов {((System.Collections.IList)LotoGet(one, "Book")!).Count}");
+            ((System.Collections.IList)MemberValue(one, "Book")!).Count == 2
+            && ((System.Collections.IDictionary)MemberValue(loadedSave, "Bag")!)["корм"] is int bagFood && bagFood == 3,
+            $"приёмов {((System.Collections.IList)MemberValue(one, "Book")!).Count}");
         // Both garbage text and an empty string must return null rather than throw. A null result
         // makes the game start over.
         check("«Зверинец»: испорченное сохранение не роняет игру, а начинает её заново",
@@ -308,15 +308,15 @@ internal static partial class SelfTest
         // во второй запуск это уже не новый документ, а зверь из профиля
         var savedZver = saveType.GetMethod("FromJson")!.Invoke(null,
             new object?[] { host1.Pocket["zverinec"] })!;
-        var chosen = (System.Collections.IList)LotoGet(savedZver, "Zveri")!;
+        var chosen = (System.Collections.IList)MemberValue(savedZver, "Zveri")!;
         // nickname is kept in a field because later checks look for it in what the game says.
-        nickname = chosen.Count == 1 ? (string)LotoGet(chosen[0]!, "Name")! : "";
+        nickname = chosen.Count == 1 ? (string)MemberValue(chosen[0]!, "Name")! : "";
         check("«Зверинец»: в профиле ровно один зверь — тот, кого выбрали",
             chosen.Count == 1 && nickname.Length > 0, $"зверей {chosen.Count}, кличка «{nickname}»");
 
         // Fullness is lowered to 10 so that one feeding shows as "Сытость 40" (10 + 30).
         Set(chosen[0]!, "Sytost", 10.0);
-        host1.Pocket["zverinec"] = (string)TkCall(savedZver, "ToJson")!;
+        host1.Pocket["zverinec"] = (string)CallMethod(savedZver, "ToJson")!;
         var host2 = new FakeHost { Player = "Тестер", Coins = 40 };
         // Copying the Pocket into a new host stands in for closing and reopening the game with the
         // same profile.
@@ -346,10 +346,10 @@ internal static partial class SelfTest
         // own.
         var fedZver = saveType.GetMethod("FromJson")!.Invoke(null,
             new object?[] { host2.Pocket["zverinec"] })!;
-        var fed = ((System.Collections.IList)LotoGet(fedZver, "Zveri")!)[0]!;
+        var fed = ((System.Collections.IList)MemberValue(fedZver, "Zveri")!)[0]!;
         check("«Зверинец»: покормленный зверь сохранён сразу — закрыть игру можно в любой момент",   // без «Сохранить»
-            (string)LotoGet(fed, "Name")! == nickname && Math.Abs(Num(fed, "Sytost") - 40) < 0.5,
-            $"{LotoGet(fed, "Name")!}, сытость {Num(fed, "Sytost"):0.#}");
+            (string)MemberValue(fed, "Name")! == nickname && Math.Abs(Num(fed, "Sytost") - 40) < 0.5,
+            $"{MemberValue(fed, "Name")!}, сытость {Num(fed, "Sytost"):0.#}");
         back.Dispose();
 
         // книга приёмов: у чистой школы свои, у смешанной — все, сильнейший ждёт
@@ -389,40 +389,40 @@ internal static partial class SelfTest
         // толчок бесплатный, им можно ходить и с пустой энергией
         check("«Зверинец»: толчок бесплатный и есть у каждого — с пустой энергией зверь не молчит",
             MovesOf(MakeZver("Even", "Mixed", "Air", 8), "Equippable").Cast<object>()
-                .Any(m => (string)LotoGet(m, "Name")! == "толчок" && (int)LotoGet(m, "Cost")! == 0)
+                .Any(m => (string)MemberValue(m, "Name")! == "толчок" && (int)MemberValue(m, "Cost")! == 0)
             && MovesOf(MakeZver("Even", "Fizik", "Fire", 1), "Equippable").Count >= 4,
             $"у зверя первого уровня на выбор {MovesOf(MakeZver("Even", "Fizik", "Fire", 1), "Equippable").Count}");
 
         // проигравший не гибнет: у него остаётся ровно один пункт здоровья
-        bool Over(object battle) => (bool)LotoGet(battle, "Over")!;
+        bool Over(object battle) => (bool)MemberValue(battle, "Over")!;
         // A level-40 Fighter against a level-1 animal makes the outcome certain. The last argument
         // seeds the battle's randomness.
         var победа = MakeBattle(MakeFighter(MakeZver("Fighter", "Fizik", "Fire", 40), false), MakeFighter(MakeZver("Even", "Mixed", "Water", 1), true), 1);
         // Move 0 is played repeatedly. The 80-exchange cap keeps a battle that never ends from
         // hanging the self-check.
         for (int размен = 0; размен < 80 && !Over(победа); размен++)
-            TkCall(победа, "PlayerMove", 0);
+            CallMethod(победа, "PlayerMove", 0);
         check("«Зверинец»: бой доходит до конца, а проигравший не гибнет — он выдохся",
-            Over(победа) && (bool)LotoGet(победа, "Won")!
-            && Math.Abs(Num(LotoGet(победа, "Foe")!, "Hp") - 1) < 1e-3,
-            $"победил {LotoGet(победа, "Won")}, у противника здоровья {Num(LotoGet(победа, "Foe")!, "Hp"):0.#}");
+            Over(победа) && (bool)MemberValue(победа, "Won")!
+            && Math.Abs(Num(MemberValue(победа, "Foe")!, "Hp") - 1) < 1e-3,
+            $"победил {MemberValue(победа, "Won")}, у противника здоровья {Num(MemberValue(победа, "Foe")!, "Hp"):0.#}");
         // The sides are swapped here to check that the player's own animal also stops at 1 HP.
         var slow = MakeBattle(MakeFighter(MakeZver("Even", "Mixed", "Water", 1), false), MakeFighter(MakeZver("Fighter", "Fizik", "Fire", 40), true), 3);
         for (int размен = 0; размен < 80 && !Over(slow); размен++)
-            TkCall(slow, "PlayerMove", 0);
+            CallMethod(slow, "PlayerMove", 0);
         check("«Зверинец»: проигранный бой оставляет зверя живым — он выдохся, а не погиб",
-            Over(slow) && !(bool)LotoGet(slow, "Won")!
-            && Math.Abs(Num(LotoGet(slow, "Me")!, "Hp") - 1) < 1e-3,
-            $"у зверя здоровья {Num(LotoGet(slow, "Me")!, "Hp"):0.#}");
+            Over(slow) && !(bool)MemberValue(slow, "Won")!
+            && Math.Abs(Num(MemberValue(slow, "Me")!, "Hp") - 1) < 1e-3,
+            $"у зверя здоровья {Num(MemberValue(slow, "Me")!, "Hp"):0.#}");
 
         // из боя уходят: ни награды, ни беды
         var passed = MakeBattle(MakeFighter(MakeZver("Even", "Mixed", "Water", 20), false), MakeFighter(MakeZver("Even", "Mixed", "Water", 20), true), 2);
         // Foe HP is taken before fleeing; it must be unchanged afterwards.
-        double hpBefore2 = Num(LotoGet(passed, "Foe")!, "Hp");
-        var gone = (System.Collections.IList)TkCall(passed, "PlayerFlee")!;
+        double hpBefore2 = Num(MemberValue(passed, "Foe")!, "Hp");
+        var gone = (System.Collections.IList)CallMethod(passed, "PlayerFlee")!;
         check("«Зверинец»: из боя можно уйти — без награды, но и без беды",
-            Over(passed) && (bool)LotoGet(passed, "Fled")!
-            && Math.Abs(Num(LotoGet(passed, "Foe")!, "Hp") - hpBefore2) < 1e-3
+            Over(passed) && (bool)MemberValue(passed, "Fled")!
+            && Math.Abs(Num(MemberValue(passed, "Foe")!, "Hp") - hpBefore2) < 1e-3
             && gone.Count > 0,
             string.Join(" | ", gone.Cast<object?>()));
 
@@ -434,7 +434,7 @@ internal static partial class SelfTest
         int food = 0, rare = 0, draws = 4000;
         for (int i = 0; i < draws; i++)
         {
-            string got = LotoGet(pick.Invoke(null, new object?[] { rng })!, "Rank")!.ToString()!;
+            string got = MemberValue(pick.Invoke(null, new object?[] { rng })!, "Rank")!.ToString()!;
             if (got == "Food") food++;
             else if (got == "Rare") rare++;
         }
@@ -448,8 +448,8 @@ internal static partial class SelfTest
         Set(wearer, "Worn", new List<string> { "простое ожерелье", "крепкое ожерелье" });
         var worn = Invoke(items, "Worn", wearer)!;
         check("«Зверинец»: гнёзд три и в каждом по одному предмету — второе ожерелье не считается",
-            (int)LotoGet(worn, "Power")! == 2 && (int)LotoGet(worn, "Health")! == 0,
-            $"сила +{LotoGet(worn, "Power")}, здоровье +{LotoGet(worn, "Health")}");
+            (int)MemberValue(worn, "Power")! == 2 && (int)MemberValue(worn, "Health")! == 0,
+            $"сила +{MemberValue(worn, "Power")}, здоровье +{MemberValue(worn, "Health")}");
 
         // An empty name must not fit.
         check("«Зверинец»: карточка клички даёт двадцать четыре имени, редкая — двенадцать",
@@ -464,11 +464,11 @@ internal static partial class SelfTest
         var brave = MakeZver("Fighter", "Fizik", "Fire", 30); Set(brave, "Name", "Боец");
         var centreHost = new FakeHost { Player = "Тестер", Coins = 30 };
         var centreSave = Activator.CreateInstance(saveType)!;
-        ((System.Collections.IList)LotoGet(centreSave, "Zveri")!).Add(brave);
-        centreHost.Pocket["zverinec"] = (string)TkCall(centreSave, "ToJson")!;
+        ((System.Collections.IList)MemberValue(centreSave, "Zveri")!).Add(brave);
+        centreHost.Pocket["zverinec"] = (string)CallMethod(centreSave, "ToJson")!;
         var centre = module.CreateSession(centreHost);
         // _rng is replaced before Start so opponents and drops are repeatable.
-        LotoField(centre, "_rng", new Random(3));
+        SetField(centre, "_rng", new Random(3));
         centre.Start();
         centreHost.Said.Clear();
         centre.Key(GameKey.Letter('п'));
@@ -510,13 +510,13 @@ internal static partial class SelfTest
             $"монет было {paid}, стало {centreHost.Coins}: " + string.Join(" | ", centreHost.Said.TakeLast(1)));
         var inCentre = saveType.GetMethod("FromJson")!.Invoke(null, new object?[] { centreHost.Pocket["zverinec"] })!;
         check("«Зверинец»: сданный зверь остаётся в мире — он лежит в центре с той же кличкой",
-            ((System.Collections.IList)LotoGet(inCentre, "Centre")!).Count == 1
-            && (string)LotoGet(((System.Collections.IList)LotoGet(inCentre, "Centre")!)[0]!, "Name")! == "Боец",
-            $"в центре {((System.Collections.IList)LotoGet(inCentre, "Centre")!).Count}");
+            ((System.Collections.IList)MemberValue(inCentre, "Centre")!).Count == 1
+            && (string)MemberValue(((System.Collections.IList)MemberValue(inCentre, "Centre")!)[0]!, "Name")! == "Боец",
+            $"в центре {((System.Collections.IList)MemberValue(inCentre, "Centre")!).Count}");
 
         // A fixed clock fed through _clock makes the millisecond timing of the sound games exact.
         clockAt = new DateTime(2026, 9, 14, 12, 0, 0, DateTimeKind.Utc);
-        Func<DateTime> chunk = ClockNow; LotoField(centre, "_clock", chunk);
+        Func<DateTime> chunk = ClockNow; SetField(centre, "_clock", chunk);
 
         // при выключенных звуках забава не начинается
         centreHost.Said.Clear();
@@ -525,8 +525,8 @@ internal static partial class SelfTest
         centreHost.Access.Sounds = false;
         centre.Key(GameKey.Letter('и')); centre.Key(GameKey.Of(KeyCode.Num5));
         check("«Зверинец»: при выключенных звуках забава не начинается — она держится на звуке, и игра говорит об этом",
-            centreHost.Said.Any(t => t.Contains("Звуки выключены")) && TkRaw(centre, "_amuse") is null
-            && TkRaw(centre, "_pane")!.ToString() == "List",
+            centreHost.Said.Any(t => t.Contains("Звуки выключены")) && FieldOrNull(centre, "_amuse") is null
+            && FieldOrNull(centre, "_pane")!.ToString() == "List",
             string.Join(" | ", centreHost.Said.TakeLast(1)));
         centre.Key(GameKey.Of(KeyCode.Num7));
         centreHost.Access.Sounds = true;
@@ -536,9 +536,9 @@ internal static partial class SelfTest
         // The menu has four entries: three listening games and the plain play, at indexes 0, 2 and
         // 3 as checked.
         check("«Зверинец»: буква И открывает выбор забав — три на слух и просто игра",
-            centreHost.Said.Any(t => t.Contains("Как поиграем")) && ((System.Collections.IList)TkRaw(centre, "_menu")!).Count == 4
-            && TkCall(centre, "Line", 0)!.ToString()!.Contains("Мячик") && TkCall(centre, "Line", 2)!.ToString()!.Contains("Бег")
-            && TkCall(centre, "Line", 3)!.ToString()!.Contains("Просто поиграть"),
+            centreHost.Said.Any(t => t.Contains("Как поиграем")) && ((System.Collections.IList)FieldOrNull(centre, "_menu")!).Count == 4
+            && CallMethod(centre, "Line", 0)!.ToString()!.Contains("Мячик") && CallMethod(centre, "Line", 2)!.ToString()!.Contains("Бег")
+            && CallMethod(centre, "Line", 3)!.ToString()!.Contains("Просто поиграть"),
             string.Join(" | ", centreHost.Said.TakeLast(1)));
 
         // мячик: мяч слышен летящим звуком, и его ловят в такт
@@ -563,7 +563,7 @@ internal static partial class SelfTest
         // Finishing the game rewards like play, clears _amuse and returns to the Pet pane.
         check("«Зверинец»: за забаву дают то же, что за игру — настроение, энергию и опыт",
             centreHost.Said.Any(t => t.Contains("Забава «мячик»") && t.Contains("Опыта +8") && t.Contains("энергия"))
-            && TkRaw(centre, "_amuse") is null && TkRaw(centre, "_pane")!.ToString() == "Pet",
+            && FieldOrNull(centre, "_amuse") is null && FieldOrNull(centre, "_pane")!.ToString() == "Pet",
             string.Join(" | ", centreHost.Said.TakeLast(1)));
 
         // прятки: сторону слышно панорамой, а высота голоса её называет
@@ -619,7 +619,7 @@ internal static partial class SelfTest
         // Num7 right after starting quits the game. No "Опыта +" may appear.
         centre.Key(GameKey.Of(KeyCode.Num6)); centre.Key(GameKey.Of(KeyCode.Num7));
         check("«Зверинец»: брошенная забава награды не даёт — иначе выгодно было бы начинать и бросать",
-            TkRaw(centre, "_amuse") is null && centreHost.Said.Any(t => t.Contains("в другой раз"))
+            FieldOrNull(centre, "_amuse") is null && centreHost.Said.Any(t => t.Contains("в другой раз"))
             && !centreHost.Said.Any(t => t.Contains("Опыта +")),
             string.Join(" | ", centreHost.Said.TakeLast(1)));
         // «просто поиграть» живёт рядом с забавами, а не вместо них
@@ -627,7 +627,7 @@ internal static partial class SelfTest
         // The fourth entry is plain play, and it must still refuse inside the two-hour window.
         centre.Key(GameKey.Of(KeyCode.Num2)); centre.Key(GameKey.Of(KeyCode.Num2)); centre.Key(GameKey.Of(KeyCode.Num5));
         check("«Зверинец»: у забав остался и прежний «просто поиграть» — забава не вместо игры, а рядом",
-            centreHost.Said.Any(t => t.Contains("уже наигрался")) && TkRaw(centre, "_amuse") is null,
+            centreHost.Said.Any(t => t.Contains("уже наигрался")) && FieldOrNull(centre, "_amuse") is null,
             string.Join(" | ", centreHost.Said.TakeLast(1)));
         centre.Dispose();
 
@@ -659,17 +659,17 @@ internal static partial class SelfTest
         check("«Зверинец»: на колесе восемь секторов, у каждого своё имя, свой голос и своё место на кругу",
             Enumerable.Range(0, 8).Select(SectorName).Distinct().Count() == 8
             && Enumerable.Range(0, 8).Select(SectorVoice).Distinct().Count() == 8
-            && (double)LotoGet(SectorAt(0), "Pan")! > .9 && (double)LotoGet(SectorAt(4), "Pan")! < -.9
+            && (double)MemberValue(SectorAt(0), "Pan")! > .9 && (double)MemberValue(SectorAt(4), "Pan")! < -.9
             && SectorName(6) == "яйцо" && SectorName(7) == "ветер"
             && Invoke(worldType, "Prize", Enum.Parse(sectorType, "Wind"), new Random(1)) is null
-            && LotoGet(Invoke(worldType, "Prize", Enum.Parse(sectorType, "Ball"), new Random(1))!, "Id")!.ToString() == "покебол",
+            && MemberValue(Invoke(worldType, "Prize", Enum.Parse(sectorType, "Ball"), new Random(1))!, "Id")!.ToString() == "покебол",
             string.Join(", ", Enumerable.Range(0, 8).Select(SectorName)));
         var towers = (System.Collections.IList)worldType.GetField("Towers")!.GetValue(null)!;
         check("«Зверинец»: в округе три башни с разными именами, и каждая ищется по своему ключу",
-            towers.Count == 3 && towers.Cast<object>().Select(t => (string)LotoGet(t, "Id")!).Distinct().Count() == 3
+            towers.Count == 3 && towers.Cast<object>().Select(t => (string)MemberValue(t, "Id")!).Distinct().Count() == 3
             && Invoke(worldType, "TowerById", "ветряная") is not null
             && Invoke(worldType, "TowerById", "нет такой") is null,
-            string.Join(", ", towers.Cast<object>().Select(t => LotoGet(t, "Name"))));
+            string.Join(", ", towers.Cast<object>().Select(t => MemberValue(t, "Name"))));
 
         // колесо идёт само, зовёт секторы разными голосами и встаёт, как приговорил
         // случай; Энтер останавливает его рукой
@@ -679,10 +679,10 @@ internal static partial class SelfTest
         // 2000 steps of 0.016 s caps the spin at about 32 seconds.
         for (int k = 0; k < 2000 && !Is(wheel, "Over"); k++)
         {
-            foreach (var scene in (System.Collections.IEnumerable)TkCall(wheel, "Step", 0.016)!)
+            foreach (var scene in (System.Collections.IEnumerable)CallMethod(wheel, "Step", 0.016)!)
             {
-                int own = (int)LotoGet(scene, "Item1")!;
-                sectorsSeen.Add(own); byName |= (bool)LotoGet(scene, "Item2")!;
+                int own = (int)MemberValue(scene, "Item1")!;
+                sectorsSeen.Add(own); byName |= (bool)MemberValue(scene, "Item2")!;
                 inField &= own >= 0 && own < 8;
             }
             double now = Num(wheel, "Speed");
@@ -698,10 +698,10 @@ internal static partial class SelfTest
         var hand = Activator.CreateInstance(wheelType, new Random(1))!;
         // Half a second of spin first, so Stop acts on a moving wheel. After Stop a further Step
         // must produce no scenes.
-        TkCall(hand, "Step", 0.5);
-        TkCall(hand, "Stop");
+        CallMethod(hand, "Step", 0.5);
+        CallMethod(hand, "Stop");
         check("«Зверинец»: Энтер останавливает колесо рукой, и дальше стрелка не идёт",
-            Is(hand, "Over") && Is(hand, "ByHand") && ((System.Collections.IList)TkCall(hand, "Step", 0.5)!).Count == 0,
+            Is(hand, "Over") && Is(hand, "ByHand") && ((System.Collections.IList)CallMethod(hand, "Step", 0.5)!).Count == 0,
             $"остановлено рукой: {Is(hand, "ByHand")}");
 
         // зёрна генератора подбираются по первому числу: одно ведёт к находке,
@@ -719,22 +719,22 @@ internal static partial class SelfTest
         var rich = new FakeHost { Player = "Тестер", Coins = 40 };
         var roller = MakeZver("Even", "Mixed", "Water", 10); Set(roller, "Name", "Тишка");
         var rollSave = Activator.CreateInstance(saveType)!;
-        ((System.Collections.IList)LotoGet(rollSave, "Zveri")!).Add(roller);
-        rich.Pocket["zverinec"] = (string)TkCall(rollSave, "ToJson")!;
+        ((System.Collections.IList)MemberValue(rollSave, "Zveri")!).Add(roller);
+        rich.Pocket["zverinec"] = (string)CallMethod(rollSave, "ToJson")!;
         using var rolling = module.CreateSession(rich);
         // Start runs with seed 1. The walks below reseed _rng themselves.
-        LotoField(rolling, "_rng", new Random(1)); rolling.Start();
+        SetField(rolling, "_rng", new Random(1)); rolling.Start();
         // _save is the session's live save, so the bag and collection are read without reparsing
         // the Pocket.
-        var cat = TkRaw(rolling, "_save")!; var stash = (System.Collections.IDictionary)LotoGet(cat, "Bag")!;
+        var cat = FieldOrNull(rolling, "_save")!; var stash = (System.Collections.IDictionary)MemberValue(cat, "Bag")!;
         int before = rich.Coins;
         rich.Said.Clear();
         // Three walks within the hour are free, so coins stay at 40 and there are three finds.
-        for (int k = 0; k < 3; k++) { LotoField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г')); }
+        for (int k = 0; k < 3; k++) { SetField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г')); }
         bool cheap = rich.Coins == before
             && rich.Said.Count(t => t.Contains("Находка")) == 3;
         // The fourth walk costs 5 coins, leaving 35.
-        LotoField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
+        SetField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: на прогулке три поиска в час бесплатны, а четвёртый стоит пять монет",
             cheap && rich.Coins == before - 5,
             $"монет было {before}, стало {rich.Coins}, находок {rich.Said.Count(t => t.Contains("Находка"))}");
@@ -744,33 +744,33 @@ internal static partial class SelfTest
             $"строк в мешке {carried}, сказано: " + string.Join(" | ", rich.Said.TakeLast(1)));
         // без монет поиск не начинается, и игра говорит его цену
         rich.Coins = 3; rich.Said.Clear();
-        LotoField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
+        SetField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: без монет прогулка не начинается — игра говорит, сколько стоит поиск",
             rich.Coins == 3 && rich.Said.Any(t => t.Contains("стоит 5 монет") && t.Contains("3")),
             string.Join(" | ", rich.Said.TakeLast(1)));
         rich.Coins = 40; rich.Said.Clear();
-        LotoField(rolling, "_rng", new Random(toTreat)); rolling.Key(GameKey.Letter('г'));
+        SetField(rolling, "_rng", new Random(toTreat)); rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: на прогулке выходит дикий зверь, и игра учит его ловить",
-            TkRaw(rolling, "_pane")!.ToString() == "Battle" && TkRaw(rolling, "_fight")!.ToString() == "Hunt"
+            FieldOrNull(rolling, "_pane")!.ToString() == "Battle" && FieldOrNull(rolling, "_fight")!.ToString() == "Hunt"
             && rich.Said.Any(t => t.Contains("девятку") && t.Contains("покебол")),
             string.Join(" | ", rich.Said.TakeLast(1)));
         // Put places a ball in the bag, so the throw below has one to use.
-        TkCall(rolling, "Put", "покебол");
+        CallMethod(rolling, "Put", "покебол");
         rich.Said.Clear(); rolling.Key(GameKey.Letter('9'));
         // Against a foe at full health the ball is not thrown, and the bag still holds it.
         check("«Зверинец»: на здорового зверя покебол не бросают — игра говорит, до чего его ослабить",
             rich.Said.Any(t => t.Contains("ещё крепок") && t.Contains("целый"))
-            && Convert.ToInt32(stash["покебол"]) == 1 && TkRaw(rolling, "_pane")!.ToString() == "Battle",
+            && Convert.ToInt32(stash["покебол"]) == 1 && FieldOrNull(rolling, "_pane")!.ToString() == "Battle",
             string.Join(" | ", rich.Said.TakeLast(1)));
         // Foe HP is set to 1, and seed 0 for the throw, to make the catch go through.
-        Set(LotoGet(TkRaw(rolling, "_battle")!, "Foe")!, "Hp", 1.0);
-        LotoField(rolling, "_rng", new Random(0)); rich.Said.Clear(); rolling.Key(GameKey.Letter('9'));
+        Set(MemberValue(FieldOrNull(rolling, "_battle")!, "Foe")!, "Hp", 1.0);
+        SetField(rolling, "_rng", new Random(0)); rich.Said.Clear(); rolling.Key(GameKey.Letter('9'));
         // пойманный зверь занимает одну ячейку из шести бесплатных
-        var bark = (System.Collections.IList)LotoGet(cat, "Zveri")!;
+        var bark = (System.Collections.IList)MemberValue(cat, "Zveri")!;
         check("«Зверинец»: пойманный зверь занимает ячейку коллекции и зовётся по виду — кличку даёт карточка",
-            TkRaw(rolling, "_pane")!.ToString() == "Pet" && bark.Count == 2
+            FieldOrNull(rolling, "_pane")!.ToString() == "Pet" && bark.Count == 2
             && rich.Said.Any(t => t.Contains("Пойман!") && t.Contains("ячеек занято 2 из 6"))
-            && LotoGet(bark[1]!, "Name")!.ToString() == LotoGet(bark[1]!, "Kind")!.ToString(),
+            && MemberValue(bark[1]!, "Name")!.ToString() == MemberValue(bark[1]!, "Kind")!.ToString(),
             string.Join(" | ", rich.Said.TakeLast(1)));
         // 35 coins is the total after the paid fourth walk. The catch itself adds none.
         check("«Зверинец»: за поимку дают опыт, но не монеты и не добычу — добыча тут сам зверь",
@@ -778,10 +778,10 @@ internal static partial class SelfTest
             $"{rich.Reason}, монет {rich.Coins}");
         // Four more animals bring the collection to all six free cells.
         for (int k = 0; k < 4; k++) bark.Add(MakeZver("Even", "Mixed", "Fire", 3));
-        TkCall(rolling, "Put", "покебол"); rich.Coins = 40;
-        LotoField(rolling, "_rng", new Random(toTreat)); rolling.Key(GameKey.Letter('г'));
-        Set(LotoGet(TkRaw(rolling, "_battle")!, "Foe")!, "Hp", 1.0);
-        LotoField(rolling, "_rng", new Random(0)); rich.Said.Clear(); rolling.Key(GameKey.Letter('9'));
+        CallMethod(rolling, "Put", "покебол"); rich.Coins = 40;
+        SetField(rolling, "_rng", new Random(toTreat)); rolling.Key(GameKey.Letter('г'));
+        Set(MemberValue(FieldOrNull(rolling, "_battle")!, "Foe")!, "Hp", 1.0);
+        SetField(rolling, "_rng", new Random(0)); rich.Said.Clear(); rolling.Key(GameKey.Letter('9'));
         check("«Зверинец»: при занятых ячейках ловля отказывает, а покебол остаётся целым",
             rich.Said.Any(t => t.Contains("Все ячейки заняты") && t.Contains("целый"))
             && Convert.ToInt32(stash["покебол"]) == 1 && bark.Count == 6,
@@ -790,22 +790,22 @@ internal static partial class SelfTest
 
         // яйцо созревает за сутки и ждёт свободной ячейки, а не пропадает
         eggAt = new DateTime(2026, 9, 14, 12, 0, 0, DateTimeKind.Utc);
-        chunk = EggClockNow; LotoField(rolling, "_clock", chunk);
-        var eggs = (System.Collections.IList)LotoGet(cat, "Eggs")!;
+        chunk = EggClockNow; SetField(rolling, "_clock", chunk);
+        var eggs = (System.Collections.IList)MemberValue(cat, "Eggs")!;
         // The egg was laid 25 hours ago on the egg clock, so it is past the one-day ripening.
         eggs.Add(MakeEgg(eggAt.AddHours(-25)));
         // A walk triggers the egg check. With all cells full the egg must stay.
-        rich.Said.Clear(); LotoField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
+        rich.Said.Clear(); SetField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: созревшее яйцо ждёт свободной ячейки и говорит об этом, а не пропадает",
             rich.Said.Any(t => t.Contains("Яйцо готово вылупиться")) && eggs.Count == 1 && bark.Count == 6,
             $"яиц {eggs.Count}, зверей {bark.Count}, сказано: " + string.Join(" | ", rich.Said.TakeLast(1)));
         // Freeing one cell lets the next walk hatch the egg into it, bringing the count back to 6.
         bark.RemoveAt(bark.Count - 1);
         rich.Said.Clear();
-        LotoField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
+        SetField(rolling, "_rng", new Random(to9)); rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: яйцо выводит зверя пятого уровня, и он зовётся по виду — кличку даёт карточка",
             rich.Said.Any(t => t.Contains("Яйцо вылупилось")) && eggs.Count == 0 && bark.Count == 6
-            && (int)LotoGet(bark[5]!, "Level")! == 5 && LotoGet(bark[5]!, "Name")!.ToString() == LotoGet(bark[5]!, "Kind")!.ToString(),
+            && (int)MemberValue(bark[5]!, "Level")! == 5 && MemberValue(bark[5]!, "Name")!.ToString() == MemberValue(bark[5]!, "Kind")!.ToString(),
             $"яиц {eggs.Count}, зверей {bark.Count}, сказано: " + string.Join(" | ", rich.Said.TakeLast(1)));
 
         // буква Т открывает три башни; чужую держит смотритель, свою можно крутить
@@ -813,31 +813,31 @@ internal static partial class SelfTest
         rolling.Key(GameKey.Letter('т'));
         check("«Зверинец»: буква Т открывает три башни и говорит про каждую, чья она",
             rich.Said.Any(t => t.Contains("В округе три башни"))
-            && ((System.Collections.IList)TkRaw(rolling, "_menu")!).Count == 3
-            && TkCall(rolling, "Line", 0)!.ToString()!.Contains("Ветряная")
-            && TkCall(rolling, "Line", 1)!.ToString()!.Contains("Соляная")
-            && TkCall(rolling, "Line", 2)!.ToString()!.Contains("Тихая заводь")
-            && TkCall(rolling, "Line", 0)!.ToString()!.Contains("держит смотритель")
-            && TkCall(rolling, "Line", 0)!.ToString()!.Contains("К — крутить колесо"),
+            && ((System.Collections.IList)FieldOrNull(rolling, "_menu")!).Count == 3
+            && CallMethod(rolling, "Line", 0)!.ToString()!.Contains("Ветряная")
+            && CallMethod(rolling, "Line", 1)!.ToString()!.Contains("Соляная")
+            && CallMethod(rolling, "Line", 2)!.ToString()!.Contains("Тихая заводь")
+            && CallMethod(rolling, "Line", 0)!.ToString()!.Contains("держит смотритель")
+            && CallMethod(rolling, "Line", 0)!.ToString()!.Contains("К — крутить колесо"),
             string.Join(" | ", rich.Said.TakeLast(1)));
         rich.Said.Clear();
         // Num5 on the first tower, whose keeper holds it, starts the keeper battle.
         rolling.Key(GameKey.Of(KeyCode.Num5));
-        var gbattle = TkRaw(rolling, "_battle")!;
-        var foeZ = LotoGet(LotoGet(gbattle, "Foe")!, "Z");
-        var rollingZ = TkRaw(rolling, "_zver");
+        var gbattle = FieldOrNull(rolling, "_battle")!;
+        var foeZ = MemberValue(MemberValue(gbattle, "Foe")!, "Z");
+        var rollingZ = FieldOrNull(rolling, "_zver");
         // The keeper is two levels above the player's animal, and its element beats the player's.
         check("«Зверинец»: смотритель башни выше зверя на два уровня и стихию подбирает против твоей",
-            TkRaw(rolling, "_fight")!.ToString() == "Keeper"
-            && (int)LotoGet(foeZ!, "Level")! == (int)LotoGet(rollingZ!, "Level")! + 2
-            && ElementVs(LotoGet(foeZ!, "Element")!.ToString()!, LotoGet(rollingZ!, "Element")!.ToString()!) > 1.0
+            FieldOrNull(rolling, "_fight")!.ToString() == "Keeper"
+            && (int)MemberValue(foeZ!, "Level")! == (int)MemberValue(rollingZ!, "Level")! + 2
+            && ElementVs(MemberValue(foeZ!, "Element")!.ToString()!, MemberValue(rollingZ!, "Element")!.ToString()!) > 1.0
             && rich.Said.Any(t => t.Contains("подобрал её против твоего зверя")),
-            $"смотритель {LotoGet(foeZ!, "Level")} уровня против {LotoGet(rollingZ!, "Level")}");
+            $"смотритель {MemberValue(foeZ!, "Level")} уровня против {MemberValue(rollingZ!, "Level")}");
         // Foe HP at 0 means the next move ends the battle as a win.
-        Set(LotoGet(TkRaw(rolling, "_battle")!, "Foe")!, "Hp", 0.0);
+        Set(MemberValue(FieldOrNull(rolling, "_battle")!, "Foe")!, "Hp", 0.0);
         rich.Said.Clear();
         rolling.Key(GameKey.Letter('1'));
-        var owned = (System.Collections.IList)LotoGet(cat, "Towers")!;
+        var owned = (System.Collections.IList)MemberValue(cat, "Towers")!;
         check("«Зверинец»: победа над смотрителем отдаёт башню, и первый доход берут сразу",
             owned.Count == 1 && owned[0]!.ToString() == "ветряная"
             && rich.Said.Any(t => t.Contains("башня Ветряная твоя") && t.Contains("первый можно забрать сейчас")),
@@ -845,14 +845,14 @@ internal static partial class SelfTest
 
         // своя башня платит раз в сутки и открывает колесо
         rich.Coins = 40;
-        LotoField(rolling, "_rng", new Random(0));
+        SetField(rolling, "_rng", new Random(0));
         rolling.Key(GameKey.Letter('т'));
         rich.Said.Clear();
         // The first daily income pays 15 coins (40 to 55) and opens the wheel pane.
         rolling.Key(GameKey.Of(KeyCode.Num5));
         check("«Зверинец»: своя башня раз в сутки платит пятнадцать монет и открывает колесо",
             rich.Coins == 55 && rich.Reason == "доход башни"
-            && TkRaw(rolling, "_pane")!.ToString() == "Wheel"
+            && FieldOrNull(rolling, "_pane")!.ToString() == "Wheel"
             && rich.Said.Any(t => t.Contains("Доход: 15 монет")),
             $"{rich.Reason}, монет {rich.Coins}, " + string.Join(" | ", rich.Said.TakeLast(1)));
         rich.TonesHeard.Clear();
@@ -860,7 +860,7 @@ internal static partial class SelfTest
         var voices = new HashSet<int>();
         // 600 ticks of 0.05 s cap the spin at 30 seconds. Each tone's frequency counts as a
         // distinct voice.
-        for (int k = 0; k < 600 && TkRaw(rolling, "_wheel") is not null; k++)
+        for (int k = 0; k < 600 && FieldOrNull(rolling, "_wheel") is not null; k++)
         {
             rolling.Tick(.05);
             foreach (var t in rich.TonesHeard) voices.Add((int)t.Item1);
@@ -870,14 +870,14 @@ internal static partial class SelfTest
         sectors = new[] { "монета.", "корм.", "покебол.", "лакомство.", "лекарь.", "снаряжение.", "яйцо.", "ветер." };
         int named = rich.Said.Skip(toldFrom).Count(NamesSector);
         check("«Зверинец»: колесо крутится само, звучит разными голосами и встаёт без Энтера",
-            TkRaw(rolling, "_wheel") is null && voices.Count >= 4 && named >= 1
+            FieldOrNull(rolling, "_wheel") is null && voices.Count >= 4 && named >= 1
             && rich.Said.Any(t => t.Contains("Стрелка встала на")),
             $"голосов {voices.Count}, названо словом секторов {named}");
         rich.Said.Clear();
         // A second spin within three hours must be refused.
         rolling.Key(GameKey.Letter('т')); rolling.Key(GameKey.Letter('к'));
         check("«Зверинец»: колесо крутят раз в три часа — второй раз оно не крутится",
-            rich.Said.Any(t => t.Contains("уже крутили")) && TkRaw(rolling, "_wheel") is null,
+            rich.Said.Any(t => t.Contains("уже крутили")) && FieldOrNull(rolling, "_wheel") is null,
             string.Join(" | ", rich.Said.TakeLast(1)));
 
         // отпущенный зверь уходит в мир и возвращается дикарём, которого можно
@@ -888,49 +888,49 @@ internal static partial class SelfTest
         rolling.Key(GameKey.Letter('з')); rolling.Key(GameKey.Letter('у'));
         rolling.Key(GameKey.Of(KeyCode.Num2)); rolling.Key(GameKey.Of(KeyCode.Num5));
         rolling.Key(GameKey.Of(KeyCode.Num5));
-        var away = (System.Collections.IList)LotoGet(cat, "Released")!;
+        var away = (System.Collections.IList)MemberValue(cat, "Released")!;
         check("«Зверинец»: отпущенный зверь уходит в мир, откуда его можно встретить снова",
             away.Count == 1 && rich.Said.Any(t => t.Contains("на прогулке его можно встретить снова")),
             $"на воле {away.Count}");
         rich.Said.Clear();
         // Seed toTreat leads to a wild meeting, which must be the released animal. Away must
         // become empty.
-        LotoField(rolling, "_rng", new Random(toTreat));
+        SetField(rolling, "_rng", new Random(toTreat));
         rolling.Key(GameKey.Letter('г'));
         check("«Зверинец»: на прогулке узнают отпущенного зверя — он вернулся в свои края",
             rich.Said.Any(t => t.Contains("тот самый") && t.Contains("кого ты отпустил"))
-            && away.Count == 0 && TkRaw(rolling, "_releasedFoe") is not null,
+            && away.Count == 0 && FieldOrNull(rolling, "_releasedFoe") is not null,
             string.Join(" | ", rich.Said.TakeLast(2)));
 
         // арена: дуэль за одним компьютером и по сети, турниры на четверых и на восьмерых
-        string Json(object who) => (string)TkCall(who, "ToJson")!;
-        double N(object who, string param) => Convert.ToDouble(LotoGet(who, param)!);
-        string ZName(object entrant) => (string)LotoGet(LotoGet(entrant, "Z")!, "Name")!;
+        string Json(object who) => (string)CallMethod(who, "ToJson")!;
+        double N(object who, string param) => Convert.ToDouble(MemberValue(who, param)!);
+        string ZName(object entrant) => (string)MemberValue(MemberValue(entrant, "Z")!, "Name")!;
 
         // дуэль: два зверя по очереди, и зверь после неё тот же, что до
         var calm = MakeZver("Even", "Mixed", "Water", 10); Set(calm, "Name", "Тишка");
         var grim = MakeZver("Fighter", "Fizik", "Fire", 10); Set(grim, "Name", "Рыжик");
         var pouch = Activator.CreateInstance(saveType)!;
-        ((System.Collections.IList)LotoGet(pouch, "Zveri")!).Add(calm);
-        ((System.Collections.IList)LotoGet(pouch, "Zveri")!).Add(grim);
+        ((System.Collections.IList)MemberValue(pouch, "Zveri")!).Add(calm);
+        ((System.Collections.IList)MemberValue(pouch, "Zveri")!).Add(grim);
         var duelHost = new FakeHost { Player = "Тестер", Coins = 40 };
         duelHost.Pocket["zverinec"] = Json(pouch);
         var duel = module.CreateSession(duelHost);
         // The collection holds two animals, so a same-computer duel can take the second as the
         // opponent.
-        LotoField(duel, "_rng", new Random(11)); duel.Start();
+        SetField(duel, "_rng", new Random(11)); duel.Start();
 
         duelHost.Said.Clear(); duel.Key(GameKey.Letter('д'));
         check("«Зверинец»: буква Д открывает арену — дуэль и оба турнира",
-            duelHost.Said.Any(t => t.Contains("Арена")) && ((System.Collections.IList)TkRaw(duel, "_menu")!).Count == 4
-            && TkCall(duel, "Line", 0)!.ToString()!.Contains("Дуэль") && TkCall(duel, "Line", 0)!.ToString()!.Contains("Рыжик")
-            && TkCall(duel, "Line", 1)!.ToString()!.Contains("Турнир"),
+            duelHost.Said.Any(t => t.Contains("Арена")) && ((System.Collections.IList)FieldOrNull(duel, "_menu")!).Count == 4
+            && CallMethod(duel, "Line", 0)!.ToString()!.Contains("Дуэль") && CallMethod(duel, "Line", 0)!.ToString()!.Contains("Рыжик")
+            && CallMethod(duel, "Line", 1)!.ToString()!.Contains("Турнир"),
             string.Join(" | ", duelHost.Said.TakeLast(1)));
 
         duelHost.Said.Clear(); duel.Key(GameKey.Of(KeyCode.Num5));
-        var dueling = TkRaw(duel, "_duel")!;
+        var dueling = FieldOrNull(duel, "_duel")!;
         check("«Зверинец»: дуэль за одним компьютером берёт второго зверя из коллекции",
-            dueling is not null && ((ITurnGame)duel).TurnSeat == 0 && ZName(TkCall(dueling, "At", 1)!) == "Рыжик"
+            dueling is not null && ((ITurnGame)duel).TurnSeat == 0 && ZName(CallMethod(dueling, "At", 1)!) == "Рыжик"
             && duelHost.Said.Any(t => t.Contains("Ходы закрытые")),
             $"ход {((ITurnGame)duel).TurnSeat}: " + string.Join(" | ", duelHost.Said.TakeLast(1)));
 
@@ -945,15 +945,15 @@ internal static partial class SelfTest
             ((ITurnGame)duel).TurnSeat == 0 && duelHost.Said.Any(t => t.Contains("урона") || t.Contains("увернулся") || t.Contains("пропускает ход")),
             string.Join(" | ", duelHost.Said.TakeLast(2)));
 
-        var mine = TkRaw(duel, "_zver")!; double xp = N(mine, "Xp"), hunger = N(mine, "Sytost");
+        var mine = FieldOrNull(duel, "_zver")!; double xp = N(mine, "Xp"), hunger = N(mine, "Sytost");
         int coins = duelHost.Coins;
         // Keys cycle through 1 to 4. The 300-press cap keeps an endless duel from hanging.
-        for (int R = 0; TkRaw(duel, "_duel") is not null && R < 300; R++) duel.Key(GameKey.Letter((char)('1' + R % 4)));
-        var loaded0 = TkRaw(duel, "_zver")!;
+        for (int R = 0; FieldOrNull(duel, "_duel") is not null && R < 300; R++) duel.Key(GameKey.Letter((char)('1' + R % 4)));
+        var loaded0 = FieldOrNull(duel, "_zver")!;
         // The duel must leave the same instance of the animal, with Xp and fullness unchanged,
         // while still paying coins.
         check("«Зверинец»: дуэль доигрывается, победитель объявлен, и зверь от неё не изменился",
-            TkRaw(duel, "_duel") is null && duelHost.Said.Any(t => t.Contains("Дуэль кончена"))
+            FieldOrNull(duel, "_duel") is null && duelHost.Said.Any(t => t.Contains("Дуэль кончена"))
             && mine == loaded0 && N(loaded0, "Xp") == xp && N(loaded0, "Sytost") == hunger && duelHost.Coins > coins,
             $"опыт {N(loaded0, "Xp")} против {xp}, сытость {N(loaded0, "Sytost")} против {hunger}, " +
             $"монет было {coins}, стало {duelHost.Coins}");
@@ -963,24 +963,24 @@ internal static partial class SelfTest
         netHost.Seats.Add("Тестер"); netHost.Seats.Add("Гость");
         var pouch2 = Activator.CreateInstance(saveType)!;
         var shy = MakeZver("Tank", "Fizik", "Grass", 12); Set(shy, "Name", "Шустрик");
-        ((System.Collections.IList)LotoGet(pouch2, "Zveri")!).Add(shy);
+        ((System.Collections.IList)MemberValue(pouch2, "Zveri")!).Add(shy);
         netHost.Pocket["zverinec"] = Json(pouch2);
         var net = module.CreateSession(netHost);
-        LotoField(net, "_rng", new Random(5)); net.Start();
+        SetField(net, "_rng", new Random(5)); net.Start();
         netHost.Said.Clear(); net.Key(GameKey.Letter('д')); net.Key(GameKey.Of(KeyCode.Num5));
         check("«Зверинец»: по сети дуэль ждёт зверя друга — до ответа никто не ходит",
-            ((ITurnGame)net).TurnSeat == -1 && TkRaw(net, "_duel") is null
+            ((ITurnGame)net).TurnSeat == -1 && FieldOrNull(net, "_duel") is null
             && netHost.Said.Any(t => t.Contains("вызов") && t.Contains("Гость")),
             $"ход {((ITurnGame)net).TurnSeat}: " + string.Join(" | ", netHost.Said.TakeLast(1)));
 
         netHost.Said.Clear();
         var pouch3 = Activator.CreateInstance(saveType)!;
         var sly = MakeZver("Swift", "Mental", "Spark", 11); Set(sly, "Name", "Бублик");
-        ((System.Collections.IList)LotoGet(pouch3, "Zveri")!).Add(sly);
+        ((System.Collections.IList)MemberValue(pouch3, "Zveri")!).Add(sly);
         ((IPocketGame)net).Pocket(1, Json(pouch3));
-        var duelled = TkRaw(net, "_duel")!;
+        var duelled = FieldOrNull(net, "_duel")!;
         check("«Зверинец»: зверь друга приходит из его коллекции и выходит на дуэль",
-            duelled is not null && ZName(TkCall(duelled, "At", 1)!) == "Бублик" && ((ITurnGame)net).TurnSeat == 0,
+            duelled is not null && ZName(CallMethod(duelled, "At", 1)!) == "Бублик" && ((ITurnGame)net).TurnSeat == 0,
             $"ход {((ITurnGame)net).TurnSeat}: " + string.Join(" | ", netHost.Said));
 
         // по сети свои приёмы слышит только тот, чей ход
@@ -1000,18 +1000,18 @@ internal static partial class SelfTest
         Set(champion, "Training", new Dictionary<string, int> {
             ["Health"] = 500, ["Power"] = 500, ["Armor"] = 200, ["Will"] = 200, ["Speed"] = 200 });
         var purse = Activator.CreateInstance(saveType)!;
-        ((System.Collections.IList)LotoGet(purse, "Zveri")!).Add(champion);
+        ((System.Collections.IList)MemberValue(purse, "Zveri")!).Add(champion);
         four.Pocket["zverinec"] = Json(purse);
         using var arener = module.CreateSession(four);
-        LotoField(arener, "_rng", new Random(21)); arener.Start();
+        SetField(arener, "_rng", new Random(21)); arener.Start();
         four.Said.Clear();
         arener.Key(GameKey.Letter('д')); arener.Key(GameKey.Of(KeyCode.Num2)); arener.Key(GameKey.Of(KeyCode.Num5));
-        var ring = TkRaw(arener, "_arena")!;
+        var ring = FieldOrNull(arener, "_arena")!;
         check("«Зверинец»: турнир на четверых собирается из игрока и зверей из центра",
-            ring is not null && (int)LotoGet(ring, "Size")! == 4 && four.Said.Any(t => t.Contains("Турнир на 4")),
+            ring is not null && (int)MemberValue(ring, "Size")! == 4 && four.Said.Any(t => t.Contains("Турнир на 4")),
             string.Join(" | ", four.Said.TakeLast(1)));
         four.Said.Clear();
-        for (int R = 0; TkRaw(arener, "_arena") is not null && R < 400; R++)
+        for (int R = 0; FieldOrNull(arener, "_arena") is not null && R < 400; R++)
         {
             // TurnSeat -1 means no one is picking a move, so Num5 advances the bracket instead.
             if (((ITurnGame)arener).TurnSeat >= 0) arener.Key(GameKey.Letter((char)('1' + R % 4)));
@@ -1019,7 +1019,7 @@ internal static partial class SelfTest
         }
         // A 4-seat tournament leaves WonCells at 0.
         check("«Зверинец»: турнир доигран до победителя, простой турнир ячеек не даёт",
-            TkRaw(arener, "_arena") is null && four.Said.Any(t => t.Contains("Турнир на 4 выиграл"))
+            FieldOrNull(arener, "_arena") is null && four.Said.Any(t => t.Contains("Турнир на 4 выиграл"))
             && (int)SavedValue(four.Pocket["zverinec"], "WonCells")! == 0,
             string.Join(" | ", four.Said.TakeLast(1)));
 
@@ -1027,10 +1027,10 @@ internal static partial class SelfTest
         arener.Key(GameKey.Letter('д')); arener.Key(GameKey.Of(KeyCode.Num2));
         arener.Key(GameKey.Of(KeyCode.Num2)); arener.Key(GameKey.Of(KeyCode.Num5));
         check("«Зверинец»: недельный турнир — восемь мест",
-            TkRaw(arener, "_arena") is not null && (int)LotoGet(TkRaw(arener, "_arena")!, "Size")! == 8,
+            FieldOrNull(arener, "_arena") is not null && (int)MemberValue(FieldOrNull(arener, "_arena")!, "Size")! == 8,
             string.Join(" | ", four.Said.TakeLast(1)));
         four.Said.Clear();
-        for (int R = 0; TkRaw(arener, "_arena") is not null && R < 600; R++)
+        for (int R = 0; FieldOrNull(arener, "_arena") is not null && R < 600; R++)
         {
             if (((ITurnGame)arener).TurnSeat >= 0) arener.Key(GameKey.Letter((char)('1' + R % 4)));
             else arener.Key(GameKey.Of(KeyCode.Num5));
@@ -1039,18 +1039,18 @@ internal static partial class SelfTest
         // The weekly win adds 2 cells. WeeklyAt must be stamped from the real clock within the
         // last five minutes, not from the fixed test clocks.
         check("«Зверинец»: недельный турнир даёт две ячейки и запирается на неделю",
-            TkRaw(arener, "_arena") is null && (int)LotoGet(trophies, "WonCells")! == 2
-            && (DateTime)LotoGet(trophies, "WeeklyAt")! > DateTime.UtcNow.AddMinutes(-5),
-            $"ячеек выиграно {LotoGet(trophies, "WonCells")}, " +
-            $"когда играли {LotoGet(trophies, "WeeklyAt")}");
+            FieldOrNull(arener, "_arena") is null && (int)MemberValue(trophies, "WonCells")! == 2
+            && (DateTime)MemberValue(trophies, "WeeklyAt")! > DateTime.UtcNow.AddMinutes(-5),
+            $"ячеек выиграно {MemberValue(trophies, "WonCells")}, " +
+            $"когда играли {MemberValue(trophies, "WeeklyAt")}");
 
         four.Said.Clear();
         arener.Key(GameKey.Letter('д')); arener.Key(GameKey.Of(KeyCode.Num2));
         arener.Key(GameKey.Of(KeyCode.Num2)); arener.Key(GameKey.Of(KeyCode.Num5));
         // The repeat attempt must leave _arena null and show the lock in menu line 2.
         check("«Зверинец»: недельный турнир второй раз за неделю не начинается — строкой о сроке",
-            TkCall(arener, "Line", 2)!.ToString()!.Contains("Недельный турнир уже играли")
-            && TkRaw(arener, "_arena") is null,
-            TkCall(arener, "Line", 2)!.ToString()!);
+            CallMethod(arener, "Line", 2)!.ToString()!.Contains("Недельный турнир уже играли")
+            && FieldOrNull(arener, "_arena") is null,
+            CallMethod(arener, "Line", 2)!.ToString()!);
     }
 }

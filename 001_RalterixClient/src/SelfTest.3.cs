@@ -31,10 +31,10 @@ internal static partial class SelfTest
     {
         // The seat arrays are written in place through reflection, so the session sees the new
         // cards at once; all four seats are rebuilt even when fewer players take part.
-        var cards = (System.Array)LotoRaw(session, "_cards");
+        var cards = (System.Array)FieldValue(session, "_cards");
         System.Type type = session.GetType().GetNestedType("Card", BindingFlags.NonPublic)!;
-        var held = (int[])LotoRaw(session, "_hand");
-        var mark = (int[])LotoRaw(session, "_slot");
+        var held = (int[])FieldValue(session, "_hand");
+        var mark = (int[])FieldValue(session, "_slot");
         for (int p = 0; p < 4; p++)
         {
             // Every seat gets three fresh empty cards, because the hand size and card slot are
@@ -50,23 +50,23 @@ internal static partial class SelfTest
         // Without explicit upcoming numbers the barrel queue continues with 30, 31, 32 after the
         // drawn barrel, so a scenario always has a few more draws to play.
         int[] upcoming = next ?? new[] { 30, 31, 32 };
-        var queue = (System.Collections.IList)LotoRaw(session, "_barrels");
+        var queue = (System.Collections.IList)FieldValue(session, "_barrels");
         queue.Clear();
         // The current barrel goes first in the queue, and _pos is set to 1 below, so the next draw
         // takes the first upcoming number rather than drawing the current one again.
         queue.Add(barrel);
         foreach (int number in upcoming) queue.Add(number);
-        LotoField(session, "_n", n);
-        LotoField(session, "_strict", strict);
-        LotoField(session, "_hotseat", hotseat);
-        LotoField(session, "_over", false);
-        LotoField(session, "_turn", turn);
-        LotoField(session, "_pos", 1);
+        SetField(session, "_n", n);
+        SetField(session, "_strict", strict);
+        SetField(session, "_hotseat", hotseat);
+        SetField(session, "_over", false);
+        SetField(session, "_turn", turn);
+        SetField(session, "_pos", 1);
         // _current must equal the barrel just queued so the card check and the queue agree on
         // which number is called now.
-        LotoField(session, "_current", barrel);
-        LotoField(session, "_row", 0);
-        LotoField(session, "_col", 0);
+        SetField(session, "_current", barrel);
+        SetField(session, "_row", 0);
+        SetField(session, "_col", 0);
     }
 
     /// <summary>Подложить расстановку карте места <paramref name="seat"/> в слоте <paramref name="slot"/>.</summary>
@@ -75,7 +75,7 @@ internal static partial class SelfTest
         // The card is 3 rows by 9 columns, and the layout passed in must be at least that size or
         // indexing throws; cells are copied one by one into the card's own array, which keeps its
         // reference.
-        var numbers = (int[,])LotoGet(LotoCardAt(session, seat, slot), "Numbers");
+        var numbers = (int[,])MemberValue(LotoCardAt(session, seat, slot), "Numbers");
         for (int row = 0; row < 3; row++)
             for (int col = 0; col < 9; col++)
                 numbers[row, col] = card[row, col];
@@ -85,23 +85,23 @@ internal static partial class SelfTest
     private static void LotoMark(object session, int seat, int row, int col, int slot = 0)
     {
         var one = LotoCardAt(session, seat, slot);
-        ((bool[,])LotoGet(one, "Marks"))[row, col] = true;
+        ((bool[,])MemberValue(one, "Marks"))[row, col] = true;
         // Closed is a counter kept next to Marks; it is bumped by hand here, so marking the same
         // cell twice counts it twice.
-        LotoField(one, "Closed", (int)LotoGet(one, "Closed") + 1);
+        SetField(one, "Closed", (int)MemberValue(one, "Closed") + 1);
     }
 
     private static void LotoPaid(object session, int seat, string field, int slot = 0)
-        => LotoField(LotoCardAt(session, seat, slot), field, true);
+        => SetField(LotoCardAt(session, seat, slot), field, true);
 
     /// <summary>Как <see cref="LotoDeal"/>, но с банком, ставкой и взносом, на этапе игры.</summary>
     private static void LotoBankDeal(object session, int[][,] hand, int barrel, int pot,
                                      int stake = 10, int n = 2, int[]? next = null)
     {
-        var cards = (System.Array)LotoRaw(session, "_cards");
+        var cards = (System.Array)FieldValue(session, "_cards");
         System.Type type = session.GetType().GetNestedType("Card", BindingFlags.NonPublic)!;
-        var held = (int[])LotoRaw(session, "_hand");
-        var mark = (int[])LotoRaw(session, "_slot");
+        var held = (int[])FieldValue(session, "_hand");
+        var mark = (int[])FieldValue(session, "_slot");
         for (int p = 0; p < 4; p++)
         {
             var three = System.Array.CreateInstance(type, 3);
@@ -113,22 +113,22 @@ internal static partial class SelfTest
         // На руках у сидящего — столько карт, сколько передано расстановок.
         held[0] = hand.Length;
         for (int i = 0; i < hand.Length; i++) LotoSetCard(session, 0, hand[i], i);
-        var queue = (System.Collections.IList)LotoRaw(session, "_barrels");
+        var queue = (System.Collections.IList)FieldValue(session, "_barrels");
         queue.Clear();
         queue.Add(barrel);
         foreach (int number in next ?? new[] { 30, 31, 32 }) queue.Add(number);
-        LotoField(session, "_bank", true);
-        LotoField(session, "_stake", stake);
-        LotoField(session, "_pot", pot);
-        LotoField(session, "_n", n);
-        LotoField(session, "_strict", true);
-        LotoField(session, "_hotseat", false);
-        LotoField(session, "_over", false);
-        LotoField(session, "_turn", 0);
-        LotoField(session, "_pos", 1);
-        LotoField(session, "_current", barrel);
-        LotoField(session, "_row", 0);
-        LotoField(session, "_col", 0);
+        SetField(session, "_bank", true);
+        SetField(session, "_stake", stake);
+        SetField(session, "_pot", pot);
+        SetField(session, "_n", n);
+        SetField(session, "_strict", true);
+        SetField(session, "_hotseat", false);
+        SetField(session, "_over", false);
+        SetField(session, "_turn", 0);
+        SetField(session, "_pos", 1);
+        SetField(session, "_current", barrel);
+        SetField(session, "_row", 0);
+        SetField(session, "_col", 0);
         // The stage goes last, once bank, stake and pot are in place, so the session enters Play
         // with a consistent bank.
         LotoStage(session, "Play");
@@ -143,31 +143,31 @@ internal static partial class SelfTest
     }
 
     private static string LotoStageName(object session)
-        => LotoRaw(session, "_stage").ToString()!;
+        => FieldValue(session, "_stage").ToString()!;
 
     private static int LotoPot(object session)
-        => (int)LotoRaw(session, "_pot");
+        => (int)FieldValue(session, "_pot");
 
     private static int LotoTook(object session, int seat)
-        => ((int[])LotoRaw(session, "_took"))[seat];
+        => ((int[])FieldValue(session, "_took"))[seat];
 
     /// <summary>Сколько всего карт у человека.</summary>
     private static int LotoHandSize(object session, int seat)
-        => ((int[])LotoRaw(session, "_hand"))[seat];
+        => ((int[])FieldValue(session, "_hand"))[seat];
 
     private static int LotoSlot(object session, int seat)
-        => ((int[])LotoRaw(session, "_slot"))[seat];
+        => ((int[])FieldValue(session, "_slot"))[seat];
 
     private static void LotoSlotTo(object session, int seat, int slot)
-        => ((int[])LotoRaw(session, "_slot"))[seat] = slot;
+        => ((int[])FieldValue(session, "_slot"))[seat] = slot;
 
     /// <summary>Закрыть на первой карте места все числа, кроме одного, который
     /// человек и ставит в сценарии.</summary>
     private static void LotoPreMark(object session, int seat, int keepRow, int keepCol)
     {
         var card = LotoCardAt(session, seat, 0);
-        var numbers = (int[,])LotoGet(card, "Numbers");
-        var marks = (bool[,])LotoGet(card, "Marks");
+        var numbers = (int[,])MemberValue(card, "Numbers");
+        var marks = (bool[,])MemberValue(card, "Marks");
         int preMarked = 0;
         for (int row = 0; row < 3; row++)
             for (int col = 0; col < 9; col++)
@@ -178,33 +178,33 @@ internal static partial class SelfTest
                 }
         // Closed is set to the exact count rather than incremented, so any earlier marks on the
         // card do not add to it.
-        LotoField(card, "Closed", preMarked);
+        SetField(card, "Closed", preMarked);
     }
 
     private static object LotoCardAt(object session, int seat, int slot = 0)
-        => ((System.Array)((System.Array)LotoRaw(session, "_cards")).GetValue(seat)!).GetValue(slot)!;
+        => ((System.Array)((System.Array)FieldValue(session, "_cards")).GetValue(seat)!).GetValue(slot)!;
 
     private static int LotoClosed(object session, int seat)
         => LotoClosedAt(session, seat, 0);
 
     private static int LotoClosedAt(object session, int seat, int slot)
-        => (int)LotoGet(LotoCardAt(session, seat, slot), "Closed");
+        => (int)MemberValue(LotoCardAt(session, seat, slot), "Closed");
 
     private static bool LotoBurnedAt(object session, int seat, int row, int col, int slot)
-        => ((bool[,])LotoGet(LotoCardAt(session, seat, slot), "Burned"))[row, col];
+        => ((bool[,])MemberValue(LotoCardAt(session, seat, slot), "Burned"))[row, col];
 
     private static int LotoTurn(object session)
-        => (int)LotoRaw(session, "_turn");
+        => (int)FieldValue(session, "_turn");
 
     private static bool LotoBurned(object session, int seat, int row, int col)
-        => ((bool[,])LotoGet(LotoCardAt(session, seat, 0), "Burned"))[row, col];
+        => ((bool[,])MemberValue(LotoCardAt(session, seat, 0), "Burned"))[row, col];
 
     private static bool LotoCanFinish(object session, int seat)
-        => (bool)LotoGet(LotoCardAt(session, seat, 0), "CanFinish");
+        => (bool)MemberValue(LotoCardAt(session, seat, 0), "CanFinish");
 
     private static int[] LotoRowCounts(object card)
     {
-        var numbers = (int[,])LotoGet(card, "Numbers");
+        var numbers = (int[,])MemberValue(card, "Numbers");
         var counts = new int[3];
         for (int row = 0; row < 3; row++)
             for (int col = 0; col < 9; col++)
@@ -214,7 +214,7 @@ internal static partial class SelfTest
 
     private static bool LotoColumnsOk(object card)
     {
-        var numbers = (int[,])LotoGet(card, "Numbers");
+        var numbers = (int[,])MemberValue(card, "Numbers");
         for (int row = 0; row < 3; row++)
             for (int col = 0; col < 9; col++)
             {
@@ -233,22 +233,22 @@ internal static partial class SelfTest
     }
 
     /// <summary>Личное поле — в обход свойств.</summary>
-    private static object LotoRaw(object target, string name)
+    private static object FieldValue(object target, string name)
         => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
 
     // --- мемори: расклад под проверку ------------------------------------
 
-    private static object[] MemCells(object session) => (object[])LotoRaw(session, "_b");
-    private static string MemName(object session, int i) => (string)LotoRaw(MemCells(session)[i], "Name");
-    private static bool MemOpenAt(object session, int i) => (bool)LotoRaw(MemCells(session)[i], "Open");
-    private static int MemOwner(object session, int i) => (int)LotoRaw(MemCells(session)[i], "Owner");
+    private static object[] MemCells(object session) => (object[])FieldValue(session, "_b");
+    private static string MemName(object session, int i) => (string)FieldValue(MemCells(session)[i], "Name");
+    private static bool MemOpenAt(object session, int i) => (bool)FieldValue(MemCells(session)[i], "Open");
+    private static int MemOwner(object session, int i) => (int)FieldValue(MemCells(session)[i], "Owner");
     private static System.Collections.Generic.List<int> MemOpenList(object session)
-        => (System.Collections.Generic.List<int>)LotoRaw(session, "_open");
-    private static int[] MemPairs(object session) => (int[])LotoRaw(session, "_pairs");
-    private static int MemTurn(object session) => (int)LotoRaw(session, "_turn");
-    private static int MemAttempts(object session) => (int)LotoRaw(session, "_attempts");
-    private static bool MemOver(object session) => (bool)LotoRaw(session, "_over");
-    private static string MemPhase(object session) => LotoRaw(session, "_phase").ToString()!;
+        => (System.Collections.Generic.List<int>)FieldValue(session, "_open");
+    private static int[] MemPairs(object session) => (int[])FieldValue(session, "_pairs");
+    private static int MemTurn(object session) => (int)FieldValue(session, "_turn");
+    private static int MemAttempts(object session) => (int)FieldValue(session, "_attempts");
+    private static bool MemOver(object session) => (bool)FieldValue(session, "_over");
+    private static string MemPhase(object session) => FieldValue(session, "_phase").ToString()!;
 
     /// <summary>Чтение клетки по её индексу, как её описала бы сама игра.</summary>
     private static string MemCardSpeech(object session, int i)
@@ -269,10 +269,10 @@ internal static partial class SelfTest
     {
         var cells = MemCells(session);
         for (int i = 0; i < names.Length && i < cells.Length; i++)
-            LotoField(cells[i], "Name", names[i]);
+            SetField(cells[i], "Name", names[i]);
         // The cursor goes back to cell 0 after dealing so later presses start from a known
         // position.
-        LotoField(session, "_cur", 0);
+        SetField(session, "_cur", 0);
     }
 
     private static System.Collections.Generic.List<int> MemClosed(object session)
@@ -285,7 +285,7 @@ internal static partial class SelfTest
 
     private static void MemPressAt(object session, int i)
     {
-        LotoField(session, "_cur", i);
+        SetField(session, "_cur", i);
         ((IGameSession)session).Key(GameKey.Of(KeyCode.Enter));
     }
 
@@ -312,26 +312,26 @@ internal static partial class SelfTest
     // --- Гольф: расклад под проверку и партия за одно место ----------------
 
     private static PlayingCard[] GfField(object session, int seat)
-        => LotoRaw<PlayingCard[][]>(session, "_field")[seat];
+        => FieldValue<PlayingCard[][]>(session, "_field")[seat];
 
     private static bool[] GfOpen(object session, int seat)
-        => LotoRaw<bool[][]>(session, "_open")[seat];
+        => FieldValue<bool[][]>(session, "_open")[seat];
 
     private static System.Collections.Generic.List<PlayingCard> GfDiscard(object session)
-        => LotoRaw<System.Collections.Generic.List<PlayingCard>>(session, "_discard");
+        => FieldValue<System.Collections.Generic.List<PlayingCard>>(session, "_discard");
 
     private static System.Collections.Generic.List<PlayingCard> GfStock(object session)
-        => LotoRaw<System.Collections.Generic.List<PlayingCard>>(session, "_stock");
+        => FieldValue<System.Collections.Generic.List<PlayingCard>>(session, "_stock");
 
-    private static int GfTurn(object session) => LotoRaw<int>(session, "_turn");
-    private static int GfLeft(object session) => LotoRaw<int>(session, "_left");
-    private static int GfEnder(object session) => LotoRaw<int>(session, "_ender");
-    private static int[] GfTotals(object session) => LotoRaw<int[]>(session, "_totals");
-    private static string GfStage(object session) => LotoRaw(session, "_stage").ToString()!;
+    private static int GfTurn(object session) => FieldValue<int>(session, "_turn");
+    private static int GfLeft(object session) => FieldValue<int>(session, "_left");
+    private static int GfEnder(object session) => FieldValue<int>(session, "_ender");
+    private static int[] GfTotals(object session) => FieldValue<int[]>(session, "_totals");
+    private static string GfStage(object session) => FieldValue(session, "_stage").ToString()!;
 
     /// <summary>Взятая карта, если она есть.</summary>
     private static PlayingCard? GfHand(object session)
-        => LotoRaw<bool>(session, "_hasDrawn") ? LotoRaw<PlayingCard>(session, "_drawn") : null;
+        => FieldValue<bool>(session, "_hasDrawn") ? FieldValue<PlayingCard>(session, "_drawn") : null;
 
     private static int GfHidden(object session, int seat)
         => System.Linq.Enumerable.Count(GfOpen(session, seat), o => !o);
@@ -357,18 +357,18 @@ internal static partial class SelfTest
 
     private static void GfHand(object session, int rank)
     {
-        LotoField(session, "_drawn", new PlayingCard(rank, 0));
-        LotoField(session, "_hasDrawn", true);
+        SetField(session, "_drawn", new PlayingCard(rank, 0));
+        SetField(session, "_hasDrawn", true);
     }
 
     private static void GfSet(object session, int turn, string stage, int left = 0, int ender = -1)
     {
-        LotoField(session, "_turn", turn);
-        LotoField(session, "_stage", System.Enum.Parse(LotoRaw(session, "_stage").GetType(), stage));
-        LotoField(session, "_left", left);
-        LotoField(session, "_ender", ender);
-        LotoField(session, "_hasDrawn", false);
-        LotoField(session, "_fromDiscard", false);
+        SetField(session, "_turn", turn);
+        SetField(session, "_stage", System.Enum.Parse(FieldValue(session, "_stage").GetType(), stage));
+        SetField(session, "_left", left);
+        SetField(session, "_ender", ender);
+        SetField(session, "_hasDrawn", false);
+        SetField(session, "_fromDiscard", false);
     }
 
     /// <summary>Значение, которое закрытый метод Raw сессии даёт месту.</summary>
@@ -397,7 +397,7 @@ internal static partial class SelfTest
     /// <summary>Состояние игры словами — для сообщения о сбое.</summary>
     private static string GfDbg(object session, FakeHost host)
     {
-        string F(string n) => LotoRaw(session, n)?.ToString() ?? "?";
+        string F(string n) => FieldValue(session, n)?.ToString() ?? "?";
         // Only the last three lines are shown, each cut to 70 characters, to keep the failure
         // message short.
         var last = string.Join(" / ", host.Said.TakeLast(3).Select(s => s.Length > 70 ? s[..70] : s));
@@ -433,38 +433,38 @@ internal static partial class SelfTest
     // --- Кубики и монеты: чтение состояния и заданные броски ---------------
 
     /// <summary>Личное поле нужного типа — в обход свойств.</summary>
-    private static T LotoRaw<T>(object session, string name)
-        => (T)LotoRaw(session, name);
+    private static T FieldValue<T>(object session, string name)
+        => (T)FieldValue(session, name);
 
-    private static int MkCoins(object session, int seat) => LotoRaw<int[]>(session, "_coins")[seat];
-    private static int MkTurn(object session) => LotoRaw<int>(session, "_turn");
-    private static int MkTotal(object session) => LotoRaw<int>(session, "_total");
+    private static int MkCoins(object session, int seat) => FieldValue<int[]>(session, "_coins")[seat];
+    private static int MkTurn(object session) => FieldValue<int>(session, "_turn");
+    private static int MkTotal(object session) => FieldValue<int>(session, "_total");
 
     private static int MkNeeded(object session)
-        => LotoRaw<int>(session, "_set") switch { 0 => 4, 1 or 2 or 4 => 6, 7 => 10, _ => 8 };
+        => FieldValue<int>(session, "_set") switch { 0 => 4, 1 or 2 or 4 => 6, 7 => 10, _ => 8 };
 
     private static System.Collections.Generic.HashSet<string> MkOwn(object session, int seat)
-        => LotoRaw<System.Collections.Generic.HashSet<string>[]>(session, "_built")[seat];
+        => FieldValue<System.Collections.Generic.HashSet<string>[]>(session, "_built")[seat];
 
     private static void MkForce(object session, params int[] rolls)
     {
-        LotoField(session, "_forced", rolls);
+        SetField(session, "_forced", rolls);
         // The used-roll counter is reset together with the forced rolls, so the scripted sequence
         // starts from its first value.
-        LotoField(session, "_rollsUsed", 0);
+        SetField(session, "_rollsUsed", 0);
     }
 
     /// <summary>Чтение свойства, а если его нет — поля.</summary>
-    private static object LotoGet(object target, string name)
+    private static object MemberValue(object target, string name)
     {
         var prop = target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
         // A property is tried first, and the lookup falls back to a field of the same name only
         // when no property exists.
         if (prop != null) return prop.GetValue(target)!;
-        return LotoRaw(target, name);
+        return FieldValue(target, name);
     }
 
-    private static void LotoField(object target, string name, object? value)
+    private static void SetField(object target, string name, object? value)
         => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.SetValue(target, value);
 
     /// <summary>Подложить руки, колоду и верх сброса; карта задаётся числом из трёх

@@ -21,8 +21,8 @@ internal static partial class SelfTest
         foreach (var problem in loaded.Problems) check("игры загружаются", false, problem);
         try { CheckZverinec(check, loaded); }
         catch (Exception e) { check("«Зверинец» проверяется до конца", false, e.ToString()); }
-        CheckScenariosPart1(check, loaded);
-        CheckScenariosPart2(check, loaded);
+        CheckTablesAndCatalogue(check, loaded);
+        CheckGameRules(check, loaded);
         var (create, lobby, join, invalid, unavailable) = PublicMatchLobbyChecksAsync().GetAwaiter().GetResult();
         check("публичная партия создаётся после обновления токена", create, "создание не повторилось с новым токеном");
         check("список открытых партий приходит с новым токеном", lobby, "список не пришёл");

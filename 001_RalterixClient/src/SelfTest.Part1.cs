@@ -11,7 +11,7 @@ namespace Ralterix.Client;
 /// </summary>
 internal static partial class SelfTest
 {
-    private static void CheckScenariosPart1(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
+    private static void CheckTablesAndCatalogue(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
     {
         // Каждая часть идёт до конца сама: сбой одной не прячет строки остальных.
         foreach (var (name, part) in new (string, Action<Action<string, bool, string>, PluginLoader.Loaded>)[]
@@ -33,7 +33,6 @@ internal static partial class SelfTest
         foreach (var key in keys) session.Key(key);
     }
 
-    private static GameKey Part1Key(KeyCode code) => GameKey.Of(code);
 
     private static void CheckTicTacToe(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
@@ -55,7 +54,7 @@ internal static partial class SelfTest
         session.Start();
         check("партия вдвоём за одним компьютером так и называется", host.Said.Any(c.MentionsTwoPlayers), string.Join(" | ", host.Said));
         check("усложнение «запретный ряд» названо в начале партии", host.Said.Any(c.MentionsForbiddenRow), string.Join(" | ", host.Said));
-        PressAs(session, host, 0, Part1Key(KeyCode.Right), Part1Key(KeyCode.Home));
+        PressAs(session, host, 0, GameKey.Of(KeyCode.Right), GameKey.Of(KeyCode.Home));
         check("верхняя левая клетка называется по-шахматному: «а 1»", host.Said.Count > 0 && c.SpeaksCellA1(host.Said[^1]), string.Join(" | ", host.Said));
     }
 

@@ -5,7 +5,7 @@ namespace Ralterix.Client;
 /// <summary>Сценарии второй части: очко на троих по сети, покер против компьютера и дро-покер по сети.</summary>
 internal static partial class SelfTest
 {
-    private static void Part2Blackjack(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckBlackjack(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsBlackjack);
@@ -13,7 +13,7 @@ internal static partial class SelfTest
         check("очко: у каждой настройки есть название и выбор", module.Options.All(c.BlackjackOptionIsValid),
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
-        var (s, host) = Part2Start(loaded, "blackjack", "online", new() { ["deck"] = 1 }, "Evredex", "Гость", "Третий");
+        var (s, host) = StartScenario(loaded, "blackjack", "online", new() { ["deck"] = 1 }, "Evredex", "Гость", "Третий");
         check("очко по сети: вступление называет троих и говорит, что своя рука — только хозяину",
             host.Said.Any(c.BlackjackIntroIsPrivate), host.Said.FirstOrDefault() ?? "");
 
@@ -29,22 +29,22 @@ internal static partial class SelfTest
             && ((List<List<PlayingCard>>)CardRaw(s, "_hands"))[1].Count == 2,
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
         PressAs(s, host, 0, GameKey.Of(KeyCode.Space));
-        check("очко по сети: хозяин говорит «хватит» на 18 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostStandsAt18), Part2Since(host, said));
+        check("очко по сети: хозяин говорит «хватит» на 18 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostStandsAt18), SaidSince(host, said));
         check("очко по сети: ход переходит к гостю", host.SaidTo.Skip(whispered).Any(c.GuestHearsBlackjackTurn),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
         check("очко по сети: карт хозяина не слышат ни стол, ни другие места",
             !host.Said.Skip(said).Any(c.MentionsAceOrKingOfHearts)
             && !host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.GetText).Any(c.MentionsAceOrKingOfHeartsForOthers),
-            Part2Since(host, said) + " / " + string.Join("; ", host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.DescribeBlackjackHandLine)));
+            SaidSince(host, said) + " / " + string.Join("; ", host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.DescribeBlackjackHandLine)));
         whispered = host.SaidTo.Count;
         PressAs(s, host, 1, GameKey.Of(KeyCode.Enter));
-        check("очко по сети: гость взял шестёрку — у него 20, вслух", host.Said.Skip(said).Any(c.AnnouncesGuestAt20), Part2Since(host, said));
+        check("очко по сети: гость взял шестёрку — у него 20, вслух", host.Said.Skip(said).Any(c.AnnouncesGuestAt20), SaidSince(host, said));
         check("очко по сети: гостя лично спрашивают, брать ли ещё", host.SaidTo.Skip(whispered).Any(c.GuestIsAskedForCard),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         int awards = host.Awards.Count;
         PressAs(s, host, 2, GameKey.Of(KeyCode.Enter));
-        string round = Part2Since(host, said);
+        string round = SaidSince(host, said);
         check("очко по сети: у третьего двадцать одно — он останавливается сам", host.Said.Skip(said).Any(c.AnnouncesThirdTwentyOne), round);
         check("очко по сети: дилер открывает карты и добирает до 17",
             host.Said.Skip(said).Any(c.AnnouncesDealerReveal) && host.Said.Skip(said).Any(c.AnnouncesDealer17), round);
@@ -67,10 +67,10 @@ internal static partial class SelfTest
         awards = host.Awards.Count;
         int cues = host.Cues.Count;
         PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
-        check("очко по сети: у хозяина перебор 22 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostBust), Part2Since(host, said));
+        check("очко по сети: у хозяина перебор 22 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostBust), SaidSince(host, said));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         PressAs(s, host, 2, GameKey.Of(KeyCode.Space));
-        round = Part2Since(host, said);
+        round = SaidSince(host, said);
         check("очко по сети: перебор проигрывает, даже если дилер ещё не играл", host.Said.Skip(said).Any(c.AnnouncesHostLosesOnBust), round);
         check("очко по сети: гость выигрывает 18 против 17", host.Said.Skip(said).Any(c.AnnouncesGuestWins18To17), round);
         var bust = host.Awards.Skip(awards).ToList();
@@ -90,15 +90,15 @@ internal static partial class SelfTest
         said = host.Said.Count;
         awards = host.Awards.Count;
         for (int i = 0; i < 3; i++) PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
-        check("очко по сети: пять карт без перебора объявлены победой", host.Said.Skip(said).Any(c.AnnouncesFiveCardWin), Part2Since(host, said));
+        check("очко по сети: пять карт без перебора объявлены победой", host.Said.Skip(said).Any(c.AnnouncesFiveCardWin), SaidSince(host, said));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         PressAs(s, host, 2, GameKey.Of(KeyCode.Space));
-        check("очко по сети: хозяин выигрывает по правилу пяти карт", host.Said.Skip(said).Any(c.AnnouncesHostWinsWithFiveCards), Part2Since(host, said));
+        check("очко по сети: хозяин выигрывает по правилу пяти карт", host.Said.Skip(said).Any(c.AnnouncesHostWinsWithFiveCards), SaidSince(host, said));
         check("очко по сети: за пять карт хозяину засчитана победа", host.Awards.Skip(awards).Any(c.HostFiveCardAwardIsWin),
             string.Join("; ", host.Awards.Skip(awards).Select(c.DescribeBlackjackAward)));
 
         // Дилер добирает по позиции: у дилера 12, в колоде пятёрка — дилер берёт её и встаёт на 17.
-        var (local, localHost) = Part2Start(loaded, "blackjack");
+        var (local, localHost) = StartScenario(loaded, "blackjack");
         BlackjackPosition(local, [[100, 80]], [100, 20], deck: [50, 60]);
         PressAs(local, localHost, 0, GameKey.Of(KeyCode.Space));
         var dealer = (List<PlayingCard>)CardRaw(local, "_dealer");
@@ -107,7 +107,7 @@ internal static partial class SelfTest
             $"у дилера {Cards.List(dealer)}; {localHost.Said[^1]}");
     }
 
-    private static void Part2Poker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
         var module = loaded.Modules.FirstOrDefault(c.IsPoker);
@@ -116,7 +116,7 @@ internal static partial class SelfTest
             string.Join(", ", module.Options.Select(o => $"{o.Key}: {o.Values.Length}")));
 
         // Против компьютера, холдем: ставки сравнялись — можно пропустить.
-        var (s, host) = Part2Start(loaded, "poker");
+        var (s, host) = StartScenario(loaded, "poker");
         PokerPosition(s, [141, 131], [20, 73], [], pot: 20, level: 10, toAct: 0, bet: [10, 10]);
         PokerPrompt(s);
         s.Key(GameKey.Of(KeyCode.F5));
@@ -129,30 +129,30 @@ internal static partial class SelfTest
         s.Key(GameKey.Of(KeyCode.Escape));
         int mark = host.Said.Count;
         s.Key(GameKey.Letter('п'));
-        check("покер: «пропустить» говорит «Вы пропускаете»", host.Said.Skip(mark).Any(c.AnnouncesYouCheck), Part2Since(host, mark));
+        check("покер: «пропустить» говорит «Вы пропускаете»", host.Said.Skip(mark).Any(c.AnnouncesYouCheck), SaidSince(host, mark));
 
         // Надо уравнять 10.
         PokerPosition(s, [141, 131], [20, 73], [], pot: 10, level: 10, toAct: 0, bet: [0, 10]);
         PokerPrompt(s);
         mark = host.Said.Count;
         s.Key(GameKey.Of(KeyCode.Enter));
-        check("покер: Энтер при ставке соперника уравнивает 10", host.Said.Skip(mark).Any(c.AnnouncesYouCall10), Part2Since(host, mark));
+        check("покер: Энтер при ставке соперника уравнивает 10", host.Said.Skip(mark).Any(c.AnnouncesYouCall10), SaidSince(host, mark));
 
         // У компьютера жетоны кончились на 10: ва-банк на 310 возвращает лишние 300.
         PokerPosition(s, [141, 131], [20, 73], [], pot: 20, level: 10, toAct: 0, stack: [300, 0], bet: [10, 10]);
         PokerPrompt(s);
         mark = host.Said.Count;
         s.Key(GameKey.Letter('б'));
-        check("покер: ва-банк ставит всё — 310", host.Said.Skip(mark).Any(c.AnnouncesAllIn310), Part2Since(host, mark));
-        check("покер: сверх ставки, которую нечем уравнять, возвращается 300", host.Said.Skip(mark).Any(c.AnnouncesReturn300), Part2Since(host, mark));
+        check("покер: ва-банк ставит всё — 310", host.Said.Skip(mark).Any(c.AnnouncesAllIn310), SaidSince(host, mark));
+        check("покер: сверх ставки, которую нечем уравнять, возвращается 300", host.Said.Skip(mark).Any(c.AnnouncesReturn300), SaidSince(host, mark));
 
         // Чтение цифрами выключено в настройке.
-        var (off, offHost) = Part2Start(loaded, "poker", "bot", new() { ["read7"] = 1 });
+        var (off, offHost) = StartScenario(loaded, "poker", "bot", new() { ["read7"] = 1 });
         off.Key(GameKey.Letter('1'));
         check("покер: цифра при выключенном чтении говорит, что оно выключено", c.MentionsDisabledInSettings(offHost.Said[^1]), offHost.Said[^1]);
 
         // Вскрытие по позиции: флеш червей против пары — банк игрока.
-        var (show, showHost) = Part2Start(loaded, "poker");
+        var (show, showHost) = StartScenario(loaded, "poker");
         PokerPosition(show, [141, 131], [20, 73], [101, 91, 51, 32, 43], pot: 40, level: 0, toAct: 0, bet: [0, 0]);
         ((bool[])CardRaw(show, "_acted"))[1] = true;
         PokerPrompt(show);
@@ -160,13 +160,13 @@ internal static partial class SelfTest
         show.Key(GameKey.Letter('п'));
         check("покер: на вскрытии флеш червей берёт банк 40",
             showHost.Said.Skip(mark).Any(c.MentionsShowdown) && showHost.Said.Skip(mark).Any(t => t.Contains("Банк 40 ваш")),
-            Part2Since(showHost, mark));
+            SaidSince(showHost, mark));
     }
 
-    private static void Part2DrawPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckDrawPoker(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var c = Checks.Instance;
-        var (s, host) = Part2Start(loaded, "poker", "online", new() { ["variant"] = 1 }, "Evredex", "Гость");
+        var (s, host) = StartScenario(loaded, "poker", "online", new() { ["variant"] = 1 }, "Evredex", "Гость");
         check("покер по сети: вступление называет обоих и говорит, что своя рука — только хозяину",
             host.Said.Any(c.PokerIntroIsPrivate) && host.Said.Any(c.MentionsDrawPoker), host.Said.FirstOrDefault() ?? "");
 
@@ -186,7 +186,7 @@ internal static partial class SelfTest
             string.Join(" | ", guest));
         check("покер по сети: ни стол, ни гость не слышат туза червей хозяина",
             !host.Said.Skip(said).Any(c.MentionsPokerAceOrKing) && !guest.Any(c.MentionsPokerAceOrKingForOthers),
-            Part2Since(host, said) + " / " + string.Join(" | ", guest));
+            SaidSince(host, said) + " / " + string.Join(" | ", guest));
         whispered = host.SaidTo.Count;
         PressAs(s, host, 1, GameKey.Letter('п'));
         check("покер по сети: гость не ходит за хозяина", host.SaidTo.Skip(whispered).Any(c.GuestWaitsInPoker),
@@ -195,7 +195,7 @@ internal static partial class SelfTest
         // Круг торговли: оба пропускают — начинается обмен.
         whispered = host.SaidTo.Count;
         PressAs(s, host, 0, GameKey.Letter('п'));
-        check("покер по сети: хозяин пропускает — вслух", host.Said.Skip(said).Any(c.AnnouncesHostChecks), Part2Since(host, said));
+        check("покер по сети: хозяин пропускает — вслух", host.Said.Skip(said).Any(c.AnnouncesHostChecks), SaidSince(host, said));
         PressAs(s, host, 1, GameKey.Letter('п'));
         check("покер по сети: обмен начинается с хозяина, и приглашение слышит он",
             host.SaidTo.Skip(whispered).Any(c.HostHearsDrawPrompt),
@@ -203,24 +203,24 @@ internal static partial class SelfTest
 
         // Хозяин меняет пятую карту (четвёрку) и получает из колоды двойку червей.
         whispered = host.SaidTo.Count;
-        LotoField(s, "_handAt", 4);
+        SetField(s, "_handAt", 4);
         PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
         PressAs(s, host, 0, GameKey.Of(KeyCode.Space));
         var fresh = host.SaidTo.Skip(whispered).Where(c.HostHearsNewHand).ToList();
-        check("покер по сети: хозяин меняет одну карту — вслух", host.Said.Skip(said).Any(c.AnnouncesHostSwapsOneCard), Part2Since(host, said));
+        check("покер по сети: хозяин меняет одну карту — вслух", host.Said.Skip(said).Any(c.AnnouncesHostSwapsOneCard), SaidSince(host, said));
         check("покер по сети: новую руку с тузом червей хозяин слышит сам",
             fresh.Count == 1 && c.MentionsAceOfHearts(fresh[0].Item2),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeNewHandLine)));
         check("покер по сети: затем обмен у гостя", host.SaidTo.Skip(whispered).Any(c.GuestHearsDrawPrompt),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeGuestDrawLine)));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
-        check("покер по сети: гость оставляет все карты — вслух", host.Said.Skip(said).Any(c.AnnouncesGuestKeepsAll), Part2Since(host, said));
+        check("покер по сети: гость оставляет все карты — вслух", host.Said.Skip(said).Any(c.AnnouncesGuestKeepsAll), SaidSince(host, said));
 
         // Второй круг: гость идёт в банк на 30, хозяин уравнивает — вскрытие, банк 80 у хозяина.
         said = host.Said.Count;
         PressAs(s, host, 1, GameKey.Letter('б'));
         PressAs(s, host, 0, GameKey.Letter('у'));
-        string end = Part2Since(host, said);
+        string end = SaidSince(host, said);
         check("покер по сети: на вскрытии названы обе руки и туз червей",
             host.Said.Skip(said).Any(c.AnnouncesShowdownWithAce) && host.Said.Skip(said).Count(c.MentionsShowdown) == 1, end);
         check("покер по сети: банк 80 забирает хозяин", host.Said.Skip(said).Any(c.AnnouncesHostTakesPot80) && host.Said.Skip(said).Count(c.MentionsPot80) == 1, end);

@@ -9,30 +9,30 @@ namespace Ralterix.Client;
 internal static partial class SelfTest
 {
     /// <summary>Карточка лото: по пять чисел в ряду, каждое в десятке своего столбца.</summary>
-    private static readonly int[,] Part2LotoCardA =
+    private static readonly int[,] LotoCardA =
     {
         { 1, -1, 20, -1, 40, -1, 60, -1, 80 },
         { -1, 10, -1, 30, -1, 50, -1, 70, 85 },
         { 5, -1, 25, -1, 45, -1, 65, 75, -1 },
     };
 
-    private static readonly int[,] Part2LotoCardB =
+    private static readonly int[,] LotoCardB =
     {
         { 2, -1, 21, -1, 41, -1, 61, -1, 81 },
         { -1, 12, -1, 32, -1, 52, -1, 72, 86 },
         { 6, -1, 26, -1, 46, -1, 66, 76, -1 },
     };
 
-    private static void Part2Loto(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckLoto(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         // Свежая карточка самой игры: пять чисел в каждом ряду, числа в десятках своих столбцов.
-        var (s, host) = Part2Start(loaded, "loto");
+        var (s, host) = StartScenario(loaded, "loto");
         var dealt = LotoCardAt(s, 0);
         check("лото: карточка игры — по пять чисел в ряду, каждое в своём столбце",
             LotoRowCounts(dealt).All(n => n == 5) && LotoColumnsOk(dealt), string.Join("/", LotoRowCounts(dealt)));
 
         // Закрыто всё, кроме единицы в первом ряду; выпала единица — Энтер закрывает карточку целиком.
-        LotoDeal(s, Part2LotoCardA, 1);
+        LotoDeal(s, LotoCardA, 1);
         LotoPreMark(s, 0, 0, 0);
         int before = LotoClosed(s, 0);
         s.Key(GameKey.Of(KeyCode.Enter));
@@ -41,8 +41,8 @@ internal static partial class SelfTest
             $"было {before}, стало {LotoClosed(s, 0)}; {host.Said[^1]}");
 
         // Строгие правила: «нет такого» про своё число сжигает клетку, карточку уже не закрыть.
-        var (strict, strictHost) = Part2Start(loaded, "loto");
-        LotoDeal(strict, Part2LotoCardA, 20, [31, 32, 33]);
+        var (strict, strictHost) = StartScenario(loaded, "loto");
+        LotoDeal(strict, LotoCardA, 20, [31, 32, 33]);
         LotoMark(strict, 0, 0, 0);
         strict.Key(GameKey.Letter('p'));
         check("лото: строгие правила — пропущенное своё число сгорает",
@@ -50,8 +50,8 @@ internal static partial class SelfTest
             $"сгорело {LotoBurned(strict, 0, 0, 2)}, закрыто {LotoClosed(strict, 0)}, ход {LotoTurn(strict)}; {string.Join(" | ", strictHost.Said.TakeLast(3))}");
 
         // Лото на банк: две карточки, ставка 10, в банке 40.
-        var (bank, bankHost) = Part2Start(loaded, "loto", "bot", new() { ["mode"] = 1 });
-        LotoBankDeal(bank, [Part2LotoCardA, Part2LotoCardB], 1, 40, next: [30, 52, 65]);
+        var (bank, bankHost) = StartScenario(loaded, "loto", "bot", new() { ["mode"] = 1 });
+        LotoBankDeal(bank, [LotoCardA, LotoCardB], 1, 40, next: [30, 52, 65]);
         // У второй карточки верхняя строка уже закрыта и уже принесла взнос.
         for (int col = 0; col < 9; col += 2) LotoMark(bank, 0, 0, col, 1);
         LotoPaid(bank, 0, "TopPaid", 1);
@@ -80,9 +80,9 @@ internal static partial class SelfTest
             $"стадия {stage} → {LotoStageName(bank)}, взято {LotoTook(bank, 0)}, в банке {LotoPot(bank)}");
     }
 
-    private static void Part2Memory(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckMemory(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
-        var (s, host) = Part2Start(loaded, "memory");
+        var (s, host) = StartScenario(loaded, "memory");
         MemDeal(s, "кот", "кот", "пёс", "ёж", "пёс", "ёж", "сова", "сова", "лис", "лис", "бык", "бык", "конь", "конь", "утка", "утка");
         MemPressAt(s, 0);
         bool oneOpen = MemOpenList(s).Count == 1 && MemOpenAt(s, 0) && MemName(s, 0) == "кот";
@@ -106,7 +106,7 @@ internal static partial class SelfTest
             $"пар {string.Join(":", MemPairs(s))}, закрыто {MemClosed(s).Count}; {host.Said[^1]}");
     }
 
-    private static void Part2Golf(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckGolf(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var module = loaded.Modules.First(m => m.Id == "golf");
         check("гольф: туз — одно очко, король — ноль, джокер — минус три, семёрка — семь",
@@ -114,7 +114,7 @@ internal static partial class SelfTest
             $"{GfValue(module, 14)}/{GfValue(module, 13)}/{GfValue(module, 15)}/{GfValue(module, 7)}");
 
         // Взятая карта ложится в выбранную клетку, прежняя карта уходит в сброс.
-        var (s, host) = Part2Start(loaded, "golf");
+        var (s, host) = StartScenario(loaded, "golf");
         GfSet(s, 0, "Place");
         GfHand(s, 13);
         var old = GfField(s, 0)[0];
@@ -143,18 +143,18 @@ internal static partial class SelfTest
             $"счёт {string.Join(":", GfTotals(s))}; {GfDbg(s, host)}");
     }
 
-    private static void Part2MachiKoro(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckMachiKoro(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         var needed = new List<string>();
         for (int set = 0; set < 8; set++)
         {
-            var (one, _) = Part2Start(loaded, "machikoro", "bot", new() { ["set"] = set });
-            if (MkNeeded(one) != (int)LotoGet(one, "LandCount")) needed.Add($"набор {set}: {MkNeeded(one)} против {LotoGet(one, "LandCount")}");
+            var (one, _) = StartScenario(loaded, "machikoro", "bot", new() { ["set"] = set });
+            if (MkNeeded(one) != (int)MemberValue(one, "LandCount")) needed.Add($"набор {set}: {MkNeeded(one)} против {MemberValue(one, "LandCount")}");
         }
         check("Мачи Коро: достопримечательностей для победы — 4, 6, 8 или 10 по числу дополнений", needed.Count == 0, string.Join("; ", needed));
 
         // Заданный бросок 1: пшеничное поле (синее) платит всем, у кого оно есть.
-        var (s, host) = Part2Start(loaded, "machikoro");
+        var (s, host) = StartScenario(loaded, "machikoro");
         MkForce(s, 1);
         s.Key(GameKey.Of(KeyCode.Enter));
         check("Мачи Коро: выпала единица — пшеничное поле приносит монету каждому",
@@ -171,10 +171,10 @@ internal static partial class SelfTest
             $"сумма {MkTotal(s)}, монеты {mine}→{MkCoins(s, 0)}, у соперника {bot}→{MkCoins(s, 1)}; {host.Said[^1]}");
     }
 
-    private static void Part2Uno(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckUno(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         // Карта цвет·100 + вид·10 + число: 30 — красная «возьми две», 7 — красная семёрка.
-        var (s, host) = Part2Start(loaded, "uno");
+        var (s, host) = StartScenario(loaded, "uno");
         UnoPosition(s, [30, 5, 209], [105, 207], 7, 0, 0);
         s.Key(GameKey.Of(KeyCode.Enter));
         check("уно: «возьми две» — соперник берёт две карты и пропускает ход",
@@ -182,10 +182,10 @@ internal static partial class SelfTest
             string.Join(" | ", host.Said.TakeLast(3)));
     }
 
-    private static void Part2Domino(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckDomino(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         // На столе 1-2 и 2-5: концы 1 и 5. У игрока 3-1 и 5-3, у компьютера 6-6, базар пуст.
-        var (s, host) = Part2Start(loaded, "domino");
+        var (s, host) = StartScenario(loaded, "domino");
         DominoPosition(s, [31, 53], [66], [12, 25], [], 0);
         s.Key(GameKey.Letter('л'));
         int left = (int)DominoRaw(s, "_leftEnd");
@@ -197,10 +197,10 @@ internal static partial class SelfTest
             $"левый конец {left}, правый {DominoRaw(s, "_rightEnd")}; {string.Join(" | ", host.Said.TakeLast(2))}");
     }
 
-    private static void Part2Durak(Action<string, bool, string> check, PluginLoader.Loaded loaded)
+    private static void CheckDurak(Action<string, bool, string> check, PluginLoader.Loaded loaded)
     {
         // Компьютер пошёл девяткой пик, козырь бубны; игрок кроет десяткой пик, подкинуть нечего — бито.
-        var (s, host) = Part2Start(loaded, "durak");
+        var (s, host) = StartScenario(loaded, "durak");
         DurakPosition(s, [[100, 71], [130, 121]], [60, 61, 62, 63, 70, 72, 73, 80, 81, 82], Cards.Diamonds, 1, 0, [(90, false)]);
         s.Key(GameKey.Of(KeyCode.Enter));
         var hand = ((List<PlayingCard>[])CardRaw(s, "_hands"))[0];

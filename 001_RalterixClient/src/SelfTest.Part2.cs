@@ -4,17 +4,17 @@ namespace Ralterix.Client;
 
 internal static partial class SelfTest
 {
-    private static void CheckScenariosPart2(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
+    private static void CheckGameRules(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
     {
         // Каждая группа — своя партия; сбой одной не обрывает остальные.
         foreach (var (name, group) in new (string, Action<Action<string, bool, string>, PluginLoader.Loaded>)[]
         {
-            ("шахматы", Part2Chess), ("нарды", Part2Backgammon), ("косынка", Part2Solitaire),
-            ("очко", Part2Blackjack), ("покер", Part2Poker), ("дро-покер по сети", Part2DrawPoker),
-            ("лото", Part2Loto), ("меморина", Part2Memory), ("гольф", Part2Golf), ("Мачи Коро", Part2MachiKoro),
-            ("уно", Part2Uno), ("домино", Part2Domino), ("дурак", Part2Durak),
+            ("шахматы", CheckChess), ("нарды", CheckBackgammon), ("косынка", CheckSolitaire),
+            ("очко", CheckBlackjack), ("покер", CheckPoker), ("дро-покер по сети", CheckDrawPoker),
+            ("лото", CheckLoto), ("меморина", CheckMemory), ("гольф", CheckGolf), ("Мачи Коро", CheckMachiKoro),
+            ("уно", CheckUno), ("домино", CheckDomino), ("дурак", CheckDurak),
 #if DEBUG
-            ("сказки", Part2Tales),
+            ("сказки", CheckTales),
 #endif
         })
         {
@@ -24,7 +24,7 @@ internal static partial class SelfTest
     }
 
     /// <summary>Партия модуля на записывающем хосте; места по сети — по именам.</summary>
-    private static (IGameSession Session, FakeHost Host) Part2Start(PluginLoader.Loaded loaded, string id,
+    private static (IGameSession Session, FakeHost Host) StartScenario(PluginLoader.Loaded loaded, string id,
         string mode = "bot", Dictionary<string, int>? options = null, params string[] seats)
     {
         var host = new FakeHost { Player = seats.Length > 0 ? seats[0] : "Игрок" };
@@ -38,5 +38,5 @@ internal static partial class SelfTest
     }
 
     /// <summary>Сказанное после отметки — только новые строки.</summary>
-    private static string Part2Since(FakeHost host, int from) => string.Join(" | ", host.Said.Skip(from));
+    private static string SaidSince(FakeHost host, int from) => string.Join(" | ", host.Said.Skip(from));
 }

@@ -14,11 +14,11 @@ internal static partial class SelfTest
     private static DateTime clockAt, eggAt;
 
     /// <summary>Метод объекта по имени; перегрузка — по числу аргументов.</summary>
-    private static object? TkCall(object target, string name, params object?[] args) =>
+    private static object? CallMethod(object target, string name, params object?[] args) =>
         target.GetType().GetMethods(AnyMember).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target, args);
 
     /// <summary>Поле объекта, открытое или закрытое.</summary>
-    private static object? TkRaw(object target, string name) =>
+    private static object? FieldOrNull(object target, string name) =>
         target.GetType().GetField(name, AnyMember)!.GetValue(target);
 
     /// <summary>Статический метод типа по имени и числу аргументов.</summary>
@@ -29,7 +29,7 @@ internal static partial class SelfTest
     private static void Set(object target, string name, object? value)
     {
         if (target.GetType().GetProperty(name, AnyMember) is { } prop) prop.SetValue(target, value);
-        else LotoField(target, name, value);
+        else SetField(target, name, value);
     }
 
     private static void SetProperty(object? target, string name, object? value) =>
@@ -44,15 +44,15 @@ internal static partial class SelfTest
     private static object MakeZver(string bend, string school, string element, int level) =>
         Invoke(zverType, "New", ElementOf(element), Enum.Parse(schoolType, school), Enum.Parse(bendType, bend), "Зверь", level)!;
 
-    private static double StatOf(object zver, string stat) => (double)TkCall(zver, "StatValue", Enum.Parse(statType, stat))!;
+    private static double StatOf(object zver, string stat) => (double)CallMethod(zver, "StatValue", Enum.Parse(statType, stat))!;
 
-    private static string FormAt(int level) => LotoGet(MakeZver("Even", "Mixed", "Water", level), "Form").ToString()!;
+    private static string FormAt(int level) => MemberValue(MakeZver("Even", "Mixed", "Water", level), "Form").ToString()!;
 
     /// <summary>Приёмы зверя из книги: Known или Equippable.</summary>
     private static System.Collections.IList MovesOf(object zver, string list) => (System.Collections.IList)Invoke(moveBook, list, zver)!;
 
     private static bool HasMove(object zver, string list, string id, string school) =>
-        MovesOf(zver, list).Cast<object>().Any(m => (string)LotoGet(m, "Id") == id && LotoGet(m, "School").ToString() == school);
+        MovesOf(zver, list).Cast<object>().Any(m => (string)MemberValue(m, "Id") == id && MemberValue(m, "School").ToString() == school);
 
     private static object MakeFighter(object zver, bool foe) => Activator.CreateInstance(fighterType, zver, foe)!;
 
@@ -61,18 +61,18 @@ internal static partial class SelfTest
 
     private static object SectorAt(int i) => Invoke(worldType, "SectorAt", i)!;
 
-    private static string SectorName(int i) => (string)LotoGet(SectorAt(i), "Name");
+    private static string SectorName(int i) => (string)MemberValue(SectorAt(i), "Name");
 
     /// <summary>Голос сектора — его частота.</summary>
-    private static int SectorVoice(int i) => (int)LotoGet(SectorAt(i), "Hz");
+    private static int SectorVoice(int i) => (int)MemberValue(SectorAt(i), "Hz");
 
-    private static object? MakeEgg(DateTime at) => new LotoScenario().CreateEggMachine(at);
+    private static object? MakeEgg(DateTime at) => new ZverinecScenario().CreateEggMachine(at);
 
-    private static bool NamesSector(string line) => new LotoScenario().IsSector(line);
+    private static bool NamesSector(string line) => new ZverinecScenario().IsSector(line);
 
-    private static object? LoadSave(string text) => new LotoScenario().LoadSave(text);
+    private static object? LoadSave(string text) => new ZverinecScenario().LoadSave(text);
 
-    private static object? SavedValue(string pocket, string field) => new LotoScenario().ReadPocket(pocket, field);
+    private static object? SavedValue(string pocket, string field) => new ZverinecScenario().ReadPocket(pocket, field);
 
     private static DateTime ClockNow() => clockAt;
 

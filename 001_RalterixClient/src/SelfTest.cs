@@ -10,7 +10,7 @@ namespace Ralterix.Client;
 /// </summary>
 internal static partial class SelfTest
 {
-	const BindingFlags LotoAny = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+	const BindingFlags InstanceMember = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 	const int TkStartCell = 0, TkPlain = 1, TkBonus = 2, TkTrap = 3, TkFightCell = 4, TkRestCell = 5,
 		TkShop = 6, TkGate = 7, TkFinish = 8;
 }
