@@ -271,8 +271,8 @@ namespace Ralterix.Games.Bastion
                 case KeyCode.Help:
                 case KeyCode.F1: _host.Say(Help, true); break;
                 case KeyCode.Char:
-                    if (k.Ch == 'v') Take();
-                    else if (k.Ch == 'r') Recon();
+                    if (k.Ch is 'v' or 'в') Take();
+                    else if (k.Ch is 'r' or 'р') Recon();
                     break;
             }
         }
