@@ -830,7 +830,7 @@ public sealed class CornersGame : IGameModule
                 case KeyCode.F7: SayLast(); break;
                 case KeyCode.Help:
                 case KeyCode.F1: Talk(Help); break;
-                case KeyCode.Char when k.Ch == 'm': NextPiece(); break;
+                case KeyCode.Char when k.Ch is 'm' or 'м': NextPiece(); break;
                 case KeyCode.Char when k.Ch == 'p':
                     Talk("Партию можно оставить только через Эскейп.");
                     break;
