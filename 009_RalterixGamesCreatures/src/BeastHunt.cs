@@ -303,7 +303,7 @@ public sealed class BeastHunt : IGameModule
             {
                 switch (char.ToLowerInvariant(k.Ch))
                 {
-                    case 'o':
+                    case 'o' or 'о':
                         if (_over) { Talk("Поход кончен. Ответьте на окно: сходить ещё?"); host.Cue(GameCue.MenuDeny); break; }
                         Pass();
                         break;

@@ -290,10 +290,10 @@ public sealed class Nursery : IGameModule
                 // Unknown letters do nothing, but speech and status are still refreshed.
                 switch (char.ToLowerInvariant(k.Ch))
                 {
-                    case 'k': Do("feed"); break;
-                    case 'i': Do("play"); break;
-                    case 'u': Do("teach"); break;
-                    case 's': Do("sleep"); break;
+                    case 'k' or 'к': Do("feed"); break;
+                    case 'i' or 'и': Do("play"); break;
+                    case 'u' or 'у': Do("teach"); break;
+                    case 's' or 'с': Do("sleep"); break;
                 }
                 // Speech is flushed and the status pushed after every action key, because Do only
                 // queues text.
