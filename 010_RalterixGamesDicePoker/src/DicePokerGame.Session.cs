@@ -308,8 +308,8 @@ public sealed partial class DicePokerGame {
                 case KeyCode.Right: MoveSel(1); break;
                 case KeyCode.Enter: RollNow(); break;
                 case KeyCode.Space: HoldToggle(); break;
-                // Only lowercase 's' stops rolling; any other letter falls through.
-                case KeyCode.Char when k.Ch is 's': StopRolling(); break;
+                // Only lowercase 's' or 'с' stops rolling; any other letter falls through.
+                case KeyCode.Char when k.Ch is 's' or 'с': StopRolling(); break;
                 case KeyCode.Help: Talk(Help); break;
                 case KeyCode.F2: SayTable(); break;
                 case KeyCode.F3: Talk(MyDiceSpeech()); break;
