@@ -339,7 +339,7 @@ public sealed class DurakGame : IGameModule
         /// и Эскейп доступны всем в любой момент.
         /// </summary>
         private static bool ActionKey(GameKey k) => k.Code is KeyCode.Enter or KeyCode.Space
-            || k.Code == KeyCode.Char && k.Ch == 's';
+            || k.Code == KeyCode.Char && k.Ch is 's' or 'с';
 
         private void Handle(GameKey k)
         {
@@ -396,10 +396,10 @@ public sealed class DurakGame : IGameModule
 
             switch (k.Ch)
             {
-                case 'd': SayTrumpDeck(); return;
-                case 'a': SayDiscard(); return;
-                case 's': CardAction(); return;
-                case 'f': SortToggle(); return;
+                case 'd': case 'д': SayTrumpDeck(); return;
+                case 'a': case 'а': SayDiscard(); return;
+                case 's': case 'с': CardAction(); return;
+                case 'f': case 'ф': SortToggle(); return;
                 case 'n': case 'н':
                     // По сети новую партию начинает только хозяин стола.
                     if (_online && Me != 0)
