@@ -900,11 +900,11 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
     {
         switch (char.ToLowerInvariant(ch))
         {
-            case 'v': CallOut(); break;
+            case 'v' or 'в': CallOut(); break;
             case 'z': DrinkPotion(); break;
-            case 'o': ExchangeRuby(); break;
-            case 'i': ExchangeEmerald(); break;
-            case 't': AimStart(); break;
+            case 'o' or 'о': ExchangeRuby(); break;
+            case 'i' or 'и': ExchangeEmerald(); break;
+            case 't' or 'т': AimStart(); break;
             case >= '1' and <= '9': ChoosePotion(ch - '1'); break;
         }
     }
