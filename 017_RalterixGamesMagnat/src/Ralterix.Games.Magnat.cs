@@ -1243,31 +1243,31 @@ public sealed class MagnatGame : IGameModule
             if (k.Code == KeyCode.Char)
             {
                 // Letters are lower-cased, so upper-case input also matches. These are Latin
-                // letters, as in the action table.
+                // letters, as in the action table, and the Cyrillic ones the game names.
                 switch (char.ToLowerInvariant(k.Ch))
                 {
-                    case 'k':
+                    case 'k' or 'к':
                         if (Act()) DecideBuy(); else Refused();
                         break;
-                    case 'o':
+                    case 'o' or 'о':
                         if (Act()) Decline(_turn); else Refused();
                         break;
-                    case 'd':
+                    case 'd' or 'д':
                         if (Act()) Build(_turn); else Refused();
                         break;
-                    case 'x':
+                    case 'x' or 'х':
                         if (Act()) SellHouse(_turn); else Refused();
                         break;
-                    case 'z':
+                    case 'z' or 'з':
                         if (Act()) Mortgage(_turn); else Refused();
                         break;
-                    case 'v':
+                    case 'v' or 'в':
                         if (Act()) Redeem(_turn); else Refused();
                         break;
-                    case 'p':
+                    case 'p' or 'п':
                         if (Act()) PayJail(_turn); else Refused();
                         break;
-                    case 'b':
+                    case 'b' or 'б':
                         if (Act()) UseCard(_turn); else Refused();
                         break;
                 }
