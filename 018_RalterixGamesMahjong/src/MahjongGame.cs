@@ -664,13 +664,13 @@ public sealed class MahjongGame : IGameModule
                     // Any other letter key cancels a pending new-deal request. Only a second N in a
                     // row confirms it, because AskNew sees _askNew still set only when nothing else
                     // intervened.
-                    if (k.Ch != 'n') _askNew = false;
+                    if (k.Ch is not ('n' or 'н')) _askNew = false;
                     switch (k.Ch)
                     {
-                        case 's': SayList(); break;
-                        case 'a': AutoPlay(); break;
-                        case 'm': DoShuffle(); break;
-                        case 'n': AskNew(); break;
+                        case 's' or 'с': SayList(); break;
+                        case 'a' or 'а': AutoPlay(); break;
+                        case 'm' or 'м': DoShuffle(); break;
+                        case 'n' or 'н': AskNew(); break;
                     }
                     break;
             }
