@@ -1111,14 +1111,14 @@ public sealed class MunchkinGame : IGameModule
             if (k.Code != KeyCode.Char) return;
             switch (char.ToLowerInvariant(k.Ch))
             {
-                case 'b': KickDoor(); break;
-                case 't': Loot(); break;
-                case 'g': FightNow(); break;
-                case 'r': Run(); break;
+                case 'b' or 'б': KickDoor(); break;
+                case 't' or 'т': Loot(); break;
+                case 'g' or 'ж': FightNow(); break;
+                case 'r' or 'р': Run(); break;
                 case 'h': AskHelp(); break;
-                case 'u': Wear(); break;
-                case 'p': Use(); break;
-                case 'n': Jab(); break;
+                case 'u' or 'у': Wear(); break;
+                case 'p' or 'п': Use(); break;
+                case 'n' or 'н': Jab(); break;
                 case 'd': SayTable(); break;
             }
         }
