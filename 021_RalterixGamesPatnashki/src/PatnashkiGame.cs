@@ -553,7 +553,7 @@ public sealed class PatnashkiGame : IGameModule
             // Any key other than Enter or M cancels a pending shuffle question, so a stray arrow
             // or F-key answers "no" silently. The flag is read first into asked so that Space can
             // still report the cancellation.
-            if (k.Code != KeyCode.Enter && (k.Code != KeyCode.Char || k.Ch != 'm')) _askShuffle = false;
+            if (k.Code != KeyCode.Enter && (k.Code != KeyCode.Char || k.Ch is not ('m' or 'м'))) _askShuffle = false;
             switch (k.Code)
             {
                 case KeyCode.Up: Move(-1, 0); break;
@@ -579,7 +579,7 @@ public sealed class PatnashkiGame : IGameModule
                     _h.Say(Help, true);
                     break;
                 case KeyCode.Char:
-                    if (k.Ch == 'm') Shuffle();
+                    if (k.Ch is 'm' or 'м') Shuffle();
                     break;
             }
         }
