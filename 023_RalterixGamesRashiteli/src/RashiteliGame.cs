@@ -544,16 +544,16 @@ public sealed class RashiteliGame : IGameModule
                     Look();
                     break;
                 case KeyCode.Char:
-                    if ('d' == key.Ch) { if (key.Shift) Say(ReadNeighbours(_turn)); else Tell(_turn, ReadHands(_turn)); }
-                    else if ('g' == key.Ch) Say(key.Shift ? ReadMap(_turn) : Where(_turn));
-                    else if ('s' == key.Ch) Say(ReadScore());
-                    else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}. Очков у него {Numbers.Word(_p[_turn].Points)}.");
-                    else if ('i' == key.Ch) Say(ReadNoise());
-                    else if ('b' == key.Ch) BeginPick(Club, "дубинкой");
-                    else if ('k' == key.Ch) BeginPick(Stone, "камнем");
-                    else if ('v' == key.Ch) LayRope();
-                    else if ('p' == key.Ch) LayWire();
-                    else if ('z' == key.Ch) Drop();
+                    if (key.Ch is 'd' or 'д') { if (key.Shift) Say(ReadNeighbours(_turn)); else Tell(_turn, ReadHands(_turn)); }
+                    else if (key.Ch is 'g' or 'г') Say(key.Shift ? ReadMap(_turn) : Where(_turn));
+                    else if (key.Ch is 's' or 'с') Say(ReadScore());
+                    else if (key.Ch is 't' or 'т') Say($"Ходит {Name(_turn)}. Очков у него {Numbers.Word(_p[_turn].Points)}.");
+                    else if (key.Ch is 'i' or 'и') Say(ReadNoise());
+                    else if (key.Ch is 'b' or 'б') BeginPick(Club, "дубинкой");
+                    else if (key.Ch is 'k' or 'к') BeginPick(Stone, "камнем");
+                    else if (key.Ch is 'v' or 'в') LayRope();
+                    else if (key.Ch is 'p' or 'п') LayWire();
+                    else if (key.Ch is 'z' or 'з') Drop();
                     break;
             }
         }
@@ -563,11 +563,11 @@ public sealed class RashiteliGame : IGameModule
         {
             if (key.Code != KeyCode.Char) return;
             int seat = host.Seat;
-            if ('d' == key.Ch) Tell(seat, ReadHands(seat));
-            else if ('g' == key.Ch) Say(key.Shift ? ReadMap(seat) : Where(seat));
-            else if ('s' == key.Ch) Say(ReadScore());
-            else if ('t' == key.Ch) Say($"Ходит {Name(_turn)}.");
-            else if ('i' == key.Ch) Say(ReadNoise());
+            if (key.Ch is 'd' or 'д') Tell(seat, ReadHands(seat));
+            else if (key.Ch is 'g' or 'г') Say(key.Shift ? ReadMap(seat) : Where(seat));
+            else if (key.Ch is 's' or 'с') Say(ReadScore());
+            else if (key.Ch is 't' or 'т') Say($"Ходит {Name(_turn)}.");
+            else if (key.Ch is 'i' or 'и') Say(ReadNoise());
         }
 
         // --- Перемещение --------------------------------------------------------
