@@ -855,7 +855,7 @@ public sealed class ReversiGame : IGameModule
                     Talk(Help);
                     break;
                 case KeyCode.Char:
-                    if (k.Ch == 'm') Next();
+                    if (k.Ch is 'm' or 'м') Next();
                     else if (k.Ch == 'z') Undo();
                     break;
                 default: return;
