@@ -224,10 +224,10 @@ public sealed class SolitaireGame : IGameModule
                 {
                     switch (k.Ch)
                     {
-                        case 's': Zone(0); break;
-                        case 'k': Zone(1); break;
-                        case 'd': Zone(2); break;
-                        case 'a': AutoPlay(); break;
+                        case 's' or 'с': Zone(0); break;
+                        case 'k' or 'к': Zone(1); break;
+                        case 'd' or 'д': Zone(2); break;
+                        case 'a' or 'а': AutoPlay(); break;
                     }
                     break;
                 }
