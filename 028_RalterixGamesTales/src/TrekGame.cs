@@ -870,7 +870,7 @@ public abstract class TrekGame : IGameModule {
             if (k.Code == KeyCode.Char) {
                 char letter = char.ToLowerInvariant(k.Ch);
                 switch (letter) {
-                    case 'r':
+                    case 'r' or 'р':
                         if (Act()) {
                             Rest(_turn);
                         } else {
@@ -878,7 +878,7 @@ public abstract class TrekGame : IGameModule {
                         }
 
                         break;
-                    case 'k':
+                    case 'k' or 'к':
                         if (Act()) {
                             Buy(_turn);
                         } else {
