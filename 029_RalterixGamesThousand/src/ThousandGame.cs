@@ -813,8 +813,8 @@ public sealed class ThousandGame : IGameModule
                 case KeyCode.Char:
                     switch (k.Ch)
                     {
-                        case 'p': PassNow(); break;
-                        case 'b': DeclareMarriage(); break;
+                        case 'p' or 'п': PassNow(); break;
+                        case 'b' or 'б': DeclareMarriage(); break;
                     }
                     break;
                 case KeyCode.F2: SayTable(); break;
