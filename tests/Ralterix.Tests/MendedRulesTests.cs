@@ -6,8 +6,8 @@ using Ralterix.Shared;
 
 namespace Ralterix.Tests;
 
-/// <summary>Issues 6 and 16: the rules mended in the games, played through the client's host.</summary>
-public class Issue6Tests
+/// <summary>The rules mended in the games from Magnat to Zverinec, and later mends in any game, played through the client's host.</summary>
+public class MendedRulesTests
 {
     private static readonly GameKey Enter = GameKey.Of(KeyCode.Enter), Space = GameKey.Of(KeyCode.Space);
 
@@ -335,9 +335,9 @@ public class Issue6Tests
         Assert.Contains("Победил", said);
     }
 
-    /// <summary>Issue 16: seven slips in Bastion, Battleship, Chess, Memory, Munchkin, Solitaire and Uno.</summary>
+    /// <summary>Seven slips in Bastion, Battleship, Chess, Memory, Munchkin, Solitaire and Uno.</summary>
     [Fact]
-    public void Issue16SlipsInSevenGames()
+    public void SlipsInSevenGames()
     {
         // Bastion: «Сыграть ещё раз?» starts with the chosen treasury.
         var t = new Table("bastion", "solo", null, ("coins", 2));

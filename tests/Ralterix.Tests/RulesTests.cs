@@ -5,8 +5,8 @@ using Ralterix.Shared;
 
 namespace Ralterix.Tests;
 
-/// <summary>Issue 5: slips in games 002–016, played through the client's host.</summary>
-public class Issue5Tests
+/// <summary>Slips mended in the rules of the games from Backgammon to Loto, played through the client's host.</summary>
+public class RulesTests
 {
     /// <summary>A game on the client's host, with what it said and its private state at hand.</summary>
     private sealed class Table
