@@ -4,7 +4,7 @@ using Ralterix.Shared;
 namespace Ralterix.Client;
 
 /// <summary>
-/// Первая часть сценариев: крестики-нолики, морской бой и дурак по сети, каталог, рейтинги,
+/// Сценарии столов и каталога: крестики-нолики, морской бой и дурак по сети, каталог, рейтинги,
 /// достижения и действия игр. Каждый предикат <see cref="Checks"/> — своя строка проверки.
 /// Предикаты шашек (IsCheckers, CheckersOptionIsValid, IsCheckersVeteran) не вызываются: игры
 /// «шашки» в программе нет.
@@ -13,7 +13,7 @@ internal static partial class SelfTest
 {
     private static void CheckTablesAndCatalogue(Action<string, bool, string> check, Ralterix.Shared.PluginLoader.Loaded loaded)
     {
-        // Каждая часть идёт до конца сама: сбой одной не прячет строки остальных.
+        // Каждый сценарий идёт до конца сам: сбой одного не прячет строки остальных.
         foreach (var (name, part) in new (string, Action<Action<string, bool, string>, PluginLoader.Loaded>)[]
         {
             ("крестики-нолики", CheckTicTacToe), ("морской бой по сети", CheckBattleshipOnline),

@@ -2,7 +2,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Client;
 
-/// <summary>Сценарии второй части: очко на троих по сети, покер против компьютера и дро-покер по сети.</summary>
+/// <summary>Сценарии правил: очко на троих по сети, покер против компьютера и дро-покер по сети.</summary>
 internal static partial class SelfTest
 {
     private static void CheckBlackjack(Action<string, bool, string> check, PluginLoader.Loaded loaded)

@@ -2,7 +2,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Client;
 
-/// <summary>Сетевые партии первой части: морской бой вдвоём, дурак вдвоём и переводной втроём.</summary>
+/// <summary>Сетевые партии: морской бой вдвоём, дурак вдвоём и переводной втроём.</summary>
 internal static partial class SelfTest
 {
     /// <summary>Хост сетевого стола с местами по именам; ходит хозяин стола, место 0.</summary>

@@ -3,7 +3,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Client;
 
-/// <summary>Сценарий второй части для походов («Сказки»): виды клеток дороги — константы Tk*.</summary>
+/// <summary>Сценарий правил походов («Сказки»): виды клеток дороги — константы Tk*.</summary>
 internal static partial class SelfTest
 {
     private static void CheckTales(Action<string, bool, string> check, PluginLoader.Loaded loaded)

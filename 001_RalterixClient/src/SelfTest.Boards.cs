@@ -2,7 +2,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Client;
 
-/// <summary>Сценарии второй части: шахматы, нарды, косынка.</summary>
+/// <summary>Сценарии правил: шахматы, нарды, косынка.</summary>
 internal static partial class SelfTest
 {
     /// <summary>Ход в шахматах клетками «e2», «e4»: курсор на фигуру, Энтер, курсор на цель, Энтер.</summary>
