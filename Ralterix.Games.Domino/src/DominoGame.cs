@@ -392,11 +392,12 @@ namespace Ralterix.Games.Domino
                 _host.Status(Status);
             }
 
-            private string HandSpeech()
+            /// <summary>The asking seat's hand at its cursor; with turn, the hand of the seat on turn at the shared selection.</summary>
+            private string HandSpeech(bool turn = false)
             {
-                List<Tile> hand = AskHand;
+                List<Tile> hand = turn ? Hand : AskHand;
                 if (hand.Count == 0) return "В руке пусто.";
-                int index = Math.Clamp(Cursor, 0, hand.Count - 1);
+                int index = Math.Clamp(turn ? _sel : Cursor, 0, hand.Count - 1);
                 Tile t = hand[index];
                 string fit = _table.Count == 0 ? " Стол пуст — её можно ставить сразу." : FitSpeech(t);
                 return $"{index + 1} из {hand.Count}: {TileSpeech(t)}.{fit}";
@@ -674,7 +675,7 @@ namespace Ralterix.Games.Domino
                     if (_online)
                     {
                         if (speech.Length > 0) _host.Say(speech + " Теперь ходит " + Name(_turn) + ".", true);
-                        _host.SayTo(_turn, "Ваш ход. " + HandSpeech() + " " + EndsLine(), true);
+                        _host.SayTo(_turn, "Ваш ход. " + HandSpeech(turn: true) + " " + EndsLine(), true);
                         _host.Status(Status);
                     }
                     else
