@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using Ralterix.Client;
 using Ralterix.Client.Network;
 using Ralterix.Shared;
@@ -146,6 +148,21 @@ public class NetworkTests
         Assert.DoesNotContain("компьютер", line);
         Assert.Contains("у игрока Аня", line);
         Assert.Contains("у игрока Боря", line);
+    }
+
+    [Fact]
+    public void OnlineDominoTurnLineReadsTheHandOfTheSeatOnTurn()
+    {
+        var (host, said) = Online("domino");
+        int seat = ((ITurnGame)host.Session!).TurnSeat;
+        var hands = (Array)host.Session!.GetType().GetField("_hands", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(host.Session)!;
+        var next = (IList)hands.GetValue(1 - seat)!;
+        // The next seat gets a copy of the first tile, so it can always answer it.
+        next.Add(((IList)hands.GetValue(seat)!)[0]);
+        host.Key(GameKey.Letter('l'), seat);
+        var turn = Assert.Single(said, s => s.Text.StartsWith("Ваш ход"));
+        Assert.Equal(1 - seat, turn.Seat);
+        Assert.Contains($"из {next.Count}:", turn.Text);
     }
 
     [Fact]
