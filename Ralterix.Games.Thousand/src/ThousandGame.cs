@@ -115,7 +115,7 @@ public sealed class ThousandGame : IGameModule
     /// <summary>Сессия одной партии: торг за заказ (фаза 0), взятки без козыря в масть (фаза 1), браки, подсказки через F5 и счёт без бочки до выбранной суммы. Без сети за соперника играет компьютер.</summary>
     private sealed class Session : IGameSession, ITurnGame
     {
-        private IGameHost p;
+        private IGameHost _host;
         private const int PhaseAuction = 0, PhasePlay = 1, PhaseOver = 2;
         /// <summary>
         /// 300 is the highest bid allowed; clamps in the auction keep every bid at or below it.
@@ -137,7 +137,7 @@ public sealed class ThousandGame : IGameModule
 
         public Session(IGameHost host)
         {
-            p = host;
+            _host = host;
             _hand = [[], []];
             _trick = [];
             _played = [];
@@ -161,20 +161,20 @@ public sealed class ThousandGame : IGameModule
         private void Flush()
         {
             if (_said.Count == 0) return;
-            p.Say(string.Join(" ", _said), interrupt: true);
+            _host.Say(string.Join(" ", _said), interrupt: true);
             _said.Clear();
         }
         private void Tell(int seat, string text)
         {
-            if (_online) p.SayTo(seat, text, interrupt: true);
-            else p.Say(text, interrupt: true);
+            if (_online) _host.SayTo(seat, text, interrupt: true);
+            else _host.Say(text, interrupt: true);
         }
         // Имя игрока: в сети — из списка игроков, иначе «Вы» или «Соперник».
         private string Name(int seat)
         {
             if (_online)
             {
-                var roster = p.Players;
+                var roster = _host.Players;
                 // An empty roster entry, or a missing one, falls back to a generic seat name.
                 if (seat < roster.Count && roster[seat].Length > 0) return roster[seat];
                 return seat == 0 ? "Первый игрок" : "Второй игрок";
@@ -185,7 +185,7 @@ public sealed class ThousandGame : IGameModule
         /// <summary>
         /// Online, the host seat is clamped to 0 or 1 so that it can index the two hands.
         /// </summary>
-        private int Reader => _online ? Math.Clamp(p.Seat, 0, 1) : _human;
+        private int Reader => _online ? Math.Clamp(_host.Seat, 0, 1) : _human;
         public int TurnSeat => _over ? -1 : _turn;
         /// <summary>Очки обоих: без сети — «у вас … у соперника», по сети — по именам.</summary>
         private string Both(int[] v) => _online ? $"у игрока {Name(0)} {Numbers.Points(v[0])}, у игрока {Name(1)} {Numbers.Points(v[1])}"
@@ -193,24 +193,24 @@ public sealed class ThousandGame : IGameModule
 
         public void Start()
         {
-            _online = p.Setup.IsOnline;
-            _human = p.Setup.Get("start", 0) == 1 ? 1 : 0;
-            _level = p.Setup.BotLevel;
-            _target = p.Setup.Get("target", 0) == 1 ? 500 : 1000;
+            _online = _host.Setup.IsOnline;
+            _human = _host.Setup.Get("start", 0) == 1 ? 1 : 0;
+            _level = _host.Setup.BotLevel;
+            _target = _host.Setup.Get("target", 0) == 1 ? 500 : 1000;
             _scores[0] = _scores[1] = 0;
             _deal = 0;
             // DealHand flips the dealer before each deal, so starting at 1 makes seat 0 deal the
             // first hand.
             _dealer = 1; // сдающий меняется по кругу с каждой раздачей
-            p.Cue(GameCue.Select);
+            _host.Cue(GameCue.Select);
             Talk("Тысяча. Играют двое колодой из двадцати четырёх карт, у каждого по двенадцать. " +
                 $"Козырей нет: взятку берёт старшая карта той масти, с которой пошли. " +
                 $"Стоимость карт: туз одиннадцать очков, десятка десять, король четыре, дама три, валет два, девятка ноль — всего во взятках сто двадцать. " +
                 $"Сначала торг: кто назовёт большую сумму, тот заказывает и ходит первым, и к взяткам ему идут браки — король с дамой одной масти. " +
                 $"Не выполнил заказ — очки заказа забирает соперник. Партия идёт до {TargetSpeech}. " +
-                (p.Setup.Get("start", 0) == 1 ? "Первым торгуется компьютер. " : "Первым торгуетесь вы. ") +
+                (_host.Setup.Get("start", 0) == 1 ? "Первым торгуется компьютер. " : "Первым торгуетесь вы. ") +
                 "В торге стрелки меняют сумму, Энтер называет её, П — пас. В игре стрелки водят курсор по руке, Энтер кладёт карту, Б объявляет брак.");
-            p.Log($"Новая партия в тысячу до {_target} очков.");
+            _host.Log($"Новая партия в тысячу до {_target} очков.");
             DealHand();
             Flush();
         }
@@ -245,7 +245,7 @@ public sealed class ThousandGame : IGameModule
             for (int i = 0; i < deck.Count; i++) _hand[i % 2].Add(deck[i]);
             SortHand(_hand[0]);
             SortHand(_hand[1]);
-            int first = p.Setup.Get("start", 0) == 1 ? Other(_human) : _human;
+            int first = _host.Setup.Get("start", 0) == 1 ? Other(_human) : _human;
             // The first bidder alternates from deal to deal: in deals 1, 3, 5 the chosen starter
             // opens, and in deals 2, 4, 6 the other seat opens.
             _turn = (_deal - 1) % 2 == 0 ? first : Other(first);
@@ -264,7 +264,7 @@ public sealed class ThousandGame : IGameModule
             // Если первым торгуется компьютер — он сразу смотрит на карты.
             if (!_online && _turn != _human) { AuctionTurnSpeech(); BotAuction(); }
             else AuctionTurnSpeech();
-            p.Status(Status);
+            _host.Status(Status);
         }
 
         private string TargetSpeech => _target == 500 ? "пятисот очков" : "тысячи очков";
@@ -294,7 +294,7 @@ public sealed class ThousandGame : IGameModule
                 Tell(_turn, $"Ваша ставка. Торг. Текущая ставка {Numbers.Word(_bid)}. " +
                     "Стрелки меняют сумму на пять, Энтер называет её" + (_bidder >= 0 ? ", П — пас." : ". Пасовать пока нельзя: назовите хотя бы сто."));
             }
-            else if (_turn == _human) { p.Cue(GameCue.Select); OnDraftChanged(); }
+            else if (_turn == _human) { _host.Cue(GameCue.Select); OnDraftChanged(); }
             else Talk($"Торгуется соперник. Текущая ставка {Numbers.Word(_bid)}.");
         }
 
@@ -314,7 +314,7 @@ public sealed class ThousandGame : IGameModule
         {
             _bid = sum;
             _bidder = seat;
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             if (_online) Talk($"{NameCap(seat)} называет {Numbers.Word(sum)}.");
             else if (seat == _human) Talk($"Вы называете {Numbers.Word(sum)}.");
             else Talk($"Соперник называет {Numbers.Word(sum)}.");
@@ -332,11 +332,11 @@ public sealed class ThousandGame : IGameModule
             // the declarer.
             if (_bidder < 0)
             {
-                p.Cue(GameCue.Deny);
+                _host.Cue(GameCue.Deny);
                 Talk("Пасовать пока нельзя: торг открывает ставка не меньше ста.");
                 return;
             }
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk(_online ? $"{NameCap(seat)} говорит пас." : (seat == _human ? "Вы говорите пас." : "Соперник говорит пас."));
             StartPlay(_bidder);
         }
@@ -345,7 +345,7 @@ public sealed class ThousandGame : IGameModule
         {
             if (!_online && _turn != _human) { AuctionTurnSpeech(); BotAuction(); }
             else AuctionTurnSpeech();
-            p.Status(Status);
+            _host.Status(Status);
         }
 
         // Оценка силы руки для ставки: очки карт на руке плюс браки.
@@ -369,7 +369,7 @@ public sealed class ThousandGame : IGameModule
         {
             _botThinking = true;
             _botAt = 0.7;
-            p.Cue(GameCue.Wait);
+            _host.Cue(GameCue.Wait);
         }
 
         private void BotBid()
@@ -406,7 +406,7 @@ public sealed class ThousandGame : IGameModule
             _sel = 0;
             _pendingSeat = -1;
             _pendingSuit = -1;
-            p.Cue(GameCue.Click);
+            _host.Cue(GameCue.Click);
             if (_online) Talk($"{NameCap(declarer)} заказывает {Numbers.Word(_bid)} и ходит первым.");
             else Talk(declarer == _human
                 ? $"Заказ ваш: {Numbers.Word(_bid)}. Вы ходите первым."
@@ -423,7 +423,7 @@ public sealed class ThousandGame : IGameModule
             }
             else if (_turn == _human)
             {
-                p.Cue(GameCue.Select);
+                _host.Cue(GameCue.Select);
                 Talk($"Ваш ход. {TableSpeech()} {CardSpeech(_sel)}");
             }
             else Talk($"Ход соперника. {TableSpeech()}");
@@ -492,7 +492,7 @@ public sealed class ThousandGame : IGameModule
             // 0 lands on index 11.
             int idx = ((_sel + delta) % n + n) % n;
             _sel = idx;
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk(CardSpeech(_sel));
         }
 
@@ -517,7 +517,7 @@ public sealed class ThousandGame : IGameModule
                 if (i == 0 && hand[0].Suit == cur) { Talk("Это первая масть. Дальше стрелка влево идёт по одной карте."); return; }
             }
             _sel = i;
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk(CardSpeech(_sel));
         }
 
@@ -535,14 +535,14 @@ public sealed class ThousandGame : IGameModule
         {
             if (_over) { Talk("Партия кончена."); return; }
             if (!InPlay) { Talk("Брак объявляют в игре, а не в торге."); return; }
-            int me = _online ? p.Seat : _human;
-            if (me != _turn) { p.Cue(GameCue.Deny); Talk("Сейчас не ваш ход."); return; }
+            int me = _online ? _host.Seat : _human;
+            if (me != _turn) { _host.Cue(GameCue.Deny); Talk("Сейчас не ваш ход."); return; }
             if (_trick.Count > 0) { Talk("Брак объявляют перед ходом, пока стол пуст."); return; }
             // Only the declarer may declare, which matches the rule that marriages count only for
             // the contract holder.
-            if (_declarer != me) { p.Cue(GameCue.Deny); Talk("Брак считается только у заказывающего."); return; }
+            if (_declarer != me) { _host.Cue(GameCue.Deny); Talk("Брак считается только у заказывающего."); return; }
             int idx = Math.Clamp(_sel, 0, _hand[me].Count - 1);
-            if (!IsMarriageCard(me, idx)) { p.Cue(GameCue.Deny); Talk("Брак — это король с дамой одной масти; под курсором такой пары нет."); return; }
+            if (!IsMarriageCard(me, idx)) { _host.Cue(GameCue.Deny); Talk("Брак — это король с дамой одной масти; под курсором такой пары нет."); return; }
             int suit = _hand[me][idx].Suit;
             // Each suit's marriage can be declared once per deal, and the flag is set before the
             // trick is played.
@@ -550,7 +550,7 @@ public sealed class ThousandGame : IGameModule
             _marriageUsed[me][suit] = true;
             _pendingSeat = me;
             _pendingSuit = suit;
-            p.Cue(GameCue.Special);
+            _host.Cue(GameCue.Special);
             Talk($"Брак {Cards.SuitOf(suit)} объявлен: {Numbers.Points(MarriageValue(suit))}, " +
                 "если взятка ваша. Ходите этой мастью.");
         }
@@ -562,22 +562,22 @@ public sealed class ThousandGame : IGameModule
             if (_botThinking) { Talk("Соперник думает — подождите."); return; }
             if (InAuction)
             {
-                if (_online && _turn != p.Seat) { Talk("Сейчас не ваш торг."); return; }
+                if (_online && _turn != _host.Seat) { Talk("Сейчас не ваш торг."); return; }
                 if (!_online && _turn != _human) { Talk("Сейчас торгуется соперник."); return; }
                 // The draft is clamped again here because the opponent may have raised the bid
                 // since the player last moved the draft.
-                Bid(_online ? p.Seat : _human, Math.Clamp(_draft, Math.Max(100, _bid + 5), MaxBid));
+                Bid(_online ? _host.Seat : _human, Math.Clamp(_draft, Math.Max(100, _bid + 5), MaxBid));
                 return;
             }
             if (!InPlay) return;
-            int me = _online ? p.Seat : _human;
-            if (me != _turn) { p.Cue(GameCue.Deny); Talk("Сейчас не ваш ход."); return; }
+            int me = _online ? _host.Seat : _human;
+            if (me != _turn) { _host.Cue(GameCue.Deny); Talk("Сейчас не ваш ход."); return; }
             RefreshLegal();
             // The selected index must be among the legal moves; otherwise the player is still
             // holding cards of the led suit.
             if (!_legal.Contains(_sel))
             {
-                p.Cue(GameCue.Deny);
+                _host.Cue(GameCue.Deny);
                 Talk($"Нельзя: нужно ходить в масть — {Cards.SuitName(_trick[0].Card.Suit)}. " +
                     $"Стрелки водят по руке, свободных карт {Numbers.Word(_legal.Count)}.");
                 return;
@@ -594,7 +594,7 @@ public sealed class ThousandGame : IGameModule
             // After a card is removed, the cursor is pulled back inside the shorter hand, staying
             // at 0 once the hand is empty.
             if (seat == Reader) _sel = Math.Clamp(_sel, 0, Math.Max(0, _hand[seat].Count - 1));
-            p.Cue(GameCue.Click);
+            _host.Cue(GameCue.Click);
             _last.Add($"{NameCap(seat)} — {card}");
             // Only the ten most recent plays are kept for F7.
             if (_last.Count > 10) _last.RemoveAt(0);
@@ -606,7 +606,7 @@ public sealed class ThousandGame : IGameModule
                 RefreshLegal();
                 PlayTurnSpeech();
                 if (!_online && _turn != _human) BotPlay(speak: false);
-                p.Status(Status);
+                _host.Status(Status);
                 return;
             }
             EndTrick();
@@ -660,7 +660,7 @@ public sealed class ThousandGame : IGameModule
             RefreshLegal();
             PlayTurnSpeech();
             if (!_online && _turn != _human) BotPlay(speak: false);
-            p.Status(Status);
+            _host.Status(Status);
         }
 
         private void EndHand()
@@ -684,7 +684,7 @@ public sealed class ThousandGame : IGameModule
                 (ok ? $"Заказ выполнен: набрано {Numbers.Points(taken)} — они {(_online ? Name(declarer) : declarer == _human ? "вам" : "сопернику")}, защитнику {Numbers.Points(_taken[def])}."
                     : $"Заказ не выполнен: набрано {Numbers.Points(taken)}, и {Numbers.Points(_contract)} достаются {(_online ? Name(def) : def == _human ? "вам" : "сопернику")}.") +
                 $" Счёт партии: {Both(_scores)}.");
-            p.Status(Status);
+            _host.Status(Status);
             // Either player reaching the target ends the game after the deal. Both can cross it in
             // the same deal, and equal totals count as a draw.
             if (_scores[_human] >= _target || _scores[Other(_human)] >= _target) { GameOver(); }
@@ -693,10 +693,10 @@ public sealed class ThousandGame : IGameModule
 
         private void AskNextHand()
         {
-            p.AskContinue("Сыграть ещё одну раздачу?", ok =>
+            _host.AskContinue("Сыграть ещё одну раздачу?", ok =>
             {
                 if (ok) { DealHand(); Flush(); }
-                else { p.Say("Выходим из тысячи.", interrupt: true); p.Exit(); }
+                else { _host.Say("Выходим из тысячи.", interrupt: true); _host.Exit(); }
             });
         }
 
@@ -712,7 +712,7 @@ public sealed class ThousandGame : IGameModule
             // point with no coins for a loss.
             int points = draw == 1 ? 4 : win == 1 ? 8 : 1;
             int coins = win == 1 ? 6 : draw == 1 ? 3 : 0;
-            p.Cue(win == 1 ? GameCue.Win : draw == 1 ? GameCue.Draw : GameCue.Lose);
+            _host.Cue(win == 1 ? GameCue.Win : draw == 1 ? GameCue.Draw : GameCue.Lose);
             Talk(_online ? $"Партия окончена. Счёт: {Both(_scores)}. " + (draw == 1 ? "Ничья." : $"Победил {Name(win == 1 ? _human : Other(_human))}.") :
                 $"Партия окончена. Счёт {Numbers.Points(me)} против {Numbers.Points(bot)}. " +
                 (draw == 1 ? "Ничья." : win == 1 ? $"Вы выиграли партию в тысячу." : $"Вы проиграли партию.") +
@@ -722,10 +722,10 @@ public sealed class ThousandGame : IGameModule
                 for (int seat = 0; seat < 2; seat++)
                 {
                     int w = _scores[seat] > _scores[Other(seat)] ? 1 : 0, l = _scores[seat] < _scores[Other(seat)] ? 1 : 0, d = 1 - w - l;
-                    p.AwardTo(seat, GameId, d == 1 ? 4 : w == 1 ? 8 : 1, w == 1 ? 6 : d == 1 ? 3 : 0,
+                    _host.AwardTo(seat, GameId, d == 1 ? 4 : w == 1 ? 8 : 1, w == 1 ? 6 : d == 1 ? 3 : 0,
                         w == 1 ? "выигранная партия в тысячу" : d == 1 ? "ничья в тысячу" : "проигранная партия в тысячу", w, d, l);
                 }
-            else p.AwardPoints(GameId, points, coins,
+            else _host.AwardPoints(GameId, points, coins,
                 win == 1 ? "выигранная партия в тысячу" : draw == 1 ? "ничья в тысячу" : "проигранная партия в тысячу",
                 win, draw, loss);
             Flush();
@@ -737,7 +737,7 @@ public sealed class ThousandGame : IGameModule
         {
             _botThinking = true;
             _botAt = 0.6;
-            p.Cue(GameCue.Wait);
+            _host.Cue(GameCue.Wait);
             if (speak) Talk("Ход соперника.");
         }
 
@@ -830,12 +830,12 @@ public sealed class ThousandGame : IGameModule
         private void DraftBy(int delta)
         {
             if (!InAuction) return;
-            if (_online && _turn != p.Seat) { Talk("Сейчас не ваш торг."); return; }
+            if (_online && _turn != _host.Seat) { Talk("Сейчас не ваш торг."); return; }
             if (!_online && _turn != _human) { Talk("Сейчас торгуется соперник."); return; }
             // Arrow steps are clamped to the same range as in OnDraftChanged, so the player can
             // never name a sum that is too low or above MaxBid.
             _draft = Math.Clamp(_draft + delta, Math.Max(100, _bid + 5), MaxBid);
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             // The floor message is given only when the player pushes down against the minimum, not
             // when the draft simply happens to sit there.
             if (_draft == Math.Max(100, _bid + 5) && delta < 0) Talk($"Ставку ниже не назвать. Ваша ставка {Numbers.Word(_draft)}.");
@@ -845,7 +845,7 @@ public sealed class ThousandGame : IGameModule
         private void PassNow()
         {
             if (!InAuction) { Talk("Пас бывает только в торге."); return; }
-            int me = _online ? p.Seat : _human;
+            int me = _online ? _host.Seat : _human;
             if (_online && _turn != me) { Talk("Сейчас не ваш торг."); return; }
             if (!_online && _turn != _human) { Talk("Сейчас торгуется соперник."); return; }
             Pass(me);
@@ -855,7 +855,7 @@ public sealed class ThousandGame : IGameModule
         private void SayHand()
         {
             int seat = Reader;
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             var h = _hand[seat];
             if (h.Count == 0) { Tell(seat, "Карт на руке нет."); return; }
             var parts = new List<string>();
@@ -869,14 +869,14 @@ public sealed class ThousandGame : IGameModule
 
         private void SayTable()
         {
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk($"{TableSpeech()} Взятки: {Both(_taken)}." +
                 (_declarer >= 0 ? $" Заказ {Numbers.Word(_contract)} у {(_online ? Name(_declarer) : _declarer == _human ? "вас" : "соперника")}." : " Торг ещё идёт."));
         }
 
         private void SayScore()
         {
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk($"Счёт партии до {TargetSpeech}: {Both(_scores)}. " +
                 $"Взятки в этой раздаче: {Numbers.Points(_taken[_human])} против {Numbers.Points(_taken[Other(_human)])}. " +
                 (_bidder >= 0 ? $"Текущая ставка {Numbers.Word(_bid)}." : "Торг не открыт."));
@@ -886,7 +886,7 @@ public sealed class ThousandGame : IGameModule
         private void DoHint()
         {
             if (!InPlay) { Talk("Подсказка бывает в игре, а не в торге."); return; }
-            int me = _online ? p.Seat : _human;
+            int me = _online ? _host.Seat : _human;
             if (me != _turn) { Talk("Сейчас не ваш ход."); return; }
             RefreshLegal();
             if (_legal.Count == 0) { Talk("Ходить нечем."); return; }
@@ -902,7 +902,7 @@ public sealed class ThousandGame : IGameModule
                 if (better.Count > 0) pick = better.OrderBy(i => Value(hand[i])).First();
             }
             _sel = pick;
-            p.Cue(GameCue.Move);
+            _host.Cue(GameCue.Move);
             Talk($"Подсказка: {hand[pick]}. " +
                 (_legal.Count == 1 ? "Других карт в масть нет." : $"В масть можно ещё {Numbers.Word(_legal.Count - 1)}.") +
                 " Каждая подсказка уменьшает очки.");
