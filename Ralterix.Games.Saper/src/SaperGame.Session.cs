@@ -12,7 +12,7 @@ public sealed partial class SaperGame
         /// The host is the only channel to speech, sounds, status, logging, scoring and exit. Every
         /// handler writes through it.
         /// </summary>
-        private IGameHost d;
+        private IGameHost _host;
 
         private int _n;            // сторона поля
         private int _mines;        // сколько всего мин
@@ -64,7 +64,7 @@ public sealed partial class SaperGame
         /// </summary>
         public Session(IGameHost host)
         {
-            d = host;
+            _host = host;
             _n = 6;
             _mine = [];
             _near = [];
@@ -76,14 +76,14 @@ public sealed partial class SaperGame
 
         public void Start()
         {
-            _two = d.Setup.HotSeat;
+            _two = _host.Setup.HotSeat;
             // Only the first seat takes the profile name. The second seat keeps its default label.
-            if (_two) _names[0] = d.PlayerName;
-            int size = d.Setup.Get("size", 0);
+            if (_two) _names[0] = _host.PlayerName;
+            int size = _host.Setup.Get("size", 0);
             // This matches the three values of the "size" option. Unknown indices fall back to the
             // smallest field.
             _n = size switch { 1 => 8, 2 => 10, _ => 6 };
-            int plotness = d.Setup.Get("mines", 1);
+            int plotness = _host.Setup.Get("mines", 1);
             int cells = _n * _n;
             // Densities give the following counts. On a 6-by-6 field (36 cells): few max(3,4)=4,
             // medium max(4,6)=6, many max(6,9)=9. On 8-by-8 (64 cells): 7, 10 and 16. On 10-by-10
@@ -130,8 +130,8 @@ public sealed partial class SaperGame
             // created by Start.
             _deals++;
 
-            d.Cue(GameCue.Welcome);
-            d.Say((_two
+            _host.Cue(GameCue.Welcome);
+            _host.Say((_two
                       ? $"Сапёр на двоих. Поле {SizeText}, {Mines(_mines)}. "
                         + "Ходите по очереди: каждый открывает по одной клетке, после удачного открытия ход переходит другому. Кто откроет мину — проиграл. Флажки общие. "
                         + "Стрелки водят курсор, Энтер открывает клетку, клавиша Ф ставит флажок. Мины я расставлю после первого хода и рядом с первой клеткой их не будет. "
@@ -140,8 +140,8 @@ public sealed partial class SaperGame
                         + "Стрелки водят курсор, Энтер открывает клетку, клавиша Ф ставит флажок. Мины я расставлю после первого хода и рядом с первой клеткой их не будет. ")
                   + CellSpeech(),
                 true);
-            d.Status(Status);
-            d.Log($"Новое поле в сапёре: {_n} на {_n}, мин {_mines}.");
+            _host.Status(Status);
+            _host.Log($"Новое поле в сапёре: {_n} на {_n}, мин {_mines}.");
         }
 
         /// <summary>Размер поля, как слышит игрок.</summary>
@@ -226,11 +226,11 @@ public sealed partial class SaperGame
         {
             int r = Row(_cur) + dr, c = Col(_cur) + dc;
             // Moving into the border only plays a denial cue. The cursor does not wrap around.
-            if (r < 0 || r >= _n || c < 0 || c >= _n) { d.Cue(GameCue.Denied); return; }
+            if (r < 0 || r >= _n || c < 0 || c >= _n) { _host.Cue(GameCue.Denied); return; }
             _cur = r * _n + c;
-            d.Cue(GameCue.Move);
-            d.Say(CellSpeech(), true);
-            d.Status(Status);
+            _host.Cue(GameCue.Move);
+            _host.Say(CellSpeech(), true);
+            _host.Status(Status);
         }
 
         /// <summary>Одна фраза про клетку под курсором: номер, ряд, столбец, что на ней.</summary>
@@ -248,17 +248,17 @@ public sealed partial class SaperGame
         /// <summary>Открывает клетку под курсором; пустые клетки раскрываются целой областью.</summary>
         private void Open()
         {
-            if (_over) { d.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
+            if (_over) { _host.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
             // A flag blocks opening, so a marked cell cannot be opened by a stray Enter.
             if (_flag[_cur])
             {
-                d.Cue(GameCue.Denied);
-                d.Say("Здесь флажок. Снимите его клавишей Ф, если хотите открыть клетку.", true);
+                _host.Cue(GameCue.Denied);
+                _host.Say("Здесь флажок. Снимите его клавишей Ф, если хотите открыть клетку.", true);
                 return;
             }
             if (_open[_cur])
             {
-                d.Say("Клетка уже открыта. " + CellSpeech(), true);
+                _host.Say("Клетка уже открыта. " + CellSpeech(), true);
                 return;
             }
             // Mines are placed before the mine check, so the first opened cell can never be a
@@ -272,21 +272,21 @@ public sealed partial class SaperGame
             int opened = Flood(_cur);
             if (Won) { Win(); return; }
 
-            d.Cue(GameCue.Found);
+            _host.Cue(GameCue.Found);
             string where = $"{char.ToUpperInvariant(Place(Row(_cur))[0])}{Place(Row(_cur))[1..]} ряд, {Place(Col(_cur))} столбец";
             string what = _near[_cur] == 0
                 ? $"Пусто, мин рядом нет — открылась целая область, {opened} клеток."
                 : "Открыл: " + Mines(_near[_cur]) + " рядом.";
-            d.Say($"{where}. {what} "
+            _host.Say($"{where}. {what} "
                   + $"Открыто {Opened} клеток из {SafeCells}, флажков {Flags}.", true);
             if (_two)
             {
                 // The turn passes only after a successful opening. A flag, hint, move or blocked
                 // open keeps the same player.
                 _seat = 1 - _seat;
-                d.Say(Name(_seat) + ", ваш ход.", true);
+                _host.Say(Name(_seat) + ", ваш ход.", true);
             }
-            d.Status(Status);
+            _host.Status(Status);
         }
 
         /// <summary>
@@ -322,23 +322,23 @@ public sealed partial class SaperGame
         /// <summary>Ставит или снимает флажок на клетку под курсором.</summary>
         private void ToggleFlag()
         {
-            if (_over) { d.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
+            if (_over) { _host.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
             if (_open[_cur])
             {
-                d.Cue(GameCue.Denied);
-                d.Say("Клетка уже открыта — флажок ставить не на что.", true);
+                _host.Cue(GameCue.Denied);
+                _host.Say("Клетка уже открыта — флажок ставить не на что.", true);
                 return;
             }
             _flag[_cur] = !_flag[_cur];
-            d.Cue(_flag[_cur] ? GameCue.Pick : GameCue.Move);
+            _host.Cue(_flag[_cur] ? GameCue.Pick : GameCue.Move);
             string how = $"{char.ToUpperInvariant(Place(Row(_cur))[0])}{Place(Row(_cur))[1..]} ряд, {Place(Col(_cur))} столбец: "
                          + (_flag[_cur] ? "флажок поставлен" : "флажок снят")
                          + $". Флажков {Flags} из {_mines}.";
             // More flags than mines is reported but allowed, since flags are only the player's own
             // marks.
             if (Flags > _mines) how += " Флажков больше, чем мин, — где-то помечено лишнее.";
-            d.Say(how, true);
-            d.Status(Status);
+            _host.Say(how, true);
+            _host.Status(Status);
         }
 
         // ---------- справочные клавиши ----------
@@ -358,7 +358,7 @@ public sealed partial class SaperGame
                 else what = "закрыто";
                 cells.Add(what + here);
             }
-            d.Say($"{char.ToUpperInvariant(Place(r)[0])}{Place(r)[1..]} ряд, {Num(_n)} {Cards.Plural(_n, "клетка", "клетки", "клеток")}: "
+            _host.Say($"{char.ToUpperInvariant(Place(r)[0])}{Place(r)[1..]} ряд, {Num(_n)} {Cards.Plural(_n, "клетка", "клетки", "клеток")}: "
                   + $"{string.Join(", ", cells)}.", true);
         }
 
@@ -376,7 +376,7 @@ public sealed partial class SaperGame
                            + $"мин всего {_mines}. Время {ClockText}.";
             if (informed.Count == 0)
             {
-                d.Say(facts + " Клеток с числами пока нет — откройте первую.", true);
+                _host.Say(facts + " Клеток с числами пока нет — откройте первую.", true);
                 return;
             }
             var list = new List<string>();
@@ -388,7 +388,7 @@ public sealed partial class SaperGame
                 list.Add($"{Place(Row(i))} ряд, {Place(Col(i))} столбец — {_near[i]}");
             }
             string more = informed.Count > 8 ? $", и ещё {informed.Count - 8}" : "";
-            d.Say(facts + " Клетки с числами: " + string.Join(", ", list) + more + ".", true);
+            _host.Say(facts + " Клетки с числами: " + string.Join(", ", list) + more + ".", true);
         }
 
         /// <summary>Счёт партии и всех партий.</summary>
@@ -396,12 +396,12 @@ public sealed partial class SaperGame
         {
             if (_two)
             {
-                d.Say($"Партия {_deals}. Поле {SizeText}, {Mines(_mines)}. Ход: {_names[_seat]}. "
+                _host.Say($"Партия {_deals}. Поле {SizeText}, {Mines(_mines)}. Ход: {_names[_seat]}. "
                       + $"Открыто {Opened} клеток, флажков {Flags}, подсказок у первого игрока {_hints[0]}, у второго {_hints[1]}, время {ClockText}. "
                       + $"Побед у первого игрока {_wins}, у второго {_losses}, ничьих {_draws}.", true);
                 return;
             }
-            d.Say($"Партия {_deals}. Поле {SizeText}, {Mines(_mines)}. "
+            _host.Say($"Партия {_deals}. Поле {SizeText}, {Mines(_mines)}. "
                   + $"Открыто {Opened} клеток, флажков {Flags}, подсказок {_hints[0]}, "
                   + $"время {ClockText}. Разминировано полей {_wins}, подорвался {_losses}.",
                   true);
@@ -427,10 +427,10 @@ public sealed partial class SaperGame
         /// </summary>
         private void Hint()
         {
-            if (_over) { d.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
+            if (_over) { _host.Say("Партия кончена. Энтер — новое поле, Эскейп — выход.", true); return; }
             if (!_placed)
             {
-                d.Say("Поле ещё не начато: откройте любую клетку — мины расставлю после этого, "
+                _host.Say("Поле ещё не начато: откройте любую клетку — мины расставлю после этого, "
                       + "и рядом с первой клеткой их не будет.", true);
                 return;
             }
@@ -458,23 +458,23 @@ public sealed partial class SaperGame
             if (safeCell >= 0)
             {
                 _hints[_seat]++;
-                d.Cue(GameCue.Left);
-                d.Say($"Подсказка: {Place(Row(safeCell))} ряд, {Place(Col(safeCell))} столбец — мины там нет, "
+                _host.Cue(GameCue.Left);
+                _host.Say($"Подсказка: {Place(Row(safeCell))} ряд, {Place(Col(safeCell))} столбец — мины там нет, "
                       + $"это следует из чисел. Подсказок за партию {_hints[_seat]}, каждая оставляет меньше очков.", true);
-                d.Status(Status);
+                _host.Status(Status);
                 return;
             }
             if (mineCell >= 0)
             {
                 _hints[_seat]++;
-                d.Cue(GameCue.Left);
-                d.Say($"Подсказка: {Place(Row(mineCell))} ряд, {Place(Col(mineCell))} столбец — там мина, "
+                _host.Cue(GameCue.Left);
+                _host.Say($"Подсказка: {Place(Row(mineCell))} ряд, {Place(Col(mineCell))} столбец — там мина, "
                       + $"ставьте флажок. Подсказок за партию {_hints[_seat]}.", true);
-                d.Status(Status);
+                _host.Status(Status);
                 return;
             }
-            d.Cue(GameCue.Denied);
-            d.Say($"Из чисел ничего не следует: сейчас любой ход — угадывание. Открыто {Opened} клеток, флажков {Flags}. "
+            _host.Cue(GameCue.Denied);
+            _host.Say($"Из чисел ничего не следует: сейчас любой ход — угадывание. Открыто {Opened} клеток, флажков {Flags}. "
                   + "Попробуйте открыть клетку подальше от уже открытых или перечитайте числа по Эф3.", true);
         }
 
@@ -491,18 +491,18 @@ public sealed partial class SaperGame
             _losses++;
             // The mine cell is marked open so that Render draws it as the red star at the cursor.
             _open[_cur] = true;
-            d.Cue(GameCue.Captured);
+            _host.Cue(GameCue.Captured);
             string where = $"{char.ToUpperInvariant(Place(Row(_cur))[0])}{Place(Row(_cur))[1..]} ряд, {Place(Col(_cur))} столбец";
-            d.Say($"Мина! {where} был заминирован. Партия проиграна за {ClockText}. "
+            _host.Say($"Мина! {where} был заминирован. Партия проиграна за {ClockText}. "
                   + $"Разминировано полей {_wins}, подорвался {_losses}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
-            d.Status(Status);
-            d.Log($"Сапёр: подорвался на {PlaceIn(Row(_cur))} ряду, {PlaceIn(Col(_cur))} столбце.");
-            d.AwardPoints(GameId, 0, 1, "подорвался на мине", 0, 0, 1);
-            d.AskContinue("Новое поле?", again =>
+            _host.Status(Status);
+            _host.Log($"Сапёр: подорвался на {PlaceIn(Row(_cur))} ряду, {PlaceIn(Col(_cur))} столбце.");
+            _host.AwardPoints(GameId, 0, 1, "подорвался на мине", 0, 0, 1);
+            _host.AskContinue("Новое поле?", again =>
             {
                 if (again) NewField();
-                else { d.Say("Выходим из сапёра.", true); d.Exit(); }
+                else { _host.Say("Выходим из сапёра.", true); _host.Exit(); }
             });
         }
 
@@ -523,22 +523,22 @@ public sealed partial class SaperGame
             // below 1. For example, 8-by-8 with 2 hints gives 3 chips.
             int chips = (_n == 6 ? 4 : _n == 8 ? 5 : 6) - _hints[bomber];
             if (chips < 1) chips = 1;
-            d.Cue(bomber == 0 ? GameCue.Victory : GameCue.Captured);
+            _host.Cue(bomber == 0 ? GameCue.Victory : GameCue.Captured);
             string where = $"{char.ToUpperInvariant(Place(Row(_cur))[0])}{Place(Row(_cur))[1..]} ряд, {Place(Col(_cur))} столбец";
-            d.Say($"Мина! {where} был заминирован. {_names[_seat]} подрывается, "
+            _host.Say($"Мина! {where} был заминирован. {_names[_seat]} подрывается, "
                   + $"партию выигрывает {_names[bomber]}. Время {ClockText}, подсказок у первого игрока {_hints[0]}, у второго {_hints[1]}. Побед у первого игрока {_wins}, "
                   + $"у второго {_losses}, ничьих {_draws}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
-            d.Status(Status);
-            d.Log($"Сапёр на двоих: {_names[_seat]} подорвался, выиграл {_names[bomber]}.");
-            d.AwardPoints(GameId,
+            _host.Status(Status);
+            _host.Log($"Сапёр на двоих: {_names[_seat]} подорвался, выиграл {_names[bomber]}.");
+            _host.AwardPoints(GameId,
                 bomber == 0 ? chips : 0,
                 bomber == 0 ? chips + 2 : 1,
                 bomber == 0 ? "выигранная партия в сапёра вдвоём" : "проигранная партия в сапёра вдвоём", bomber == 0 ? 1 : 0, 0, bomber == 0 ? 0 : 1);
-            d.AskContinue("Новое поле?", again =>
+            _host.AskContinue("Новое поле?", again =>
             {
                 if (again) NewField();
-                else { d.Say("Выходим из сапёра.", true); d.Exit(); }
+                else { _host.Say("Выходим из сапёра.", true); _host.Exit(); }
             });
         }
 
@@ -550,18 +550,18 @@ public sealed partial class SaperGame
         {
             _over = true;
             _draws++;
-            d.Cue(GameCue.Victory);
-            d.Say($"Поле разминировано! Открыто {Opened} клеток из {SafeCells}, мин было {_mines}, "
+            _host.Cue(GameCue.Victory);
+            _host.Say($"Поле разминировано! Открыто {Opened} клеток из {SafeCells}, мин было {_mines}, "
                   + $"время {ClockText}. Никто не подорвался — ничья. Подсказок у первого игрока {_hints[0]}, у второго {_hints[1]}. Побед у первого игрока {_wins}, "
                   + $"у второго {_losses}, ничьих {_draws}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
-            d.Status(Status);
-            d.Log("Сапёр на двоих: поле разминировано, ничья.");
-            d.AwardPoints(GameId, 2, 2, "разминированное поле вдвоём", 0, 1, 0);
-            d.AskContinue("Новое поле?", again =>
+            _host.Status(Status);
+            _host.Log("Сапёр на двоих: поле разминировано, ничья.");
+            _host.AwardPoints(GameId, 2, 2, "разминированное поле вдвоём", 0, 1, 0);
+            _host.AskContinue("Новое поле?", again =>
             {
                 if (again) NewField();
-                else { d.Say("Выходим из сапёра.", true); d.Exit(); }
+                else { _host.Say("Выходим из сапёра.", true); _host.Exit(); }
             });
         }
 
@@ -578,18 +578,18 @@ public sealed partial class SaperGame
             int chips = (_n == 6 ? 4 : _n == 8 ? 5 : 6) - _hints[0];
             if (chips < 1) chips = 1;
             int points = chips + 2;
-            d.Cue(GameCue.Victory);
-            d.Say($"Поле разминировано! Открыто {Opened} клеток из {SafeCells}, "
+            _host.Cue(GameCue.Victory);
+            _host.Say($"Поле разминировано! Открыто {Opened} клеток из {SafeCells}, "
                   + $"мин было {_mines}, время {ClockText}, подсказок {_hints[0]}, очков {chips}. "
                   + $"Разминировано полей {_wins}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
-            d.Status(Status);
-            d.Log($"Сапёр {_n} на {_n} разминирован за {_time:0} с.");
-            d.AwardPoints(GameId, chips, points, "разминированное поле", 1, 0, 0);
-            d.AskContinue("Новое поле?", again =>
+            _host.Status(Status);
+            _host.Log($"Сапёр {_n} на {_n} разминирован за {_time:0} с.");
+            _host.AwardPoints(GameId, chips, points, "разминированное поле", 1, 0, 0);
+            _host.AskContinue("Новое поле?", again =>
             {
                 if (again) NewField();
-                else { d.Say("Выходим из сапёра.", true); d.Exit(); }
+                else { _host.Say("Выходим из сапёра.", true); _host.Exit(); }
             });
         }
 
@@ -610,7 +610,7 @@ public sealed partial class SaperGame
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F1:
                 case KeyCode.Help:
-                    d.Say(Help, true);
+                    _host.Say(Help, true);
                     break;
                 default:
                     // The F key toggles a flag in either case, on a Latin or Cyrillic layout. All other characters are ignored.
