@@ -98,7 +98,7 @@ public sealed class CornersGame : IGameModule
     public IGameSession CreateSession(IGameHost host) => new Session(host);
 
     /// <summary>Сессия одной партии в уголки.</summary>
-    private sealed class Session(IGameHost j) : IGameSession, IDisposable, ITurnGame
+    private sealed class Session(IGameHost host) : IGameSession, IDisposable, ITurnGame
     {
         // Доска восемь на восемь, клетка — число от нуля до шестидесяти трёх:
         // ряд = i / 8, столбец = i % 8. Ряд нуль — верхний, ряд семь — нижний,
@@ -200,13 +200,13 @@ public sealed class CornersGame : IGameModule
         private void Flush()
         {
             if (_said.Count == 0) return;
-            j.Say(string.Join(" ", _said), true);
+            host.Say(string.Join(" ", _said), true);
             _said.Clear();
         }
 
         private string Name(int seat)
         {
-            var list = j.Players;
+            var list = host.Players;
             return seat < list.Count && list[seat].Length > 0
                 ? list[seat]
                 : seat == White ? "Первый игрок" : "Второй игрок";
@@ -225,14 +225,14 @@ public sealed class CornersGame : IGameModule
 
         public void Start()
         {
-            _big = j.Setup.Get("corner", 0) == 1 ? 10 : 12;
-            _online = j.Setup.IsOnline;
+            _big = host.Setup.Get("corner", 0) == 1 ? 10 : 12;
+            _online = host.Setup.IsOnline;
             // An online table is handled as hot seat: no bot is ever started and both seats act
             // through this session; Key lets only the seat on turn move.
-            _hotseat = j.Setup.HotSeat || _online;
+            _hotseat = host.Setup.HotSeat || _online;
             // Only the "corner" option value 1 selects the ten-piece corner; any other stored
             // value falls back to twelve.
-            _level = j.Setup.BotLevel;
+            _level = host.Setup.BotLevel;
             // Row sizes from the corner outward: twelve is 5+4+3 and ten is 4+3+2+1, so the sum
             // must equal _big or the win test in DoMove can never fire.
             int[] sizes = _big == 12 ? [5, 4, 3] : [4, 3, 2, 1];
@@ -250,7 +250,7 @@ public sealed class CornersGame : IGameModule
 
             // In hot seat the "first" option is ignored, so _human stays White and only matters
             // for wording that hot seat never reaches.
-            bool humanFirst = _hotseat || j.Setup.Get("first", 0) == 0;
+            bool humanFirst = _hotseat || host.Setup.Get("first", 0) == 0;
             _human = humanFirst ? White : Black;
             _turn = White;
             _over = false;
@@ -268,7 +268,7 @@ public sealed class CornersGame : IGameModule
                : humanFirst ? "Вы играете белыми, они ходят первыми. "
                : "Вы играете чёрными, первым ходит компьютер. ";
 
-            j.Cue(GameCue.YourTurn);
+            host.Cue(GameCue.YourTurn);
             Talk("Уголки. Доска восемь на восемь, в каждом углу по " +
                 Numbers.Items(_big, "шашка", "шашки", "шашек") + ". Шашка идёт шагом на соседнюю " +
                 "клетку или прыжком через шашку, прыжки ставятся цепочкой — за один ход можно " +
@@ -276,8 +276,8 @@ public sealed class CornersGame : IGameModule
                 "напротив. " + who + "Стрелки водят курсор, Энтер выбирает шашку и перечисляет " +
                 "ходы, Пробел снимает выбор, клавиша М ищет следующую шашку с ходами. " +
                 TurnSpeech() + " " + CellSpeech());
-            j.Status(Status);
-            j.Log($"Новая партия в уголки, угол из {_big} шашек.");
+            host.Status(Status);
+            host.Log($"Новая партия в уголки, угол из {_big} шашек.");
 
             if (!_hotseat && _turn != _human) BotTurn();
         }
@@ -381,13 +381,13 @@ public sealed class CornersGame : IGameModule
         {
             if (_over) { Talk("Партия кончена. Энтер — новая партия, Эскейп — выход."); return; }
             if (_botThinking) { Talk("Компьютер ещё не сходил — подождите."); return; }
-            if (!HumanTurn) { j.Cue(GameCue.Invalid); Talk("Сейчас ход соперника."); return; }
+            if (!HumanTurn) { host.Cue(GameCue.Invalid); Talk("Сейчас ход соперника."); return; }
 
             if (_sel < 0)
             {
                 if (_b[_cur] != _turn + 1)
                 {
-                    j.Cue(GameCue.Invalid);
+                    host.Cue(GameCue.Invalid);
                     Talk(_b[_cur] == 0 ? Cap(Where(_cur)) + ": пусто. Выберите свою шашку — " +
                                          "Энтер на ней."
                         : Cap(Where(_cur)) + ": тут " + SideWord(Other(_turn)).ToLowerInvariant() +
@@ -403,7 +403,7 @@ public sealed class CornersGame : IGameModule
             if (_sel == _cur)
             {
                 _sel = -1;
-                j.Cue(GameCue.Cursor);
+                host.Cue(GameCue.Cursor);
                 Talk("Выбор снят. " + CellSpeech());
                 return;
             }
@@ -413,7 +413,7 @@ public sealed class CornersGame : IGameModule
             {
                 // на своей другой шашке выбор переносят на неё
                 if (_b[_cur] == _turn + 1) { Select(); return; }
-                j.Cue(GameCue.Invalid);
+                host.Cue(GameCue.Invalid);
                 Talk(Targets(_b, _sel).Count == 0
                     ? "С " + Where(_sel) + " ходить некуда: все соседние клетки заняты и " +
                       "прыгать не через что."
@@ -429,7 +429,7 @@ public sealed class CornersGame : IGameModule
         {
             _sel = _cur;
             var targets = Targets(_b, _sel);
-            j.Cue(GameCue.Selected);
+            host.Cue(GameCue.Selected);
             if (targets.Count == 0)
             {
                 Talk(Cap(Where(_sel)) + ": " + SideWord(_turn).ToLowerInvariant() +
@@ -468,7 +468,7 @@ public sealed class CornersGame : IGameModule
             // Only the last eight move records are kept, which is the limit for what F7 reads out.
             if (_last.Count > 8) _last.RemoveAt(0);
 
-            j.Cue(GameCue.Move);
+            host.Cue(GameCue.Move);
             Talk(line);
 
             // The win test is exact equality with _big. This is reached only when the goal corner
@@ -492,7 +492,7 @@ public sealed class CornersGame : IGameModule
                 // After a passed turn, the bot is started again if it is now its move. Otherwise
                 // the human is told, and the usual cursor placement in the code below is skipped.
                 if (!HumanTurn) BotTurn();
-                else { Talk(TurnSpeech()); j.Status(Status); }
+                else { Talk(TurnSpeech()); host.Status(Status); }
                 return;
             }
             if (!HumanTurn) { BotTurn(); return; }
@@ -501,10 +501,10 @@ public sealed class CornersGame : IGameModule
             // The cursor jumps to the lowest-numbered movable piece, so each turn starts on
             // something that can move.
             _cur = movers[0];
-            j.Cue(GameCue.YourTurn);
+            host.Cue(GameCue.YourTurn);
             Talk($"{TurnSpeech()} В углу {InGoalSpeech(_turn)}, ходить могут {PieceCount(movers.Count)}. " +
                 CellSpeech());
-            j.Status(Status);
+            host.Status(Status);
         }
 
         // ---- ход машины ----
@@ -515,7 +515,7 @@ public sealed class CornersGame : IGameModule
             // The bot waits about 0.7 seconds of Tick time before moving, so its turn announcement
             // is heard first. While _botThinking is set, Choose refuses input.
             _botAt = 0.7;
-            j.Cue(GameCue.OpponentTurn);
+            host.Cue(GameCue.OpponentTurn);
             Talk("Ход компьютера.");
         }
 
@@ -623,7 +623,7 @@ public sealed class CornersGame : IGameModule
                     ? $"Ряд {r + 1}: пусто"
                     : $"Ряд {r + 1}: " + string.Join(", ", row));
             }
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk("Вся доска. " + string.Join(". ", rows) + ".");
         }
 
@@ -635,7 +635,7 @@ public sealed class CornersGame : IGameModule
             foreach (int i in pieces) (Targets(_b, i).Count > 0 ? movable : locked).Add(i);
             var parts = new List<string>();
             foreach (int i in movable) parts.Add(Where(i) + " — " + TargetList(i));
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             string head = _hotseat ? SideName(_turn) + ": " + PieceCount(pieces.Count)
                                   : "У вас " + PieceCount(pieces.Count);
             string tail = locked.Count == 0 ? ""
@@ -648,7 +648,7 @@ public sealed class CornersGame : IGameModule
 
         private void SayScore()
         {
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk(Line(0) + ". " + Line(1) + ". " + (_over ? "Партия кончена." : TurnSpeech()));
         }
 
@@ -665,7 +665,7 @@ public sealed class CornersGame : IGameModule
 
         private void SayLast()
         {
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk(_last.Count == 0 ? "Ходов ещё не было." :
                  "Последние ходы. " + string.Join(". ", _last) + ".");
         }
@@ -676,7 +676,7 @@ public sealed class CornersGame : IGameModule
             var movers = Movable(_b, _turn);
             if (movers.Count == 0)
             {
-                j.Cue(GameCue.Invalid);
+                host.Cue(GameCue.Invalid);
                 Talk("У " + (_hotseat ? SideName(_turn).ToLowerInvariant() : "вас") +
                      " нет шашек с ходами.");
                 return;
@@ -689,7 +689,7 @@ public sealed class CornersGame : IGameModule
             if (wrapped) pick = movers[0];
             _cur = pick;
             _sel = -1;
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk((wrapped ? "Пошли по кругу. " : "") + CellSpeech() + " Ходить могут " +
                 PieceCount(movers.Count) + ". Энтер выбирает.");
         }
@@ -699,13 +699,13 @@ public sealed class CornersGame : IGameModule
             if (_over) { Talk("Партия кончена."); return; }
             if (!HumanTurn) { Talk("Сейчас ход соперника."); return; }
             var hint = Hint();
-            if (hint is null) { j.Cue(GameCue.Invalid); Talk("Ходов нет ни у одной шашки — ход перейдёт сопернику."); return; }
+            if (hint is null) { host.Cue(GameCue.Invalid); Talk("Ходов нет ни у одной шашки — ход перейдёт сопернику."); return; }
             _hints++;
             _cur = hint.Value.from;
             // The hinted piece is selected directly, so one Enter on the target cell finishes the
             // move. The cursor, however, is left on the source cell.
             _sel = hint.Value.from;
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk("Подсказка: " + TargetsSpeech(hint.Value.from, hint.Value.to) +
                 ". Энтер на этой клетке сделает ход. Каждая подсказка уменьшает очки.");
         }
@@ -749,7 +749,7 @@ public sealed class CornersGame : IGameModule
                 : points == 1 || coins == 1 ? $" Очков {pts}, монет {gold}."
                 : " Очков за проигранную партию не начисляю.";
 
-            j.Cue(points == 1 ? GameCue.Win : lost == 1 ? GameCue.Lose : GameCue.Draw);
+            host.Cue(points == 1 ? GameCue.Win : lost == 1 ? GameCue.Lose : GameCue.Draw);
             Talk($"Партия окончена. У белых в углу {PieceCount(InGoal(_b, White))}, " +
                 $"у чёрных {PieceCount(InGoal(_b, Black))}. {line} " +
                 $"Время {Time()}, подсказок {_hints}.{award}");
@@ -758,15 +758,15 @@ public sealed class CornersGame : IGameModule
                 for (int seat = 0; seat < 2; seat++)
                 {
                     int w = winner == seat ? 1 : 0, d = winner < 0 ? 1 : 0, p = w == 1 ? Math.Max(1, 5 - _hints) : d == 1 ? Math.Max(1, 2 - _hints) : 0;
-                    j.AwardTo(seat, GameId, p, w + d == 0 ? 1 : p + 2,
+                    host.AwardTo(seat, GameId, p, w + d == 0 ? 1 : p + 2,
                         w == 1 ? "выигранная партия в уголки" : d == 1 ? "ничья в уголки" : "проигранная партия в уголки", w, d, 1 - w - d);
                 }
-            else j.AwardPoints(GameId, pts, gold, res, points, coins, lost);
-            j.Status(Status);
-            j.AskContinue("Сыграть ещё партию в уголки?", ok =>
+            else host.AwardPoints(GameId, pts, gold, res, points, coins, lost);
+            host.Status(Status);
+            host.AskContinue("Сыграть ещё партию в уголки?", ok =>
             {
                 if (ok) { NewGame(); Flush(); }
-                else { j.Say("Выходим из уголков.", true); j.Exit(); }
+                else { host.Say("Выходим из уголков.", true); host.Exit(); }
             });
         }
 
@@ -782,7 +782,7 @@ public sealed class CornersGame : IGameModule
                 // без Шифта курсор за край не уходит, с Шифтом переходит на другую сторону доски
                 if (!shift)
                 {
-                    j.Cue(GameCue.Invalid);
+                    host.Cue(GameCue.Invalid);
                     Talk((dr < 0 ? "Это первый ряд — выше доски нет. " :
                           dr > 0 ? "Это восьмой ряд — ниже доски нет. " :
                           dc < 0 ? "Это столбец а — левее доски нет. " :
@@ -795,17 +795,17 @@ public sealed class CornersGame : IGameModule
                 c = ((c % N) + N) % N;
             }
             _cur = r * N + c;
-            j.Cue(GameCue.Cursor);
+            host.Cue(GameCue.Cursor);
             Talk(CellSpeech());
-            j.Status(Status);
+            host.Status(Status);
         }
 
         public void Key(GameKey k)
         {
             // Online only the seat on turn moves; the reading keys stay open to both.
-            if (_online && TurnSeat >= 0 && j.Seat != TurnSeat && k.Code is KeyCode.Enter or KeyCode.Space)
+            if (_online && TurnSeat >= 0 && host.Seat != TurnSeat && k.Code is KeyCode.Enter or KeyCode.Space)
             {
-                j.SayTo(j.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
+                host.SayTo(host.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
                 return;
             }
             switch (k.Code)
@@ -819,7 +819,7 @@ public sealed class CornersGame : IGameModule
                 // like Enter.
                 case KeyCode.Space when _sel >= 0:
                     _sel = -1;
-                    j.Cue(GameCue.Cursor);
+                    host.Cue(GameCue.Cursor);
                     Talk("Выбор снят. " + CellSpeech());
                     break;
                 case KeyCode.Space: Choose(); break;
