@@ -179,7 +179,7 @@ public sealed class SudokuGame : IGameModule
 
     private sealed class Session : IGameSession, IDisposable
     {
-        private readonly IGameHost h;
+        private readonly IGameHost _host;
         private int _n, _bh, _bw;            // размер, высота и ширина квадрата
         private int[] _val = Array.Empty<int>();
         private bool[] _given = Array.Empty<bool>();
@@ -195,7 +195,7 @@ public sealed class SudokuGame : IGameModule
 
         public Session(IGameHost host)
         {
-            h = host;
+            _host = host;
             _n = 4;
             _bh = 2;
             _bw = 2;
@@ -205,9 +205,9 @@ public sealed class SudokuGame : IGameModule
         {
             // An unknown size option falls back to 4×4. Box shapes are 2×2, 2×3 or 3×3, and B,
             // BoxCells and Render all depend on this pair.
-            _n = h.Setup.Get("size", 0) switch { 1 => 6, 2 => 9, _ => 4 };
+            _n = _host.Setup.Get("size", 0) switch { 1 => 6, 2 => 9, _ => 4 };
             (_bh, _bw) = _n switch { 6 => (2, 3), 9 => (3, 3), _ => (2, 2) };
-            Generate(h.Setup.Get("level", 0));
+            Generate(_host.Setup.Get("level", 0));
         }
 
         // --- геометрия ---
@@ -306,13 +306,13 @@ public sealed class SudokuGame : IGameModule
             // _wins is not.
             _deals++;
 
-            h.Cue(GameCue.MenuOpen);
-            h.Say($"Судоку. Поле {SizeText}, пустых клеток {Num(Empties)}. "
+            _host.Cue(GameCue.MenuOpen);
+            _host.Say($"Судоку. Поле {SizeText}, пустых клеток {Num(Empties)}. "
                 + $"Цифры ставятся клавишами от одного до {WordOf(_n)}, Бэкспейс стирает. "
                 + "Эф2 читает строку, Эф3 — столбец, Эф4 — квадрат, Эф5 — подсказка, Эф1 — справка. "
                 + CellSpeech(), interrupt: true);
-            h.Status(Status);
-            h.Log($"Новое судоку {_n} на {_n}, пустых {Empties}.");
+            _host.Status(Status);
+            _host.Log($"Новое судоку {_n} на {_n}, пустых {Empties}.");
         }
 
         /// <summary>
@@ -478,28 +478,28 @@ public sealed class SudokuGame : IGameModule
             var r = R(_cur) + dr;
             var c = C(_cur) + dc;
             // Moving past an edge does not wrap around; it only plays the error cue.
-            if (r < 0 || r >= _n || c < 0 || c >= _n) { h.Cue(GameCue.Error); return; }
+            if (r < 0 || r >= _n || c < 0 || c >= _n) { _host.Cue(GameCue.Error); return; }
             _cur = r * _n + c;
-            h.Cue(GameCue.Move);
-            h.Say(CellSpeech(), interrupt: true);
-            h.Status(Status);
+            _host.Cue(GameCue.Move);
+            _host.Say(CellSpeech(), interrupt: true);
+            _host.Status(Status);
         }
 
         /// <summary>Ставит цифру. Фиксированные и не сработавшие правилами не стираются.</summary>
         private void Put(int d)
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
+            if (_over) { _host.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
             // Keys run from 1 to 9, so on 4×4 and 6×6 grids the higher digits are rejected here.
             if (d > _n)
             {
-                h.Cue(GameCue.Error);
-                h.Say($"На поле {SizeText} есть только цифры от одного до {WordOf(_n)}.", interrupt: true);
+                _host.Cue(GameCue.Error);
+                _host.Say($"На поле {SizeText} есть только цифры от одного до {WordOf(_n)}.", interrupt: true);
                 return;
             }
             if (_given[_cur])
             {
-                h.Cue(GameCue.Error);
-                h.Say("Здесь цифра " + Word(_val[_cur]) + " дана с самого начала — это условие задачи, её не меняют. "
+                _host.Cue(GameCue.Error);
+                _host.Say("Здесь цифра " + Word(_val[_cur]) + " дана с самого начала — это условие задачи, её не меняют. "
                     + "Перейдите стрелками на пустую клетку.", interrupt: true);
                 return;
             }
@@ -514,32 +514,32 @@ public sealed class SudokuGame : IGameModule
             {
                 // Цифра встала, но по правилам она не подходит — озвучиваем,
                 // а поле и счёт не трогаем: повтор проверяется Пробелом.
-                h.Cue(GameCue.Error);
-                h.Say($"Поставил {Word(d)}. {char.ToUpperInvariant(clash[0][0])}{clash[0][1..]} "
+                _host.Cue(GameCue.Error);
+                _host.Say($"Поставил {Word(d)}. {char.ToUpperInvariant(clash[0][0])}{clash[0][1..]} "
                     + "Проверьте Пробелом.", interrupt: true);
             }
             else
             {
-                h.Cue(GameCue.Good);
-                h.Say($"Поставил {Word(d)}: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. "
+                _host.Cue(GameCue.Good);
+                _host.Say($"Поставил {Word(d)}: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. "
                     + $"Пустых осталось {Num(Empties)}. {CellSpeech()}", interrupt: true);
             }
 
             // A win is judged by the rules through Solved, not by comparison with the generated
             // solution.
             if (Solved()) Win();
-            else h.Status(Status);
+            else _host.Status(Status);
         }
 
         private void Erase()
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
-            if (_given[_cur]) { h.Cue(GameCue.Error); h.Say("Это цифра из условия задачи — её стереть нельзя.", interrupt: true); return; }
-            if (_val[_cur] == 0) { h.Say("Клетка и так пуста. " + CellSpeech(), interrupt: true); return; }
+            if (_over) { _host.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
+            if (_given[_cur]) { _host.Cue(GameCue.Error); _host.Say("Это цифра из условия задачи — её стереть нельзя.", interrupt: true); return; }
+            if (_val[_cur] == 0) { _host.Say("Клетка и так пуста. " + CellSpeech(), interrupt: true); return; }
             _val[_cur] = 0;
             _asked[_cur] = false;
-            h.Cue(GameCue.Select);
-            h.Say($"Стёр: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. {CellSpeech()}", interrupt: true);
+            _host.Cue(GameCue.Select);
+            _host.Say($"Стёр: {RowWord(R(_cur))} строка, {Place(C(_cur))} столбец. {CellSpeech()}", interrupt: true);
         }
 
         /// <summary>Что конфликтует в указанной клетке — по строке, столбцу и квадрату.</summary>
@@ -621,7 +621,7 @@ public sealed class SudokuGame : IGameModule
             var dup = Repeats(row, fixedIndex);
             // Only the first repeat is spoken here; Space lists them all.
             if (dup.Count > 0) text += " " + dup[0];
-            h.Say(text, interrupt: true);
+            _host.Say(text, interrupt: true);
         }
 
         private List<string> Repeats(bool row, int fixedIndex)
@@ -662,7 +662,7 @@ public sealed class SudokuGame : IGameModule
                 }
                 rows.Add(RowWord(r) + " строка — " + string.Join(", ", line));
             }
-            h.Say("Квадрат " + Place(b) + ": " + string.Join("; ", rows) + ".", interrupt: true);
+            _host.Say("Квадрат " + Place(b) + ": " + string.Join("; ", rows) + ".", interrupt: true);
         }
 
         private void SayCheck()
@@ -693,16 +693,16 @@ public sealed class SudokuGame : IGameModule
 
             if (notes.Count == 0)
             {
-                h.Cue(GameCue.Good);
-                h.Say($"Повторов нет: ни в строках, ни в столбцах, ни в квадратах одна и та же цифра "
+                _host.Cue(GameCue.Good);
+                _host.Say($"Повторов нет: ни в строках, ни в столбцах, ни в квадратах одна и та же цифра "
                     + $"дважды не стоит. Заполнено {Count - Empties} клеток из {Count}, "
                     + $"пустых {Num(Empties)}. Напоминаю: повтор ловится, а вот одиночная цифра "
                     + "может стоять не на своём месте — повторов при этом не будет.", interrupt: true);
             }
             else
             {
-                h.Cue(GameCue.Error);
-                h.Say("Есть повторы, " + Num(notes.Count) + ". "
+                _host.Cue(GameCue.Error);
+                _host.Say("Есть повторы, " + Num(notes.Count) + ". "
                     + string.Join(" ", notes.Take(4))
                     + (notes.Count > 4 ? " И ещё " + Num(notes.Count - 4) + "." : "")
                     + " Эф2, Эф3 и Эф4 читают строку, столбец и квадрат целиком.", interrupt: true);
@@ -713,7 +713,7 @@ public sealed class SudokuGame : IGameModule
 
         private void SayScore()
         {
-            h.Say($"Партия {_deals}. Поле {SizeText}. Заполнено {Count - Empties} клеток из {Count}, "
+            _host.Say($"Партия {_deals}. Поле {SizeText}. Заполнено {Count - Empties} клеток из {Count}, "
                 + $"пустых {Empties}, подсказок {_hints}, проверок повторов {_checks}, "
                 + $"время {Time()}. Решено судоку {_wins}.", interrupt: true);
         }
@@ -740,7 +740,7 @@ public sealed class SudokuGame : IGameModule
         /// </summary>
         private void Hint()
         {
-            if (_over) { h.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
+            if (_over) { _host.Say("Судоку решено. Энтер — новое, Эскейп — выход.", interrupt: true); return; }
 
             // 1. Клетка, в которой подходит только одна цифра.
             for (var i = 0; i < Count; i++)
@@ -776,8 +776,8 @@ public sealed class SudokuGame : IGameModule
             }
 
             // When no rule applies, no digit is placed and the hint counter does not grow.
-            h.Cue(GameCue.Error);
-            h.Say("Из правил сейчас ничего не следует: ни одной клетки с единственной подходящей цифрой "
+            _host.Cue(GameCue.Error);
+            _host.Say("Из правил сейчас ничего не следует: ни одной клетки с единственной подходящей цифрой "
                 + "и ни одной цифры с единственным местом. Такой расклад требует перебора — откройте "
                 + "клетку, где подходит меньше всего цифр, и попробуйте одну из них. "
                 + $"Пустых клеток {Empties}, подсказок потрачено {_hints}.", interrupt: true);
@@ -828,10 +828,10 @@ public sealed class SudokuGame : IGameModule
             // The mark changes how the cell is read aloud and drawn; any later Put or Erase on the
             // cell clears it.
             _asked[i] = true;
-            h.Cue(GameCue.Save);
-            h.Say($"Подсказка: {RowWord(R(i))} строка, {Place(C(i))} столбец — цифра {Word(d)}{why}. "
+            _host.Cue(GameCue.Save);
+            _host.Say($"Подсказка: {RowWord(R(i))} строка, {Place(C(i))} столбец — цифра {Word(d)}{why}. "
                 + $"Подсказок за партию {_hints}, каждая оставляет меньше очков.", interrupt: true);
-            h.Status(Status);
+            _host.Status(Status);
             // A hint can fill the last cell, so the win is checked here as well.
             if (Solved()) Win();
         }
@@ -853,26 +853,26 @@ public sealed class SudokuGame : IGameModule
                 // per hint, but never below 1. For example, 9×9 on the hardest level with 2 hints
                 // gives 7 − 2 = 5 points and 7 experience.
                 var baseCells = _n == 9 ? 6 : (_n == 6 ? 5 : 4);
-                if (h.Setup.Get("level", 0) == 2) baseCells += 1;
+                if (_host.Setup.Get("level", 0) == 2) baseCells += 1;
                 award = Math.Max(1, baseCells - _hints);
             }
             var exp = award + 2;
 
-            h.Cue(GameCue.Win);
-            h.Say($"Судоку решено! Поле {SizeText}, время {Time()}, подсказок {Num(_hints)}, очков {award}. "
+            _host.Cue(GameCue.Win);
+            _host.Say($"Судоку решено! Поле {SizeText}, время {Time()}, подсказок {Num(_hints)}, очков {award}. "
                 + $"Решено судоку {Num(_wins)}. "
                 + "Открылось окно продолжения: Энтер — новое, Эскейп — выйти в список игр.", interrupt: true);
-            h.Status(Status);
-            h.Log($"Судоку {_n} на {_n} решено за {_time:0} с, подсказок {_hints}.");
-            h.AwardPoints(GameId, award, exp, "решённое судоку");
+            _host.Status(Status);
+            _host.Log($"Судоку {_n} на {_n} решено за {_time:0} с, подсказок {_hints}.");
+            _host.AwardPoints(GameId, award, exp, "решённое судоку");
             // Enter or the N keys start a new deal while this flag is set, in addition to the host
             // dialog callback.
             _askNew = true;
-            h.AskContinue("Новое судоку?", again =>
+            _host.AskContinue("Новое судоку?", again =>
             {
                 _askNew = false;
-                if (again) Generate(h.Setup.Get("level", 0));
-                else { h.Say("Выходим из судоку.", interrupt: true); h.Exit(); }
+                if (again) Generate(_host.Setup.Get("level", 0));
+                else { _host.Say("Выходим из судоку.", interrupt: true); _host.Exit(); }
             });
         }
 
@@ -892,8 +892,8 @@ public sealed class SudokuGame : IGameModule
                 case KeyCode.Left: Move(0, -1); break;
                 case KeyCode.Right: Move(0, 1); break;
                 case KeyCode.Enter:
-                    if (awaiting) { _askNew = false; Generate(h.Setup.Get("level", 0)); break; }
-                    h.Say(CellSpeech(), interrupt: true);
+                    if (awaiting) { _askNew = false; Generate(_host.Setup.Get("level", 0)); break; }
+                    _host.Say(CellSpeech(), interrupt: true);
                     break;
                 case KeyCode.Backspace:
                 case KeyCode.Delete: Erase(); break;
@@ -910,15 +910,15 @@ public sealed class SudokuGame : IGameModule
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F7: SayScore(); break;
                 case KeyCode.Help:
-                case KeyCode.F1: h.Say(Help, interrupt: true); break;
+                case KeyCode.F1: _host.Say(Help, interrupt: true); break;
                 case KeyCode.Char:
                     // Latin n and the Cyrillic т and д all mean "new". They start a deal only
                     // while a new deal is being offered; otherwise they warn and ask below.
-                    if (awaiting && k.Ch is 'n' or 'т' or 'д') { _askNew = false; Generate(h.Setup.Get("level", 0)); break; }
+                    if (awaiting && k.Ch is 'n' or 'т' or 'д') { _askNew = false; Generate(_host.Setup.Get("level", 0)); break; }
                     if (k.Ch == 'x') { Erase(); break; }
                     // Any digit key is passed on; Put rejects digits larger than the grid size.
                     if (k.Ch is >= '1' and <= '9') { Put(k.Ch - '0'); break; }
-                    if (k.Ch is 'n' or 'т' or 'д') { _askNew = true; h.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно. Энтер или Н — начать, другая клавиша — отказ.", interrupt: true); break; }
+                    if (k.Ch is 'n' or 'т' or 'д') { _askNew = true; _host.Say("Клавиша Н — новое судоку. Текущее поле будет потеряно. Энтер или Н — начать, другая клавиша — отказ.", interrupt: true); break; }
                     break;
             }
         }
