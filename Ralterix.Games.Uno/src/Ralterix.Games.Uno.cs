@@ -114,7 +114,7 @@ public sealed class UnoGame : IGameModule
     private sealed class Session : IGameSession, ITurnGame
     {
         private static readonly Random Rng = new();
-        private IGameHost g;
+        private IGameHost _host;
 
         // Карты: цвет (0..3, у диких 4), вид (0 — число, 1 — пропуск, 2 — реверс, 3 — возьми две,
         // 4 — дикая, 5 — дикая возьми четыре), число 0..9 для числовой карты.
@@ -177,7 +177,7 @@ public sealed class UnoGame : IGameModule
         private int _games;
         private double _t;
 
-        public Session(IGameHost host) => g = host;
+        public Session(IGameHost host) => _host = host;
 
         private List<Card> Hand => _online ? _hands[AskSeat] : _hands[_turn];
         /// <summary>
@@ -187,14 +187,14 @@ public sealed class UnoGame : IGameModule
         private bool Mine => !(!_online && !_hotseat) || _turn == 0;
 
         /// <summary>Место того, кто нажимает клавиши: в сетевой игре — своё место, иначе — тот, кто ходит.</summary>
-        private int AskSeat => _online ? Math.Clamp(g.Seat, 0, Math.Max(0, _n - 1)) : _turn;
+        private int AskSeat => _online ? Math.Clamp(_host.Seat, 0, Math.Max(0, _n - 1)) : _turn;
         private bool AskingTurn => AskSeat == _turn;
 
         /// <summary>Указатель в руке: у того, кто сейчас ходит, — его выбор, у остальных — только просмотр рук.</summary>
         private int Cursor { get => AskingTurn ? _sel : _look[AskSeat]; set { if (AskingTurn) _sel = value; else _look[AskSeat] = value; } }
 
         private string Name(int seat) =>
-            _online && seat >= 0 && seat < g.Players.Count ? g.Players[seat] : Who(seat);
+            _online && seat >= 0 && seat < _host.Players.Count ? _host.Players[seat] : Who(seat);
 
         /// <summary>«Вы» в одиночной игре, имя соперника в сетевой, «Первый игрок» и дальше — за одним компьютером.</summary>
         private string Who(int seat) => _online ? Name(seat)
@@ -215,12 +215,12 @@ public sealed class UnoGame : IGameModule
         /// <summary>Речь для того, кто выбирает карту в руке: за ним, в сетевой игре — только ему.</summary>
         private void ToAsk(string text, bool interrupt = true)
         {
-            if (_online) g.SayTo(AskSeat, text, interrupt); else g.Say(text, interrupt);
+            if (_online) _host.SayTo(AskSeat, text, interrupt); else _host.Say(text, interrupt);
         }
 
         private void CueAsk(GameCue cue)
         {
-            if (_online) g.CueTo(AskSeat, cue); else g.Cue(cue);
+            if (_online) _host.CueTo(AskSeat, cue); else _host.Cue(cue);
         }
 
         /// <summary>Клавиши, которые в сетевой игре работают и не в свой ход: они только читают стол и руку.</summary>
@@ -290,11 +290,11 @@ public sealed class UnoGame : IGameModule
 
         public void Start()
         {
-            var cfg = g.Setup;
+            var cfg = _host.Setup;
             _hotseat = cfg.HotSeat;
             _online = cfg.IsOnline;
             _botLevel = Math.Clamp(cfg.BotLevel, 1, 3);
-            _n = _online ? Math.Clamp(g.Players.Count, 2, 4) : 2 + Math.Clamp(cfg.Get("players", 0), 0, 2);
+            _n = _online ? Math.Clamp(_host.Players.Count, 2, 4) : 2 + Math.Clamp(cfg.Get("players", 0), 0, 2);
             _strict = cfg.Get("rules", 0) == 0;
             _match500 = cfg.Get("match", 0) == 1;
             NewGame();
@@ -358,11 +358,11 @@ public sealed class UnoGame : IGameModule
             }
             _turn = first;
             var whoStarts = Who(first);
-            g.Say($"{(_online ? "Уно по сети. За столом: " + string.Join(", ", g.Players) + ". " : $"Уно. Играют {HowMany[_n - 2]}. ")}" +
+            _host.Say($"{(_online ? "Уно по сети. За столом: " + string.Join(", ", _host.Players) + ". " : $"Уно. Играют {HowMany[_n - 2]}. ")}" +
                   $"Каждому по семь карт, в колоде {_deck.Count}. " +
                   $"На столе {CardSpeech(_top)}, цвет {ColorName[_color]}. {whoStarts} начинает." + extra);
-            g.Status(Status);
-            g.Log("Новая партия в уно.");
+            _host.Status(Status);
+            _host.Log("Новая партия в уно.");
             // Advance either announces a human turn or runs the bot right away, so a round can
             // open with a chain of computer moves.
             Advance();
@@ -430,7 +430,7 @@ public sealed class UnoGame : IGameModule
             _discard.Clear();
             _discard.Add(top);
             Shuffle(_deck);
-            g.Log("Колода кончилась — сброс перетасован в новую колоду.");
+            _host.Log("Колода кончилась — сброс перетасован в новую колоду.");
         }
 
         public void Key(GameKey k)
@@ -439,7 +439,7 @@ public sealed class UnoGame : IGameModule
             // round is over, every key is allowed.
             if (_online && !ReadingKey(k.Code) && !_over && !AskingTurn)
             {
-                g.SayTo(AskSeat, "Сейчас ходит " + Name(_turn) + " — дождитесь своего хода.");
+                _host.SayTo(AskSeat, "Сейчас ходит " + Name(_turn) + " — дождитесь своего хода.");
                 return;
             }
             switch (k.Code)
@@ -458,7 +458,7 @@ public sealed class UnoGame : IGameModule
                 case KeyCode.F4: SayScore(); return;
                 case KeyCode.F5: Hint(); return;
             }
-            if (k.Code is KeyCode.F1 or KeyCode.Help) g.Say(Help);
+            if (k.Code is KeyCode.F1 or KeyCode.Help) _host.Say(Help);
         }
 
         private void Move(int delta, bool throughEdge)
@@ -483,7 +483,7 @@ public sealed class UnoGame : IGameModule
             Cursor = next;
             CueAsk(GameCue.Move);
             ToAsk(HandSpeech());
-            g.Status(Status);
+            _host.Status(Status);
         }
 
         private void PickColor(int delta, bool throughEdge)
@@ -606,12 +606,12 @@ public sealed class UnoGame : IGameModule
 
             var line = Who(_turn) + ": " + CardSpeech(c) + (c.Wild ? ", цвет " + ColorName[_color] : "") + ".";
             if (hand.Count == 1) line += " Уно — осталась одна карта!";
-            g.Cue(GameCue.Good);
-            g.Log(line);
+            _host.Cue(GameCue.Good);
+            _host.Log(line);
             // An emptied hand ends the round before any card effect is applied, so a final draw
             // two or draw four gives out no cards.
             if (hand.Count == 0) { RoundOver(_turn); return; }
-            g.Say(line, false);
+            _host.Say(line, false);
             AfterPlay();
         }
 
@@ -639,7 +639,7 @@ public sealed class UnoGame : IGameModule
                 case 5: Give(next, 4); note = " " + Takes(next, 4); next = (next + _dir + _n) % _n; break;
             }
             _turn = next;
-            if (note.Length > 0) g.Say(note.Trim(), false);
+            if (note.Length > 0) _host.Say(note.Trim(), false);
             Advance();
         }
 
@@ -653,15 +653,15 @@ public sealed class UnoGame : IGameModule
             {
                 if (_online)
                 {
-                    g.CueTo(_turn, GameCue.Yours);
-                    g.SayTo(_turn, Name(_turn) + ", ваш ход. " + TableLine() + " " + HandSpeech(_turn), false);
+                    _host.CueTo(_turn, GameCue.Yours);
+                    _host.SayTo(_turn, Name(_turn) + ", ваш ход. " + TableLine() + " " + HandSpeech(_turn), false);
                 }
                 else
                 {
-                    g.Cue(GameCue.Yours);
-                    g.Say((_hotseat ? Who(_turn) + ", ваш ход. " : "Ваш ход. ") + TableLine() + " " + HandSpeech(), false);
+                    _host.Cue(GameCue.Yours);
+                    _host.Say((_hotseat ? Who(_turn) + ", ваш ход. " : "Ваш ход. ") + TableLine() + " " + HandSpeech(), false);
                 }
-                g.Status(Status);
+                _host.Status(Status);
                 return;
             }
             // Bot turns run recursively through Play, AfterPlay and Advance until a human seat
@@ -715,7 +715,7 @@ public sealed class UnoGame : IGameModule
             // while any card fits.
             ToAsk(Playable(card) ? msg + " Она подходит — можете ходить ею или взять ещё. " + HandSpeech()
                 : msg + " Не подходит. Нажмите Бэ — взять ещё, или Пэ — пропустить ход.");
-            g.Status(Status);
+            _host.Status(Status);
         }
 
         private void PassTurn()
@@ -728,8 +728,8 @@ public sealed class UnoGame : IGameModule
             if (Hand.Any(x => Playable(x, AskSeat))) { ToAsk("Ходить есть чем — пропускать незачем. " + HandSpeech()); return; }
             var say = Skips(_turn);
             CueAsk(GameCue.Blocked);
-            g.Log(say);
-            g.Say(say + " Ход переходит дальше.");
+            _host.Log(say);
+            _host.Say(say + " Ход переходит дальше.");
             _turn = (_turn + _dir + _n) % _n;
             Advance();
         }
@@ -743,7 +743,7 @@ public sealed class UnoGame : IGameModule
             {
                 if (!DeckHas())
                 {
-                    g.Say($"{Skips(_turn)} Колода пуста.", false);
+                    _host.Say($"{Skips(_turn)} Колода пуста.", false);
                     _turn = (_turn + _dir + _n) % _n;
                     Advance();
                     return;
@@ -754,13 +754,13 @@ public sealed class UnoGame : IGameModule
                 var said = Who(_turn) + " берёт карту из колоды.";
                 if (Playable(drawn))
                 {
-                    g.Say(said, false);
+                    _host.Say(said, false);
                     // The drawn card is found again by value after sorting, and a drawn wild takes
                     // the bot's most common colour.
                     Play(hand.IndexOf(drawn), CommonColor(_turn));
                     return;
                 }
-                g.Say(said + " " + Skips(_turn), false);
+                _host.Say(said + " " + Skips(_turn), false);
                 _turn = (_turn + _dir + _n) % _n;
                 Advance();
                 return;
@@ -822,7 +822,7 @@ public sealed class UnoGame : IGameModule
         {
             var seats = new List<string>();
             for (var p = 0; p < _n; p++) seats.Add($"{Whose(p)} {_hands[p].Count} {Plural(_hands[p].Count)}");
-            g.Say($"На столе {CardSpeech(_top)}, объявленный цвет {ColorName[_color]}. В колоде {_deck.Count} {Plural(_deck.Count)}, " +
+            _host.Say($"На столе {CardSpeech(_top)}, объявленный цвет {ColorName[_color]}. В колоде {_deck.Count} {Plural(_deck.Count)}, " +
                   $"сброшено {_discard.Count}. {string.Join(", ", seats)}.");
         }
 
@@ -843,9 +843,9 @@ public sealed class UnoGame : IGameModule
             var wins = new List<string>();
             // Point totals and win counts are listed per seat in seat order.
             for (var p = 0; p < _n; p++) { lines.Add($"{Who(p)} — {_points[p]}"); wins.Add($"{_rounds[p]}"); }
-            g.Say($"Партий сыграно: {_games}. Очки: {string.Join(", ", lines)}. " +
+            _host.Say($"Партий сыграно: {_games}. Очки: {string.Join(", ", lines)}. " +
                   $"Побед: {string.Join(" и ", wins)}. " + (_match500 ? "Партия идёт до пятисот очков. " : "Играем одну партию. "));
-            g.Say(InfoCard.Rules);
+            _host.Say(InfoCard.Rules);
         }
 
         private void Hint()
@@ -888,33 +888,33 @@ public sealed class UnoGame : IGameModule
                 for (var p = 0; p < _n; p++)
                 {
                     var won = p == winner;
-                    g.CueTo(p, won ? GameCue.Won : GameCue.Lost);
+                    _host.CueTo(p, won ? GameCue.Won : GameCue.Lost);
                     // Each seat gets its own award and cue online. Offline only seat 0's result is
                     // recorded.
-                    g.AwardTo(p, GameId, won ? 4 : 0, won ? 6 : 1, won ? "победу" : "поражение", won ? 1 : 0, 0, won ? 0 : 1);
+                    _host.AwardTo(p, GameId, won ? 4 : 0, won ? 6 : 1, won ? "победу" : "поражение", won ? 1 : 0, 0, won ? 0 : 1);
                 }
             }
             else
             {
-                g.Cue(you ? GameCue.Won : GameCue.Lost);
+                _host.Cue(you ? GameCue.Won : GameCue.Lost);
             }
-            g.Status(Status);
-            g.Log(summary);
+            _host.Status(Status);
+            _host.Log(summary);
             // В игре до пятисот очков счёт копится между партиями.
             var finished = _match500 && _points[winner] >= 500;
             var match = finished ? $" Партия кончена: {_points[winner]} очков."
                 : _match500 ? " Счёт в партии: " + string.Join(" и ", Enumerable.Range(0, _n).Select(p => _points[p])) + "." : "";
-            g.Say($"{summary}{match} Открылось окно продолжения: Энтер — {(finished ? "новая партия" : "ещё партия")}, Эскейп — выйти в список игр.");
-            if (!_online) g.AwardPoints(GameId, you ? 4 : 0, you ? 6 : 1, you ? "победу" : "поражение", you ? 1 : 0, 0, you ? 0 : 1);
+            _host.Say($"{summary}{match} Открылось окно продолжения: Энтер — {(finished ? "новая партия" : "ещё партия")}, Эскейп — выйти в список игр.");
+            if (!_online) _host.AwardPoints(GameId, you ? 4 : 0, you ? 6 : 1, you ? "победу" : "поражение", you ? 1 : 0, 0, you ? 0 : 1);
             // Totals reset only once a 500-point match has finished. Otherwise they carry over
             // into the next round through NewRound, which does not clear them.
             if (finished) { Array.Clear(_points); Array.Clear(_rounds); }
-            g.AskContinue(finished ? "Сыграть ещё партию?" : "Сыграть ещё раз?", again =>
+            _host.AskContinue(finished ? "Сыграть ещё партию?" : "Сыграть ещё раз?", again =>
             {
                 // Continuing always starts a new round without resetting the totals. NewGame,
                 // which clears them, is called only from Start.
                 if (again) NewRound();
-                else { g.Say("Выходим из уно."); g.Exit(); }
+                else { _host.Say("Выходим из уно."); _host.Exit(); }
             });
         }
 
