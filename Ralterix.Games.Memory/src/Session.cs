@@ -22,7 +22,7 @@ internal sealed class Session : IGameSession, ITurnGame
     /// <summary>
     /// Every spoken line, sound cue and status update goes through this host.
     /// </summary>
-    readonly IGameHost g;
+    readonly IGameHost _host;
     readonly Random _rng = new();
 
     // Что компьютер «запомнил» и ещё не забыл: позиция карточки — её имя. На низком уровне
@@ -83,19 +83,19 @@ internal sealed class Session : IGameSession, ITurnGame
 
     public Session(IGameHost host)
     {
-        g = host;
+        _host = host;
     }
 
     // --- сдача и сброс ---
 
     public void Start()
     {
-        _setup = g.Setup;
+        _setup = _host.Setup;
         ReadOptions();
-        _p1 = g.PlayerName;
+        _p1 = _host.PlayerName;
         // If the host lists only one player, the second seat gets a placeholder name instead of an
         // index error.
-        _p2 = TwoPlayers ? (g.Players.Count > 1 ? g.Players[1] : "Второй игрок") : "Компьютер";
+        _p2 = TwoPlayers ? (_host.Players.Count > 1 ? _host.Players[1] : "Второй игрок") : "Компьютер";
         NewGame();
     }
 
@@ -135,9 +135,9 @@ internal sealed class Session : IGameSession, ITurnGame
         // only in Show or Bot.
         _until = _botAt = 0;
 
-        g.Cue(GameCue.Start);
-        g.Say(IntroSpeech);
-        g.Status(Status);
+        _host.Cue(GameCue.Start);
+        _host.Say(IntroSpeech);
+        _host.Status(Status);
         Note("Новая партия.");
     }
 
@@ -189,7 +189,7 @@ internal sealed class Session : IGameSession, ITurnGame
     void Note(string text)
     {
         _last = text;
-        g.Log(text);
+        _host.Log(text);
     }
 
     // --- ввод ---
@@ -199,8 +199,8 @@ internal sealed class Session : IGameSession, ITurnGame
         switch (k.Code)
         {
             case KeyCode.Escape:
-                g.Say("Выходим из меморины.");
-                g.Exit();
+                _host.Say("Выходим из меморины.");
+                _host.Exit();
                 break;
             case KeyCode.Home:
                 SetCursor(0);
@@ -237,11 +237,11 @@ internal sealed class Session : IGameSession, ITurnGame
                 Hint();
                 break;
             case KeyCode.F7:
-                g.Say(_last.Length > 0 ? _last : "Пока ничего не произошло.");
+                _host.Say(_last.Length > 0 ? _last : "Пока ничего не произошло.");
                 break;
             case KeyCode.F1:
             case KeyCode.Help:
-                g.Say(Help);
+                _host.Say(Help);
                 break;
             case KeyCode.Char:
                 // Only a Latin or Cyrillic lowercase "n" starts a new game. Other letters are
@@ -256,23 +256,23 @@ internal sealed class Session : IGameSession, ITurnGame
     {
         if (_over)
         {
-            g.Say("Партия закончена. Сыграть ещё — в окне продолжения: Энтер, отказ — Эскейп.");
+            _host.Say("Партия закончена. Сыграть ещё — в окне продолжения: Энтер, отказ — Эскейп.");
             return;
         }
         switch (_phase)
         {
             case Phase.Show:
-                g.Cue(GameCue.Invalid);
+                _host.Cue(GameCue.Invalid);
                 return;
             case Phase.Bot:
-                g.Cue(GameCue.Invalid);
-                g.Say("Ход компьютера.");
+                _host.Cue(GameCue.Invalid);
+                _host.Say("Ход компьютера.");
                 return;
         }
-        if (Online && g.Seat != _turn)
+        if (Online && _host.Seat != _turn)
         {
-            g.CueTo(g.Seat, GameCue.Invalid);
-            g.SayTo(g.Seat, $"Сейчас ходит {NameOf(_turn)}.");
+            _host.CueTo(_host.Seat, GameCue.Invalid);
+            _host.SayTo(_host.Seat, $"Сейчас ходит {NameOf(_turn)}.");
             return;
         }
         // This is reached only in Play, so the computer's cursor moves and the player's presses
@@ -284,14 +284,14 @@ internal sealed class Session : IGameSession, ITurnGame
     {
         if (Matched(i))
         {
-            g.Cue(GameCue.Invalid);
-            g.Say($"{Cell(i)} — эта пара уже собрана: {_b[i].Name}.");
+            _host.Cue(GameCue.Invalid);
+            _host.Say($"{Cell(i)} — эта пара уже собрана: {_b[i].Name}.");
             return;
         }
         if (_b[i].Open)
         {
-            g.Cue(GameCue.Invalid);
-            g.Say($"{Cell(i)} уже открыта: {_b[i].Name}. Откройте другую карточку.");
+            _host.Cue(GameCue.Invalid);
+            _host.Say($"{Cell(i)} уже открыта: {_b[i].Name}. Откройте другую карточку.");
             return;
         }
 
@@ -306,9 +306,9 @@ internal sealed class Session : IGameSession, ITurnGame
         // Первая карточка: имя называем и ждём вторую.
         if (_open.Count == 1)
         {
-            g.Cue(GameCue.Edge);
-            g.Say($"{Cell(i)} — {_b[i].Name}. Ищите пару: откройте вторую карточку.");
-            g.Status(Status);
+            _host.Cue(GameCue.Edge);
+            _host.Say($"{Cell(i)} — {_b[i].Name}. Ищите пару: откройте вторую карточку.");
+            _host.Status(Status);
             return;
         }
 
@@ -335,21 +335,21 @@ internal sealed class Session : IGameSession, ITurnGame
         _botKnows.Remove(b);
         _pairs[_turn]++;
 
-        g.Cue(GameCue.Start);
-        g.Status(Status);
+        _host.Cue(GameCue.Start);
+        _host.Status(Status);
 
         // Забрали последнюю пару — ход закончен, дальше итоги подводит Finish();
         // сказать про продолжение здесь — и соврать.
         if (_pairs[0] + _pairs[1] >= _pairsTotal)
         {
-            g.Say($"Пара: {_b[a].Name} — {Cell(a)} и {Cell(b)}. Последняя пара на поле!");
+            _host.Say($"Пара: {_b[a].Name} — {Cell(a)} и {Cell(b)}. Последняя пара на поле!");
             Note($"{NameOf(_turn)}: пара — {_b[a].Name}");
             Finish();
             return;
         }
 
         var got = Numbers.Items(_pairs[_turn], "пара", "пары", "пар");
-        g.Say($"Пара: {_b[a].Name} — {Cell(a)} и {Cell(b)}. " +
+        _host.Say($"Пара: {_b[a].Name} — {Cell(a)} и {Cell(b)}. " +
               (Solo
                   ? $"Собрано пар: {got}. Открывайте дальше."
                   : $"У {NameOf(_turn)} теперь {got}. Ход остаётся за ним: открывайте ещё."));
@@ -364,9 +364,9 @@ internal sealed class Session : IGameSession, ITurnGame
         // runs.
         _until = _now + RevealSeconds;
 
-        g.Cue(GameCue.Invalid);
-        g.Status(Status);
-        g.Say($"Не пара: {Cell(a)} — {_b[a].Name}, {Cell(b)} — {_b[b].Name}. " +
+        _host.Cue(GameCue.Invalid);
+        _host.Status(Status);
+        _host.Say($"Не пара: {Cell(a)} — {_b[a].Name}, {Cell(b)} — {_b[b].Name}. " +
               (Solo ? "Запоминайте: обе сейчас закроются." : "Запоминайте: обе закроются, и ход перейдёт."));
         Note($"{NameOf(_turn)}: не пара — {_b[a].Name} и {_b[b].Name}");
     }
@@ -379,17 +379,17 @@ internal sealed class Session : IGameSession, ITurnGame
 
         if (Solo)
         {
-            g.Say("Карточки закрылись. Открывайте дальше.");
-            g.Status(Status);
+            _host.Say("Карточки закрылись. Открывайте дальше.");
+            _host.Status(Status);
             return;
         }
 
         // The turn flips between seats 0 and 1, but only after a miss. A found pair keeps the same
         // seat.
         _turn = 1 - _turn;
-        g.Cue(GameCue.Success);
-        g.Say($"Карточки закрылись. Ход {NameOf(_turn)}.");
-        g.Status(Status);
+        _host.Cue(GameCue.Success);
+        _host.Say($"Карточки закрылись. Ход {NameOf(_turn)}.");
+        _host.Status(Status);
         // The computer's pause starts only once the cards are closed, so it never acts during
         // Show.
         if (IsBotTurn) HandToBot();
@@ -409,7 +409,7 @@ internal sealed class Session : IGameSession, ITurnGame
         {
             if (!throughEdge)
             {
-                g.Cue(GameCue.Invalid);
+                _host.Cue(GameCue.Invalid);
                 return;
             }
             // Шифт: курсор переходит через край на противоположную сторону.
@@ -423,9 +423,9 @@ internal sealed class Session : IGameSession, ITurnGame
     {
         // The double modulo maps any integer into range. For example, -1 with 16 cells gives 15.
         _cur = ((i % Cells) + Cells) % Cells;
-        g.Cue(GameCue.Move);
-        g.Say(CardSpeech(_cur));
-        g.Status(Status);
+        _host.Cue(GameCue.Move);
+        _host.Say(CardSpeech(_cur));
+        _host.Status(Status);
     }
 
     public string Status => _over
@@ -488,7 +488,7 @@ internal sealed class Session : IGameSession, ITurnGame
             : $"Закрыто {Numbers.Items(ClosedCount(), "карточка", "карточки", "карточек")}. " +
               string.Join(". ", parts2) + ".");
 
-        g.Say(string.Join(" ", parts));
+        _host.Say(string.Join(" ", parts));
     }
 
     int ClosedCount()
@@ -512,7 +512,7 @@ internal sealed class Session : IGameSession, ITurnGame
             var who = TwoPlayers ? $" — за {NameOf(_b[i].Owner)}" : "";
             found.Add($"{_b[i].Name} {cells}{who}");
         }
-        g.Say(found.Count == 0
+        _host.Say(found.Count == 0
             ? "Пока не собрано ни одной пары."
             : $"Собрано {Numbers.Items(found.Count, "пара", "пары", "пар")}: " +
               string.Join("; ", found) + ".");
@@ -534,35 +534,35 @@ internal sealed class Session : IGameSession, ITurnGame
             : "Это первая партия за смену.");
         parts.Add($"За смену: побед {Numbers.Word(_wins)}, ничьих {Numbers.Word(_draws)}, " +
                   $"поражений {Numbers.Word(_losses)}.");
-        g.Say(string.Join(" ", parts));
+        _host.Say(string.Join(" ", parts));
     }
 
     void Hint()
     {
         if (_over)
         {
-            g.Say("Партия закончена: Энтер в окне продолжения — сыграть ещё, Эскейп — выйти.");
+            _host.Say("Партия закончена: Энтер в окне продолжения — сыграть ещё, Эскейп — выйти.");
             return;
         }
         if (_phase == Phase.Show)
         {
-            g.Say("Подождите немного: открытые карточки сейчас закроются, и запомните их места.");
+            _host.Say("Подождите немного: открытые карточки сейчас закроются, и запомните их места.");
             return;
         }
         if (_phase == Phase.Bot)
         {
-            g.Say("Ход компьютера. Пока он ходит, запоминайте, что открывается: " +
+            _host.Say("Ход компьютера. Пока он ходит, запоминайте, что открывается: " +
                   "закрытые карточки он не видит.");
             return;
         }
         var open = _open.Where(i => !Matched(i)).ToList();
         if (open.Count == 1)
         {
-            g.Say($"Открыта {Cell(open[0])} — {_b[open[0]].Name}. " +
+            _host.Say($"Открыта {Cell(open[0])} — {_b[open[0]].Name}. " +
                   "Вспоминайте, где вы её уже видели: пару ищут среди карточек, которые открывались раньше.");
             return;
         }
-        g.Say(Solo
+        _host.Say(Solo
             ? $"Открывайте любую закрытую карточку. Чем меньше попыток, тем больше очков: до " +
               $"{Numbers.Word(_pairsTotal + SoloSlack)} попыток они удваиваются. " +
               "Эф4 — счёт, Эф2 — что ещё закрыто."
@@ -701,9 +701,9 @@ internal sealed class Session : IGameSession, ITurnGame
         var win = mine > other;
         var loss = !draw && !win;
 
-        if (draw) { _draws++; g.Cue(GameCue.Finish); }
-        else if (win) { _wins++; g.Cue(GameCue.BigWin); }
-        else { _losses++; g.Cue(GameCue.Lose); }
+        if (draw) { _draws++; _host.Cue(GameCue.Finish); }
+        else if (win) { _wins++; _host.Cue(GameCue.BigWin); }
+        else { _losses++; _host.Cue(GameCue.Lose); }
 
         // A win adds 3 points, a draw 1, a loss 0, plus one point per collected pair. For example,
         // 5 pairs against 3 gives 8 points and 5 coins.
@@ -714,38 +714,38 @@ internal sealed class Session : IGameSession, ITurnGame
                            $"поражений {Numbers.Word(_losses)}.";
 
         Note(FinishSpeech(mine, other, draw));
-        g.Say(FinishSpeech(mine, other, draw) + " " + scoreReport + seasonReport +
+        _host.Say(FinishSpeech(mine, other, draw) + " " + scoreReport + seasonReport +
               " Открылось окно продолжения: Энтер — сыграть ещё, Эскейп — выйти в список игр.");
-        g.Status(Status);
+        _host.Status(Status);
 
         if (Online)
         {
-            g.AwardTo(0, "memory", points, coins,
+            _host.AwardTo(0, "memory", points, coins,
                 win ? "победу по парам" : draw ? "ничью по парам" : "поражение по парам",
                 win ? 1 : 0, draw ? 1 : 0, loss ? 1 : 0);
             // The second seat gets the mirrored result. Its win is the first seat's loss, and its
             // score comes from its own pairs.
-            g.AwardTo(1, "memory", (loss ? 3 : draw ? 1 : 0) + other, loss ? 5 : draw ? 2 : 1,
+            _host.AwardTo(1, "memory", (loss ? 3 : draw ? 1 : 0) + other, loss ? 5 : draw ? 2 : 1,
                 loss ? "победу по парам" : draw ? "ничью по парам" : "поражение по парам",
                 loss ? 1 : 0, draw ? 1 : 0, win ? 1 : 0);
         }
         else
         {
-            g.AwardPoints("memory", points, coins,
+            _host.AwardPoints("memory", points, coins,
                 win ? "победу по парам" : draw ? "ничью по парам" : "поражение по парам",
                 win ? 1 : 0, draw ? 1 : 0, loss ? 1 : 0);
         }
 
         // The prompt's callback is the only way to leave the finished state: NewGame clears _over.
-        g.AskContinue("Сыграть ещё партию?", again =>
+        _host.AskContinue("Сыграть ещё партию?", again =>
         {
             if (again)
             {
                 NewGame();
                 return;
             }
-            g.Say("Выходим из меморины.");
-            g.Exit();
+            _host.Say("Выходим из меморины.");
+            _host.Exit();
         });
     }
 
@@ -765,8 +765,8 @@ internal sealed class Session : IGameSession, ITurnGame
         // best result.
         if (_best == 0 || _attempts < _best) _best = _attempts;
 
-        g.Cue(GameCue.BigWin);
-        g.Status(Status);
+        _host.Cue(GameCue.BigWin);
+        _host.Status(Status);
 
         var report = $"Все пары открыты за {Numbers.Items(_attempts, "попытка", "попытки", "попыток")}. " +
                      (doubled
@@ -775,18 +775,18 @@ internal sealed class Session : IGameSession, ITurnGame
         var season = $"Лучшая партия за смену: {Numbers.Items(_best, "попытка", "попытки", "попыток")}.";
 
         Note($"Партия собрана за {Numbers.Word(_attempts)} попыток");
-        g.Say(report + $"Начислено {Numbers.Points(points)}, монет {Numbers.Word(coins)}. " + season +
+        _host.Say(report + $"Начислено {Numbers.Points(points)}, монет {Numbers.Word(coins)}. " + season +
               " Открылось окно продолжения: Энтер — сыграть ещё, Эскейп — выйти в список игр.");
-        g.AwardPoints("memory", points, coins, $"все пары за {Numbers.Word(_attempts)} попыток", 1, 0, 0);
-        g.AskContinue("Сыграть ещё партию?", again =>
+        _host.AwardPoints("memory", points, coins, $"все пары за {Numbers.Word(_attempts)} попыток", 1, 0, 0);
+        _host.AskContinue("Сыграть ещё партию?", again =>
         {
             if (again)
             {
                 NewGame();
                 return;
             }
-            g.Say("Выходим из меморины.");
-            g.Exit();
+            _host.Say("Выходим из меморины.");
+            _host.Exit();
         });
     }
 
