@@ -130,7 +130,7 @@ public sealed class ReversiGame : IGameModule
 
     sealed class Session : IGameSession, ITurnGame
     {
-        IGameHost g;
+        IGameHost _host;
 
         const int Black = 1, White = 2;
 
@@ -164,7 +164,7 @@ public sealed class ReversiGame : IGameModule
 
         public Session(IGameHost host)
         {
-            g = host;
+            _host = host;
             _n = 8;
             _cell = Array.Empty<int>();
             _turn = Black;
@@ -178,7 +178,7 @@ public sealed class ReversiGame : IGameModule
 
         string Name(int seat)
         {
-            var names = g.Players;
+            var names = _host.Players;
             return seat < names.Count && names[seat].Length > 0
                 ? names[seat]
                 : (seat == 0 ? "Первый игрок" : "Второй игрок");
@@ -189,7 +189,7 @@ public sealed class ReversiGame : IGameModule
         void Flush()
         {
             if (_said.Count == 0) return;
-            g.Say(string.Join(" ", _said), interrupt: true);
+            _host.Say(string.Join(" ", _said), interrupt: true);
             _said.Clear();
         }
 
@@ -287,15 +287,15 @@ public sealed class ReversiGame : IGameModule
 
         public void Start()
         {
-            switch (g.Setup.Get("size", 1))
+            switch (_host.Setup.Get("size", 1))
             {
                 case 0: _n = 6; break;
                 case 2: _n = 10; break;
                 default: _n = 8; break;
             }
-            _online = g.Setup.IsOnline;
-            _hotseat = g.Setup.HotSeat || _online;
-            _level = g.Setup.BotLevel;
+            _online = _host.Setup.IsOnline;
+            _hotseat = _host.Setup.HotSeat || _online;
+            _level = _host.Setup.BotLevel;
             NewGame();
             Flush();
         }
@@ -317,7 +317,7 @@ public sealed class ReversiGame : IGameModule
             _cell[lo * _n + hi] = Black;
             _cell[hi * _n + lo] = Black;
 
-            bool botFirst = !_hotseat && g.Setup.Get("first", 0) == 1;
+            bool botFirst = !_hotseat && _host.Setup.Get("first", 0) == 1;
             _human = botFirst ? White : Black;
             _turn = Black;
 
@@ -329,15 +329,15 @@ public sealed class ReversiGame : IGameModule
                                           : "Вы играете чёрными, они ходят первыми. "));
 
             _cur = FirstLegal(_turn);
-            g.Cue(GameCue.Choice);
+            _host.Cue(GameCue.Choice);
             Talk("Реверси. Поле " + SizeText + ". Ваша цель — перевернуть больше дисков: "
                  + "диск ставится на пустую клетку и обставляет диски соперника с двух "
                  + "сторон, все обставленные становятся вашими. Стрелки водят курсор, "
                  + "Энтер ставит диск, клавиша М переводит курсор на следующий допустимый "
                  + "ход, Эф4 рассказывает обстановку, Эф5 подсказывает. "
                  + who + TurnSpeech() + " " + CellSpeech());
-            g.Status(Status);
-            g.Log($"Новая партия в реверси: поле {_n} на {_n}.");
+            _host.Status(Status);
+            _host.Log($"Новая партия в реверси: поле {_n} на {_n}.");
             if (!_hotseat && _turn != _human) BotTurn();
         }
 
@@ -392,14 +392,14 @@ public sealed class ReversiGame : IGameModule
                 Talk("Компьютер ещё не сходил — подождите.");
                 return;
             }
-            if (_online && g.Seat != TurnSeat)
+            if (_online && _host.Seat != TurnSeat)
             {
-                g.SayTo(g.Seat, "Сейчас ход " + Name(TurnSeat) + ".", true);
+                _host.SayTo(_host.Seat, "Сейчас ход " + Name(TurnSeat) + ".", true);
                 return;
             }
             if (_cell[_cur] != 0)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 Talk(Cap(Where(_cur)) + " — клетка занята: там "
                      + (_cell[_cur] == _turn ? "ваш диск" : "диск соперника")
                      + ". Диск ставится только на пустую клетку.");
@@ -408,7 +408,7 @@ public sealed class ReversiGame : IGameModule
             var taken = Flips(_cell, _cur, _turn);
             if (taken.Count == 0)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 Talk(Cap(Where(_cur)) + ": ходить сюда нельзя — ни один диск соперника не "
                      + "обставляется с двух сторон. Клавиша М переводит курсор на допустимые "
                      + "ходы, Эф4 перечисляет их все.");
@@ -428,7 +428,7 @@ public sealed class ReversiGame : IGameModule
             var flips = Flips(_cell, idx, who);
             ApplyTo(_cell, idx, who);
             _cur = idx;
-            g.Cue(GameCue.Select);
+            _host.Cue(GameCue.Select);
             Talk(MoveSpeech(idx, flips, who));
             if (_cell.Count(v => v != 0) == Count)
             {
@@ -482,7 +482,7 @@ public sealed class ReversiGame : IGameModule
             Talk("У вас дисков " + CountOf(_cell, _turn) + ", у соперника "
                  + CountOf(_cell, Other(_turn)) + ", свободных клеток " + (Count - disks) + ". "
                  + "Ходов " + Num(moves.Count) + ". " + CellSpeech());
-            g.Status(Status);
+            _host.Status(Status);
         }
 
         string PassSpeech(int who)
@@ -496,7 +496,7 @@ public sealed class ReversiGame : IGameModule
         {
             _botThinking = true;
             _botAt = 0.6;
-            g.Cue(GameCue.Busy);
+            _host.Cue(GameCue.Busy);
             Talk("Ход компьютера.");
         }
 
@@ -618,7 +618,7 @@ public sealed class ReversiGame : IGameModule
             var parts = new List<string>();
             for (int c = 0; c < _n; c++)
                 parts.Add(Ord(c) + " столбец — " + StateOf(r * _n + c));
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk(Cap(Ord(r)) + " ряд. " + string.Join(". ", parts) + ".");
         }
 
@@ -628,7 +628,7 @@ public sealed class ReversiGame : IGameModule
             var parts = new List<string>();
             for (int r = 0; r < _n; r++)
                 parts.Add(Ord(r) + " ряд — " + StateOf(r * _n + c));
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk(Cap(Ord(c)) + " столбец. " + string.Join(". ", parts) + ".");
         }
 
@@ -653,7 +653,7 @@ public sealed class ReversiGame : IGameModule
                 corners.Add(Where(i) + " — " + v);
             }
             string corner = "Углы: " + string.Join("; ", corners) + ".";
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk(head + " " + go + " " + corner);
         }
 
@@ -671,7 +671,7 @@ public sealed class ReversiGame : IGameModule
 
         void SayScore()
         {
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk($"Партия {_deals}. Поле {SizeText}. Чёрных {CountOf(_cell, Black)}, "
                  + $"белых {CountOf(_cell, White)}, свободных клеток {Free(_cell)}, "
                  + $"ходов {Num(Legal(_cell, _turn).Count)}, подсказок {_hints}, отмен {_undos}, "
@@ -694,7 +694,7 @@ public sealed class ReversiGame : IGameModule
             var moves = Legal(_cell, _turn);
             if (moves.Count == 0)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 Talk("Ходить некуда: ни одна пустая клетка не обставляет диски соперника. "
                      + "Ход перейдёт сопернику.");
                 return;
@@ -711,7 +711,7 @@ public sealed class ReversiGame : IGameModule
                         ? $"Этот ход переворачивает больше всех — {Num(n)} {Discs(n)}."
                         : "Зато не отдаёт угол сопернику."));
             _hints++;
-            g.Cue(GameCue.Hint);
+            _host.Cue(GameCue.Hint);
             Talk("Подсказка: " + Where(best) + " — перевернёт " + Num(n) + " " + Discs(n)
                  + ". " + why + " Подсказки уменьшают очки за партию.");
         }
@@ -723,7 +723,7 @@ public sealed class ReversiGame : IGameModule
             if (_over) { Talk("Партия кончена. Энтер — новая партия, Эскейп — выход."); return; }
             if (_history.Count == 0)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 Talk("Отменять нечего: вы ещё не сделали ни одного хода.");
                 return;
             }
@@ -734,13 +734,13 @@ public sealed class ReversiGame : IGameModule
             _botThinking = false; _botAt = 0;
             _undos++;
             _cur = FirstLegal(_turn);
-            g.Cue(GameCue.Cancel);
+            _host.Cue(GameCue.Cancel);
             Talk("Ход отменён. " + (_hotseat
                 ? $"Чёрных {CountOf(_cell, Black)}, белых {CountOf(_cell, White)}. " + TurnSpeech()
                 : $"У вас дисков {CountOf(_cell, _human)}, у соперника "
                   + $"{CountOf(_cell, Other(_human))}. " + TurnSpeech())
                  + " Каждая отмена уменьшает очки. " + CellSpeech());
-            g.Status(Status);
+            _host.Status(Status);
         }
 
         void Next()
@@ -750,7 +750,7 @@ public sealed class ReversiGame : IGameModule
             var moves = Legal(_cell, _turn);
             if (moves.Count == 0)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 Talk("Допустимых ходов нет.");
                 return;
             }
@@ -760,7 +760,7 @@ public sealed class ReversiGame : IGameModule
             bool wrap = at < 0;
             if (wrap) at = moves[0];
             _cur = at;
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk((wrap ? "Ходы пошли по кругу. " : "")
                  + "Допустимый ход: " + Cap(Where(_cur)) + " — перевернёт "
                  + Num(Flips(_cell, _cur, _turn).Count) + " "
@@ -796,7 +796,7 @@ public sealed class ReversiGame : IGameModule
             int coins = losses == 1 ? 1 : score + 2;
 
             _wins += wins; _draws += draws; _losses += losses;
-            g.Cue(wins == 1 ? GameCue.Win : (losses == 1 ? GameCue.Lose : GameCue.Draw));
+            _host.Cue(wins == 1 ? GameCue.Win : (losses == 1 ? GameCue.Lose : GameCue.Draw));
             Talk($"Партия окончена. Чёрных {blackN}, белых {whiteN}. {line} "
                  + $"Время {Time()}, подсказок {_hints}, отмен {_undos}."
                  + (_online ? ""
@@ -809,17 +809,17 @@ public sealed class ReversiGame : IGameModule
                 {
                     int my = seat == 0 ? blackN : whiteN, their = seat == 0 ? whiteN : blackN;
                     int pts = my > their ? Math.Max(1, 5 - _hints - _undos) : my == their ? Math.Max(1, 2 - _hints - _undos) : 0;
-                    g.AwardTo(seat, GameId, pts, my < their ? 1 : pts + 2,
+                    _host.AwardTo(seat, GameId, pts, my < their ? 1 : pts + 2,
                         my > their ? "выигранная партия в реверси" : my == their ? "ничья в реверси" : "проигранная партия в реверси",
                         my > their ? 1 : 0, my == their ? 1 : 0, my < their ? 1 : 0);
                 }
-            else g.AwardPoints(GameId, score, coins,
+            else _host.AwardPoints(GameId, score, coins,
                 wins == 1 ? "выигранная партия в реверси"
                           : (draws == 1 ? "ничья в реверси" : "проигранная партия в реверси"),
                 wins, draws, losses);
-            g.Status(Status);
+            _host.Status(Status);
 
-            g.AskContinue("Сыграть ещё партию в реверси?", ok =>
+            _host.AskContinue("Сыграть ещё партию в реверси?", ok =>
             {
                 if (ok)
                 {
@@ -828,8 +828,8 @@ public sealed class ReversiGame : IGameModule
                 }
                 else
                 {
-                    g.Say("Выходим из реверси.", interrupt: true);
-                    g.Exit();
+                    _host.Say("Выходим из реверси.", interrupt: true);
+                    _host.Exit();
                 }
             });
         }
@@ -868,13 +868,13 @@ public sealed class ReversiGame : IGameModule
             int r = Row(_cur) + dr, c = Col(_cur) + dc;
             if (r < 0 || r >= _n || c < 0 || c >= _n)
             {
-                g.Cue(GameCue.Wrong);
+                _host.Cue(GameCue.Wrong);
                 return;
             }
             _cur = r * _n + c;
-            g.Cue(GameCue.Focus);
+            _host.Cue(GameCue.Focus);
             Talk(CellSpeech());
-            g.Status(Status);
+            _host.Status(Status);
         }
 
         public void Tick(double dt)
