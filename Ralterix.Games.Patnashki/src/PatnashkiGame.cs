@@ -129,7 +129,7 @@ public sealed class PatnashkiGame : IGameModule
     {
         static readonly (int dr, int dc)[] Dirs = { (-1, 0), (1, 0), (0, -1), (0, 1) };
 
-        readonly IGameHost _h;
+        readonly IGameHost _host;
         int _n = 4;               // сторона поля в клетках
         int[] _cell = Array.Empty<int>();   // клетка -> фишка, 0 — пусто
         int _cur;                 // курсор
@@ -144,13 +144,13 @@ public sealed class PatnashkiGame : IGameModule
         bool _over;               // поле собрано, ждём ответ на окно продолжения
         bool _askShuffle;         // ждём подтверждения перемешивания
 
-        public Session(IGameHost host) => _h = host;
+        public Session(IGameHost host) => _host = host;
 
         public void Start()
         {
             // The size option index maps 0 to 3, 2 to 5, and anything else, including the default
             // 1, to 4.
-            _n = _h.Setup.Get("size", 1) switch { 0 => 3, 2 => 5, _ => 4 };
+            _n = _host.Setup.Get("size", 1) switch { 0 => 3, 2 => 5, _ => 4 };
             NewBoard();
         }
 
@@ -178,12 +178,12 @@ public sealed class PatnashkiGame : IGameModule
             _beaconTime = 0;
             _deals++;
 
-            _h.Cue(GameCue.Flourish);
-            _h.Say($"Пятнашки. Поле {SizeText}. Костяшек {Num(Count - 1)}, и одна клетка пустая. "
+            _host.Cue(GameCue.Flourish);
+            _host.Say($"Пятнашки. Поле {SizeText}. Костяшек {Num(Count - 1)}, и одна клетка пустая. "
                 + "Стрелки водят курсор, Энтер сдвигает костяшку под курсором в пустую клетку. Цель — "
                 + "числа по порядку, а пустая клетка в правом нижнем углу. " + CellSpeech(), true);
-            _h.Status(Status);
-            _h.Log($"Новая раздача в пятнашках, поле {_n} на {_n}.");
+            _host.Status(Status);
+            _host.Log($"Новая раздача в пятнашках, поле {_n} на {_n}.");
         }
 
         /// <summary>
@@ -262,13 +262,13 @@ public sealed class PatnashkiGame : IGameModule
             int r = Row(_cur) + dr, c = Col(_cur) + dc;
             if (r < 0 || r >= _n || c < 0 || c >= _n)
             {
-                _h.Cue(GameCue.Bump);
+                _host.Cue(GameCue.Bump);
                 return;
             }
             _cur = r * _n + c;
-            _h.Cue(GameCue.Move);
-            _h.Say(CellSpeech(), true);
-            _h.Status(Status);
+            _host.Cue(GameCue.Move);
+            _host.Say(CellSpeech(), true);
+            _host.Status(Status);
         }
 
         string CellSpeech()
@@ -285,7 +285,7 @@ public sealed class PatnashkiGame : IGameModule
         {
             if (_over)
             {
-                _h.Say("Поле уже собрано. Клавиша М перемешает заново.", true);
+                _host.Say("Поле уже собрано. Клавиша М перемешает заново.", true);
                 return;
             }
             // While the shuffle question is open, Enter confirms it instead of sliding a tile.
@@ -297,8 +297,8 @@ public sealed class PatnashkiGame : IGameModule
             }
             if (Cur() == 0)
             {
-                _h.Cue(GameCue.Bump);
-                _h.Say("Под курсором пустая клетка — сдвигать нечего.", true);
+                _host.Cue(GameCue.Bump);
+                _host.Say("Под курсором пустая клетка — сдвигать нечего.", true);
                 return;
             }
             int hole = Empty();
@@ -309,8 +309,8 @@ public sealed class PatnashkiGame : IGameModule
             // 1 excludes diagonals (distance 2) and distant tiles.
             if (Math.Abs(dr) + Math.Abs(dc) != 1)
             {
-                _h.Cue(GameCue.Bump);
-                _h.Say($"Костяшка {Num(Cur())} не рядом с пустой клеткой. Пустая — {Place(Row(hole))} ряд, "
+                _host.Cue(GameCue.Bump);
+                _host.Say($"Костяшка {Num(Cur())} не рядом с пустой клеткой. Пустая — {Place(Row(hole))} ряд, "
                     + $"{Place(Col(hole))} столбец. Сдвинуть можно только соседку по стороне.", true);
                 return;
             }
@@ -332,9 +332,9 @@ public sealed class PatnashkiGame : IGameModule
             // After the move _cur is the tile's new cell, so this checks whether the slid tile
             // reached its home.
             string home = _cell[_cur] == _cur + 1 ? " Костяшка " + Num(tile) + " встала на своё место." : "";
-            _h.Cue(GameCue.Place);
-            _h.Say($"Сдвинул {Num(tile)} {Side(dr, dc)}, в {Place(Row(_cur))} ряд, {Place(Col(_cur))} столбец." + home, true);
-            _h.Status(Status);
+            _host.Cue(GameCue.Place);
+            _host.Say($"Сдвинул {Num(tile)} {Side(dr, dc)}, в {Place(Row(_cur))} ряд, {Place(Col(_cur))} столбец." + home, true);
+            _host.Status(Status);
         }
 
         void Shuffle()
@@ -347,8 +347,8 @@ public sealed class PatnashkiGame : IGameModule
                 return;
             }
             _askShuffle = true;
-            _h.Cue(GameCue.Place);
-            _h.Say("Перемешать поле заново? Собранное потеряется. Энтер или М — да, Пробел — нет. "
+            _host.Cue(GameCue.Place);
+            _host.Say("Перемешать поле заново? Собранное потеряется. Энтер или М — да, Пробел — нет. "
                 + $"Сделано {_moves} {Moves(_moves)}.", true);
         }
 
@@ -360,16 +360,16 @@ public sealed class PatnashkiGame : IGameModule
             _moves = 0; _time = 0; _hints = 0;
             _over = false;
             _beaconTime = 0;
-            _h.Cue(GameCue.Move);
-            _h.Say("Перемешал, ходы и время считаю заново. " + CellSpeech(), true);
-            _h.Status(Status);
+            _host.Cue(GameCue.Move);
+            _host.Say("Перемешал, ходы и время считаю заново. " + CellSpeech(), true);
+            _host.Status(Status);
         }
 
         void Hint()
         {
             if (_over)
             {
-                _h.Say("Поле уже собрано. Клавиша М перемешает заново.", true);
+                _host.Say("Поле уже собрано. Клавиша М перемешает заново.", true);
                 return;
             }
             int hole = Empty();
@@ -394,17 +394,17 @@ public sealed class PatnashkiGame : IGameModule
             // failed hint costs no points.
             if (gain <= 0)
             {
-                _h.Cue(GameCue.Bump);
-                _h.Say("Ни одна костяшка рядом с пустой клеткой не станет ближе к своему месту. Значит, "
+                _host.Cue(GameCue.Bump);
+                _host.Say("Ни одна костяшка рядом с пустой клеткой не станет ближе к своему месту. Значит, "
                     + "придётся разобрать уже собранный угол и собрать его заново. Подсказок за партию: "
                     + _hints + ".", true);
                 return;
             }
             _hints++;
-            _h.Cue(GameCue.Hint);
-            _h.Say($"Подсказка: сдвиньте костяшку {Num(bestTile)} — она станет ближе к своему месту. "
+            _host.Cue(GameCue.Hint);
+            _host.Say($"Подсказка: сдвиньте костяшку {Num(bestTile)} — она станет ближе к своему месту. "
                 + $"Подсказок за партию {_hints}, каждая оставляет меньше очков.", true);
-            _h.Status(Status);
+            _host.Status(Status);
         }
 
         /// <summary>
@@ -432,7 +432,7 @@ public sealed class PatnashkiGame : IGameModule
                 string place = Place(r);
                 rows.Add($"{char.ToUpperInvariant(place[0])}{place.Substring(1)} ряд: {string.Join(", ", line)}");
             }
-            _h.Say("Поле " + SizeText + ". " + string.Join(". ", rows) + ". "
+            _host.Say("Поле " + SizeText + ". " + string.Join(". ", rows) + ". "
                 + $"Ходов сделано {_moves}, на своих местах {OnPlace()}.", true);
         }
 
@@ -462,7 +462,7 @@ public sealed class PatnashkiGame : IGameModule
                 int hole = Empty();
                 line += $"Пустая клетка в {PlaceIn(Row(hole))} ряду, {PlaceIn(Col(hole))} столбце.";
             }
-            _h.Say(line, true);
+            _host.Say(line, true);
         }
 
         int OnPlace()
@@ -475,7 +475,7 @@ public sealed class PatnashkiGame : IGameModule
         void SayScore()
         {
             string best = _best > 0 ? ", лучший результат — " + Num((int)_best) + " " + Moves((int)_best) : "";
-            _h.Say($"Партия {_deals}. Ходов сделано {_moves}, подсказок {_hints}, "
+            _host.Say($"Партия {_deals}. Ходов сделано {_moves}, подсказок {_hints}, "
                 + $"перемешиваний {_shuffles}. Время {Time()}. "
                 + $"Собрано полей {_wins}{best}.", true);
         }
@@ -483,9 +483,9 @@ public sealed class PatnashkiGame : IGameModule
         void MoveToEmpty()
         {
             _cur = Empty();
-            _h.Cue(GameCue.Move);
-            _h.Say(CellSpeech(), true);
-            _h.Status(Status);
+            _host.Cue(GameCue.Move);
+            _host.Say(CellSpeech(), true);
+            _host.Status(Status);
         }
 
         void LocateEmpty()
@@ -494,9 +494,9 @@ public sealed class PatnashkiGame : IGameModule
             // The beacon lasts three seconds of Tick time; Render outlines the empty cell while it
             // is above zero.
             _beaconTime = 3;
-            _h.Cue(GameCue.Hint);
-            _h.Say($"Пустая клетка: {Place(Row(hole))} ряд, {Place(Col(hole))} столбец. Звуковой маяк.", true);
-            _h.Status(Status);
+            _host.Cue(GameCue.Hint);
+            _host.Say($"Пустая клетка: {Place(Row(hole))} ряд, {Place(Col(hole))} столбец. Звуковой маяк.", true);
+            _host.Status(Status);
         }
 
         string Time()
@@ -524,16 +524,16 @@ public sealed class PatnashkiGame : IGameModule
             if (points < 1) points = 1;
             // The award's maximum is passed as one above the points actually earned.
             int max = points + 1;
-            _h.Cue(GameCue.Win);
-            _h.Say($"Поле собрано! Ходов {_moves}, время {Time()}, подсказок {_hints}, очков {points}. "
+            _host.Cue(GameCue.Win);
+            _host.Say($"Поле собрано! Ходов {_moves}, время {Time()}, подсказок {_hints}, очков {points}. "
                 + $"Собрано полей {_wins}. "
                 + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
-            _h.Status(Status);
-            _h.Log($"Пятнашки {_n} на {_n} собраны за {_moves} " + Moves(_moves) + ".");
-            _h.AwardPoints(GameId, points, max, "собранное поле", 1, 0, 0);
+            _host.Status(Status);
+            _host.Log($"Пятнашки {_n} на {_n} собраны за {_moves} " + Moves(_moves) + ".");
+            _host.AwardPoints(GameId, points, max, "собранное поле", 1, 0, 0);
             // The board stays in the _over state until the answer arrives; Enter and hints only
             // remind the player that the board is solved meanwhile.
-            _h.AskContinue("Перемешать и собрать новое поле?", again =>
+            _host.AskContinue("Перемешать и собрать новое поле?", again =>
             {
                 if (again)
                 {
@@ -541,8 +541,8 @@ public sealed class PatnashkiGame : IGameModule
                 }
                 else
                 {
-                    _h.Say("Выходим из пятнашек.", true);
-                    _h.Exit();
+                    _host.Say("Выходим из пятнашек.", true);
+                    _host.Exit();
                 }
             });
         }
@@ -564,8 +564,8 @@ public sealed class PatnashkiGame : IGameModule
                 case KeyCode.Space:
                     if (asked)
                     {
-                        _h.Say("Оставляю поле как есть.", true);
-                        _h.Status(Status);
+                        _host.Say("Оставляю поле как есть.", true);
+                        _host.Status(Status);
                     }
                     break;
                 case KeyCode.F2: SayField(); break;
@@ -576,7 +576,7 @@ public sealed class PatnashkiGame : IGameModule
                 case KeyCode.F7: LocateEmpty(); break;
                 case KeyCode.Help:
                 case KeyCode.F1:
-                    _h.Say(Help, true);
+                    _host.Say(Help, true);
                     break;
                 case KeyCode.Char:
                     if (k.Ch is 'm' or 'м') Shuffle();
