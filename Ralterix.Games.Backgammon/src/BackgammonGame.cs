@@ -1329,7 +1329,7 @@ public sealed class BackgammonGame : IGameModule
             var n = 0;
             for (var i = 1; i <= 24; i++)
             {
-                if (p_side(i, side) && AtHome(side, i))
+                if (Owns(i, side) && AtHome(side, i))
                 {
                     n += Math.Abs(_p[i]);
                 }
@@ -1338,7 +1338,7 @@ public sealed class BackgammonGame : IGameModule
             return n;
         }
 
-        private bool p_side(int q, int side) => _p[q] * side > 0;
+        private bool Owns(int point, int side) => _p[point] * side > 0;
 
         private void Hint()
         {
@@ -1500,7 +1500,7 @@ public sealed class BackgammonGame : IGameModule
                 {
                     // The side to move is drawn in the light colour and the other side in the
                     // grey-blue, whatever colour the checkers are.
-                    s.Text(x + (colH - 3) / 2, y + colH * 0.55, (p_side(i, 1) ? "Б " : "Ч ") + Math.Abs(_p[i]),
+                    s.Text(x + (colH - 3) / 2, y + colH * 0.55, (Owns(i, 1) ? "Б " : "Ч ") + Math.Abs(_p[i]),
                         _p[i] * _turn > 0 ? white : black, 13, true, true);
                 }
             }
