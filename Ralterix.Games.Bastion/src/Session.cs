@@ -323,8 +323,7 @@ namespace Ralterix.Games.Bastion
         {
             if (_broken.Contains(p)) return "Эф7 — починить место, тогда оно снова примет бой.";
             int free = Fort.Capacity(p) - Gar(p).Count;
-            var tail = free > 0 ? "Свободно " + Numbers.Word(free) + "." : "Мест больше нет.";
-            return tail;
+            return free > 0 ? "Свободно " + Numbers.Word(free) + "." : "Мест больше нет.";
         }
 
         private string PlaceNote(Place p)
@@ -1017,7 +1016,7 @@ namespace Ralterix.Games.Bastion
         // Эф8 — магия коменданта: на следующую волну все защитники сильнее на единицу.
         private void Magic()
         {
-            if (!CommenantReady("Магия коменданта")) return;
+            if (!CommandantReady("Магия коменданта")) return;
             // A boost lasts for the next wave only and cannot be stacked. EndWave clears it.
             if (_magic)
                 { _host.Cue(GameCue.Error); _host.Say("Магия коменданта уже готова — она действует на эту волну."); return; }
@@ -1036,7 +1035,7 @@ namespace Ralterix.Games.Bastion
         // Эф9 — военная хитрость: на следующую волну все нападающие слабее на единицу.
         private void Trick()
         {
-            if (!CommenantReady("Военная хитрость")) return;
+            if (!CommandantReady("Военная хитрость")) return;
             if (_trick)
                 { _host.Cue(GameCue.Error); _host.Say("Военная хитрость уже готова — она действует на эту волну."); return; }
             int c = TrickCost;
@@ -1054,7 +1053,7 @@ namespace Ralterix.Games.Bastion
         // Эф10 — вылазка коменданта: за монеты вернуть в строй павший отряд выбранного рода в выбранное место.
         private void Sortie()
         {
-            if (!CommenantReady("Вылазка коменданта")) return;
+            if (!CommandantReady("Вылазка коменданта")) return;
             Troop T = Units.All[_pick];
             if (_fallen.Count == 0)
             {
@@ -1119,7 +1118,7 @@ namespace Ralterix.Games.Bastion
         /// </summary>
         private string FallenList() => string.Join(", ", _fallen.Select(u => Units.Word(u.Troop)).Distinct());
 
-        private bool CommenantReady(string what)
+        private bool CommandantReady(string what)
         {
             if (_phase == Phase.Over) { Done(); return false; }
             if (_phase == Phase.Storm)
