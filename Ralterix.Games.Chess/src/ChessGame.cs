@@ -1619,10 +1619,10 @@ public sealed class ChessGame : IGameModule
                 s.Rect(left + (_sel % 8) * cell, top + (_sel / 8) * cell, cell, cell, 0u, 0xFF6BD08Au, 3);
             }
 
-            s.Text(s.Width / 2.0, top + cell * 8 + 14, Hint2(), 0xFFDDD8CCu, 15, true);
+            s.Text(s.Width / 2.0, top + cell * 8 + 14, FooterHint(), 0xFFDDD8CCu, 15, true);
         }
 
-        private string Hint2() => _over ? "Партия закончена"
+        private string FooterHint() => _over ? "Партия закончена"
             : _promo.Count > 0 ? "Превращение: 1 — ферзь, 2 — конь, 3 — слон, 4 — ладья"
             : _sel >= 0 ? $"Выбрана {CellName(_sel)} — энтер на клетке из списка"
             : "Энтер — выбрать фигуру, Эф3 — свои фигуры, Эф5 — подсказка";

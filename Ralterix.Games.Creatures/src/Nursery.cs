@@ -77,7 +77,7 @@ public sealed class Nursery : IGameModule
         private static readonly string[] StageWordsBy = { "малышом", "подростком", "взрослым", "старейшиной", "легендой" };
         private static readonly Element[] Elements = { Element.Fire, Element.Water, Element.Forest };
 
-        private readonly Nursery _g;
+        private readonly Nursery _game;
         private readonly IGameHost _host;
         private readonly List<string> _said = new List<string>();
         private readonly List<string> _journal = new List<string>();
@@ -95,7 +95,7 @@ public sealed class Nursery : IGameModule
         private string _pet = "Уголёк";
         private int _grown;       // сколько питомцев уже выращено
 
-        public Session(Nursery game, IGameHost host) { _g = game; _host = host; }
+        public Session(Nursery game, IGameHost host) { _game = game; _host = host; }
 
         internal int Fed => _fed;
         internal int Mood => _mood;
@@ -261,14 +261,14 @@ public sealed class Nursery : IGameModule
                 : $"{_pet} остался {StageWordsBy[_stage]}: опыта мало, а без заботы он не растёт."));
             _host.Cue(grown ? GameCue.Victory : GameCue.Low);
             // The second value is a third of the score in integer division, e.g. 60 → 20.
-            _host.AwardPoints(_g.Id, score, score / 3, grown ? $"{_pet} вырос до {StageWords[_stage]}" : $"{_pet} остался {StageWordsBy[_stage]}", grown ? 1 : 0, 0, grown ? 0 : 1);
+            _host.AwardPoints(_game.Id, score, score / 3, grown ? $"{_pet} вырос до {StageWords[_stage]}" : $"{_pet} остался {StageWordsBy[_stage]}", grown ? 1 : 0, 0, grown ? 0 : 1);
             Flush();
             _host.AskContinue("Растить ещё одного?", ok =>
             {
                 // Restart only queues speech, so Flush must follow it or the new-pet message would
                 // wait for the next key.
                 if (ok) { Restart(); Flush(); }
-                else { _host.Say($"Выходим из «{_g.Info.Title}». Питомцев выращено: {Numbers.Word(_grown + 1)}.", true); _host.Exit(); }
+                else { _host.Say($"Выходим из «{_game.Info.Title}». Питомцев выращено: {Numbers.Word(_grown + 1)}.", true); _host.Exit(); }
             });
         }
 

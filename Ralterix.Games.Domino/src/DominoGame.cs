@@ -995,7 +995,7 @@ namespace Ralterix.Games.Domino
                         selected ? 4294959234u : 4286483104u, selected ? 3d : 1d);
                 }
 
-                s.Text(s.Width / 2d, s.Height - 24d, Hint2(), 4292403952u, 14d, true, false);
+                s.Text(s.Width / 2d, s.Height - 24d, FooterHint(), 4292403952u, 14d, true, false);
             }
 
             private static void DrawTile(IVisualSurface s, double x, double y, double w, double h, Tile t, uint edge, double thickness)
@@ -1006,7 +1006,7 @@ namespace Ralterix.Games.Domino
                 s.Text(x + w * 0.75, y + h / 2d - 9d, t.B.ToString(), 4280428076u, 14d, true, false);
             }
 
-            private string Hint2() => _over ? "Раздача закончена"
+            private string FooterHint() => _over ? "Раздача закончена"
                 : _askEnd ? "Куда ставить " + Pair(Hand[_askTile]) + ": Эл — влево, Пэ — вправо"
                 : !Mine ? "Ход соперника"
                 : "Влево-вправо — костяшки, Энтер — поставить, Бэ — базар, Эф5 — подсказка";

@@ -204,7 +204,7 @@ public sealed class GolfGame : IGameModule
             _viewSeat = -1;
         }
 
-        int _cells => _size * _size;
+        int CellCount => _size * _size;
 
         /// <summary>
         /// Пока открыт просмотр поля, Эскейп закрывает его, а не ведёт к выходу.
@@ -271,7 +271,7 @@ public sealed class GolfGame : IGameModule
             _round = 0;
             _starts = 0;
             _over = false;
-            host.Say($"Гольф. Играют {Ru.Count(_n)}. Поле {Ru.Size(_size)} — у каждого {Ru.Cards(_cells)}. " +
+            host.Say($"Гольф. Играют {Ru.Count(_n)}. Поле {Ru.Size(_size)} — у каждого {Ru.Cards(CellCount)}. " +
                      $"Предел партии — {Ru.Num(_limit)} очков, побеждает {"тот, у кого в сумме меньше всех"}. " +
                      "Ход: взять карту и заменить ею карту своего поля.", true);
             if (_online && host.Players.Count > 0)
@@ -302,18 +302,18 @@ public sealed class GolfGame : IGameModule
 
             for (int seat = 0; seat < _n; seat++)
             {
-                _field[seat] = new PlayingCard[_cells];
-                _open[seat] = new bool[_cells];
-                for (int i = 0; i < _cells; i++) { _field[seat][i] = Pop(); _open[seat][i] = false; }
+                _field[seat] = new PlayingCard[CellCount];
+                _open[seat] = new bool[CellCount];
+                for (int i = 0; i < CellCount; i++) { _field[seat][i] = Pop(); _open[seat][i] = false; }
             }
             // The first discard card is dealt after every field, so on a new round the discard
             // pile never starts empty.
             _discard.Add(Pop());
 
             host.Log($"Гольф: раунд {_round}.");
-            host.Say(_round == 1 ? $"Раунд первый. У каждого {Ru.Cards(_cells)} закрытыми, " +
+            host.Say(_round == 1 ? $"Раунд первый. У каждого {Ru.Cards(CellCount)} закрытыми, " +
                                    $"в сбросе {GolfGame.CardName(_discard[^1])}." :
-                                   $"Раунд {Ru.Round(_round)}. У каждого новые {Ru.Cards(_cells)}, " +
+                                   $"Раунд {Ru.Round(_round)}. У каждого новые {Ru.Cards(CellCount)}, " +
                                    $"в сбросе {GolfGame.CardName(_discard[^1])}. В сумме {Gen(0)} {Ru.Points(_totals[0])}.", true);
             BeginTurn();
         }
@@ -422,7 +422,7 @@ public sealed class GolfGame : IGameModule
             // cursor.
             if (k.Code is KeyCode.Home or KeyCode.End)
             {
-                int last = k.Code == KeyCode.Home ? 0 : _cells - 1;
+                int last = k.Code == KeyCode.Home ? 0 : CellCount - 1;
                 // До взятия карты Home и End открывают своё поле на просмотр; потом двигают курсор хода.
                 if (_stage == Stage.Draw) OpenFieldView(false, last);
                 else { _cursor = last; CueTurn(GameCue.Move); ToTurn(_stage == Stage.Flip ? HiddenAt() : CardAt()); }
@@ -455,7 +455,7 @@ public sealed class GolfGame : IGameModule
                 _viewSeat = selected;
             }
             else _viewSeat = AskSeat;
-            _cursor = Math.Clamp(cursor, 0, _cells - 1);
+            _cursor = Math.Clamp(cursor, 0, CellCount - 1);
             CueAsk(GameCue.Select);
             string who = _viewSeat == AskSeat ? "Ваше поле" : "Поле " + Name(_viewSeat);
             ToAsk($"{who}. Стрелки перемещают по клеткам, Home — первая, End — последняя, Эскейп — вернуться к ходу. {BrowseCell()}");
@@ -471,7 +471,7 @@ public sealed class GolfGame : IGameModule
                 case KeyCode.Up: MoveBrowseCursor(0, -1, k.Shift); break;
                 case KeyCode.Down: MoveBrowseCursor(0, 1, k.Shift); break;
                 case KeyCode.Home: _cursor = 0; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
-                case KeyCode.End: _cursor = _cells - 1; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
+                case KeyCode.End: _cursor = CellCount - 1; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
                 case KeyCode.Escape:
                     _viewSeat = -1;
                     CueAsk(GameCue.Select);
@@ -712,7 +712,7 @@ public sealed class GolfGame : IGameModule
 
         int FirstHidden(int seat)
         {
-            for (int i = 0; i < _cells; i++) if (!_open[seat][i]) return i;
+            for (int i = 0; i < CellCount; i++) if (!_open[seat][i]) return i;
             // Falls back to zero when every card is open; callers reach this only when no
             // face-down card remains.
             return 0;
@@ -752,14 +752,14 @@ public sealed class GolfGame : IGameModule
         {
             // A cell in several zero lines, such as the centre of a 3×3 row and diagonal, is
             // marked once and costs nothing. Cells outside every line keep their value.
-            var zero = new bool[_cells];
+            var zero = new bool[CellCount];
             for (int r = 0; r < _size; r++) MarkLine(seat, zero, r * _size, 1);
             for (int c = 0; c < _size; c++) MarkLine(seat, zero, c, _size);
             // Обе диагонали.
             MarkLine(seat, zero, 0, _size + 1);
             MarkLine(seat, zero, _size - 1, _size - 1);
             int sum = 0;
-            for (int i = 0; i < _cells; i++) if (!zero[i]) sum += GolfGame.Value(_field[seat][i]);
+            for (int i = 0; i < CellCount; i++) if (!zero[i]) sum += GolfGame.Value(_field[seat][i]);
             return sum;
         }
 
@@ -776,7 +776,7 @@ public sealed class GolfGame : IGameModule
         void ScoreRound(bool matchTimeExpired = false)
         {
             // Конец раунда — раскрыть все поля, иначе счёт посчитали бы не по всем картам.
-            for (int s = 0; s < _n; s++) for (int i = 0; i < _cells; i++) _open[s][i] = true;
+            for (int s = 0; s < _n; s++) for (int i = 0; i < CellCount; i++) _open[s][i] = true;
 
             var raw = new int[_n];
             for (int s = 0; s < _n; s++) raw[s] = Raw(s);
@@ -979,7 +979,7 @@ public sealed class GolfGame : IGameModule
             // Places only when the open sum plus an average 5.8 per face-down card goes above 4.5
             // per cell; for example 3×3 with three open cards adding to 20 gives 20 + 34.8 = 54.8
             // > 40.5, so it places.
-            if (go && worst != int.MinValue && sum + Average * open > _cells * 4.5)
+            if (go && worst != int.MinValue && sum + Average * open > CellCount * 4.5)
             {
                 _cursor = CellOfWorst(seat, worst);
                 Place();
@@ -999,22 +999,22 @@ public sealed class GolfGame : IGameModule
         {
             // Finds the first open cell whose value equals worst; if none matches it takes any
             // open cell, and if no card is open it takes the first face-down cell.
-            for (int i = 0; i < _cells; i++) if (_open[seat][i] && GolfGame.Value(_field[seat][i]) == worst) return i;
-            for (int i = 0; i < _cells; i++) if (_open[seat][i]) return i;
+            for (int i = 0; i < CellCount; i++) if (_open[seat][i] && GolfGame.Value(_field[seat][i]) == worst) return i;
+            for (int i = 0; i < CellCount; i++) if (_open[seat][i]) return i;
             return FirstHidden(seat);
         }
 
         int WorstOpen(int seat)
         {
             int worst = int.MinValue;
-            for (int i = 0; i < _cells; i++) if (_open[seat][i] && GolfGame.Value(_field[seat][i]) > worst) worst = GolfGame.Value(_field[seat][i]);
+            for (int i = 0; i < CellCount; i++) if (_open[seat][i] && GolfGame.Value(_field[seat][i]) > worst) worst = GolfGame.Value(_field[seat][i]);
             return worst;
         }
 
         int OpenSum(int seat)
         {
             int sum = 0;
-            for (int i = 0; i < _cells; i++) if (_open[seat][i]) sum += GolfGame.Value(_field[seat][i]);
+            for (int i = 0; i < CellCount; i++) if (_open[seat][i]) sum += GolfGame.Value(_field[seat][i]);
             return sum;
         }
 
@@ -1075,7 +1075,7 @@ public sealed class GolfGame : IGameModule
                 }
             }
             int hidden = HasHidden(seat);
-            sb.Append($"Открыто {Ru.Cards(_cells - hidden)}, закрыто {Ru.Num(hidden)}.");
+            sb.Append($"Открыто {Ru.Cards(CellCount - hidden)}, закрыто {Ru.Num(hidden)}.");
             // The drawn card is added to the field read-out only for the player holding it, so it
             // is not revealed to others at a networked table.
             if (_hasDrawn && (!_online || seat == _turn)) sb.Append($" Взятая карта: {GolfGame.CardName(_drawn)}.");
@@ -1093,7 +1093,7 @@ public sealed class GolfGame : IGameModule
                 any = true;
                 sb.Append($"{Cap(Gen(s))} открыто: ");
                 bool first = true;
-                for (int i = 0; i < _cells; i++)
+                for (int i = 0; i < CellCount; i++)
                 {
                     if (!_open[s][i]) continue;
                     if (!first) sb.Append(", ");

@@ -132,7 +132,7 @@ GameAction.Special("hint", "Подсказка", KeyCode.F7)
  bool _fest; bool _vitrine; int _n; int _turn; Stage _stage; bool _over;
  int _die1; int _die2; int _total; int _diceCount; bool _doubles;
  bool _usedPort; bool _usedTower; bool _builtThisTurn; int _extraTurns; bool _bonusTurn;
- bool _cityHall => _harbor || _million || _fest;
+ bool HasCityHall => _harbor || _million || _fest;
  int _cursor; int _section; int[] _stock;
  const int CopiesInStack = 6;
  int[] _pile; readonly List<int> _draw;
@@ -162,7 +162,7 @@ void ToAsk(string text) { if (_online) _host.SayTo(AskSeat, text, true); else _h
      for (int p = 0; p < _n; p++) { _built[p] = [];
        // Any expansion gives every seat the city hall as already built. Landmark counts, the win
        // check and the score all subtract or filter it out again.
-       if (_cityHall) _built[p].Add(CityHall); }
+       if (HasCityHall) _built[p].Add(CityHall); }
     // Every kind gets six copies, even kinds outside the chosen set. The full market hides them
     // through InSet, so the filter must stay wherever stock is read.
     _stock = new int[Deck.Length]; for (int i = 0; i < _stock.Length; i++) _stock[i] = CopiesInStack; _marketCache = null;
@@ -562,7 +562,7 @@ bool Won(int seat) => SetOf().Where(l => l.Key != CityHall).All(l => _built[seat
               else { _host.Cue(you ? GameCue.Victory : GameCue.Failure);
                  _host.Say(you ? "Партия окончена: вы отстроили весь город и победили."
                  : $"Партия окончена: {Name(winner)} отстраивает город первым. "
-                 + $"У вас построено {Ru.Land(_built[0].Count - (_cityHall ? 1 : 0))}.");
+                 + $"У вас построено {Ru.Land(_built[0].Count - (HasCityHall ? 1 : 0))}.");
                  _host.Say($"Очков {Ru.Num(points)}, монет {Ru.Num(coins)}.");
                   _host.AwardPoints(GameId, points, coins,
               you ? "выигранная партия в Мачи Коро" : "проигранная партия в Мачи Коро", you ? 1 : 0, 0, you ? 0 : 1);
@@ -608,7 +608,7 @@ void BotRoll(bool two) => Roll(two);
               : "Заведения: " + string.Join(", ", mine) + ". ") + LandSpeech(seat)); }
               string LandSpeech(int seat) { var done = SetOf().Where(l => l.Key != CityHall && _built[seat].Contains(l.Key)).Select(l => l.Title).ToList();
                  var left = SetOf().Where(l => l.Key != CityHall && !_built[seat].Contains(l.Key)).Select(l => l.Title).ToList();
-                string city = _cityHall && _built[seat].Contains(CityHall) ? "Ратуша стоит с начала партии. " : "";
+                string city = HasCityHall && _built[seat].Contains(CityHall) ? "Ратуша стоит с начала партии. " : "";
                 return city + (done.Count > 0 ? "Построено: " + string.Join(", ", done) + ". " : "")
                 + (left.Count > 0 ? "Осталось построить: " + string.Join(", ", left) + "."
                 : "Все достопримечательности построены!"); }
@@ -641,8 +641,8 @@ void BotRoll(bool two) => Roll(two);
  public string Status { get { if (_over) return "Партия закончена — открыто окно продолжения";
            string stage = _stage switch { Stage.Roll => "ваш бросок", Stage.Port => "порт: прибавить два?", Stage.Reroll => "радиовышка: перебросить?",
                                 _ => "стройка" }; string dice = _diceCount == 0 ? "" : $", выпало {_total}";
-                           if (_online) return $"Ходит {Name(_turn)}{dice}, {stage}. Монет {_coins[_turn]}, построено {_built[_turn].Count - (_cityHall ? 1 : 0)} из {LandCount}.";
-                       return Human(_turn) ? $"Ваш ход{dice}, {stage}. Монет {_coins[_turn]}, построено {_built[_turn].Count - (_cityHall ? 1 : 0)} из {LandCount}."
+                           if (_online) return $"Ходит {Name(_turn)}{dice}, {stage}. Монет {_coins[_turn]}, построено {_built[_turn].Count - (HasCityHall ? 1 : 0)} из {LandCount}.";
+                       return Human(_turn) ? $"Ваш ход{dice}, {stage}. Монет {_coins[_turn]}, построено {_built[_turn].Count - (HasCityHall ? 1 : 0)} из {LandCount}."
                                  : "Ходит " + Name(_turn).ToLowerInvariant() + "."; } }
  public void Key(GameKey k)
  {

@@ -382,7 +382,7 @@ public sealed class PokerGame : IGameModule
                 : "На руках по две карты, на стол лягут пять общих.";
             if (_online)
                 Talk($"Покер по сети. За столом: {string.Join(", ", _host.Players)}. "
-                    + $"{StageName0}. "
+                    + $"{VariantName}. "
                     + $"Малый блайнд {_sb}, большой {_bb}, у каждого по {start} жетонов. "
                     + holdem
                     + " Свою руку слышит только её хозяин. Стрелки влево и вправо листают карты, "
@@ -390,7 +390,7 @@ public sealed class PokerGame : IGameModule
                     + "Энтер — пропустить или уравнять, остальные команды названы буквами "
                     + "и перечисляются Эф5.");
             else
-                Talk(_host.PlayerName + ", покер. " + StageName0 + ". "
+                Talk(_host.PlayerName + ", покер. " + VariantName + ". "
                 + $"Малый блайнд {_sb}, большой {_bb}, у каждого по {start} жетонов. "
                 + holdem + " "
                 + "Стрелки влево и вправо листают карты, вверх и вниз переключают руку и стол. "
@@ -402,7 +402,7 @@ public sealed class PokerGame : IGameModule
             Flush();
         }
 
-        private string StageName0 => _drawVariant
+        private string VariantName => _drawVariant
             ? "Дро-покер с обменом" : "Техасский холдем";
 
         private void NewHand()

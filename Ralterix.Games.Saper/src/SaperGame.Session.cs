@@ -83,12 +83,12 @@ public sealed partial class SaperGame
             // This matches the three values of the "size" option. Unknown indices fall back to the
             // smallest field.
             _n = size switch { 1 => 8, 2 => 10, _ => 6 };
-            int plotness = _host.Setup.Get("mines", 1);
+            int density = _host.Setup.Get("mines", 1);
             int cells = _n * _n;
             // Densities give the following counts. On a 6-by-6 field (36 cells): few max(3,4)=4,
             // medium max(4,6)=6, many max(6,9)=9. On 8-by-8 (64 cells): 7, 10 and 16. On 10-by-10
             // (100 cells): 11, 16 and 25.
-            _mines = plotness switch
+            _mines = density switch
             {
                 0 => Math.Max(3, cells / 9),
                 2 => Math.Max(6, cells / 4),
@@ -517,24 +517,24 @@ public sealed partial class SaperGame
             _open[_cur] = true;
             // This is the seat opposite the player who opened the mine, and it is credited with
             // the win below.
-            int bomber = 1 - _seat;
-            if (bomber == 0) _wins++; else _losses++;
+            int winner = 1 - _seat;
+            if (winner == 0) _wins++; else _losses++;
             // Base chips are 4, 5 or 6 for sides of 6, 8 or 10, minus the winner's hints, never
             // below 1. For example, 8-by-8 with 2 hints gives 3 chips.
-            int chips = (_n == 6 ? 4 : _n == 8 ? 5 : 6) - _hints[bomber];
+            int chips = (_n == 6 ? 4 : _n == 8 ? 5 : 6) - _hints[winner];
             if (chips < 1) chips = 1;
-            _host.Cue(bomber == 0 ? GameCue.Victory : GameCue.Captured);
+            _host.Cue(winner == 0 ? GameCue.Victory : GameCue.Captured);
             string where = $"{char.ToUpperInvariant(Place(Row(_cur))[0])}{Place(Row(_cur))[1..]} ряд, {Place(Col(_cur))} столбец";
             _host.Say($"Мина! {where} был заминирован. {_names[_seat]} подрывается, "
-                  + $"партию выигрывает {_names[bomber]}. Время {ClockText}, подсказок у первого игрока {_hints[0]}, у второго {_hints[1]}. Побед у первого игрока {_wins}, "
+                  + $"партию выигрывает {_names[winner]}. Время {ClockText}, подсказок у первого игрока {_hints[0]}, у второго {_hints[1]}. Побед у первого игрока {_wins}, "
                   + $"у второго {_losses}, ничьих {_draws}. "
                   + "Открылось окно продолжения: Энтер — новое поле, Эскейп — выйти в список игр.", true);
             _host.Status(Status);
-            _host.Log($"Сапёр на двоих: {_names[_seat]} подорвался, выиграл {_names[bomber]}.");
+            _host.Log($"Сапёр на двоих: {_names[_seat]} подорвался, выиграл {_names[winner]}.");
             _host.AwardPoints(GameId,
-                bomber == 0 ? chips : 0,
-                bomber == 0 ? chips + 2 : 1,
-                bomber == 0 ? "выигранная партия в сапёра вдвоём" : "проигранная партия в сапёра вдвоём", bomber == 0 ? 1 : 0, 0, bomber == 0 ? 0 : 1);
+                winner == 0 ? chips : 0,
+                winner == 0 ? chips + 2 : 1,
+                winner == 0 ? "выигранная партия в сапёра вдвоём" : "проигранная партия в сапёра вдвоём", winner == 0 ? 1 : 0, 0, winner == 0 ? 0 : 1);
             _host.AskContinue("Новое поле?", again =>
             {
                 if (again) NewField();

@@ -163,7 +163,7 @@ public sealed class SudokuGame : IGameModule
     /// <summary>
     /// Only "второй" takes "во" among the feminine row forms.
     /// </summary>
-    private static string VIn2(int i) { var s = RowIn(i); return (s == "второй" ? "во " : "в ") + s; }
+    private static string VRowIn(int i) { var s = RowIn(i); return (s == "второй" ? "во " : "в ") + s; }
 
     /// <summary>
     /// Genitive number words for the supported grid sizes; any other size is spoken as digits.
@@ -557,10 +557,10 @@ public sealed class SudokuGame : IGameModule
                 // The same cell can be listed in both row and column only if it is the cell
                 // itself, which was skipped above.
                 if (R(j) == R(i)) row.Add(VIn(C(j)));
-                if (C(j) == C(i)) col.Add(VIn2(R(j)));
+                if (C(j) == C(i)) col.Add(VRowIn(R(j)));
             }
             if (row.Count > 0)
-                notes.Add($"{Cap(VIn2(R(i)))} строке цифра {Word(d)} уже стоит {Join(row)} столбц{(row.Count == 1 ? "е" : "ах")}.");
+                notes.Add($"{Cap(VRowIn(R(i)))} строке цифра {Word(d)} уже стоит {Join(row)} столбц{(row.Count == 1 ? "е" : "ах")}.");
             if (col.Count > 0)
                 notes.Add($"{Cap(VIn(C(i)))} столбце цифра {Word(d)} уже стоит {Join(col)} строк{(col.Count == 1 ? "е" : "ах")}.");
 
@@ -632,7 +632,7 @@ public sealed class SudokuGame : IGameModule
             {
                 var i = row ? fixedIndex * _n + k : k * _n + fixedIndex;
                 if (_val[i] == 0) continue;
-                var where = row ? VIn(C(i)) + " столбце" : VIn2(R(i)) + " строке";
+                var where = row ? VIn(C(i)) + " столбце" : VRowIn(R(i)) + " строке";
                 if (!seen.TryGetValue(_val[i], out var list)) seen[_val[i]] = list = new List<string>();
                 list.Add(where);
             }
@@ -672,7 +672,7 @@ public sealed class SudokuGame : IGameModule
             var notes = new List<string>();
             for (var i = 0; i < _n; i++)
                 foreach (var n in Repeats(row: true, fixedIndex: i))
-                    notes.Add(Cap(VIn2(i)) + " строке: " + Lower(n));
+                    notes.Add(Cap(VRowIn(i)) + " строке: " + Lower(n));
             for (var i = 0; i < _n; i++)
                 foreach (var n in Repeats(row: false, fixedIndex: i))
                     notes.Add(Cap(VIn(i)) + " столбце: " + Lower(n));
@@ -762,7 +762,7 @@ public sealed class SudokuGame : IGameModule
                 // Rows come first, then columns, then boxes; the first group that gives a result
                 // ends the hint.
                 var hit = HiddenIn(Enumerable.Range(r * _n, _n));
-                if (hit.cell >= 0) { Reveal(hit.cell, hit.digit, ", и " + VIn2(r) + " строке эта цифра больше нигде стоять не может"); return; }
+                if (hit.cell >= 0) { Reveal(hit.cell, hit.digit, ", и " + VRowIn(r) + " строке эта цифра больше нигде стоять не может"); return; }
             }
             for (var c = 0; c < _n; c++)
             {

@@ -71,14 +71,14 @@ internal sealed class Amusement
 
         switch (_game)
         {
-            case Game.Ball: Ball_Key(key); break;
-            case Game.Hide: Hide_Key(key); break;
-            default: Run_Key(key); break;
+            case Game.Ball: BallKey(key); break;
+            case Game.Hide: HideKey(key); break;
+            default: RunKey(key); break;
         }
     }
 
     /// <summary>Мячик: пробел — бросок, второй пробел — ловля.</summary>
-    private void Ball_Key(GameKey key)
+    private void BallKey(GameKey key)
     {
         var accept = key.Code is KeyCode.Space or KeyCode.Enter;
         if (_phase == 0)
@@ -137,7 +137,7 @@ internal sealed class Amusement
     }
 
     /// <summary>Прятки: голос зверя, ответ клавишей 1/2/3.</summary>
-    private void Hide_Key(GameKey key)
+    private void HideKey(GameKey key)
     {
         if (_phase == 0)
         {
@@ -190,7 +190,7 @@ internal sealed class Amusement
     private static string Side(int i) => new[] { "слева", "в середине", "справа" }[Math.Clamp(i, 0, 2)];
 
     /// <summary>Бег: шаг каждую секунду, пробелом в такт.</summary>
-    private void Run_Key(GameKey key)
+    private void RunKey(GameKey key)
     {
         if (key.Code is not (KeyCode.Space or KeyCode.Enter))
         {

@@ -22,7 +22,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
     private Zver? _zver;
     private Pane _pane = Pane.Pet;
     private Fight _fight = Fight.None;
-    private Menu _kind;
+    private Menu _menuKind;
     private List<string> _menu = [];
     private int _cur;
     private Amusement? _amuse;
@@ -122,7 +122,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
 
     private void Open(Menu kind, List<string> lines, string head)
     {
-        _kind = kind;
+        _menuKind = kind;
         _menu = lines;
         _cur = 0;
         _pane = Pane.List;
@@ -148,23 +148,23 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
                 Pick(_cur);
                 return true;
             case KeyCode.Num7 or KeyCode.Escape:
-                if (_kind == Menu.First) return true;
+                if (_menuKind == Menu.First) return true;
                 _pane = Pane.Pet;
                 _host.Say(_zver is null ? "" : $"{_zver.Name} рядом.", true);
                 return true;
-            case KeyCode.Char when _kind == Menu.Towers && key.Ch == 'к':
+            case KeyCode.Char when _menuKind == Menu.Towers && key.Ch == 'к':
                 Spin(World.Towers[_cur].Id);
                 return true;
-            case KeyCode.Char when _kind == Menu.Herd && key.Ch == 'у':
+            case KeyCode.Char when _menuKind == Menu.Herd && key.Ch == 'у':
                 OpenDeeds();
                 return true;
         }
-        return _kind == Menu.First;
+        return _menuKind == Menu.First;
     }
 
     private void Pick(int i)
     {
-        switch (_kind)
+        switch (_menuKind)
         {
             case Menu.First: TakeFirst(_first[i]); break;
             case Menu.Book: ToggleMove(i); break;
