@@ -499,7 +499,7 @@ public sealed class BullsGame : IGameModule
 			{
 				var x = x0 + (cell + gap) * i;
 				var cur = i == _pos;
-				s.Rect(x, top, cell, height, 0xFFF2EDE0, cur ? (uint)0xFFFFE082 : (uint)0xFF39493F, cur ? 3 : 1);
+				s.Rect(x, top, cell, height, 0xFFF2EDE0, cur ? 0xFFFFE082 : 0xFF39493F, cur ? 3 : 1);
 				s.Text(x + cell / 2, top + height * 0.30, _guess[i] < 0 ? "·" : _guess[i].ToString(), 0xFF1F2A33, height * 0.42, true, true);
 			}
 			var y = top + height + 30;

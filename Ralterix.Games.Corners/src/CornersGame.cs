@@ -610,12 +610,11 @@ public sealed class CornersGame : IGameModule
 
         private void SayBoard()
         {
-            const int n = N;
             var rows = new List<string>();
-            for (int r = 0; r < n; r++)
+            for (int r = 0; r < N; r++)
             {
                 var row = new List<string>();
-                for (int c = 0; c < n; c++)
+                for (int c = 0; c < N; c++)
                     if (_b[r * N + c] != 0)
                         row.Add(SideName(_b[r * N + c] - 1).ToLowerInvariant() + " " +
                             Coords.Cell(r, c));
@@ -903,8 +902,8 @@ public sealed class CornersGame : IGameModule
 
         public void Render(IVisualSurface s, double time)
         {
-            s.Clear(unchecked((uint)0xFF1A1420));
-            s.Text(s.Width / 2, 10, "Уголки", unchecked((uint)0xFFF2EAF6), 22, true, true);
+            s.Clear(0xFF1A1420);
+            s.Text(s.Width / 2, 10, "Уголки", 0xFFF2EAF6, 22, true, true);
 
             double board = 30;
             // The board is square: the smaller of the width less 60 and the height less 120, which
@@ -919,27 +918,27 @@ public sealed class CornersGame : IGameModule
                 {
                     int i = r * N + c;
                     double x = left + c * cell, y = top + r * cell;
-                    uint fill = _home.Contains(i) ? unchecked((uint)0xFF3A2C46)
-                              : _goal.Contains(i) ? unchecked((uint)0xFF2C3A46)
-                              : unchecked((uint)0xFF241E2C);
-                    s.Rect(x, y, cell, cell, fill, unchecked((uint)0xFF3A3346), 1);
+                    uint fill = _home.Contains(i) ? 0xFF3A2C46
+                              : _goal.Contains(i) ? 0xFF2C3A46
+                              : 0xFF241E2C;
+                    s.Rect(x, y, cell, cell, fill, 0xFF3A3346, 1);
                     if (_b[i] != 0)
                     {
                         bool chosen = i == _sel;
                         s.Circle(x + cell / 2, y + cell / 2, cell * 0.33,
-                            unchecked((uint)(_b[i] == 1 ? 0xFFF4F1F7 : 0xFF2B2B33)),
-                            chosen ? unchecked((uint)0xFFFFD54F) : unchecked((uint)0xFF6A6A78),
+                            _b[i] == 1 ? 0xFFF4F1F7 : 0xFF2B2B33,
+                            chosen ? 0xFFFFD54F : 0xFF6A6A78,
                             chosen ? 3 : 1);
                     }
                     if (i == _cur)
-                        s.Rect(x + 2, y + 2, cell - 4, cell - 4, 0, unchecked((uint)0xFF7FE0C8), 3);
+                        s.Rect(x + 2, y + 2, cell - 4, cell - 4, 0, 0xFF7FE0C8, 3);
                 }
             s.Text(s.Width / 2, top + size + 10,
                 $"Белые {InGoal(_b, White)} из {_big} — Чёрные {InGoal(_b, Black)} из {_big}",
-                unchecked((uint)0xFFE6DEEE), 18, true, false);
+                0xFFE6DEEE, 18, true, false);
             s.Text(s.Width / 2, top + size + 34,
                 _over ? "Партия кончена" : TurnSpeech(),
-                unchecked((uint)0xFFB8AEC4), 16, true, false);
+                0xFFB8AEC4, 16, true, false);
         }
 
         /// <summary>Восемь направлений: по прямой и по диагонали.</summary>

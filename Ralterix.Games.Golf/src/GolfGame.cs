@@ -1278,7 +1278,7 @@ public sealed class GolfGame : IGameModule
                 double py = top0 + (seat / perRow) * (_size * (cell + 3) + 32);
                 bool turn = seat == _turn && !_over;
                 string who = seat == 0 && !_online ? "Вы" : Name(seat);
-                s.Text(px, py, $"{who} · {_totals[seat]}", turn ? (uint)0xFFE8B33A : 0xFF9BA8BC, 12, false, turn);
+                s.Text(px, py, $"{who} · {_totals[seat]}", turn ? 0xFFE8B33A : 0xFF9BA8BC, 12, false, turn);
                 for (int r = 0; r < _size; r++)
                     for (int c = 0; c < _size; c++)
                     {
@@ -1288,9 +1288,9 @@ public sealed class GolfGame : IGameModule
                         // Once the game is over, every card is drawn face up whatever _open says.
                         bool isOpen = _open[seat][i] || _over;
                         var card = _field[seat][i];
-                        uint face = !isOpen ? cardBack : (Cards.IsRed(card.Suit) ? (uint)0xFFF3E4E4 : cardFront);
+                        uint face = !isOpen ? cardBack : (Cards.IsRed(card.Suit) ? 0xFFF3E4E4 : cardFront);
                         bool cursorHere = seat == _viewSeat && i == _cursor;
-                        s.Rect(cx, cy, cell, cell, face, cursorHere ? (uint)0xFFFFD34E : 0xFF7E8AA0, cursorHere ? 3 : 1);
+                        s.Rect(cx, cy, cell, cell, face, cursorHere ? 0xFFFFD34E : 0xFF7E8AA0, cursorHere ? 3 : 1);
                         if (isOpen)
                         {
                             s.Text(cx + cell / 2, cy + cell / 2 - 8, Face(card), 0xFF20242C, 13, true, true);

@@ -734,8 +734,8 @@ void BotRoll(bool two) => Roll(two);
               x += cw + gap; }
               y += ch + 14; s.Text(16, y, "Достопримечательности", 0xFF9BA8BC, 13); y += 20; x = 16;
               foreach (LandDef l in SetOf().Where(l => l.Key != CityHall))
-              { bool built = _built[0].Contains(l.Key); s.Rect(x, y, 92, 30, built ? (uint)0xFF2F5A3A : 0xFF20242C, built ? (uint)0xFF7FD79B : 0xFF7E8AA0, 2);
-                   s.Text(x + 46, y + 3, l.Title, built ? (uint)0xFF9BE3B0 : 0xFFB6C2D2, 11, true); s.Text(x + 46, y + 17, built ? "построена" : Price(l.Cost), 0xFF8C98AC, 10, true);
+              { bool built = _built[0].Contains(l.Key); s.Rect(x, y, 92, 30, built ? 0xFF2F5A3A : 0xFF20242C, built ? 0xFF7FD79B : 0xFF7E8AA0, 2);
+                   s.Text(x + 46, y + 3, l.Title, built ? 0xFF9BE3B0 : 0xFFB6C2D2, 11, true); s.Text(x + 46, y + 17, built ? "построена" : Price(l.Cost), 0xFF8C98AC, 10, true);
                    x += 98; if (x + 92 > s.Width - 16) { x = 16; y += 36; } }
                 y += 44; s.Text(16, y, OnLandmarks ? "Вверх-вниз — разделы, влево-вправо — по списку" : OnMarket ? "Рынок: влево-вправо листают, Энтер строит" : "Город игрока: только чтение", 0xFF9BA8BC, 13); y += 20;
                     x = 16; foreach (int i in MarketList)

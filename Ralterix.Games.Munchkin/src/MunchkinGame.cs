@@ -1259,7 +1259,7 @@ public sealed class MunchkinGame : IGameModule
             for (int s2 = 0; s2 < _n; s2++)
             {
                 bool side = s2 == _turn;
-                s.Text(16, y, $"{CapName(s2)}  ур. {_lvl[s2]}  сила {Power(s2)}", side ? (uint)0xFFFFE08A : 0xFFB8C4CE, 15, bold: side);
+                s.Text(16, y, $"{CapName(s2)}  ур. {_lvl[s2]}  сила {Power(s2)}", side ? 0xFFFFE08A : 0xFFB8C4CE, 15, bold: side);
                 s.Text(320, y, string.IsNullOrEmpty(_klass[s2]) ? "—" : _klass[s2], 0xFF9FB4C4, 13);
                 s.Text(430, y, string.IsNullOrEmpty(_rase[s2]) ? "—" : _rase[s2], 0xFF9FB4C4, 13);
                 s.Text(540, y, $"рука {_hand[s2].Count}", 0xFF8FA8BC, 13);
@@ -1294,7 +1294,7 @@ public sealed class MunchkinGame : IGameModule
                 var card = _hand[who][i];
                 bool side = i == _sel[who];
                 string badge = card.Kind switch { MKind.Item => $"+{card.Bonus}", MKind.OneShot => $"+{card.Bonus} раз", MKind.Klass => "класс", MKind.Rase => "раса", _ => "" };
-                s.Text(32, y, $"{i + 1}. {card.Name}  {badge}", side ? (uint)0xFFFFE08A : 0xFFC0CCD8, 14, bold: side);
+                s.Text(32, y, $"{i + 1}. {card.Name}  {badge}", side ? 0xFFFFE08A : 0xFFC0CCD8, 14, bold: side);
                 y += 20;
             }
         }

@@ -105,7 +105,7 @@ public sealed class WizardSchool : TrekGame
                   $"а у {s.NameOf(seat)} — {Numbers.Word(s.Main(seat))}. Возврат на второй курс.");
             // On a failed final exam the player is moved back rather than eliminated, so the game
             // continues until the threshold is met on a later arrival at a Finish square.
-            s.Back(seat, 8);
+            s.Back(seat, SecondYear);
         }
     }
 
