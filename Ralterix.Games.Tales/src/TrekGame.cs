@@ -181,8 +181,6 @@ public abstract class TrekGame : IGameModule {
             return (seat + 1) % count;
         }
 
-        private Cell[] B => _board;
-
         private void Talk(string text) => _said.Add(text);
 
         private void Flush() {
@@ -459,21 +457,21 @@ public abstract class TrekGame : IGameModule {
         }
 
         private void Advance(int seat, int steps) {
-            int last = B.Length - 1;
+            int last = _board.Length - 1;
             int to = _pos[seat] + steps;
             // Overshooting is allowed: any roll that reaches or passes the last cell stops on it
             // and finishes. Landing effects on the last cell are not applied.
             if (to >= last) {
                 _pos[seat] = last;
                 _cursor = last;
-                Talk($"{Name(seat)} доходит до клетки «{B[last].Name}».");
+                Talk($"{Name(seat)} доходит до клетки «{_board[last].Name}».");
                 _game.OnFinish(this, seat);
                 return;
             }
 
             _pos[seat] = to;
             _cursor = to;
-            var cell = B[to];
+            var cell = _board[to];
             Talk($"{Name(seat)} на клетке «{cell.Name}».");
             Land(seat);
         }
@@ -483,7 +481,7 @@ public abstract class TrekGame : IGameModule {
         /// other cell applies its effect through Land.
         /// </summary>
         private void JumpTo(int seat, int to, bool back) {
-            int last = B.Length - 1;
+            int last = _board.Length - 1;
             if (to < 0) {
                 to = 0;
             }
@@ -494,7 +492,7 @@ public abstract class TrekGame : IGameModule {
 
             _pos[seat] = to;
             _cursor = to;
-            Talk($"{Name(seat)} {(back ? "отступает" : "переходит")} на клетку «{B[to].Name}».");
+            Talk($"{Name(seat)} {(back ? "отступает" : "переходит")} на клетку «{_board[to].Name}».");
             if (to == last) {
                 _game.OnFinish(this, seat);
                 return;
@@ -508,7 +506,7 @@ public abstract class TrekGame : IGameModule {
                 return;
             }
 
-            var cell = B[_pos[seat]];
+            var cell = _board[_pos[seat]];
             switch (cell.Kind) {
                 case CellKind.Bonus:
                     _main[seat] += cell.Amount;
@@ -967,17 +965,17 @@ public abstract class TrekGame : IGameModule {
 
         // === Курсор по клеткам ===
         private void MoveCursor(int delta) {
-            int n = B.Length;
+            int n = _board.Length;
             // The cursor wraps around the road in both directions. For example, with 30 cells,
             // cursor 2 and a step of −5 gives 27.
             _cursor = ((_cursor + delta) % n + n) % n;
-            Talk("«" + B[_cursor].Name + "»");
+            Talk("«" + _board[_cursor].Name + "»");
             _host.Cue(GameCue.Cursor);
         }
 
         // === F2: что на клетке под курсором и что будет, если встать ===
         private void SayCell() {
-            var cell = B[_cursor];
+            var cell = _board[_cursor];
             string what = cell.Kind switch {
                 CellKind.Bonus => "удача: плюс " + Numbers.Word(cell.Amount) + " к счёту",
                 CellKind.Trap => "неприятность: минус " + Numbers.Word(cell.Amount),
@@ -1005,7 +1003,7 @@ public abstract class TrekGame : IGameModule {
         private void SayMine(int seat) {
             // The distance from the start is counted from zero, while the score summary and status
             // show cell numbers starting from one.
-            Talk($"{Name(seat)} на клетке «{B[_pos[seat]].Name}», {Numbers.Word(_pos[seat])} от начала. "
+            Talk($"{Name(seat)} на клетке «{_board[_pos[seat]].Name}», {Numbers.Word(_pos[seat])} от начала. "
                  + $"Счёт: {Numbers.Word(_main[seat])} ({_game.MainWord}). {Label(_game.HpWord)}: {Numbers.Word(_hp[seat])}. {Label(_game.GoldWord)}: {Numbers.Word(_gold[seat])}.");
             if (_game.HasChaser) {
                 // The gap to the chase is counted in cells and never shown as negative, even when
@@ -1067,16 +1065,16 @@ public abstract class TrekGame : IGameModule {
             s.Clear(0xFF14202B);
             int cols = 10;
             double margin = 20;
-            int rows = (B.Length + cols - 1) / cols;
+            int rows = (_board.Length + cols - 1) / cols;
             // The cell size is chosen to fit both width and height, so the whole road fits on the
             // surface. There are 10 columns and as many rows as needed.
             double cell = Math.Min((s.Width - margin * 2) / cols, (s.Height - margin * 2) / Math.Max(rows, 1));
-            for (int i = 0; i < B.Length; i++) {
+            for (int i = 0; i < _board.Length; i++) {
                 int row = i / cols;
                 int col = i % cols;
                 double x = margin + col * cell;
                 double y = margin + row * cell;
-                uint fill = B[i].Kind switch {
+                uint fill = _board[i].Kind switch {
                     CellKind.Bonus => 0xFF2E5D3A,
                     CellKind.Trap => 0xFF5D2E2E,
                     CellKind.Fight => 0xFF5D3A2E,
@@ -1105,7 +1103,7 @@ public abstract class TrekGame : IGameModule {
             if (_game.HasChaser && _chaser >= 0) {
                 // The chase is drawn no further than the last cell, even if its counter has gone
                 // past the end of the road.
-                int cindex = Math.Min(_chaser, B.Length - 1);
+                int cindex = Math.Min(_chaser, _board.Length - 1);
                 double cx = margin + (cindex % cols) * cell + cell / 2;
                 double cy = margin + (cindex / cols) * cell + cell * 0.85;
                 s.Text(cx, cy, "!", 0xFFFF7043, cell * 0.4, true, true);

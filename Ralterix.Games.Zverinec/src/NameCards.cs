@@ -27,7 +27,6 @@ public static class NameCards
     {
         // Length counts UTF-16 code units, so 1 to 24 chars; an empty name is rejected, null would
         // throw.
-        var n = name.Length;
-        return n is > 0 and <= 24;
+        return name.Length is > 0 and <= 24;
     }
 }

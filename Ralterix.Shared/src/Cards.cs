@@ -89,7 +89,7 @@ public static class Cards
     {
         var deck = new List<PlayingCard>(52);
         for (int suit = 0; suit < 4; suit++)
-            for (int rank = low; rank <= 14; rank++)
+            for (int rank = low; rank <= Ace; rank++)
                 deck.Add(new PlayingCard(rank, suit));
         return deck;
     }
