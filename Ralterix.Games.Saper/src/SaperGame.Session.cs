@@ -614,7 +614,7 @@ public sealed partial class SaperGame
                     break;
                 default:
                     // The F key toggles a flag in either case, on a Latin or Cyrillic layout. All other characters are ignored.
-                    if (k.Code == KeyCode.Char && (char.ToLowerInvariant(k.Ch) == 'f' || char.ToLowerInvariant(k.Ch) == 'ф')) ToggleFlag();
+                    if (k.Code == KeyCode.Char && char.ToLowerInvariant(k.Ch) is 'f' or 'ф') ToggleFlag();
                     break;
             }
         }
