@@ -7,7 +7,7 @@ using Ralterix.Shared;
 namespace Ralterix.Tests;
 
 /// <summary>The rules mended in the games from Magnat to Zverinec, and later mends in any game, played through the client's host.</summary>
-public class MendedRulesTests
+public partial class MendedRulesTests
 {
     private static readonly GameKey Enter = GameKey.Of(KeyCode.Enter), Space = GameKey.Of(KeyCode.Space);
 

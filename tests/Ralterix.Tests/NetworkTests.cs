@@ -6,7 +6,7 @@ using Ralterix.Shared;
 
 namespace Ralterix.Tests;
 
-public class NetworkTests
+public partial class NetworkTests
 {
     private readonly object _gate = new();
 

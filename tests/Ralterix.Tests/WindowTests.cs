@@ -8,7 +8,7 @@ using Ralterix.Shared;
 namespace Ralterix.Tests;
 
 /// <summary>The client's window driven by keys in a headless Avalonia session.</summary>
-public class WindowTests
+public partial class WindowTests
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
