@@ -27,6 +27,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         public int Pick = 10;                    // прочность кирки
         public bool Alive = true, Boots, Lantern, Helmet;
         public bool Firm, NoDig, Skip, Vigour;
+        public int Chosen = -1;                 // выбранное зелье
         public List<Potion> Potions { get; } = new();
     }
     internal sealed class Clash
@@ -46,7 +47,6 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
     private int _die;
     private int _aimRow, _aimCol;             // прицел Тэ
     private int _stepRow, _stepCol;           // прицел выбора клетки
-    private int _chosen = -1;                 // выбранное зелье на себе
     private bool _fleeing;
     private bool _online, _hotseat, _over, _mobThinking;
     private double _mobAt;
@@ -252,14 +252,13 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         _shownWhich = card.Which;
         _hasShown = true;
         Talk($"{Name(seat)} копает: {Loot.FindWord(card.Find)}{Tail(card)}. Прочность кирки — {Numbers.Word(g.Pick)}.");
-        // Apply returns false only when a monster came up and a clash began; the sink and the turn
-        // end then wait for the battle, though the sink still runs so the gnome leaves the emptied
-        // cell.
+        // Apply returns false only when a monster came up and a clash began; the turn end then waits
+        // for the battle, unless the sink below moves the gnome off and so ends it.
         bool result = Apply(g, seat, card);
         // The card count, not a fixed five, marks the bottom; once Dug reaches it the cell is
-        // impassable without boots and the gnome is moved off.
-        if (cell.Dug >= cell.Cards.Count) Sink(g, seat);
-        if (!result) return;
+        // impassable without boots and the gnome, if still on it, is moved off.
+        if (cell.Dug >= cell.Cards.Count && _mine.At(g.Row, g.Col) == cell) Sink(g, seat);
+        if (!result && _clash != null) return;
         // Vigour grants exactly one extra roll and is spent here, so a second even roll ends the
         // turn normally.
         if (g.Vigour) { g.Vigour = false; _phase = "roll"; Talk("Бодрость: бросайте кубик ещё раз."); }
@@ -822,8 +821,8 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
 
     private void Arrow(int sign, int dir)
     {
-        if (_phase == "aim") { AimMove(sign, dir); return; }
         if (!CanAct()) { Refused(); return; }
+        if (_phase == "aim") { AimMove(sign, dir); return; }
         if (_phase != "step") { Talk("Сначала бросок кубика — пробел."); return; }
         StepAim(dir);
     }
@@ -938,12 +937,12 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         var g = _gnomes[_turn];
         if (g.Potions.Count == 0) { Talk("Зелий нет."); _host.Cue(GameCue.Stop); return; }
         // An out-of-range choice, such as after a potion was used, falls back to the first potion.
-        if (_chosen < 0 || _chosen >= g.Potions.Count) _chosen = 0;
-        var potion = g.Potions[_chosen];
+        if (g.Chosen < 0 || g.Chosen >= g.Potions.Count) g.Chosen = 0;
+        var potion = g.Potions[g.Chosen];
         // The potion is used up before its target is checked, so an enemy potion with nobody near
         // is still spent.
-        g.Potions.RemoveAt(_chosen);
-        _chosen = 0;
+        g.Potions.RemoveAt(g.Chosen);
+        g.Chosen = 0;
         // Against() splits potions into self potions and ones that hit a rival; the two switches
         // cover each half.
         if (!Loot.Against(potion))
@@ -986,7 +985,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         var g = _gnomes[seat];
         if (g.Potions.Count == 0) { Tell(seat, "Зелий нет."); return; }
         if (index < 0 || index >= g.Potions.Count) { Tell(seat, "Столько зелий нет."); return; }
-        _chosen = index;
+        g.Chosen = index;
         Tell(seat, $"Выбрано зелье: {Loot.PotionWord(g.Potions[index])} — {Loot.PotionNote(g.Potions[index])}. Зэт применяет.");
     }
 
@@ -1079,6 +1078,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
         _phase = "roll";
         _host.Cue(GameCue.Select);
         Talk($"{Name(_turn)} исчезает и появляется на {Loot.Where(g.Row, g.Col)}. Сапфиров осталось {Numbers.Word(g.Sapphires)}.");
+        if (_clash != null) { _clash = null; Talk("Бой кончен."); }
         EndTurn();
     }
 
@@ -1676,7 +1676,8 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
             {
                 int dr = Math.Sign(g.Row - mob.Row), dc = Math.Sign(g.Col - mob.Col);
                 int r = g.Row + dr, c = g.Col + dc;
-                if (!Mine.Inside(r, c) || !Passable(r, c, g))
+                if (g.Firm) { g.Firm = false; Talk(Name(seat) + " стоит как вкопанный: зелье стойкости держит."); }
+                else if (!Mine.Inside(r, c) || !Passable(r, c, g))
                     Talk(mob.Name + " толкает, но " + Name(seat) + " упирается в стену.");
                 else
                 {

@@ -326,11 +326,11 @@ public sealed class Battle
     private void Strike(Fighter a, Fighter b, Move m, List<string> lines)
     {
         // Energy and cooldown are spent before the dodge roll, so a dodged attack still costs
-        // both.
+        // both. The round's end takes one off at once, so the count starts one higher.
         a.Energy -= m.Cost;
         if (m.Cooldown > 0)
         {
-            a.Ready[m.Id] = m.Cooldown;
+            a.Ready[m.Id] = m.Cooldown + 1;
         }
 
         if (m.School == MoveSchool.Support)

@@ -43,6 +43,7 @@ internal sealed partial class ZverinecSession
             case 0 when Online:
                 _challenge = true;
                 _pane = Pane.Pet;
+                if (_guest is { } sent) { Pocket(sent.Seat, sent.Data); break; }
                 _host.Say($"Послан вызов: {_host.Players[1]}. Ждём, когда {_host.Players[1]} выставит своего зверя — до ответа никто не ходит.", true);
                 break;
             case 0 when Second is { } other:
@@ -67,9 +68,13 @@ internal sealed partial class ZverinecSession
         }
     }
 
-    /// <summary>Друг прислал свою коллекцию: его первый зверь выходит на дуэль.</summary>
+    /// <summary>Коллекция друга, присланная столом сразу после начала: место и данные.</summary>
+    private (int Seat, string Data)? _guest;
+
+    /// <summary>Друг прислал свою коллекцию: его первый зверь выходит на дуэль, когда брошен вызов.</summary>
     public void Pocket(int seat, string data)
     {
+        _guest = (seat, data);
         var guest = ZverinecSave.FromJson(data)?.Zveri.FirstOrDefault();
         if (!_challenge || _zver is null) return;
         if (guest is null)

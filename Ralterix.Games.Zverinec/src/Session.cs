@@ -86,6 +86,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
 
     public void Key(GameKey key)
     {
+        if (_host.Seat > 0 && _duel?.At(_host.Seat) is null) { _host.SayTo(_host.Seat, "Ты в гостях: ходишь только в дуэли."); return; }
         switch (_pane)
         {
             case Pane.Amuse: AmuseKey(key); return;
@@ -195,6 +196,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
     private void State()
     {
         var z = _zver!;
+        z.Catch(World.Ease(_save.Towers.Count));
         _host.Say($"{z.Report()} Опыта {z.XpInLevel} из {Zver.XpToNext(z.Level)}. Ячеек занято {_save.Zveri.Count} из {_save.CellCount}. Монет {_host.Coins}.", true);
     }
 
@@ -214,6 +216,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
     private void Treat()
     {
         var z = _zver!;
+        z.Catch(World.Ease(_save.Towers.Count));
         var own = Has("лакомство");
         if (!own && !Pay(TreatCost, "лакомство для зверя", "Лакомство")) return;
         if (own) Take("лакомство");
@@ -257,6 +260,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
     private void StartAmuse(int i)
     {
         var z = _zver!;
+        z.Catch(World.Ease(_save.Towers.Count));
         if (i == 3)
         {
             _pane = Pane.Pet;
@@ -360,6 +364,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
         var id = _save.Bag.Keys.ElementAt(i);
         var item = Items.ById(id);
         var z = _zver!;
+        z.Catch(World.Ease(_save.Towers.Count));
         string said;
         if (item is null || World.BallQuality(id) > 0) { _host.Say($"{id}: пригодится в бою, не сейчас.", true); return; }
         if (item.Egg) { _save.Eggs.Add(new Egg { At = _clock() }); said = "Яйцо положено греться: через сутки вылупится зверь."; }
@@ -378,12 +383,14 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
         }
         else if (item.Slot != Slot.None)
         {
+            foreach (var w in z.Worn.Where(w => Items.ById(w)?.Slot == item.Slot)) Put(w);
             z.Worn.RemoveAll(w => Items.ById(w)?.Slot == item.Slot);
             z.Worn.Add(id);
             said = $"{z.Name} надел {item.Name}: {item.Gear.Text()}.";
         }
+        else if (item.Food > 0 && z.Sytost >= 99.5) { _host.Say($"{z.Name} сыт и от корма отворачивается.", true); return; }
         else if (item.Food > 0) { z.Treat(item.Food, item.Joy); said = $"{z.Name} съел {item.Name}. Сытость {Math.Round(z.Sytost)}."; }
-        else if (item.Energy > 0) { z.Catch(); z.Energy = Math.Min(100, z.Energy + item.Energy); said = $"Энергия {Math.Round(z.Energy)}."; }
+        else if (item.Energy > 0) { z.Energy = Math.Min(100, z.Energy + item.Energy); said = $"Энергия {Math.Round(z.Energy)}."; }
         else { z.AddXp(Zver.XpToNext(z.Level) - z.XpInLevel); said = $"{z.Name} съел {item.Name} и сразу вырос до {z.Level} уровня!"; }
         Take(id);
         Save();
