@@ -172,7 +172,9 @@ public sealed class GolfGame : IGameModule
         PlayingCard[][] _field;
         bool[][] _open;
         int[] _totals;
-        int _n, _size, _limit, _level, _round, _starts, _turn, _cursor, _viewSeat;
+        int _n, _size, _limit, _level, _round, _starts, _turn, _cursor;
+        // У каждого места свой просмотр поля (чьё поле, −1 — закрыт) и свой курсор в нём, отдельный от курсора хода.
+        readonly int[] _view = { -1, -1, -1, -1, -1, -1 }, _look = new int[6];
         enum Stage { Draw, Place, Flip }
         Stage _stage;
         bool _over;
@@ -201,7 +203,6 @@ public sealed class GolfGame : IGameModule
             _size = 3;
             _limit = 100;
             _level = 2;
-            _viewSeat = -1;
         }
 
         int CellCount => _size * _size;
@@ -209,7 +210,7 @@ public sealed class GolfGame : IGameModule
         /// <summary>
         /// Пока открыт просмотр поля, Эскейп закрывает его, а не ведёт к выходу.
         /// </summary>
-        public bool HandlesEscape => _viewSeat >= 0;
+        public bool HandlesEscape => _view[AskSeat] >= 0;
 
         public int TurnSeat => _over ? -1 : _turn;
 
@@ -220,10 +221,10 @@ public sealed class GolfGame : IGameModule
         bool Human(int seat) => _online || _hot || seat == 0;
 
         /// <summary>
-        /// Место того, кто спрашивает. В локальной партии всё говорится всем; в сетевой
-        /// каждому слышны только собственные карты и собственный ход.
+        /// Место того, кто спрашивает. В локальной партии всё говорится всем, а за одним компьютером
+        /// спрашивает тот, чей ход; в сетевой каждому слышны только собственные карты и собственный ход.
         /// </summary>
-        int AskSeat => _online ? Math.Clamp(host.Seat, 0, Math.Max(0, _n - 1)) : 0;
+        int AskSeat => _online ? Math.Clamp(host.Seat, 0, Math.Max(0, _n - 1)) : _hot ? _turn : 0;
 
         void ToTurn(string text) { if (_online) host.SayTo(_turn, text, true); else host.Say(text, true); }
         void ToAsk(string text) { if (_online) host.SayTo(AskSeat, text, true); else host.Say(text, true); }
@@ -261,7 +262,7 @@ public sealed class GolfGame : IGameModule
             _turnElapsed = 0;
             _matchElapsed = 0;
             _lastClockStatusSecond = -1;
-            _viewSeat = -1;
+            Array.Fill(_view, -1);
             // Online, the seat count is the number of connected players clamped to 2–6; locally it
             // is 2 plus the chosen option, giving 2–6.
             _n = _online ? Math.Clamp(host.Players.Count, 2, 6) : 2 + Math.Clamp(setup.Get("players", 0), 0, 4);
@@ -288,7 +289,7 @@ public sealed class GolfGame : IGameModule
             _left = 0;
             _ender = -1;
             _cursor = 0;
-            _viewSeat = -1;
+            Array.Fill(_view, -1);
             _hasDrawn = false;
             _fromDiscard = false;
             // В сетевой партии раунды начинают по очереди; в локальной первым всегда ходит место ноль.
@@ -399,15 +400,15 @@ public sealed class GolfGame : IGameModule
             }
             // Буквы сброса, поля, счёта и хода работают в любой момент. С Шифтом Дэ берёт
             // карту из сброса, а Вэ открывает поле следующего соперника.
-            if (k.Code == KeyCode.Char && k.Ch is 'd' or 'в') { if (k.Shift) { _viewSeat = -1; TakeDiscardKey(); } else SayPile(); return; }
+            if (k.Code == KeyCode.Char && k.Ch is 'd' or 'в') { if (k.Shift) { _view[AskSeat] = -1; TakeDiscardKey(); } else SayPile(); return; }
             if (k.Code == KeyCode.Char && k.Ch is 'v' or 'м') { OpenFieldView(k.Shift); return; }
             if (k.Code == KeyCode.Char && k.Ch is 's' or 'ы') { SayScore(); return; }
             if (k.Code == KeyCode.Char && k.Ch is 't' or 'е') { SayTurn(); return; }
 
             // При открытом просмотре Энтер, Пробел и Икс закрывают его и идут в ход;
             // остальные клавиши работают в просмотре.
-            if (_viewSeat >= 0 && (k.Code is KeyCode.Enter or KeyCode.Space || (k.Code == KeyCode.Char && k.Ch is 'x' or 'ч'))) _viewSeat = -1;
-            else if (_viewSeat >= 0) { BrowseFieldKey(k); return; }
+            if (_view[AskSeat] >= 0 && (k.Code is KeyCode.Enter or KeyCode.Space || (k.Code == KeyCode.Char && k.Ch is 'x' or 'ч'))) _view[AskSeat] = -1;
+            else if (_view[AskSeat] >= 0) { BrowseFieldKey(k); return; }
 
             if (!Human(_turn))
             {
@@ -441,7 +442,7 @@ public sealed class GolfGame : IGameModule
             if (others)
             {
                 // Следующее после просматриваемого чужое поле; своё пропускается.
-                int start = _viewSeat >= 0 && _viewSeat != AskSeat ? _viewSeat : AskSeat;
+                int start = _view[AskSeat] >= 0 && _view[AskSeat] != AskSeat ? _view[AskSeat] : AskSeat;
                 // If no other seat exists, selected stays at the asking seat and the view opens
                 // your own field.
                 int selected = AskSeat;
@@ -452,12 +453,12 @@ public sealed class GolfGame : IGameModule
                     selected = candidate;
                     break;
                 }
-                _viewSeat = selected;
+                _view[AskSeat] = selected;
             }
-            else _viewSeat = AskSeat;
-            _cursor = Math.Clamp(cursor, 0, CellCount - 1);
+            else _view[AskSeat] = AskSeat;
+            _look[AskSeat] = Math.Clamp(cursor, 0, CellCount - 1);
             CueAsk(GameCue.Select);
-            string who = _viewSeat == AskSeat ? "Ваше поле" : "Поле " + Name(_viewSeat);
+            string who = _view[AskSeat] == AskSeat ? "Ваше поле" : "Поле " + Name(_view[AskSeat]);
             ToAsk($"{who}. Стрелки перемещают по клеткам, Home — первая, End — последняя, Эскейп — вернуться к ходу. {BrowseCell()}");
         }
 
@@ -470,10 +471,10 @@ public sealed class GolfGame : IGameModule
                 case KeyCode.Right: MoveBrowseCursor(1, 0, k.Shift); break;
                 case KeyCode.Up: MoveBrowseCursor(0, -1, k.Shift); break;
                 case KeyCode.Down: MoveBrowseCursor(0, 1, k.Shift); break;
-                case KeyCode.Home: _cursor = 0; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
-                case KeyCode.End: _cursor = CellCount - 1; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
+                case KeyCode.Home: _look[AskSeat] = 0; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
+                case KeyCode.End: _look[AskSeat] = CellCount - 1; CueAsk(GameCue.Move); ToAsk(BrowseCell()); break;
                 case KeyCode.Escape:
-                    _viewSeat = -1;
+                    _view[AskSeat] = -1;
                     CueAsk(GameCue.Select);
                     ToAsk($"Возврат к ходу. {StageHint()}");
                     break;
@@ -486,16 +487,16 @@ public sealed class GolfGame : IGameModule
         /// <summary>Курсор просмотра: у края звучит сигнал края, с Шифтом — переход через край.</summary>
         void MoveBrowseCursor(int dx, int dy, bool wrap)
         {
-            int next = NextCell(_cursor, dx, dy, wrap);
-            if (next == _cursor) { CueAsk(GameCue.Edge); return; }
-            _cursor = next;
+            int next = NextCell(_look[AskSeat], dx, dy, wrap);
+            if (next == _look[AskSeat]) { CueAsk(GameCue.Edge); return; }
+            _look[AskSeat] = next;
             CueAsk(GameCue.Move);
             ToAsk(BrowseCell());
         }
 
         string BrowseCell()
         {
-            int seat = _viewSeat, i = _cursor;
+            int seat = _view[AskSeat], i = _look[AskSeat];
             string what = _open[seat][i] ? GolfGame.CardName(_field[seat][i]) : "закрытая карта";
             return $"{CellOf(i)}: {what}.";
         }
@@ -1063,7 +1064,7 @@ public sealed class GolfGame : IGameModule
             int seat = AskSeat;
             var sb = new StringBuilder();
             // В сетевой партии поле называют по имени.
-            sb.Append(seat == 0 && !_online ? $"Ваше поле, {Ru.Size(_size)}. " : $"Поле {Name(seat)}, {Ru.Size(_size)}. ");
+            sb.Append(!_online ? $"Ваше поле, {Ru.Size(_size)}. " : $"Поле {Name(seat)}, {Ru.Size(_size)}. ");
             for (int r = 0; r < _size; r++)
             {
                 sb.Append($"{Cap(Ru.Row(r))} ряд: ");
@@ -1147,7 +1148,7 @@ public sealed class GolfGame : IGameModule
                                "лучше худшей открытой — кладите на неё, а не нужна — сбросьте Иксом и откройте скрытую.",
                 _ => "Открытая карта остаётся на своём месте и её видят все: открывайте скрытые, чтобы к концу раунда очков было меньше.",
             };
-            ToTurn(text);
+            ToAsk(_online && AskSeat != _turn ? $"Сейчас ходит {Name(_turn)} — дождитесь своего хода." : text);
         }
 
         public string Help =>
@@ -1195,13 +1196,13 @@ public sealed class GolfGame : IGameModule
             // tick the round is scored and the match ends rather than a turn being skipped.
             if (_matchLimit > 0 && _matchElapsed >= _matchLimit)
             {
-                _viewSeat = -1;
+                Array.Fill(_view, -1);
                 ScoreRound(matchTimeExpired: true);
             }
             else if (_turnLimit > 0 && Human(_turn) && _turnElapsed >= _turnLimit)
             {
                 // Взятая карта возвращается туда, откуда её взяли, и просмотр закрывается.
-                _viewSeat = -1;
+                _view[_turn] = -1;
                 ToTurn("Время хода истекло — ход пропускается.");
                 CueTurn(GameCue.Edge);
                 // A card drawn before the timeout goes back onto the pile it came from: onto the
@@ -1289,7 +1290,7 @@ public sealed class GolfGame : IGameModule
                         bool isOpen = _open[seat][i] || _over;
                         var card = _field[seat][i];
                         uint face = !isOpen ? cardBack : (Cards.IsRed(card.Suit) ? 0xFFF3E4E4 : cardFront);
-                        bool cursorHere = seat == _viewSeat && i == _cursor;
+                        bool cursorHere = seat == _view[AskSeat] && i == _look[AskSeat];
                         s.Rect(cx, cy, cell, cell, face, cursorHere ? 0xFFFFD34E : 0xFF7E8AA0, cursorHere ? 3 : 1);
                         if (isOpen)
                         {

@@ -273,8 +273,8 @@ public sealed class PokerGame : IGameModule
 
         private string _focus = "hand";             // "hand" — свои карты, "table" — общие
         private bool _editing;
-        /// <summary>Эскейп в окне ставки отменяет ставку, а не выходит из игры.</summary>
-        public bool HandlesEscape => _editing;
+        /// <summary>Эскейп в окне ставки отменяет ставку, а не выходит из игры, — у того, кто её открыл.</summary>
+        public bool HandlesEscape => _editing && AskingTurn;
         private int _raiseTo;                       // на какое число поднимаются ставки
         private double _t;
 
@@ -481,9 +481,9 @@ public sealed class PokerGame : IGameModule
 
         private void Handle(GameKey k)
         {
-            // Online, anyone may use the reading keys and Escape at any time. Every other key is
-            // refused unless it is the asker's turn.
-            if (_online && !ReadingKey(k.Code) && k.Code != KeyCode.Escape && !_over && !AskingTurn)
+            // Online, anyone may use the reading keys at any time, and Escape outside the raise
+            // window. Every other key is refused unless it is the asker's turn.
+            if (_online && !ReadingKey(k.Code) && (k.Code != KeyCode.Escape || _editing) && !_over && !AskingTurn)
             {
                 var whose = _exchanging ? "Сейчас карты меняет игрок " + Name(ActingSeat)
                                         : "Сейчас ходит игрок " + Name(ActingSeat);
@@ -644,10 +644,10 @@ public sealed class PokerGame : IGameModule
         }
 
         /// <summary>Сводка команд хода с их буквами.</summary>
-        private string Commands()
+        private string Commands(bool prompt = false)
         {
             if (_over) return "Игра закончена.";
-            if (!AskingTurn) return "Сейчас ходит игрок " + Name(_toAct) + ".";
+            if (!prompt && !AskingTurn) return "Сейчас ходит игрок " + Name(_toAct) + ".";
             if (_actions.Count == 0) return "Сейчас нечего делать.";
             return "Команды: "
                 + string.Join(", ", _actions.Select(a => a.Label + " — " + Letters(a.Keys)))
@@ -694,7 +694,7 @@ public sealed class PokerGame : IGameModule
                 + $"Банк {_pot}. "
                 + (_bet[seat] < _level ? $"Надо уравнять {_level - _bet[seat]}. "
                     : "Ставок нет, можно пропустить. ")
-                + Commands());
+                + Commands(prompt: true));
             if (_online)
                 _host.CueTo(seat, GameCue.YourTurn);
             _host.Status(Status);
@@ -959,7 +959,7 @@ public sealed class PokerGame : IGameModule
         // --- разбор набора ---
 
         private List<PlayingCard> Browsed() => _focus == "table"
-            ? _table : HandOf(_exchanging ? _exchangeSeat : AskSeat);
+            ? _table : HandOf(AskSeat);
 
         private int BrowseAt
         {
@@ -1028,7 +1028,7 @@ public sealed class PokerGame : IGameModule
                 return;
             }
             _focus = "hand";
-            var hand = HandOf(_exchanging ? _exchangeSeat : AskSeat);
+            var hand = HandOf(AskSeat);
             if (hand.Count == 0) { CueAsk(GameCue.Error); ToAsk("Карт на руках нет."); return; }
             if (index >= hand.Count)
             {
@@ -1045,7 +1045,7 @@ public sealed class PokerGame : IGameModule
         {
             var set = Browsed();
             if (at < 0 || at >= set.Count) return "";
-            var mark = _exchanging && _marked.Contains(at) ? " Отмечена на обмен." : _exchanging ? " Не отмечена." : "";
+            var mark = !_exchanging || !AskingTurn ? "" : _marked.Contains(at) ? " Отмечена на обмен." : " Не отмечена.";
             return $"{SetName}, карта {at + 1} из {set.Count}: {set[at]}." + mark;
         }
 

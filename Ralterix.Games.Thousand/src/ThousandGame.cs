@@ -128,8 +128,9 @@ public sealed class ThousandGame : IGameModule
         private readonly List<string> _last;
         private readonly int[] _scores, _taken;
         private readonly bool[][] _marriageUsed; // брак уже объявлен — повторно нельзя
-        private int _phase, _deal, _dealer, _turn, _human, _bid, _bidder, _draft, _sel, _contract, _declarer;
-        private int _pendingSeat = -1, _pendingSuit = -1, _target = 1000, _hints, _trickNo;
+        private int _phase, _deal, _dealer, _turn, _human, _bid, _bidder, _draft, _contract, _declarer;
+        private int _pendingSeat = -1, _pendingSuit = -1, _target = 1000, _trickNo;
+        private readonly int[] _sel = new int[2], _hints = new int[2]; // у каждого места свой курсор по руке и свои подсказки
         private bool _online, _over, _botThinking;
         private double _botAt, _time;
         private readonly List<int> _legal = [];
@@ -218,7 +219,7 @@ public sealed class ThousandGame : IGameModule
         private void DealHand()
         {
             // A deal after game over starts a new match from zero.
-            if (_over) _scores[0] = _scores[1] = 0;
+            if (_over) _scores[0] = _scores[1] = _hints[0] = _hints[1] = 0;
             _deal++;
             _dealer = Other(_dealer);
             _hand[0].Clear();
@@ -249,7 +250,7 @@ public sealed class ThousandGame : IGameModule
             // The first bidder alternates from deal to deal: in deals 1, 3, 5 the chosen starter
             // opens, and in deals 2, 4, 6 the other seat opens.
             _turn = (_deal - 1) % 2 == 0 ? first : Other(first);
-            _sel = 0;
+            _sel[0] = _sel[1] = 0;
             _draft = 100;
             _botThinking = false;
             if (_online)
@@ -403,7 +404,7 @@ public sealed class ThousandGame : IGameModule
             _declarer = declarer;
             _contract = _bid;
             _turn = declarer;
-            _sel = 0;
+            _sel[0] = _sel[1] = 0;
             _pendingSeat = -1;
             _pendingSuit = -1;
             _host.Cue(GameCue.Click);
@@ -424,7 +425,7 @@ public sealed class ThousandGame : IGameModule
             else if (_turn == _human)
             {
                 _host.Cue(GameCue.Select);
-                Talk($"Ваш ход. {TableSpeech()} {CardSpeech(_sel)}");
+                Talk($"Ваш ход. {TableSpeech()} {CardSpeech(_sel[Reader])}");
             }
             else Talk($"Ход соперника. {TableSpeech()}");
         }
@@ -490,10 +491,10 @@ public sealed class ThousandGame : IGameModule
             int n = hand.Count;
             // The selection wraps around in both directions. With 12 cards, moving left from index
             // 0 lands on index 11.
-            int idx = ((_sel + delta) % n + n) % n;
-            _sel = idx;
+            int idx = ((_sel[Reader] + delta) % n + n) % n;
+            _sel[Reader] = idx;
             _host.Cue(GameCue.Move);
-            Talk(CardSpeech(_sel));
+            Tell(Reader, CardSpeech(idx));
         }
 
         private void MoveSuit(int dir)
@@ -502,8 +503,8 @@ public sealed class ThousandGame : IGameModule
             if (hand.Count == 0) { Talk("Карт на руке нет."); return; }
             // Moving right skips the rest of the current suit and lands on the first card of the
             // next suit. Moving left stops at the nearest card of the previous suit.
-            int cur = hand[Math.Clamp(_sel, 0, hand.Count - 1)].Suit;
-            int i = Math.Clamp(_sel, 0, hand.Count - 1);
+            int cur = hand[Math.Clamp(_sel[Reader], 0, hand.Count - 1)].Suit;
+            int i = Math.Clamp(_sel[Reader], 0, hand.Count - 1);
             if (dir > 0)
             {
                 while (i < hand.Count && hand[i].Suit == cur) i++;
@@ -516,9 +517,9 @@ public sealed class ThousandGame : IGameModule
                 // to.
                 if (i == 0 && hand[0].Suit == cur) { Talk("Это первая масть. Дальше стрелка влево идёт по одной карте."); return; }
             }
-            _sel = i;
+            _sel[Reader] = i;
             _host.Cue(GameCue.Move);
-            Talk(CardSpeech(_sel));
+            Tell(Reader, CardSpeech(i));
         }
 
         // Король или дама, к которой на руке есть пара той же масти, — карта брака.
@@ -541,7 +542,7 @@ public sealed class ThousandGame : IGameModule
             // Only the declarer may declare, which matches the rule that marriages count only for
             // the contract holder.
             if (_declarer != me) { _host.Cue(GameCue.Deny); Talk("Брак считается только у заказывающего."); return; }
-            int idx = Math.Clamp(_sel, 0, _hand[me].Count - 1);
+            int idx = Math.Clamp(_sel[me], 0, _hand[me].Count - 1);
             if (!IsMarriageCard(me, idx)) { _host.Cue(GameCue.Deny); Talk("Брак — это король с дамой одной масти; под курсором такой пары нет."); return; }
             int suit = _hand[me][idx].Suit;
             // Each suit's marriage can be declared once per deal, and the flag is set before the
@@ -575,14 +576,14 @@ public sealed class ThousandGame : IGameModule
             RefreshLegal();
             // The selected index must be among the legal moves; otherwise the player is still
             // holding cards of the led suit.
-            if (!_legal.Contains(_sel))
+            if (!_legal.Contains(_sel[me]))
             {
                 _host.Cue(GameCue.Deny);
                 Talk($"Нельзя: нужно ходить в масть — {Cards.SuitName(_trick[0].Card.Suit)}. " +
                     $"Стрелки водят по руке, свободных карт {Numbers.Word(_legal.Count)}.");
                 return;
             }
-            PlayCard(_turn, _sel);
+            PlayCard(_turn, _sel[me]);
         }
 
         private void PlayCard(int seat, int idx)
@@ -593,7 +594,7 @@ public sealed class ThousandGame : IGameModule
             _played.Add(card);
             // After a card is removed, the cursor is pulled back inside the shorter hand, staying
             // at 0 once the hand is empty.
-            if (seat == Reader) _sel = Math.Clamp(_sel, 0, Math.Max(0, _hand[seat].Count - 1));
+            if (seat == Reader) _sel[seat] = Math.Clamp(_sel[seat], 0, Math.Max(0, _hand[seat].Count - 1));
             _host.Cue(GameCue.Click);
             _last.Add($"{NameCap(seat)} — {card}");
             // Only the ten most recent plays are kept for F7.
@@ -641,7 +642,7 @@ public sealed class ThousandGame : IGameModule
                 _taken[bestSeat] += bonus;
                 marriageLine = $" Брак {Cards.SuitOf(_pendingSuit)} сыграл: плюс {Numbers.Points(bonus)}.";
             }
-            else if (_pendingSeat >= 0) marriageLine = " Брак не сыграл: взятка ушла сопернику.";
+            else if (_pendingSeat >= 0) marriageLine = _pendingSeat == bestSeat ? " Брак не сыграл: ходили не в масть брака." : " Брак не сыграл: взятка ушла сопернику.";
             // The declaration is cleared after every trick, so a marriage counts for one trick
             // only, whether or not it paid off.
             _pendingSeat = -1;
@@ -653,7 +654,7 @@ public sealed class ThousandGame : IGameModule
             _trick.Clear();
             _turn = bestSeat;
             _lastWinner = bestSeat;
-            _sel = 0;
+            _sel[0] = _sel[1] = 0;
             // Each trick takes exactly one card from each hand, so both hands empty at the same
             // moment and checking seat 0 is enough.
             if (_hand[0].Count == 0) { EndHand(); return; }
@@ -709,8 +710,8 @@ public sealed class ThousandGame : IGameModule
             int draw = me == bot ? 1 : 0;
             int loss = me < bot ? 1 : 0;
             // The award is 8 points and 6 coins for a win, 4 points and 3 coins for a draw, and 1
-            // point with no coins for a loss.
-            int points = draw == 1 ? 4 : win == 1 ? 8 : 1;
+            // point with no coins for a loss; each hint of the game takes a point off, never below 1.
+            int points = Math.Max(1, (draw == 1 ? 4 : win == 1 ? 8 : 1) - _hints[_human]);
             int coins = win == 1 ? 6 : draw == 1 ? 3 : 0;
             _host.Cue(win == 1 ? GameCue.Win : draw == 1 ? GameCue.Draw : GameCue.Lose);
             Talk(_online ? $"Партия окончена. Счёт: {Both(_scores)}. " + (draw == 1 ? "Ничья." : $"Победил {Name(win == 1 ? _human : Other(_human))}.") :
@@ -722,7 +723,7 @@ public sealed class ThousandGame : IGameModule
                 for (int seat = 0; seat < 2; seat++)
                 {
                     int w = _scores[seat] > _scores[Other(seat)] ? 1 : 0, l = _scores[seat] < _scores[Other(seat)] ? 1 : 0, d = 1 - w - l;
-                    _host.AwardTo(seat, GameId, d == 1 ? 4 : w == 1 ? 8 : 1, w == 1 ? 6 : d == 1 ? 3 : 0,
+                    _host.AwardTo(seat, GameId, Math.Max(1, (d == 1 ? 4 : w == 1 ? 8 : 1) - _hints[seat]), w == 1 ? 6 : d == 1 ? 3 : 0,
                         w == 1 ? "выигранная партия в тысячу" : d == 1 ? "ничья в тысячу" : "проигранная партия в тысячу", w, d, l);
                 }
             else _host.AwardPoints(GameId, points, coins,
@@ -861,7 +862,7 @@ public sealed class ThousandGame : IGameModule
             var parts = new List<string>();
             for (int i = 0; i < h.Count; i++)
             {
-                string e = i == _sel ? " (под курсором)" : "";
+                string e = i == _sel[seat] ? " (под курсором)" : "";
                 parts.Add($"{h[i]}{e}");
             }
             Tell(seat, $"Рука, {Numbers.Items(h.Count, "карта", "карты", "карт")}: " + string.Join(", ", parts) + ".");
@@ -890,7 +891,7 @@ public sealed class ThousandGame : IGameModule
             if (me != _turn) { Talk("Сейчас не ваш ход."); return; }
             RefreshLegal();
             if (_legal.Count == 0) { Talk("Ходить нечем."); return; }
-            _hints++;
+            _hints[me]++;
             var hand = _hand[me];
             // The hint starts from the cheapest legal card and switches to the cheapest card that
             // beats the lead, if there is one.
@@ -901,9 +902,9 @@ public sealed class ThousandGame : IGameModule
                 var better = _legal.Where(i => hand[i].Suit == led && Value(hand[i]) > beat).ToList();
                 if (better.Count > 0) pick = better.OrderBy(i => Value(hand[i])).First();
             }
-            _sel = pick;
+            _sel[me] = pick;
             _host.Cue(GameCue.Move);
-            Talk($"Подсказка: {hand[pick]}. " +
+            Tell(me, $"Подсказка: {hand[pick]}. " +
                 (_legal.Count == 1 ? "Других карт в масть нет." : $"В масть можно ещё {Numbers.Word(_legal.Count - 1)}.") +
                 " Каждая подсказка уменьшает очки.");
         }
@@ -962,7 +963,7 @@ public sealed class ThousandGame : IGameModule
             for (int i = 0; i < hand.Count; i++)
             {
                 double x = 24 + i * (w + 6);
-                bool sel = i == _sel;
+                bool sel = i == _sel[Reader];
                 uint fill = sel ? 0xFF3B6B4Eu : 0xFF1E3428u;
                 uint frame = sel ? 0xFFEAF6EEu : 0xFF40604Eu;
                 s.Rect(x, y, w, h, fill, frame, sel ? 2 : 1);
