@@ -74,6 +74,7 @@ public sealed class RashiteliGame : IGameModule
         GameAction.Letter("score", "Очки", 's', "Очки всех игроков и находки."),
         GameAction.Letter("turn", "Чей ход", 't', "Кто ходит и сколько у него очков."),
         GameAction.Letter("noise", "Шум и смотритель", 'i', "Сколько шума в доме и где сейчас смотритель."),
+        GameAction.Special("room", "Моя локация", KeyCode.F2, "Прочитать все клетки локации, где вы стоите."),
     };
 
     /// <summary>Неизменный паспорт игры: автор, число игроков, жанры, правила.</summary>
@@ -333,7 +334,7 @@ public sealed class RashiteliGame : IGameModule
         private void BuildHouse(int kind)
         {
             // Особняк целиком, флигель — парк, зал, кухня и комната слуг,
-            // случайный — флигель и ещё две локации; остальные не существуют.
+            // случайный — флигель и ещё две соседние локации; остальные не существуют.
             _rooms.Clear();
             for (int i = 0; i < House.Rooms.Length; i++) _rooms.Add(i);
             if (kind == 1 || kind == 2)
@@ -341,10 +342,13 @@ public sealed class RashiteliGame : IGameModule
                 var chosen = new List<int> { 0, 1, 2, 3 };
                 if (kind == 2)
                 {
-                    var rest = new List<int>();
-                    for (int i = 0; i < House.Rooms.Length; i++) if (!chosen.Contains(i)) rest.Add(i);
-                    Shuffle(rest);
-                    chosen.Add(rest[0]); chosen.Add(rest[1]);
+                    // Each extra room is drawn among those next to the rooms already chosen, so every room can be reached.
+                    for (int k = 0; k < 2; k++)
+                    {
+                        var rest = new List<int>();
+                        foreach ((int from, KeyCode _, int to) in House.Exits) if (chosen.Contains(from) && !chosen.Contains(to) && !rest.Contains(to)) rest.Add(to);
+                        chosen.Add(rest[_rng.Next(rest.Count)]);
+                    }
                 }
                 _rooms.Clear();
                 foreach (int c in chosen) _rooms.Add(c);
@@ -515,17 +519,18 @@ public sealed class RashiteliGame : IGameModule
                 if (key.Code == KeyCode.F1) Read(Help);
                 return;
             }
-            // While a target is being chosen, every key goes to PickKey, including F1.
-            if (_pick.Count > 0) { PickKey(key); return; }
+            // While a target is being chosen, every key of the mover goes to PickKey, including F1;
+            // online, the waiting seat's keys go on below and leave the choice alone.
+            if (_pick.Count > 0 && (!_online || host.Seat == _turn)) { PickKey(key); return; }
             if (key.Code == KeyCode.F1) { Read(Help); return; }
+            // Эф-клавиши читают того, кто спросил: по сети — своё место, и только ему,
+            // против компьютера — человека, в горячем кресле — того, чей ход.
+            int asker = _online ? host.Seat : IsBot(_turn) ? _human : _turn;
             // Online, F2 reads the room of the local seat when the host gives one from 0 to 5.
-            // Otherwise it reads the room of the seat whose turn it is.
-            if (key.Code == KeyCode.F2) { Read(ReadRoom(_online && host.Seat is >= 0 and < 6 ? host.Seat : _turn)); return; }
-            // По сети Эф3 и Эф4 читают руки и письма того, кто спросил, и только ему.
-            int asker = _online ? host.Seat : _turn;
+            if (key.Code == KeyCode.F2) { Read(ReadRoom(asker is >= 0 and < 6 ? asker : _turn)); return; }
             if (key.Code == KeyCode.F3) { Tell(asker, ReadHands(asker)); return; }
             if (key.Code == KeyCode.F4) { Tell(asker, ReadPapers(asker)); return; }
-            if (key.Code == KeyCode.F5) { Read(Hint()); return; }
+            if (key.Code == KeyCode.F5) { Tell(asker, Hint(asker)); return; }
             if (key.Code == KeyCode.F7) { Read(_last.Length > 0 ? _last : "Пока ничего не случилось."); return; }
             // Locally, keys from a seat no human plays are ignored. Online, the check is against
             // host.Seat instead.
@@ -646,6 +651,7 @@ public sealed class RashiteliGame : IGameModule
             else
                 Say($"{Name(seat)} вновь {r.In}, клетка {Numbers.Word(p.Cell + 1)}, {CellOf(room, p.Cell).Name}.");
             host.Cue(GameCue.Deal);
+            CheckRope();
         }
 
         /// <summary>С какой клетки входят в локацию: с двери, что ведёт обратно, иначе с первой необязательной клетки.</summary>
@@ -790,7 +796,6 @@ public sealed class RashiteliGame : IGameModule
                 // The main treasure is recognised by where the player stands. That is the secret
                 // cell that was just opened.
                 bool main = p.Room == _mainRoom && p.Cell == _mainCell;
-                spot.Floor.Clear();
                 p.Treasures++;
                 int worth = main ? 100 : 10;
                 // Opening a secret gives fifteen points plus the treasure's worth: 115 for the
@@ -971,7 +976,6 @@ public sealed class RashiteliGame : IGameModule
             // Escape only cancels the choice of target. No turn is used.
             if (key.Code == KeyCode.Escape) { Say("Отменили."); _pick = new List<int>(); return; }
             if (!Human(_turn) && !_online) { _pick = new List<int>(); return; }
-            if (_online && host.Seat != _turn) { _pick = new List<int>(); return; }
             switch (key.Code)
             {
                 case KeyCode.Up:
@@ -1000,7 +1004,6 @@ public sealed class RashiteliGame : IGameModule
         /// <summary>Дубинка: оба бросают кубик, у кого больше, тот оглушил; у оглушённого выпадает одна вещь.</summary>
         private void Strike(int target)
         {
-            Player p = Me;
             int mine = Roll(), theirs = Roll();
             string line = $"Выпало вам {Numbers.Word(mine)}, {Name(target)} — {Numbers.Word(theirs)}. ";
             // A tie goes to the target, so a strike only lands when the attacker rolls strictly
@@ -1008,7 +1011,6 @@ public sealed class RashiteliGame : IGameModule
             if (mine > theirs)
             {
                 Stun(target, $"{line}{Name(_turn)} бьёт дубинкой и оглушает {Name(target)}.");
-                p.Points += 3;
                 Noise(1, _turn);
             }
             else Say(line + $"Дубинка ушла в воздух: {Name(target)} увернулся.");
@@ -1025,7 +1027,6 @@ public sealed class RashiteliGame : IGameModule
             if (r >= 4)
             {
                 Stun(target, $"Камень попал. {Name(target)} оглушён и роняет вещь.");
-                p.Points += 3;
                 Noise(1, _turn);
             }
             else
@@ -1041,9 +1042,10 @@ public sealed class RashiteliGame : IGameModule
         {
             Player p = _p[target];
             // The helmet takes the whole blow and is used up. The target keeps the turn and loses
-            // nothing else.
+            // nothing else, and the attacker gets no points for it.
             if (p.Hands.Remove(Helmet)) { Say($"{text} Каска приняла удар и рассыпалась."); return; }
             p.Skip++;
+            _p[_turn].Points += 3;
             string dropped = "";
             if (p.Hands.Count > 0)
             {
@@ -1116,7 +1118,7 @@ public sealed class RashiteliGame : IGameModule
             }
             if (near.Count > 0) b.Append($"Рядом: {string.Join(", ", near)}. ");
             int n = 0;
-            foreach ((int, KeyCode, int) x in House.Exits) if (x.Item1 == p.Room) n++;
+            foreach ((int, KeyCode, int) x in House.Exits) if (x.Item1 == p.Room && _rooms.Contains(x.Item3)) n++;
             b.Append($"Отсюда {Numbers.Items(n, "выход", "выхода", "выходов")}: {ExitsOf(p.Room)}");
             return b.ToString();
         }
@@ -1225,11 +1227,11 @@ public sealed class RashiteliGame : IGameModule
             return shot.ToString();
         }
 
-        private string Hint()
+        private string Hint(int seat)
         {
-            Player p = Me;
+            Player p = _p[seat];
             if (_hint.Length > 0) return _hint;          // дом уже сказал, где главного сокровища нет
-            Cell c = CellAt(_turn);
+            Cell c = CellAt(seat);
             if (c.Kind == CellKind.Secret)
             {
                 if (!Has(p, c.ActNeed)) return $"Для секрета нужен активатор «{c.ActNeed}»: он в сложных клетках этой локации.";
@@ -1284,7 +1286,7 @@ public sealed class RashiteliGame : IGameModule
                 if (!CanLook(p, room, i)) continue;
                 // The bot moves straight to the cell it can search. Walking inside a room costs
                 // nothing.
-                p.Cell = i;
+                p.Cell = i; CheckRope();
                 Look(); return;
             }
             // Иногда бьём соседа дубинкой или камнем.
@@ -1303,7 +1305,7 @@ public sealed class RashiteliGame : IGameModule
                 Passage? d = House.Door(room, to);
                 // Before using a closed door from its own side, the bot steps onto that door's
                 // cell.
-                if (d != null && !d.Open && d.From == room && d.Cell >= 0) p.Cell = d.Cell;
+                if (d != null && !d.Open && d.From == room && d.Cell >= 0 && p.Cell != d.Cell) { p.Cell = d.Cell; CheckRope(); }
                 if (Travel(dir, quiet: true)) return;
             }
             // Никуда не пройти — осматриваем наудачу любую клетку, кроме дверей.
@@ -1312,7 +1314,8 @@ public sealed class RashiteliGame : IGameModule
                 if (cells[i].Kind != CellKind.Must) pool.Add(i);
             // If the bot cannot go anywhere, it looks at a random non-door cell. Looking at a door
             // would only give a message.
-            p.Cell = pool[_rng.Next(pool.Count)];
+            int at = pool[_rng.Next(pool.Count)];
+            if (at != p.Cell) { p.Cell = at; CheckRope(); }
             Look();
         }
 
@@ -1384,12 +1387,9 @@ public sealed class RashiteliGame : IGameModule
                         win ? 1 : 0, 0, win ? 0 : 1);
                 }
             }
-            else if (_hotseat)
-            {
-                if (!IsBot(best)) host.AwardPoints(GameId, 15, 12, "выигранные «Расхитители»", 1, 0, 0);
-            }
             else
             {
+                // Against the computer and in hot seat the profile gets seat 0's own result.
                 host.AwardPoints(GameId, best == _human ? 15 : 3, best == _human ? 12 : 0,
                     best == _human ? "выигранные «Расхитители»" : "проигранные «Расхитители»",
                     best == _human ? 1 : 0, 0, best == _human ? 0 : 1);
