@@ -599,10 +599,11 @@ namespace Ralterix.Games.Bastion
             // Any breach spoils the flawless-wave bonus, whatever happens afterwards.
             _clean = false;
             // The strongest attacker that is still alive stays behind, even if it is already
-            // spent. A place already held by the enemy takes no second occupier.
+            // spent. A place already held by the enemy takes no second occupier, and a place that
+            // collapsed takes none: from a ruin the enemy goes on with the march.
             var rem = atk.Where(x => !x.Dead).OrderByDescending(x => x.Total).FirstOrDefault();
             if (Fort.IsStone(p)) Crumble(p, sb);
-            if (rem is Unit u && !_enemy.ContainsKey(p))
+            if (rem is Unit u && !_enemy.ContainsKey(p) && !_broken.Contains(p))
             {
                 // The occupier is marked spent and taken out of the attack list, so it takes no
                 // further part in this card's march.
@@ -897,6 +898,7 @@ namespace Ralterix.Games.Bastion
             _stoneSpent.Clear();
             _magic = false;
             _trick = false;
+            foreach (var e in _enemy.Values) e.Bonus = 0;
             foreach (var p in Fort.All)
                 foreach (var u in _garrison[p]) u.Spent = false;
             // В жёстком режиме доплаты за чистую оборону нет.
@@ -999,6 +1001,7 @@ namespace Ralterix.Games.Bastion
             // Repair lifts a ruined place out of _broken and gives it 1 point. Later repairs add
             // one point at a time up to Fort.Durability.
             var wasRuined = _broken.Remove(p);
+            if (wasRuined) _cards.Remove(_cards.FirstOrDefault(c => c.Extra && c.Side == Fort.SideOf(p)));
             _durability[p]++;
             var bridged = false;
             // Repairing a damaged gate also raises its bridge for free as part of the same repair.

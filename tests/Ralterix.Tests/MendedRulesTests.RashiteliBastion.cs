@@ -87,4 +87,45 @@ public partial class MendedRulesTests
                 Assert.Contains(exits, e => e.Item3 == rooms[i] && rooms.Take(i).Contains(e.Item1));
         }
     }
+
+    /// <summary>Bastion: no enemy stays on a ruin, a repaired ruin takes its extra card off the wave, and the trick's −1 ends with the wave.</summary>
+    [Fact]
+    public void BastionRuinedWallRepairAndTrick()
+    {
+        Table t = null!;
+        var asm = Games.Module("bastion").GetType().Assembly;
+        object Of(string type, int value) => Enum.ToObject(asm.GetType("Ralterix.Games.Bastion." + type)!, value);
+        void Card(int side, int troop)
+        {
+            var cards = t.Get<IList>("_cards");
+            var card = Activator.CreateInstance(cards[0]!.GetType(), Of("Side", side), Of("Troop", troop), false);
+            cards.Clear();
+            cards.Add(card);
+        }
+        bool Extra(object card) => (bool)card.GetType().GetProperty("Extra")!.GetValue(card)!;
+
+        // A knight breaks the north wall on its last durability: the wall collapses and the knight marches on, not sitting on the ruin.
+        t = new Table("bastion", "solo");
+        t.Get<IDictionary>("_durability")[Of("Place", 0)] = 1;
+        Card(0, 3);
+        t.Get<List<int>>("Forced").AddRange([6, 1, 6, 1]);
+        t.Press(Space);
+        Assert.Contains("Северная стена обрушена", t.Press(Space));
+        Assert.False(t.Get<IDictionary>("_enemy").Contains(Of("Place", 0)));
+        // Raising it from the ruin takes the north's extra card off the next wave.
+        Assert.Contains(t.Get<IList>("_cards").Cast<object>(), Extra);
+        t.Set("_money", 100);
+        Assert.Contains("Северная стена поднята из руин", t.Press(GameKey.Of(KeyCode.F7)));
+        Assert.DoesNotContain(t.Get<IList>("_cards").Cast<object>(), Extra);
+
+        // A knight under the trick stays behind: after the wave it is back to its full eight.
+        t = new Table("bastion", "solo");
+        t.Press(GameKey.Of(KeyCode.F9));
+        Card(0, 3);
+        t.Get<List<int>>("Forced").AddRange([6, 1]);
+        t.Press(Space);
+        t.Press(Space);
+        var enemy = Assert.Single(t.Get<IDictionary>("_enemy").Values.Cast<object>());
+        Assert.Equal(0, (int)enemy.GetType().GetProperty("Bonus")!.GetValue(enemy)!);
+    }
 }
