@@ -38,8 +38,9 @@ internal static partial class SelfTest
             SaidSince(host, said) + " / " + string.Join("; ", host.SaidTo.Skip(whispered).Where(c.IsNotHostSeat).Select(c.DescribeBlackjackHandLine)));
         whispered = host.SaidTo.Count;
         PressAs(s, host, 1, GameKey.Of(KeyCode.Enter));
-        check("очко по сети: гость взял шестёрку — у него 20, вслух", host.Said.Skip(said).Any(c.AnnouncesGuestAt20), SaidSince(host, said));
-        check("очко по сети: гостя лично спрашивают, брать ли ещё", host.SaidTo.Skip(whispered).Any(c.GuestIsAskedForCard),
+        check("очко по сети: гость взял шестёрку — вслух только, что он взял карту", host.Said.Skip(said).Any(c.AnnouncesGuestTakesCard)
+            && !host.Said.Skip(said).Any(c.AnnouncesGuestAt20), SaidSince(host, said));
+        check("очко по сети: гость лично слышит свои 20", host.SaidTo.Skip(whispered).Any(c.GuestIsAskedForCard),
             string.Join("; ", host.SaidTo.Skip(whispered).Select(c.DescribeBlackjackHandLine)));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         int awards = host.Awards.Count;
@@ -67,7 +68,8 @@ internal static partial class SelfTest
         awards = host.Awards.Count;
         int cues = host.Cues.Count;
         PressAs(s, host, 0, GameKey.Of(KeyCode.Enter));
-        check("очко по сети: у хозяина перебор 22 — вслух", host.Said.Skip(said).Any(c.AnnouncesHostBust), SaidSince(host, said));
+        check("очко по сети: у хозяина перебор — вслух, без его карты и суммы", host.Said.Skip(said).Any(c.AnnouncesHostBust)
+            && !host.Said.Skip(said).Any(c.MentionsTwentyTwo), SaidSince(host, said));
         PressAs(s, host, 1, GameKey.Of(KeyCode.Space));
         PressAs(s, host, 2, GameKey.Of(KeyCode.Space));
         round = SaidSince(host, said);

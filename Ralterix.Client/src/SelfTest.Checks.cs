@@ -1230,13 +1230,18 @@ internal static partial class SelfTest
             return t.Contains("У игрока Гость 20");
         }
 
+        internal bool AnnouncesGuestTakesCard(string t)
+        {
+            return t.Contains("Игрок Гость берёт карту.");
+        }
+
         internal bool GuestIsAskedForCard((int Seat, string Text) x)
         {
             if (x.Seat == 1)
             {
-                // The whole question is matched exactly, so it pins both the total of 20 and the
-                // wording of the prompt.
-                return x.Text.Contains("У вас 20. Ещё карту или хватит?");
+                // The drawn card's line is matched exactly, so it pins both the total of 20 and the
+                // card count.
+                return x.Text.Contains("У вас 20, 3 карты.");
             }
 
             return false;
@@ -1313,7 +1318,12 @@ internal static partial class SelfTest
 
         internal bool AnnouncesHostBust(string t)
         {
-            return t.Contains("У игрока Evredex перебор: 22.");
+            return t.Contains("Игрок Evredex берёт карту: перебор.");
+        }
+
+        internal bool MentionsTwentyTwo(string t)
+        {
+            return t.Contains("22");
         }
 
         internal bool AnnouncesHostLosesOnBust(string t)

@@ -209,6 +209,7 @@ public sealed class BattleshipGame : IGameModule
         public string Status => _phase switch
         {
             Phase.PlaceReady => $"Расстановка: {NameOf(_placeP)} готовится ставить флот",
+            Phase.Place when _online => $"Расстановка: {NameOf(_placeP)} ставит флот",
             Phase.Place => $"Расстановка: {NameOf(_placeP)}, {ShipWord(_placeSizes[_placeIdx])}, " +
                 $"курсор {Square(_placeCur)}, {(_placeHoriz ? "горизонтально" : "вертикально")}, " +
                 $"осталось кораблей: {_placeSizes.Length - _placeIdx}",
@@ -231,7 +232,7 @@ public sealed class BattleshipGame : IGameModule
         }
         private void CueMe(GameCue cue) => CueTo(Me, cue);
 
-        public string Help => $"Морской бой, поле {_n} на {_n}. Клетки называются по-шахматному: " +
+        public string Help => _phase != Phase.Play ? PlaceHelp : $"Морской бой, поле {_n} на {_n}. Клетки называются по-шахматному: " +
                "буква столбца и цифра ряда, «вэ три». А один — верхняя левая клетка. " +
                "Стрелки — двигать прицел по чужому полю; у края прицел останавливается, шифт со стрелкой " +
                "переходит через край. Энтер или пробел — выстрел. " +
@@ -412,8 +413,8 @@ public sealed class BattleshipGame : IGameModule
         /// <summary>Клавиши чтения: их можно нажимать и не в свой ход.</summary>
         private static bool ReadingKey(GameKey k) => k.Code is KeyCode.F2 or KeyCode.F3 or KeyCode.F4 or KeyCode.F5;
 
-        /// <summary>Пока стреляет или ставит корабли другой игрок за тем же столом, читать разрешено, а остальное — только когда его ход или расстановка.</summary>
-        private bool Allowed(GameKey k) => ReadingKey(k) || (_phase == Phase.Play ? _over || _p == Me : _placeP == Me);
+        /// <summary>Пока стреляет другой игрок за тем же столом, читать разрешено; пока он ставит корабли, второй слышит только, кто ставит; остальное — только в свой ход или расстановку.</summary>
+        private bool Allowed(GameKey k) => _phase == Phase.Play ? ReadingKey(k) || _over || _p == Me : _placeP == Me;
 
         /// <summary>Клавиша не в свою очередь: говорим, чья сейчас очередь.</summary>
         private void Refuse()
@@ -435,7 +436,7 @@ public sealed class BattleshipGame : IGameModule
 
             // Help is handled before the turn check, so a waiting online player can always hear
             // it.
-            if (k.Code is KeyCode.F1 or KeyCode.F6) { SayToMe(_phase == Phase.Play ? Help : PlaceHelp); return; }
+            if (k.Code is KeyCode.F1 or KeyCode.F6) { SayToMe(Help); return; }
             // Turn enforcement applies only online. At one computer, whoever holds the keyboard is
             // taken to be the current player.
             if (_online && !Allowed(k)) { Refuse(); return; }
@@ -935,11 +936,12 @@ public sealed class BattleshipGame : IGameModule
                 // The bot plays before anything is said, so its shots go into the same sentence as
                 // the player's result.
                 // Компьютер, подорвавшийся на мине, свой ход пропускает.
-                string botLine = _p == 1 ? BotTurn() : "Компьютер пропускает ход — сработала мина. Ваш ход.";   // компьютер может пострелять несколько раз подряд
-                // If the bot won, Finish has already spoken and opened the continue prompt.
-                // Nothing else may be said here.
+                string said = $"{Who(me)}: {result}. ";
+                string botLine = _p == 1 ? BotTurn(said) : said + "Компьютер пропускает ход — сработала мина. Ваш ход.";   // компьютер может пострелять несколько раз подряд
+                // If the bot won, Finish has already spoken the whole line and opened the continue
+                // prompt. Nothing else may be said here.
                 if (_over) return;                    // победу уже объявил Finish
-                host.Say($"{Who(me)}: {result}. {botLine}");
+                host.Say(botLine);
                 host.Status(Status);
             }
         }
@@ -1024,8 +1026,8 @@ public sealed class BattleshipGame : IGameModule
             _p = 1 - _p;
         }
 
-        /// <summary>Ход компьютера, со стрельбой по попаданию.</summary>
-        private string BotTurn()
+        /// <summary>Ход компьютера, со стрельбой по попаданию; <paramref name="said"/> — что сказано до него в этой реплике.</summary>
+        private string BotTurn(string said)
         {
             List<string> parts = [];
             int level = _setup.BotLevel;
@@ -1044,12 +1046,13 @@ public sealed class BattleshipGame : IGameModule
                 parts.Add(result);
                 // The game ends on the winning shot itself. In that case NextTurn is not called,
                 // and the empty return lets Fire skip its own message.
-                if (_boards[0].AllSunk) { Finish(1, "Компьютер: " + string.Join(". Компьютер: ", parts) + "."); return ""; }
+                if (_boards[0].AllSunk) { Finish(1, said + "Компьютер: " + string.Join(". Компьютер: ", parts)); return ""; }
                 if (!_repeat || res is not (Shot.Hit or Shot.Sunk)) break;
             }
             NextTurn();
             // Игрок, подорвавшийся на мине, пропускает ход, и компьютер стреляет снова.
-            return "Компьютер: " + string.Join(". Компьютер: ", parts) + (_p == 1 ? ". Вы пропускаете ход — сработала мина. " + BotTurn() : ". Ваш ход.");
+            said += "Компьютер: " + string.Join(". Компьютер: ", parts);
+            return _p == 1 ? BotTurn(said + ". Вы пропускаете ход — сработала мина. ") : said + ". Ваш ход.";
         }
 
         /// <summary>На «легко» — почти наугад; на «трудно» — добивает раненое и идёт шахматкой.</summary>
@@ -1439,7 +1442,7 @@ public sealed class BattleshipGame : IGameModule
 
             s.Text(s.Width / 2, y0 + side + 26, _over ? "Партия закончена — Энтер для новой" :
                 HotSeat ? "Стреляет: " + NameOf(_p) : "Ваш ход — стреляйте по правому полю", 0xFFE6ECFFu, 18);
-            s.Text(s.Width / 2, y0 + side + 52, $"Счёт: побед {_wins}, поражений {_losses}", 0xFF8FA0C4u, 15);
+            s.Text(s.Width / 2, y0 + side + 52, $"Счёт: побед {(_online ? _seatWins[0] : _wins)}, поражений {(_online ? _seatLosses[0] : _losses)}", 0xFF8FA0C4u, 15);
             s.Text(s.Width / 2, y0 - 30, $"Морской бой {_n} на {_n}", 0xFF9BB4E8u, 20, bold: true);
         }
 

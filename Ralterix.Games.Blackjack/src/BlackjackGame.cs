@@ -201,7 +201,8 @@ public sealed class BlackjackGame : IGameModule
                     : $"у дилера открыта {_dealer[0]}";
                 string mine = $"У вас {Total(hand)} ({hand.Count} " +
                               Cards.Plural(hand.Count, "карта", "карты", "карт") + ")";
-                return _online && !_stood ? $"{mine}, {dealer}, ход у игрока {Name(_toAct)}" : $"{mine}, {dealer}";
+                // Online the line goes to every seat, so it names the turn, not a hand.
+                return _online ? $"Ход у игрока {Name(_toAct)}, {dealer}" : $"{mine}, {dealer}";
             }
         }
 
@@ -435,16 +436,16 @@ public sealed class BlackjackGame : IGameModule
                     Finish(lost: true, draw: false, reason: "перебор");
                     return;
                 }
-                Talk($"{card}. У игрока {Name(seat)} перебор: {total}.");
+                Talk($"Игрок {Name(seat)} берёт карту: перебор.");
+                ToSeat(seat, $"{card}. Перебор: {total}.");
                 CueSeat(seat, GameCue.Defeat);
                 // Online the busted seat is only flagged; the loss is counted later in
                 // SettleOnline, when the dealer has played.
                 NextSeat();
                 return;
             }
-            Talk($"{card}. " +
-                 (_online ? $"У игрока {Name(seat)} {total}, " : $"У вас {total}, ") +
-                 $"{hand.Count} {Cards.Plural(hand.Count, "карта", "карты", "карт")}.");
+            if (_online) Talk($"Игрок {Name(seat)} берёт карту.");
+            ToSeat(seat, $"{card}. У вас {total}, {hand.Count} {Cards.Plural(hand.Count, "карта", "карты", "карт")}.");
             // The five-card check comes after the bust check, so a fifth card that goes over
             // twenty-one is still a loss. It also comes before the twenty-one check, so five cards
             // totalling exactly twenty-one count as a five-card win and are not compared with the
@@ -479,10 +480,7 @@ public sealed class BlackjackGame : IGameModule
                 DealerPlay();
                 return;
             }
-            if (_online)
-                ToSeat(seat, $"У вас {total}. Ещё карту или хватит?");
-            else
-                Talk("Ещё карту или хватит?");
+            ToSeat(seat, "Ещё карту или хватит?");
             _host.Status(Status);
         }
 
@@ -555,8 +553,11 @@ public sealed class BlackjackGame : IGameModule
             int me = Total(Hand(0));
             int d = Total(_dealer);
             // The local comparison ignores five-card status, because a local five-card hand has
-            // already finished in Hit.
-            if (d > 21)
+            // already finished in Hit. A hand over twenty-one (two aces always worth eleven) loses
+            // whatever the dealer has.
+            if (me > 21)
+                Finish(lost: true, draw: false, reason: "перебор");
+            else if (d > 21)
             {
                 Talk($"Перебор у дилера: {d}.");
                 Finish(lost: false, draw: false, reason: "перебор дилера");
@@ -592,7 +593,7 @@ public sealed class BlackjackGame : IGameModule
                 // The order of these checks decides the result: a bust loses even when the dealer
                 // also busts, and a five-card hand wins even against a dealer twenty-one. Only
                 // after those two is the dealer's bust or the totals compared.
-                if (_bust[i])
+                if (_bust[i] || me > 21)
                 {
                     lost = true;
                     reason = "перебор";

@@ -171,6 +171,9 @@ namespace Ralterix.Games.Creatures
             /// </summary>
             private bool IsBot(int seat) => !_online && !_hotseat && seat != 0;
 
+            /// <summary>Кто спрашивает: в сети — своё место, на двоих — тот, чей ход, против компьютера — человек.</summary>
+            private int Asker => _online ? _host.Seat : _hotseat ? _turn : 0;
+
             /// <summary>Противник места.</summary>
             internal static int Other(int seat) => 1 - seat;
 
@@ -448,6 +451,7 @@ namespace Ralterix.Games.Creatures
                 _round = 1;
                 _cursor = 0;
                 _wins[0] = _wins[1] = 0;
+                _lastBattle = null!;
                 _games++;
                 Deal();
                 Talk("Новая дуэль: звери перетасованы и снова по рукам.");
@@ -519,7 +523,7 @@ namespace Ralterix.Games.Creatures
                 // is -1, plus 5 is 4, and 4 % 5 is 4, which is the last card.
                 _cursor = ((_cursor + delta) % n + n) % n;
                 var b = _hand[_turn][_cursor];
-                Talk(b.Name + ": сила " + Numbers.Word(b.Power) + ", стихия " + Bestiary.OfWord(b.Kind) + ".");
+                Tell(_turn, b.Name + ": сила " + Numbers.Word(b.Power) + ", стихия " + Bestiary.OfWord(b.Kind) + ".");
                 _host.Cue(GameCue.Click);
             }
 
@@ -542,9 +546,7 @@ namespace Ralterix.Games.Creatures
 
             private void SayHand()
             {
-                // Online, each client asks about its own seat. At one computer, the hand shown is
-                // the one of the seat whose turn it is.
-                int seat = _online ? _host.Seat : _turn;
+                int seat = Asker;
                 Tell(seat, Name(seat) + ", ваша рука: " + HandLine(seat) + ".");
             }
 
@@ -569,12 +571,12 @@ namespace Ralterix.Games.Creatures
                     return;
                 }
                 // Свою карту место видит всегда; чужая называется, только когда обе на столе.
-                int mine = _online ? _host.Seat : _turn;
+                int mine = Asker;
                 Beast mineCard = _played[mine];
                 Beast theirCard = _played[Other(mine)];
-                if (mineCard == null) Talk("Вы ещё не выкладывали зверя.");
-                else if (theirCard == null) Talk("Вы положили " + mineCard.Name + ": сила " + Numbers.Word(mineCard.Power) + ". Соперник ещё думает.");
-                else Talk("Вы положили " + mineCard.Name + ", соперник — " + theirCard.Name + ".");
+                if (mineCard == null) Tell(mine, "Вы ещё не выкладывали зверя.");
+                else if (theirCard == null) Tell(mine, "Вы положили " + mineCard.Name + ": сила " + Numbers.Word(mineCard.Power) + ". Соперник ещё думает.");
+                else Tell(mine, "Вы положили " + mineCard.Name + ", соперник — " + theirCard.Name + ".");
             }
 
             private void DoHint()
@@ -584,7 +586,7 @@ namespace Ralterix.Games.Creatures
                     Talk("Партия кончена: осталось ответить на окно продолжения.");
                     return;
                 }
-                int seat = _online ? _host.Seat : _turn;
+                int seat = Asker;
                 // Online, a player may ask for a hint off turn; the hint then concerns that
                 // player's own hand.
                 if (!CanAct() && !_online)
@@ -595,7 +597,7 @@ namespace Ralterix.Games.Creatures
                 if (_hand[seat].Count == 0) { Talk("Рука пуста — все звери уже сыграны."); return; }
                 var best = _hand[seat][0];
                 foreach (var b in _hand[seat]) if (b.Power > best.Power) best = b;
-                Talk("Выбирайте зверя стрелками и жмите Энтер. Самый сильный на руке — " + best.Name +
+                Tell(seat, "Выбирайте зверя стрелками и жмите Энтер. Самый сильный на руке — " + best.Name +
                      ": сила " + Numbers.Word(best.Power) + ", стихия " + Bestiary.OfWord(best.Kind) + ". " +
                      "Помните: стихия даёт два сверху — огонь бьёт лес, лес бьёт воду, вода бьёт огонь.");
             }

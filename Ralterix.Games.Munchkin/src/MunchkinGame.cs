@@ -81,8 +81,8 @@ public sealed class MunchkinGame : IGameModule
         private int _boost, _helper = -1, _share, _monsterSeat = -1;
         private bool _jabbed;
         private readonly List<MCard> _spent = [];
-        private readonly List<string> _said = [], _saidTo = [];
-        private int _saidSeat = -1;
+        private readonly List<string> _said = [];
+        private readonly List<(int Seat, string Text)> _saidTo = [];
         public Session(IGameHost host) { _host = host; _rng = new Random(); }
 
         // ----- речь и окружение
@@ -114,19 +114,16 @@ public sealed class MunchkinGame : IGameModule
         private void Talk(string text) => _said.Add(text);
         private void Whisper(int seat, string text)
         {
-            // Online, whispers go only to the last seat named before Flush. Mixing seats in one
-            // batch sends all the text to the latest one.
-            if (_online) { _saidSeat = seat; _saidTo.Add(text); } else _said.Add(text);
+            // Online, each seat's whispers are kept apart and go to that seat alone.
+            if (_online) _saidTo.Add((seat, text)); else _said.Add(text);
         }
         private void Flush()
         {
             // The shared text is said before the private text. Flush always empties both buffers.
             if (_said.Count > 0) { _host.Say(string.Join(" ", _said), true); _said.Clear(); }
-            if (_saidTo.Count > 0 && _saidSeat >= 0)
-            {
-                _host.SayTo(_saidSeat, string.Join(" ", _saidTo), true);
-                _saidTo.Clear(); _saidSeat = -1;
-            }
+            foreach (var whisper in _saidTo.GroupBy(w => w.Seat))
+                _host.SayTo(whisper.Key, string.Join(" ", whisper.Select(w => w.Text)), true);
+            _saidTo.Clear();
         }
         /// <summary>За какого игрока играет этот компьютер: в партии по сети — за своего.</summary>
         private int Me => _online ? Math.Clamp(_host.Seat, 0, _n - 1) : 0;
@@ -419,10 +416,8 @@ public sealed class MunchkinGame : IGameModule
             // new game at once through AskContinue, which raises _games, so comparing against this
             // snapshot tells the rest of Win to stop, not to touch state of the next game.
             int serial = _games; // партия могла кончиться прямо в бою — тогда после неё решать уже нечего
-            // Cards from _spent count only when the winner is the seat of this computer. A bot
-            // winner is credited through FightNow or BotStep, which check the combined power
-            // themselves before calling Win.
-            int force = Power(seat) + (seat == Me ? _spent.Sum(c => c.Bonus) : 0) + (_helper >= 0 ? Power(_helper) : 0);
+            // The one-shots in _spent are the fighter's, whoever the fighter is.
+            int force = Power(seat) + _spent.Sum(c => c.Bonus) + (_helper >= 0 ? Power(_helper) : 0);
             CueTo(seat, GameCue.Success);
             Talk($"{CapName(seat)} побил монстра: сила {Num(force)}, у монстра {Num(MonsterPower)}.");
             if (_jabbed) Talk("Подлянка не помогла — монстр всё равно побит.");
@@ -491,6 +486,7 @@ public sealed class MunchkinGame : IGameModule
             bool nimble = MunchkinSets.Nimble(_klass[Me]) || Worn(Me).Any(c => MunchkinSets.LightFeet(c.Name));
             int need = nimble ? 4 : 5;
             if (_online) Talk($"{CapName(Me)} бежит. Бросок кубика: {Num(roll)}, нужно {Num(need)}."); else Talk($"Бросок кубика: {Num(roll)}. Нужно {Num(need)}.");
+            _discarded++;
             if (roll >= need)
             {
                 CueMe(GameCue.MenuMove);
@@ -851,25 +847,26 @@ public sealed class MunchkinGame : IGameModule
             MCard? replaced = null;
             switch (card.Slot)
             {
-                case MSlot.Head: replaced = _head[Me]; _head[Me] = card; break;
-                case MSlot.Body: replaced = _body[Me]; _body[Me] = card; break;
-                case MSlot.Feet: replaced = _feet[Me]; _feet[Me] = card; break;
+                case MSlot.Head: replaced = _head[Me]; _head[Me] = card; if (replaced != null) _discarded++; break;
+                case MSlot.Body: replaced = _body[Me]; _body[Me] = card; if (replaced != null) _discarded++; break;
+                case MSlot.Feet: replaced = _feet[Me]; _feet[Me] = card; if (replaced != null) _discarded++; break;
                 default:
                     // Руки: однорукая вещь занимает одну руку, двуручная — две; слабейшие уходят в сброс.
                     var need = card.TwoHands ? 2 : 1;
                     // Lowest-bonus hand items are dropped until the new item fits. Only the first
                     // dropped item is reported as replaced, even if two leave for a two-handed
                     // weapon. Nothing is dropped for an item that can never fit.
-                    while (HandCap(Me) >= need && HandCap(Me) - _hands[Me].Count < need && _hands[Me].Count > 0)
+                    while (HandCap(Me) >= need && HandCap(Me) - _hands[Me].Sum(c => c.TwoHands ? 2 : 1) < need && _hands[Me].Count > 0)
                     {
                         var dropped = _hands[Me].OrderBy(c => c.Bonus).First();
                         _hands[Me].Remove(dropped);
+                        _discarded++;
                         replaced ??= dropped;
                     }
                     // Without a race that holds two, the cap is one hand. A two-handed item then
                     // needs 2 slots against a cap of 1 and can never be worn, even with empty
                     // hands.
-                    if (HandCap(Me) - _hands[Me].Count < need)
+                    if (HandCap(Me) - _hands[Me].Sum(c => c.TwoHands ? 2 : 1) < need)
                     {
                         Whisper(Me, "Руки заняты: сначала снимите что-нибудь.");
                         return;
@@ -979,7 +976,7 @@ public sealed class MunchkinGame : IGameModule
         private void SayFight()
         {
             if (_monster == null) { Whisper(Me, "Боя нет: никто ни с кем не бьётся."); Flush(); return; }
-            int force = Power(_monsterSeat) + (_monsterSeat == Me ? _spent.Sum(c => c.Bonus) : 0);
+            int force = Power(_monsterSeat) + _spent.Sum(c => c.Bonus);
             string helper = _helper >= 0 ? $", помогает {Name(_helper)} с силой {Num(Power(_helper))}" : ", помощников нет";
             Whisper(Me, $"Бой: {CapName(_monsterSeat)} — сила {Num(force)}, монстр {_monster.Name} — сила {Num(MonsterPower)}{helper}. " +
                 (_jabbed ? "В бой подкинуто усиление, монстр сильнее. " : "") + "За победу монстр даёт сокровищ: " + Num(_monster.Treasure) + ", и уровень.");
@@ -1223,15 +1220,15 @@ public sealed class MunchkinGame : IGameModule
                 Flush();
                 return;
             }
-            // When a helper is recorded, the bot claims the win without checking combined power.
-            // In a local game a helper is set only through AskHelp, which checks the total
-            // beforehand.
-            if (_helper >= 0) { Win(k); Flush(); return; }
+            // With a helper the bot wins only while the combined power still beats the monster:
+            // a jab may have raised it since the helper agreed.
+            if (_helper >= 0 && power + Power(_helper) > MonsterPower) { Win(k); Flush(); return; }
             // Сбежать: бросок кубика.
             int roll = _rng.Next(6) + 1;
             bool nimble = MunchkinSets.Nimble(_klass[k]) || Worn(k).Any(c => MunchkinSets.LightFeet(c.Name));
             int need = nimble ? 4 : 5;
             Talk($"{CapName(k)} не осилит монстра и бежит. Бросок: {Num(roll)}, нужно {Num(need)}.");
+            _discarded++;
             // A bot that escapes leaves _monster set here. EndTurn clears it, together with the
             // rest of the fight state.
             if (roll >= need)
