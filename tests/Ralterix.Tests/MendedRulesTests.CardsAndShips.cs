@@ -8,20 +8,6 @@ public partial class MendedRulesTests
 {
     private static readonly string[] Pair = ["Аня", "Боря"];
 
-    /// <summary>Records the texts a game draws.</summary>
-    private sealed class TextScreen : IVisualSurface
-    {
-        public readonly List<string> Texts = [];
-        public double Width => 800;
-        public double Height => 600;
-        public void Clear(uint argb) { }
-        public void Rect(double x, double y, double w, double h, uint fill, uint stroke = 0, double thickness = 1) { }
-        public void Line(double x1, double y1, double x2, double y2, uint color, double thickness = 1) { }
-        public void Circle(double cx, double cy, double r, uint fill, uint stroke = 0, double thickness = 1) { }
-        public void Text(double x, double y, string text, uint color, double size = 14, bool center = false, bool bold = false) => Texts.Add(text);
-        public void Picture(string name, double x, double y, double w, double h, bool cover = false) { }
-    }
-
     [Fact]
     public void DuelPrivateLinesAskersHandAndNewDuelTable()
     {
@@ -131,7 +117,7 @@ public partial class MendedRulesTests
         // Online, the table's screen shows the table seat's own score.
         t = new Table("battleship", "online", Pair);
         t.Get<int[]>("_seatWins")[0] = 1;
-        var screen = new TextScreen();
+        var screen = new RulesTests.Canvas();
         t.Host.Session!.Render(screen, 0);
         Assert.Contains("Счёт: побед 1, поражений 0", screen.Texts);
 

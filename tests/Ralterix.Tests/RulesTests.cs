@@ -38,17 +38,18 @@ public class RulesTests
             on.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
     }
 
-    /// <summary>Records the fills of the squares a game draws.</summary>
-    private sealed class Canvas : IVisualSurface
+    /// <summary>Records the fills of the squares and the texts a game draws.</summary>
+    internal sealed class Canvas : IVisualSurface
     {
         public readonly List<uint> Fills = [];
+        public readonly List<string> Texts = [];
         public double Width => 800;
         public double Height => 600;
         public void Clear(uint argb) { }
         public void Rect(double x, double y, double w, double h, uint fill, uint stroke = 0, double thickness = 1) => Fills.Add(fill);
         public void Line(double x1, double y1, double x2, double y2, uint color, double thickness = 1) { }
         public void Circle(double cx, double cy, double r, uint fill, uint stroke = 0, double thickness = 1) { }
-        public void Text(double x, double y, string text, uint color, double size = 14, bool center = false, bool bold = false) { }
+        public void Text(double x, double y, string text, uint color, double size = 14, bool center = false, bool bold = false) => Texts.Add(text);
         public void Picture(string name, double x, double y, double w, double h, bool cover = false) { }
     }
 
