@@ -207,7 +207,9 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         private GameSetup _setup = new();
         private string _p1 = "Первый игрок", _p2 = "Компьютер";
         private char _turn = Cross;
-        private int _cur, _n = 3, _k = 3;
+        private int _n = 3, _k = 3;
+        /// <summary>One cursor per seat online, so the waiting seat's arrows never move the mover's frame.</summary>
+        private readonly int[] _cur = new int[2];
         private bool _mise, _blocked;
         private int[][] _lines = [];
         private bool _over;
@@ -230,10 +232,11 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         public int TurnSeat => _over ? -1 : _turn == Cross ? 0 : 1;
 
         private int BoardCells => _n * _n;
+        private int Cur { get => _cur[Online ? host.Seat : 0]; set => _cur[Online ? host.Seat : 0] = value; }
 
         public string Status => _over ? "Партия закончена — ждём окно продолжения"
-            : HotSeat ? $"Ход: {NameOf(_turn)}. Курсор: {Coords.Short(Row(_cur), Col(_cur))}"
-            : $"Ваш ход. Курсор: {Coords.Short(Row(_cur), Col(_cur))}";
+            : HotSeat ? $"Ход: {NameOf(_turn)}. Курсор: {Coords.Short(Row(Cur), Col(Cur))}"
+            : $"Ваш ход. Курсор: {Coords.Short(Row(Cur), Col(Cur))}";
 
         public string Help
         {
@@ -362,7 +365,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
             // The saved board becomes the live board, including its blocked cells.
             _b = state.Board.ToCharArray();
             _turn = state.Turn;
-            _cur = state.Cursor;
+            Cur = state.Cursor;
             _wins = state.Wins;
             _draws = state.Draws;
             _losses = state.Losses;
@@ -394,7 +397,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                 Mode = _setup.Mode,
                 Board = new string(_b),
                 Turn = _turn,
-                Cursor = _cur,
+                Cursor = Cur,
                 Wins = _wins,
                 Draws = _draws,
                 Losses = _losses,
@@ -432,7 +435,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         private void NewGame()
         {
             Reset();
-            _cur = 0;
+            Array.Clear(_cur);
             host.Cue(GameCue.UiConfirm);
             host.Say(HotSeat ? $"Новая партия. {BoardLine} Первым ходит {_p1}." : $"Новая партия. {BoardLine} Ваш ход.", true);
             host.Status(Status);
@@ -468,7 +471,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                 case KeyCode.Space:
                 case KeyCode.Enter:
                     if (_over) host.Say("Партия закончена. Сыграть ещё — в окне продолжения: Энтер, отказ — Эскейп.", true);
-                    else Place(_cur);
+                    else Place(Cur);
                     break;
                 case KeyCode.F6:
                     SaveLocalGame();
@@ -501,8 +504,8 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         /// </summary>
         private void Move(int dRow, int dCol, bool throughEdge)
         {
-            var row = Row(_cur) + dRow;
-            var col = Col(_cur) + dCol;
+            var row = Row(Cur) + dRow;
+            var col = Col(Cur) + dCol;
             if (row < 0 || row >= _n || col < 0 || col >= _n)
             {
                 if (!throughEdge)
@@ -519,9 +522,9 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         private void SetCursor(int i)
         {
             // Wraps any index into 0..BoardCells-1, so negative values are also handled.
-            _cur = (i % BoardCells + BoardCells) % BoardCells;
+            Cur = (i % BoardCells + BoardCells) % BoardCells;
             host.Cue(GameCue.UiMove);
-            host.Say(CellSpeech(_cur), true);
+            host.SayTo(host.Seat, CellSpeech(Cur), true);
             host.Status(Status);
         }
 
@@ -677,7 +680,7 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
         {
             '\0' => "Свободных клеток не осталось. Ничья.",
             Cross => HotSeat ? $"{WinnerLine} Победил {_p1}." : $"{WinnerLine} {_p1}, вы выиграли.",
-            _ => HotSeat ? $"{WinnerLine} Победил {_p2}." : $"{WinnerLine} Компьютер собрал ряд. Вы проиграли.",
+            _ => HotSeat ? $"{WinnerLine} Победил {_p2}." : $"{WinnerLine} {(_mise ? "Вы собрали" : "Компьютер собрал")} ряд. Вы проиграли.",
         };
 
         /// <summary>Победная строка партии с учётом условий.</summary>
@@ -726,18 +729,18 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
                     {
                         var i = r * _n + c;
                         var name = _b[i] switch { Empty => "пусто", Cross => X, Nought => O, _ => "закрыта" };
-                        row.Add(i == _cur ? $"{CoordSpeech(i)} {name} (курсор)" : $"{CoordSpeech(i)} {name}");
+                        row.Add(i == Cur ? $"{CoordSpeech(i)} {name} (курсор)" : $"{CoordSpeech(i)} {name}");
                     }
                     parts.Add($"Ряд {r + 1}: {string.Join(", ", row)}.");
                 }
-                host.Say(string.Join(" ", parts), true);
+                host.SayTo(host.Seat, string.Join(" ", parts), true);
                 return;
             }
             var filled = new List<string>();
             for (var i = 0; i < BoardCells; i++)
-                if (_b[i] != Empty) filled.Add($"{CoordSpeech(i)} {_b[i] switch { Cross => X, Nought => O, _ => "закрыта" }}{(i == _cur ? " (курсор)" : "")}");
+                if (_b[i] != Empty) filled.Add($"{CoordSpeech(i)} {_b[i] switch { Cross => X, Nought => O, _ => "закрыта" }}{(i == Cur ? " (курсор)" : "")}");
             var free = FreeCells().Count;
-            host.Say(filled.Count == 0 ? $"Поле {_n} на {_n} пустое. Свободно {free}."
+            host.SayTo(host.Seat, filled.Count == 0 ? $"Поле {_n} на {_n} пустое. Свободно {free}."
                 : $"Занято: {string.Join(", ", filled)}. Свободно {free}.", true);
         }
 
@@ -949,8 +952,8 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
             var i = r * _n + c;
             if (activate)
             {
-                _cur = i;
-                Place(_cur);
+                Cur = i;
+                Place(Cur);
             }
             else SetCursor(i);
             return true;
@@ -986,8 +989,8 @@ public sealed class TicTacToeGame : IGameModule, IGameSaveSupport
             }
             if (!_over)
             {
-                var x = left + cell * (_cur % _n);
-                var y = top + cell * (_cur / _n);
+                var x = left + cell * (Cur % _n);
+                var y = top + cell * (Cur / _n);
                 // The cursor frame width pulses between 1 and 5 as the time value changes.
                 var pulse = 3 + 2 * Math.Sin(time * 4);
                 s.Rect(x + 4, y + 4, cell - 8, cell - 8, 0x14FFD166, 0xFFFFD166, pulse);
