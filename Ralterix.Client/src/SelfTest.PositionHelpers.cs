@@ -272,7 +272,7 @@ internal static partial class SelfTest
             SetField(cells[i], "Name", names[i]);
         // The cursor goes back to cell 0 after dealing so later presses start from a known
         // position.
-        SetField(session, "_cur", 0);
+        FieldValue<int[]>(session, "_cur")[0] = 0;
     }
 
     private static System.Collections.Generic.List<int> MemClosed(object session)
@@ -285,7 +285,7 @@ internal static partial class SelfTest
 
     private static void MemPressAt(object session, int i)
     {
-        SetField(session, "_cur", i);
+        FieldValue<int[]>(session, "_cur")[0] = i;
         ((IGameSession)session).Key(GameKey.Of(KeyCode.Enter));
     }
 

@@ -43,7 +43,8 @@ internal sealed class Session : IGameSession, ITurnGame
     Card[] _b = Array.Empty<Card>();
     int _rows = 4, _cols = 4;          // поле целиком
     int _pairsTotal = 8;               // сколько всего пар спрятано
-    int _cur;
+    // One cursor per seat online, so the waiting seat's arrows never move the mover's.
+    readonly int[] _cur = new int[2];
     int _attempts, _turn;
     int _wins, _draws, _losses;        // за смену
     int _best;                          // лучшая одиночная партия — в попытках (0: ещё не играли)
@@ -71,6 +72,7 @@ internal sealed class Session : IGameSession, ITurnGame
     bool AgainstBot => !Solo && !TwoPlayers;
 
     int Cells => _rows * _cols;
+    int Cur { get => _cur[Online ? _host.Seat : 0]; set => _cur[Online ? _host.Seat : 0] = value; }
     /// <summary>
     /// The computer always sits in seat 1, so it moves only when _turn is 1.
     /// </summary>
@@ -127,7 +129,7 @@ internal sealed class Session : IGameSession, ITurnGame
         _botKnows.Clear();
         _attempts = 0;
         _pairs[0] = _pairs[1] = 0;
-        _cur = 0;
+        Array.Clear(_cur);
         _turn = 0;
         _over = false;
         _phase = Phase.Play;
@@ -277,7 +279,7 @@ internal sealed class Session : IGameSession, ITurnGame
         }
         // This is reached only in Play, so the computer's cursor moves and the player's presses
         // never overlap.
-        Flip(_cur);
+        Flip(Cur);
     }
 
     void Flip(int i)
@@ -403,8 +405,8 @@ internal sealed class Session : IGameSession, ITurnGame
 
     void Move(int dRow, int dCol, bool throughEdge)
     {
-        var row = Row(_cur) + dRow;
-        var col = Col(_cur) + dCol;
+        var row = Row(Cur) + dRow;
+        var col = Col(Cur) + dCol;
         if (row < 0 || row >= _rows || col < 0 || col >= _cols)
         {
             if (!throughEdge)
@@ -422,9 +424,9 @@ internal sealed class Session : IGameSession, ITurnGame
     void SetCursor(int i)
     {
         // The double modulo maps any integer into range. For example, -1 with 16 cells gives 15.
-        _cur = ((i % Cells) + Cells) % Cells;
+        Cur = ((i % Cells) + Cells) % Cells;
         _host.Cue(GameCue.Move);
-        _host.Say(CardSpeech(_cur));
+        _host.SayTo(_host.Seat, CardSpeech(Cur));
         _host.Status(Status);
     }
 
@@ -435,8 +437,8 @@ internal sealed class Session : IGameSession, ITurnGame
             : _phase == Phase.Bot
                 ? "Ход компьютера"
                 : TwoPlayers
-                    ? $"Ход: {NameOf(_turn)}. Курсор: {Coords.Short(Row(_cur), Col(_cur))}"
-                    : $"Курсор: {Coords.Short(Row(_cur), Col(_cur))}. Пар собрано {_pairs[0]} из {_pairsTotal}";
+                    ? $"Ход: {NameOf(_turn)}. Курсор: {Coords.Short(Row(Cur), Col(Cur))}"
+                    : $"Курсор: {Coords.Short(Row(Cur), Col(Cur))}. Пар собрано {_pairs[0]} из {_pairsTotal}";
 
     public string Help =>
         HotSeatLine +
@@ -848,8 +850,8 @@ internal sealed class Session : IGameSession, ITurnGame
         // Рамка курсора, пока карточки не закрываются.
         if (!_over && _phase != Phase.Show)
         {
-            var x = left + cell * Col(_cur);
-            var y = top + cell * Row(_cur);
+            var x = left + cell * Col(Cur);
+            var y = top + cell * Row(Cur);
             // The cursor border width pulses between 1 and 5.
             var pulse = 3.0 + 2.0 * Math.Sin(time * 4);
             s.Rect(x + 2, y + 2, cell - 4, cell - 4, 0x14FFD166u, 0xFFFFD166u, pulse);
