@@ -158,14 +158,17 @@ public sealed class ChessGame : IGameModule
         private bool _hotseat, _online, _askPromo = true;
         private int _botLevel = 2;
         /// <summary>
-        /// _cur starts at 60, which is e1 (row 7, col 4). _sel is -1 when no piece is selected.
+        /// _cur holds one cursor per seat (online each seat browses on its own); it starts at 60,
+        /// which is e1 (row 7, col 4). _sel is -1 when no piece is selected.
         /// </summary>
-        private int _cur = 60, _sel = -1;
+        private readonly int[] _cur = [60, 60];
+        private int _sel = -1;
         /// <summary>
         /// _promo is non-empty only while the game waits for the promotion choice. Key routes every
         /// keystroke to the promotion prompt until it is cleared.
         /// </summary>
         private List<Move> _promo = [];
+        private int Cur { get => _cur[_online ? _host.Seat : 0]; set => _cur[_online ? _host.Seat : 0] = value; }
 
         private int _turn = 1;
         private bool _over;
@@ -203,7 +206,7 @@ public sealed class ChessGame : IGameModule
         public string Status => _over
             ? "Партия закончена — открыто окно продолжения"
             : (_hotseat ? (_turn > 0 ? "Ход белых" : "Ход чёрных") : (_turn > 0 ? "Ваш ход" : "Ход компьютера"))
-              + (InCheck(_b, _turn) ? ", шах" : "") + $". Ход {_full}, курсор {CellName(_cur)}.";
+              + (InCheck(_b, _turn) ? ", шах" : "") + $". Ход {_full}, курсор {CellName(Cur)}.";
 
         public string Help =>
             "Шахматы. Стрелки водят курсор по доске, клетка называется по-шахматному. Энтер — выбрать "
@@ -254,7 +257,7 @@ public sealed class ChessGame : IGameModule
             _over = false;
             _sel = -1;
             _promo = [];
-            _cur = Sq(4, 7);
+            Array.Fill(_cur, Sq(4, 7));
             _moves.Clear();
             _seen.Clear();
             // The starting position counts as its first occurrence, so returning to it twice more
@@ -267,7 +270,7 @@ public sealed class ChessGame : IGameModule
                 : _hotseat
                     ? "Играют белые и чёрные. Первыми ходят белые."
                     : $"Ваши фигуры белые, внизу. Соперник — компьютер, {GameSetup.BotLevelName(_botLevel)}.";
-            _host.Say($"Шахматы. {about} Курсор на {CellSpeech(_cur)}. "
+            _host.Say($"Шахматы. {about} Курсор на {CellSpeech(Cur)}. "
                       + "Энтер — выбрать фигуру, Эф3 — прочитать свои фигуры.", interrupt: true);
             _host.Status(Status);
             _host.Log("Новая партия в шахматы.");
@@ -331,8 +334,8 @@ public sealed class ChessGame : IGameModule
 
         private void MoveCursor(int dRow, int dCol, bool throughEdge)
         {
-            var row = _cur / 8 + dRow;
-            var col = _cur % 8 + dCol;
+            var row = Cur / 8 + dRow;
+            var col = Cur % 8 + dCol;
             if (row is < 0 or > 7 || col is < 0 or > 7)
             {
                 if (!throughEdge)
@@ -347,9 +350,9 @@ public sealed class ChessGame : IGameModule
                 col = (col + 8) % 8;
             }
 
-            _cur = row * 8 + col;
+            Cur = row * 8 + col;
             _host.Cue(GameCue.Move);
-            _host.Say(CellSpeech(_cur), interrupt: true);
+            _host.SayTo(_host.Seat, CellSpeech(Cur), interrupt: true);
             _host.Status(Status);
         }
 
@@ -361,7 +364,7 @@ public sealed class ChessGame : IGameModule
                 return;
             }
 
-            var cell = _cur;
+            var cell = Cur;
             if (_sel < 0)
             {
                 // Selecting fails on an empty square as well, because Math.Sign(0) never equals
@@ -447,7 +450,7 @@ public sealed class ChessGame : IGameModule
 
             if (_sel < 0)
             {
-                _host.Say("Ничего не выбрано. " + CellSpeech(_cur), interrupt: true);
+                _host.Say("Ничего не выбрано. " + CellSpeech(Cur), interrupt: true);
                 return;
             }
 
@@ -1377,12 +1380,14 @@ public sealed class ChessGame : IGameModule
 
         private void SayMine()
         {
-            var moves = TurnMoves();
+            // Online the asker's own side (seat 0 white), offline the side to move.
+            var side = _online ? (_host.Seat == 0 ? 1 : -1) : _turn;
+            var moves = Legal(_b, side, _castle, side == _turn ? _ep : -1);
             var parts = new List<string>();
             for (var i = 0; i < 64; i++)
             {
-                // Only the pieces of the side to move are listed.
-                if (Math.Sign(_b[i]) != _turn)
+                // Only the pieces of that side are listed.
+                if (Math.Sign(_b[i]) != side)
                 {
                     continue;
                 }
@@ -1394,12 +1399,12 @@ public sealed class ChessGame : IGameModule
 
             if (parts.Count == 0)
             {
-                _host.Say(_hotseat ? "У этой стороны фигур не осталось." : "У вас фигур не осталось.", interrupt: true);
+                _host.SayTo(_host.Seat, _hotseat ? "У этой стороны фигур не осталось." : "У вас фигур не осталось.", interrupt: true);
                 return;
             }
 
-            var who = _hotseat ? (_turn > 0 ? "У белых" : "У чёрных") : "У вас";
-            _host.Say($"{who} {parts.Count} {Cards.Plural(parts.Count, "фигура", "фигуры", "фигур")}. "
+            var who = _hotseat ? (side > 0 ? "У белых" : "У чёрных") : "У вас";
+            _host.SayTo(_host.Seat, $"{who} {parts.Count} {Cards.Plural(parts.Count, "фигура", "фигуры", "фигур")}. "
                       + string.Join(". ", parts) + ".", interrupt: true);
         }
 
@@ -1613,7 +1618,7 @@ public sealed class ChessGame : IGameModule
 
             // A fill of 0 draws only the outline, so the cursor and selection frames do not hide
             // the piece underneath.
-            s.Rect(left + (_cur % 8) * cell, top + (_cur / 8) * cell, cell, cell, 0u, 0xFFFFE082u, 3);
+            s.Rect(left + (Cur % 8) * cell, top + (Cur / 8) * cell, cell, cell, 0u, 0xFFFFE082u, 3);
             if (_sel >= 0)
             {
                 s.Rect(left + (_sel % 8) * cell, top + (_sel / 8) * cell, cell, cell, 0u, 0xFF6BD08Au, 3);
