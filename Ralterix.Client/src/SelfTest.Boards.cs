@@ -10,7 +10,7 @@ internal static partial class SelfTest
     {
         foreach (var cell in new[] { from, to })
         {
-            SetField(session, "_cur", (8 - (cell[1] - '0')) * 8 + (cell[0] - 'a'));
+            FieldValue<int[]>(session, "_cur")[seat] = (8 - (cell[1] - '0')) * 8 + (cell[0] - 'a');
             PressAs(session, host, seat, GameKey.Of(KeyCode.Enter));
         }
     }
@@ -76,9 +76,9 @@ internal static partial class SelfTest
     /// <summary>Шашку с пункта на пункт (25 — выброс): выбрать Энтером, встать на цель, Энтер.</summary>
     private static void BackgammonMove(IGameSession session, int from, int to)
     {
-        SetField(session, "_cur", from);
+        FieldValue<int[]>(session, "_cur")[0] = from;
         session.Key(GameKey.Of(KeyCode.Enter));
-        SetField(session, "_cur", to);
+        FieldValue<int[]>(session, "_cur")[0] = to;
         session.Key(GameKey.Of(KeyCode.Enter));
     }
 

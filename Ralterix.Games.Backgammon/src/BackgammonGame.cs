@@ -161,7 +161,10 @@ public sealed class BackgammonGame : IGameModule
         /// </summary>
         private readonly sbyte[] _p;
 
-        private int _cur;
+        /// <summary>
+        /// One cursor per seat: online each seat browses on its own, offline only index 0 is used.
+        /// </summary>
+        private readonly int[] _cur;
         private int _sel;
 
         private List<int> _dice;
@@ -191,7 +194,7 @@ public sealed class BackgammonGame : IGameModule
         {
             this.host = host;
             _p = new sbyte[27];
-            _cur = 1;
+            _cur = new[] { 1, 1 };
             _dice = new List<int>();
             _turn = 1;
             _moves = new List<string>();
@@ -208,6 +211,8 @@ public sealed class BackgammonGame : IGameModule
         /// game reports −1 so no seat is asked to move.
         /// </summary>
         public int TurnSeat => _over ? -1 : (_turn > 0 ? 0 : 1);
+
+        private int Cur { get => _cur[_online ? host.Seat : 0]; set => _cur[_online ? host.Seat : 0] = value; }
 
         private string Name(int seat)
         {
@@ -295,7 +300,7 @@ public sealed class BackgammonGame : IGameModule
             Array.Clear(_p);
             _p[1] = 15;
             _p[24] = -15;
-            _cur = 1;
+            Array.Fill(_cur, 1);
             _sel = 0;
             _dice = new List<int>();
             _rolled = false;
@@ -312,7 +317,7 @@ public sealed class BackgammonGame : IGameModule
                     ? "Играют белые и чёрные. Первыми ходят белые."
                     : "Ваши шашки белые: они стоят на первом пункте и идут к двадцать четвёртому. Соперник — компьютер, " + GameSetup.BotLevelName(_botLevel) + ".";
 
-            host.Say($"Нарды, длинные. {who} Энтер — бросить кости. Курсор на первом пункте: {PointSpeech(_cur)}.", true);
+            host.Say($"Нарды, длинные. {who} Энтер — бросить кости. Курсор на первом пункте: {PointSpeech(Cur)}.", true);
             host.Status(Status);
             host.Log("Новая партия в нарды.");
         }
@@ -369,7 +374,7 @@ public sealed class BackgammonGame : IGameModule
 
         private void MoveCursor(int step, bool throughEdge)
         {
-            var p = _cur + step;
+            var p = Cur + step;
             // The cursor runs 1–25, so the bear-off stop can be reached with the arrows like a
             // point.
             if (p < 1 || p > Tray)
@@ -378,7 +383,7 @@ public sealed class BackgammonGame : IGameModule
                 if (!throughEdge)
                 {
                     host.Cue(GameCue.Bound);
-                    host.Say("Край. " + PointSpeech(_cur), true);
+                    host.SayTo(host.Seat, "Край. " + PointSpeech(Cur), true);
                     return;
                 }
 
@@ -386,9 +391,9 @@ public sealed class BackgammonGame : IGameModule
                 p = step > 0 ? 1 : Tray;
             }
 
-            _cur = p;
+            Cur = p;
             host.Cue(GameCue.Move);
-            host.Say(PointSpeech(_cur), true);
+            host.SayTo(host.Seat, PointSpeech(Cur), true);
             host.Status(Status);
         }
 
@@ -417,7 +422,7 @@ public sealed class BackgammonGame : IGameModule
 
             // Энтер на своём пункте — выбрать его шашку, на названном — ходить. На выбросе шашку
             // выбрать нельзя: выброс — не пункт, а место назначения.
-            if (_cur == Tray && _sel == 0)
+            if (Cur == Tray && _sel == 0)
             {
                 host.Say($"Выброшено: белых {Off(_p, 1)}, чёрных {Off(_p, -1)}. "
                     + "Сначала выберите шашку, потом встаньте на выброс.", true);
@@ -428,30 +433,30 @@ public sealed class BackgammonGame : IGameModule
             {
                 // The product is positive only when the current side owns a checker on this point,
                 // so empty and opposing points are both refused.
-                if (_p[_cur] * _turn <= 0)
+                if (_p[Cur] * _turn <= 0)
                 {
                     host.Cue(GameCue.Bound);
-                    host.Say(PointSpeech(_cur) + ". Встаньте на свой пункт и нажмите Энтер.", true);
+                    host.Say(PointSpeech(Cur) + ". Встаньте на свой пункт и нажмите Энтер.", true);
                     return;
                 }
 
                 // Only moves allowed by the full-roll rule are offered, so picking a checker can
                 // never lead to a move that strands a playable die.
-                var options = Legal(_p, _turn, _dice, _headUsed, _blockRule, out _).Where(m => m.From == _cur).ToList();
+                var options = Legal(_p, _turn, _dice, _headUsed, _blockRule, out _).Where(m => m.From == Cur).ToList();
 
                 if (options.Count == 0)
                 {
                     host.Cue(GameCue.Bound);
-                    host.Say($"С пункта {_cur} ходить нечем. Эф3 расскажет, какие ходы есть.", true);
+                    host.Say($"С пункта {Cur} ходить нечем. Эф3 расскажет, какие ходы есть.", true);
                     return;
                 }
 
-                _sel = _cur;
+                _sel = Cur;
                 host.Cue(GameCue.Select);
-                host.Say($"Пункт {_cur}, ваших {Math.Abs(_p[_cur])}. Можно: {Dests(options)}.", true);
+                host.Say($"Пункт {Cur}, ваших {Math.Abs(_p[Cur])}. Можно: {Dests(options)}.", true);
                 host.Status(Status);
             }
-            else if (_cur == _sel)
+            else if (Cur == _sel)
             {
                 _sel = 0;
                 host.Cue(GameCue.Move);
@@ -462,12 +467,12 @@ public sealed class BackgammonGame : IGameModule
                 // A default Move has From 0, and no real move starts from 0, so From == 0 below
                 // means no legal move matches the chosen pair of points.
                 var mv = Legal(_p, _turn, _dice, _headUsed, _blockRule, out _)
-                    .FirstOrDefault(m => m.From == _sel && m.To == _cur);
+                    .FirstOrDefault(m => m.From == _sel && m.To == Cur);
 
                 if (mv.From == 0)
                 {
                     host.Cue(GameCue.Bound);
-                    host.Say($"{(_cur == Tray ? "Выброс" : $"Пункт {_cur}")} не подходит. "
+                    host.Say($"{(Cur == Tray ? "Выброс" : $"Пункт {Cur}")} не подходит. "
                         + $"С пункта {_sel} можно: " + Dests(Legal(_p, _turn, _dice, _headUsed, _blockRule, out _)
                             .Where(m => m.From == _sel).ToList()) + ".", true);
                     return;
@@ -491,7 +496,7 @@ public sealed class BackgammonGame : IGameModule
             }
             else
             {
-                host.Say("Ничего не выбрано. " + PointSpeech(_cur) + ".", true);
+                host.Say("Ничего не выбрано. " + PointSpeech(Cur) + ".", true);
             }
         }
 
@@ -1263,12 +1268,14 @@ public sealed class BackgammonGame : IGameModule
         {
             var stacks = new List<string>();
             var total = 0;
+            // Online the asker's own side (seat 0 white), offline the side to move.
+            var side = _online ? (host.Seat == 0 ? 1 : -1) : _turn;
 
             for (var i = 1; i <= 24; i++)
             {
-                if (_p[i] * _turn > 0)
+                if (_p[i] * side > 0)
                 {
-                    var where = i == Head(_turn) ? $"голова, пункт {i}" : $"пункт {i}";
+                    var where = i == Head(side) ? $"голова, пункт {i}" : $"пункт {i}";
                     stacks.Add($"{where} — {Math.Abs(_p[i])}");
                     total += Math.Abs(_p[i]);
                 }
@@ -1276,15 +1283,19 @@ public sealed class BackgammonGame : IGameModule
 
             if (stacks.Count == 0)
             {
-                host.Say("Ваших шашек на доске не осталось.", true);
+                host.SayTo(host.Seat, "Ваших шашек на доске не осталось.", true);
                 return;
             }
 
-            var who = _hotseat ? (_turn > 0 ? "У белых" : "У чёрных") : "У вас";
+            var who = _hotseat ? (side > 0 ? "У белых" : "У чёрных") : "У вас";
             var dice = _rolled && _dice.Count > 0 ? " Брошено: " + DiceNames() + "." : "";
 
             string moves;
-            if (!_rolled)
+            if (side != _turn)
+            {
+                moves = $" Сейчас ход {Name(TurnSeat)}.";
+            }
+            else if (!_rolled)
             {
                 moves = " Кости не брошены: Энтер — бросок.";
             }
@@ -1305,7 +1316,7 @@ public sealed class BackgammonGame : IGameModule
                         + " — " + Dests(g.ToList()))) + ".";
             }
 
-            host.Say($"{who} на доске {total} {Cards.Plural(total, "шашка", "шашки", "шашек")}, "
+            host.SayTo(host.Seat, $"{who} на доске {total} {Cards.Plural(total, "шашка", "шашки", "шашек")}, "
                 + $"стоят на {stacks.Count} {Cards.Plural(stacks.Count, "пункте", "пунктах", "пунктах")}: "
                 + string.Join(", ", stacks) + "." + dice + moves, true);
         }
@@ -1408,7 +1419,9 @@ public sealed class BackgammonGame : IGameModule
             var xp = gammon ? 8 : 5;
             var howLost = gammon ? "победу с марсом" : "победу";
 
-            if (win) _wins++; else _losses++;
+            // A gammon counts as two won games.
+            var games = gammon ? 2 : 1;
+            if (win) _wins += games; else _losses++;
 
             var result = _online
                 ? (gammon ? (winner > 0 ? "Белые выиграли марс." : "Чёрные выиграли марс.")
@@ -1436,12 +1449,12 @@ public sealed class BackgammonGame : IGameModule
                     host.SayTo(s, won ? (gammon ? "Марс! Вы выиграли!" : "Вы выиграли!") : "Вы проиграли.", true);
                     // The loser still gets 1 experience and no chips.
                     host.AwardTo(s, GameId, won ? chips : 0, won ? xp : 1, won ? howLost : "поражение",
-                        won ? 1 : 0, 0, won ? 0 : 1);
+                        won ? games : 0, 0, won ? 0 : 1);
                 }
             }
             else
             {
-                host.AwardPoints(GameId, win ? chips : 0, win ? xp : 1, win ? howLost : "поражение", win ? 1 : 0, 0, win ? 0 : 1);
+                host.AwardPoints(GameId, win ? chips : 0, win ? xp : 1, win ? howLost : "поражение", win ? games : 0, 0, win ? 0 : 1);
             }
 
             // The callback either resets the board through NewGame or leaves the game. Game
@@ -1512,11 +1525,11 @@ public sealed class BackgammonGame : IGameModule
                 $"Выброшено: белых {Off(_p, 1)}, чёрных {Off(_p, -1)}", 0xFFF7F4EA, 15, true, false);
 
             // Курсор — жёлтая рамка, выбор — зелёная.
-            var cr = _cur <= 12 ? 0 : 1;
+            var cr = Cur <= 12 ? 0 : 1;
             // For the bear-off stop these values fall outside the board, but they are used only in
             // the branch for points 1–24.
-            var cc = _cur <= 12 ? _cur - 1 : 24 - _cur;
-            if (_cur == Tray)
+            var cc = Cur <= 12 ? Cur - 1 : 24 - Cur;
+            if (Cur == Tray)
             {
                 s.Rect(left, top + colH * 2.3, colH * 12 - 3, bearH, 0, lit, 3);
             }
