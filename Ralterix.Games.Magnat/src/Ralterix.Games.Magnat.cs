@@ -258,7 +258,7 @@ public sealed class MagnatGame : IGameModule
     }
 
     // Шанс и городская казна. Карты тянут по порядку перемешанной колоды,
-    // сыгранные уходят в её конец.
+    // сыгранные уходят в её конец; карта выхода из тюрьмы — когда её пустят в дело.
     internal static readonly Card[] Chance =
     {
         new("Вам вернули старый долг: получите пятьдесят.", CardKind.Collect, 50),
@@ -328,6 +328,8 @@ public sealed class MagnatGame : IGameModule
         /// </summary>
         private int _count = 2, _human, _turn, _phase = PhaseOver, _capital = 1500;
         private int _cursor, _buy = -1;
+        // Курсор сидящего не в свой черёд: по сети он смотрит клетки, не сдвигая курсор того, кто ходит.
+        private readonly int[] _look = new int[4];
         // Сколько подряд дублей у сидящего; третий отправляет в тюрьму.
         private int _doubles;
         private bool _extraRoll;
@@ -391,6 +393,8 @@ public sealed class MagnatGame : IGameModule
         /// counts. Otherwise only the human seat can act.
         /// </summary>
         private bool CanAct => !_over && (_online ? _host.Seat == _turn : _hotseat || _turn == _human);
+
+        private ref int Cursor => ref _online && _host.Seat != _turn ? ref _look[_host.Seat] : ref _cursor;
 
         /// <summary>
         /// Negative balances are spoken as zero, because the number-to-words helper gets nothing
@@ -853,7 +857,8 @@ public sealed class MagnatGame : IGameModule
 
         private void Decline(int seat)
         {
-            if (_buy >= 0) Talk("«" + Board[_buy].Name + "» остаётся у банка.");
+            if (_phase != PhaseBuy || _buy < 0) { Talk("Отказываться не от чего: покупать нечего."); return; }
+            Talk("«" + Board[_buy].Name + "» остаётся у банка.");
             _buy = -1;
             _phase = PhaseEnd;
             ResolveLanding();
@@ -962,6 +967,10 @@ public sealed class MagnatGame : IGameModule
             if (!_jail[seat]) { Talk("Вы не в тюрьме."); _host.Cue(GameCue.Jab); return; }
             if (_out[seat] <= 0) { Talk("Карты выхода у вас нет."); _host.Cue(GameCue.Jab); return; }
             _out[seat]--;
+            // The used card goes back under a deck that misses its own copy.
+            int back = Array.FindIndex(Chance, c => c.Kind == CardKind.OutOfJail);
+            if (_chance.Contains(back)) _chest.Add(Array.FindIndex(Chest, c => c.Kind == CardKind.OutOfJail));
+            else _chance.Add(back);
             _jail[seat] = false;
             _jailTries[seat] = 0;
             Talk("Карта выхода пущена в дело: вы на свободе.");
@@ -1065,7 +1074,8 @@ public sealed class MagnatGame : IGameModule
                     Talk("Соперники заплатили вам по пятьдесят.");
                     break;
             }
-            (chance ? _chance : _chest).Add(idx);
+            // A kept jail card stays out of the deck until it is used.
+            if (card.Kind != CardKind.OutOfJail) (chance ? _chance : _chest).Add(idx);
         }
 
         private void SendToJail(int seat)
@@ -1169,8 +1179,8 @@ public sealed class MagnatGame : IGameModule
             if (_over) return;
             _over = true;
             _phase = PhaseOver;
-            // Counts games finished in this session; this is the number reported on exit.
-            _kings++;
+            // Counts games won by this computer's player in this session; this is the number reported on exit.
+            if (winner == _human) _kings++;
             int human = _human;
             Talk($"Партия окончена. Победил {Name(winner)}. " +
                  $"Капитал: {Money(_money[winner])} монет.");
@@ -1300,7 +1310,7 @@ public sealed class MagnatGame : IGameModule
                     break;
                 case KeyCode.F1: Talk(Help); break;
                 case KeyCode.F2: SayCell(); break;
-                case KeyCode.F3: SayMine(_online ? _host.Seat : _human); break;
+                case KeyCode.F3: SayMine(_online ? _host.Seat : _hotseat ? _turn : _human); break;
                 case KeyCode.F4: SayMoney(); break;
                 case KeyCode.F5: DoHint(); break;
                 case KeyCode.F7: Talk(_last.Length > 0 ? "Последнее: " + _last : "Пока ничего не было."); break;
@@ -1329,15 +1339,15 @@ public sealed class MagnatGame : IGameModule
         private void MoveCursor(int delta)
         {
             // The cursor wraps both ways; moving back from cell 2 by five lands on 37.
-            _cursor = ((_cursor + delta) % CellCount + CellCount) % CellCount;
-            var c = Board[_cursor];
-            Talk("«" + c.Name + "»" + (c.Price > 0 ? ", цена " + Money(c.Price) : ""));
+            Cursor = ((Cursor + delta) % CellCount + CellCount) % CellCount;
+            var c = Board[Cursor];
+            Tell(_host.Seat, "«" + c.Name + "»" + (c.Price > 0 ? ", цена " + Money(c.Price) : ""));
             _host.Cue(GameCue.MenuMove);
         }
 
         private void SayCell()
         {
-            int cell = _cursor;
+            int cell = Cursor;
             var c = Board[cell];
             string kind = c.Kind switch
             {
@@ -1371,14 +1381,14 @@ public sealed class MagnatGame : IGameModule
             else if (c.Kind is CellKind.Street or CellKind.Station or CellKind.Utility)
                 parts.Add("никем не куплена");
             foreach (int seat in OnCell()) parts.Add("тут стоит " + Name(seat));
-            Talk(string.Join(", ", parts) + ".");
+            Tell(_host.Seat, string.Join(", ", parts) + ".");
         }
 
         private List<int> OnCell()
         {
             var list = new List<int>();
             for (int i = 0; i < _count; i++)
-                if (_alive[i] && _pos[i] == _cursor) list.Add(i);
+                if (_alive[i] && _pos[i] == Cursor) list.Add(i);
             return list;
         }
 
@@ -1420,7 +1430,7 @@ public sealed class MagnatGame : IGameModule
             for (int i = 0; i < _count; i++)
                 parts.Add(Name(i) + ": " + Money(_money[i]));
             Talk("Капитал — " + string.Join(", ", parts) + ".");
-            var full = FullGroups(_online ? _host.Seat : _human);
+            var full = FullGroups(_online ? _host.Seat : _hotseat ? _turn : _human);
             if (full.Count > 0)
                 Talk("Собраны кварталы: "
                     + string.Join(", ", full.Select(g => "«" + Board[GroupCells(g)[0]].Name + "»")) + ".");
@@ -1428,7 +1438,7 @@ public sealed class MagnatGame : IGameModule
 
         private void DoHint()
         {
-            int seat = _online ? _host.Seat : _human;
+            int seat = _online ? _host.Seat : _hotseat ? _turn : _human;
             if (_phase == PhaseBuy && _buy >= 0 && (_turn == seat || _hotseat))
             {
                 var c = Board[_buy];
