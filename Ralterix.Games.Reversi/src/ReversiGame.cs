@@ -140,6 +140,7 @@ public sealed class ReversiGame : IGameModule
         int _n;              // сторона поля
         int[] _cell;         // 0, Black или White
         int _cur;            // клетка под курсором, 0-основанная линейная
+        readonly int[] _look = new int[2];   // курсор того, кто по сети ждёт своего хода
         int _turn;           // чей ход: Black или White
         int _human;          // за какой цвет играет человек
         bool _hotseat;       // оба ходят за одним компьютером
@@ -175,6 +176,9 @@ public sealed class ReversiGame : IGameModule
         }
 
         public int TurnSeat => _over ? -1 : (_turn == Black ? 0 : 1);
+
+        // Курсор нажавшего: у того, кто ходит, — _cur, у ждущего по сети — свой.
+        ref int Cursor => ref _online && _host.Seat != TurnSeat ? ref _look[_host.Seat] : ref _cur;
 
         string Name(int seat)
         {
@@ -335,7 +339,7 @@ public sealed class ReversiGame : IGameModule
                  + "сторон, все обставленные становятся вашими. Стрелки водят курсор, "
                  + "Энтер ставит диск, клавиша М переводит курсор на следующий допустимый "
                  + "ход, Эф4 рассказывает обстановку, Эф5 подсказывает. "
-                 + who + TurnSpeech() + " " + CellSpeech());
+                 + who + TurnSpeech() + " " + CellSpeech(_cur));
             _host.Status(Status);
             _host.Log($"Новая партия в реверси: поле {_n} на {_n}.");
             if (!_hotseat && _turn != _human) BotTurn();
@@ -353,19 +357,19 @@ public sealed class ReversiGame : IGameModule
             return _turn == _human ? "Ваш ход." : "Ход соперника.";
         }
 
-        string CellSpeech()
+        string CellSpeech(int at)
         {
             if (_over) return "";
             string what;
-            if (_cell[_cur] != 0)
-                what = _cell[_cur] == _turn ? "ваш диск" : "диск соперника";
+            if (_cell[at] != 0)
+                what = _cell[at] == _turn ? "ваш диск" : "диск соперника";
             else
             {
-                int n = Flips(_cell, _cur, _turn).Count;
+                int n = Flips(_cell, at, _turn).Count;
                 what = n > 0 ? "пусто, сюда можно походить — перевернёт " + Num(n) + " " + Discs(n) : "пусто, ходить сюда нельзя";
             }
-            string corner = IsCorner(_cur) ? " Это угол поля." : "";
-            return Cap(Where(_cur)) + ": " + what + "." + corner;
+            string corner = IsCorner(at) ? " Это угол поля." : "";
+            return Cap(Where(at)) + ": " + what + "." + corner;
         }
 
         string StateOf(int i)
@@ -481,7 +485,7 @@ public sealed class ReversiGame : IGameModule
             int disks = _cell.Count(v => v != 0);
             Talk("У вас дисков " + CountOf(_cell, _turn) + ", у соперника "
                  + CountOf(_cell, Other(_turn)) + ", свободных клеток " + (Count - disks) + ". "
-                 + "Ходов " + Num(moves.Count) + ". " + CellSpeech());
+                 + "Ходов " + Num(moves.Count) + ". " + CellSpeech(_cur));
             _host.Status(Status);
         }
 
@@ -614,22 +618,22 @@ public sealed class ReversiGame : IGameModule
 
         void SayRow()
         {
-            int r = Row(_cur);
+            int r = Row(Cursor);
             var parts = new List<string>();
             for (int c = 0; c < _n; c++)
                 parts.Add(Ord(c) + " столбец — " + StateOf(r * _n + c));
             _host.Cue(GameCue.Focus);
-            Talk(Cap(Ord(r)) + " ряд. " + string.Join(". ", parts) + ".");
+            _host.SayTo(_host.Seat, Cap(Ord(r)) + " ряд. " + string.Join(". ", parts) + ".", true);
         }
 
         void SayCol()
         {
-            int c = Col(_cur);
+            int c = Col(Cursor);
             var parts = new List<string>();
             for (int r = 0; r < _n; r++)
                 parts.Add(Ord(r) + " ряд — " + StateOf(r * _n + c));
             _host.Cue(GameCue.Focus);
-            Talk(Cap(Ord(c)) + " столбец. " + string.Join(". ", parts) + ".");
+            _host.SayTo(_host.Seat, Cap(Ord(c)) + " столбец. " + string.Join(". ", parts) + ".", true);
         }
 
         void SayKnown()
@@ -739,7 +743,7 @@ public sealed class ReversiGame : IGameModule
                 ? $"Чёрных {CountOf(_cell, Black)}, белых {CountOf(_cell, White)}. " + TurnSpeech()
                 : $"У вас дисков {CountOf(_cell, _human)}, у соперника "
                   + $"{CountOf(_cell, Other(_human))}. " + TurnSpeech())
-                 + " Каждая отмена уменьшает очки. " + CellSpeech());
+                 + " Каждая отмена уменьшает очки. " + CellSpeech(_cur));
             _host.Status(Status);
         }
 
@@ -756,16 +760,16 @@ public sealed class ReversiGame : IGameModule
             }
             int at = -1;
             foreach (int m in moves)
-                if (m > _cur) { at = m; break; }
+                if (m > Cursor) { at = m; break; }
             bool wrap = at < 0;
             if (wrap) at = moves[0];
-            _cur = at;
+            Cursor = at;
             _host.Cue(GameCue.Focus);
-            Talk((wrap ? "Ходы пошли по кругу. " : "")
-                 + "Допустимый ход: " + Cap(Where(_cur)) + " — перевернёт "
-                 + Num(Flips(_cell, _cur, _turn).Count) + " "
-                 + Discs(Flips(_cell, _cur, _turn).Count) + ". Ходов всего "
-                 + Num(moves.Count) + ". " + CellSpeech());
+            _host.SayTo(_host.Seat, (wrap ? "Ходы пошли по кругу. " : "")
+                 + "Допустимый ход: " + Cap(Where(at)) + " — перевернёт "
+                 + Num(Flips(_cell, at, _turn).Count) + " "
+                 + Discs(Flips(_cell, at, _turn).Count) + ". Ходов всего "
+                 + Num(moves.Count) + ". " + CellSpeech(at), true);
         }
 
         void GameOver()
@@ -838,6 +842,12 @@ public sealed class ReversiGame : IGameModule
 
         public void Key(GameKey k)
         {
+            // По сети подсказку и отмену, как и Энтер, берёт только тот, чей ход.
+            if (_online && TurnSeat >= 0 && _host.Seat != TurnSeat && (k.Code == KeyCode.F5 || k.Code == KeyCode.Char && k.Ch == 'z'))
+            {
+                _host.SayTo(_host.Seat, "Сейчас ход " + Name(TurnSeat) + ".", true);
+                return;
+            }
             switch (k.Code)
             {
                 case KeyCode.Left: Move(0, -1); break;
@@ -865,15 +875,15 @@ public sealed class ReversiGame : IGameModule
 
         void Move(int dr, int dc)
         {
-            int r = Row(_cur) + dr, c = Col(_cur) + dc;
+            int r = Row(Cursor) + dr, c = Col(Cursor) + dc;
             if (r < 0 || r >= _n || c < 0 || c >= _n)
             {
                 _host.Cue(GameCue.Wrong);
                 return;
             }
-            _cur = r * _n + c;
+            Cursor = r * _n + c;
             _host.Cue(GameCue.Focus);
-            Talk(CellSpeech());
+            _host.SayTo(_host.Seat, CellSpeech(Cursor), true);
             _host.Status(Status);
         }
 
