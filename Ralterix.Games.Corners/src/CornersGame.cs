@@ -111,6 +111,7 @@ public sealed class CornersGame : IGameModule
 
         private int[] _b = [];
         private int _cur;       // курсор
+        private readonly int[] _look = new int[2];  // курсор того, кто по сети ждёт своего хода
         private int _sel = -1;  // выбранная шашка или -1
         private int _turn;      // чей ход: 0 белые, 1 чёрные
         private int _human;     // кем играет человек при игре с компьютером
@@ -221,6 +222,9 @@ public sealed class CornersGame : IGameModule
 
         public int TurnSeat => _over ? -1 : _turn;
 
+        /// <summary>Курсор нажавшего: у того, кто ходит, — _cur, у ждущего по сети — свой.</summary>
+        private ref int Cursor => ref _online && host.Seat != TurnSeat ? ref _look[host.Seat] : ref _cur;
+
         // ---- начало и новая партия ----
 
         public void Start()
@@ -275,7 +279,7 @@ public sealed class CornersGame : IGameModule
                 "уехать далеко. Побеждает тот, кто первым переведёт все свои шашки в угол " +
                 "напротив. " + who + "Стрелки водят курсор, Энтер выбирает шашку и перечисляет " +
                 "ходы, Пробел снимает выбор, клавиша М ищет следующую шашку с ходами. " +
-                TurnSpeech() + " " + CellSpeech());
+                TurnSpeech() + " " + CellSpeech(_cur));
             host.Status(Status);
             host.Log($"Новая партия в уголки, угол из {_big} шашек.");
 
@@ -292,18 +296,18 @@ public sealed class CornersGame : IGameModule
         private int Me => _hotseat ? _turn : _human;
 
         /// <summary>Что на курсорной клетке.</summary>
-        private string CellSpeech()
+        private string CellSpeech(int at)
         {
-            int v = _b[_cur];
+            int v = _b[at];
             string what = v == 0 ? "пусто"
-                : _b[_cur] == Me + 1 ? _sel == _cur ? "ваша шашка, выбрана" : "ваша шашка"
+                : _b[at] == Me + 1 ? _sel == at ? "ваша шашка, выбрана" : "ваша шашка"
                 : "шашка соперника";
             string extra = "";
             // _home and _goal are fixed to White and Black, so the viewer's own corner is picked
             // by the viewer's colour.
-            if ((Me == White ? _home : _goal).Contains(_cur)) extra = " Это ваш угол.";
-            else if ((Me == White ? _goal : _home).Contains(_cur)) extra = " Это угол напротив — сюда шашки и идут.";
-            return $"{Cap(Where(_cur))}: {what}.{extra}";
+            if ((Me == White ? _home : _goal).Contains(at)) extra = " Это ваш угол.";
+            else if ((Me == White ? _goal : _home).Contains(at)) extra = " Это угол напротив — сюда шашки и идут.";
+            return $"{Cap(Where(at))}: {what}.{extra}";
         }
 
         /// <summary>Все клетки, куда шашка стоящая на from ходит шагом или цепочкой прыжков.</summary>
@@ -404,7 +408,7 @@ public sealed class CornersGame : IGameModule
             {
                 _sel = -1;
                 host.Cue(GameCue.Cursor);
-                Talk("Выбор снят. " + CellSpeech());
+                Talk("Выбор снят. " + CellSpeech(_cur));
                 return;
             }
 
@@ -503,7 +507,7 @@ public sealed class CornersGame : IGameModule
             _cur = movers[0];
             host.Cue(GameCue.YourTurn);
             Talk($"{TurnSpeech()} В углу {InGoalSpeech(_turn)}, ходить могут {PieceCount(movers.Count)}. " +
-                CellSpeech());
+                CellSpeech(_cur));
             host.Status(Status);
         }
 
@@ -689,7 +693,7 @@ public sealed class CornersGame : IGameModule
             _cur = pick;
             _sel = -1;
             host.Cue(GameCue.Cursor);
-            Talk((wrapped ? "Пошли по кругу. " : "") + CellSpeech() + " Ходить могут " +
+            Talk((wrapped ? "Пошли по кругу. " : "") + CellSpeech(_cur) + " Ходить могут " +
                 PieceCount(movers.Count) + ". Энтер выбирает.");
         }
 
@@ -775,17 +779,17 @@ public sealed class CornersGame : IGameModule
 
         private void Move(int dr, int dc, bool shift)
         {
-            int r = Row(_cur) + dr, c = Col(_cur) + dc;
+            int r = Row(Cursor) + dr, c = Col(Cursor) + dc;
             if (!Inside(r, c))
             {
                 // без Шифта курсор за край не уходит, с Шифтом переходит на другую сторону доски
                 if (!shift)
                 {
                     host.Cue(GameCue.Invalid);
-                    Talk((dr < 0 ? "Это первый ряд — выше доски нет. " :
+                    host.SayTo(host.Seat, (dr < 0 ? "Это первый ряд — выше доски нет. " :
                           dr > 0 ? "Это восьмой ряд — ниже доски нет. " :
                           dc < 0 ? "Это столбец а — левее доски нет. " :
-                                   "Это последний столбец — правее доски нет.") + CellSpeech());
+                                   "Это последний столбец — правее доски нет.") + CellSpeech(Cursor), true);
                     return;
                 }
                 // With Shift, a move past the edge wraps around: -1 becomes 7 and 8 becomes 0. The
@@ -793,16 +797,16 @@ public sealed class CornersGame : IGameModule
                 r = ((r % N) + N) % N;
                 c = ((c % N) + N) % N;
             }
-            _cur = r * N + c;
+            Cursor = r * N + c;
             host.Cue(GameCue.Cursor);
-            Talk(CellSpeech());
+            host.SayTo(host.Seat, CellSpeech(Cursor), true);
             host.Status(Status);
         }
 
         public void Key(GameKey k)
         {
-            // Online only the seat on turn moves; the reading keys stay open to both.
-            if (_online && TurnSeat >= 0 && host.Seat != TurnSeat && k.Code is KeyCode.Enter or KeyCode.Space)
+            // Online only the seat on turn moves, selects or asks a hint; the reading keys stay open to both.
+            if (_online && TurnSeat >= 0 && host.Seat != TurnSeat && (k.Code is KeyCode.Enter or KeyCode.Space or KeyCode.F5 || k.Code == KeyCode.Char && k.Ch is 'm' or 'м'))
             {
                 host.SayTo(host.Seat, $"Сейчас ход {Name(TurnSeat)}.", true);
                 return;
@@ -819,7 +823,7 @@ public sealed class CornersGame : IGameModule
                 case KeyCode.Space when _sel >= 0:
                     _sel = -1;
                     host.Cue(GameCue.Cursor);
-                    Talk("Выбор снят. " + CellSpeech());
+                    Talk("Выбор снят. " + CellSpeech(_cur));
                     break;
                 case KeyCode.Space: Choose(); break;
                 case KeyCode.F2: SayBoard(); break;
