@@ -122,7 +122,7 @@ internal static partial class SelfTest
         var (net, host) = StartScenario(loaded, "backgammon", "online", null, "Evredex", "Гость");
         BackgammonPosition(net, 1, [1, 2], (0, 14), (24, 1), (13, -15));
         BackgammonMove(net, 24, 25);
-        check("нарды по сети: хозяину стола засчитана победа, гостю — поражение",
+        check("нарды по сети: хозяину стола марс засчитан за две победы, гостю — поражение",
             host.Awards.Any(c.HostBackgammonAwardIsWin) && host.Awards.Any(c.GuestBackgammonAwardIsLoss),
             string.Join("; ", host.Awards.Select(c.DescribeBackgammonAward)));
         check("нарды по сети: хозяин слышит «Вы выиграли», гость — «Вы проиграли»",

@@ -1011,9 +1011,10 @@ internal static partial class SelfTest
 
         internal bool HostBackgammonAwardIsWin((int Seat, int Score, int Wins, int Losses) a)
         {
+            // The scenario's win is a mars, which counts as two games.
             if (a.Seat == 0)
             {
-                return a.Wins == 1;
+                return a.Wins == 2;
             }
 
             return false;
