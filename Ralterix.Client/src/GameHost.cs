@@ -24,7 +24,7 @@ public sealed class GameHost : IGameHost
     public PlayerProfile Profile => _store.Profile;
     public AccessibilitySettings Access => _store.Settings;
     public int Coins => Profile.Coins;
-    public string PlayerName => string.IsNullOrWhiteSpace(Profile.DisplayName) ? "Игрок" : Profile.DisplayName;
+    public string PlayerName => Setup.TextGet("net.name", string.IsNullOrWhiteSpace(Profile.DisplayName) ? "Игрок" : Profile.DisplayName);
     public IReadOnlyList<string> Players { get; set; }
     public int Seat { get; set; }
 
@@ -65,10 +65,7 @@ public sealed class GameHost : IGameHost
     public void Tone(double frequency, int milliseconds, double pan) =>
         Sound(-1, FormattableString.Invariant($"тон {frequency:0} Гц {milliseconds} мс панорама {pan:0.##}"));
 
-    private void Sound(int seat, string line)
-    {
-        if (Access.Sounds) Sounded?.Invoke(seat, line);
-    }
+    private void Sound(int seat, string line) => Sounded?.Invoke(seat, line);
 
     public void Status(string text) => StatusChanged?.Invoke(text);
     public void Log(string text) => Logged?.Invoke(text);

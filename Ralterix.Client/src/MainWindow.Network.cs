@@ -28,7 +28,7 @@ public sealed partial class MainWindow
             items.Add(new(() => "Ваше имя: " + setup.TextGet("net.name", GuestName), () => Edit("Ваше имя", t => setup.TextSet("net.name", t.Trim()))));
             items.Add(new(() => "Пароль стола: " + (setup.Password.Length > 0 ? setup.Password : "нет"), () => Edit("Пароль стола", t => setup.Password = t)));
             return items;
-        }, () => ShowSetup(module), "Открыть стол — партнёр подключится по названному адресу. Подключиться — к столу по адресу и порту. Эскейп — назад."));
+        }, () => ShowSetup(module, setup), "Открыть стол — партнёр подключится по названному адресу. Подключиться — к столу по адресу и порту. Эскейп — назад."));
     }
 
     private string GuestName => string.IsNullOrWhiteSpace(_store.Profile.DisplayName) ? "Игрок" : _store.Profile.DisplayName;
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
         Show(new Menu("Стол открыт", () =>
         [
             new(() => $"Стол: {where}; на этом же компьютере — адрес 127.0.0.1" + (setup.Password.Length > 0 ? ", пароль задан" : ""), null),
-            new(() => "За столом: " + string.Join(", ", [GuestName, .. table.Guests]) + $". Ждём ещё {table.Free}.", null),
+            new(() => "За столом: " + string.Join(", ", [setup.TextGet("net.name", GuestName), .. table.Guests]) + $". Ждём ещё {table.Free}.", null),
         ], () => { CloseNet(); ShowOnline(module, setup); }, "Партия начнётся, когда все сядут. Эскейп — закрыть стол."));
     }
 
@@ -127,6 +127,8 @@ public sealed partial class MainWindow
         guest.Spoken += (text, _) => Speak(text);
         guest.Sounded += line => SoundLine(line);
         guest.StatusChanged += text => _status.Text = text;
+        guest.Awarded += CheckAchievements;
+        guest.Leaving += () => { _leaving = true; Speak("Выйти из-за стола? Энтер — да, Эскейп — нет."); };
         guest.Closed += text => { LeaveGuest(); Speak(text + " Игра окончена."); };
         _list.IsVisible = false;
         _problems.IsVisible = false;
@@ -134,7 +136,7 @@ public sealed partial class MainWindow
         Speak($"Вы за столом «{guest.Title}». Ждём начала игры. Эскейп — выйти из-за стола.");
     }
 
-    /// <summary>Клавиша гостя: выход и Эф2 здесь, остальное — на стол.</summary>
+    /// <summary>Клавиша гостя: Эф2 здесь, остальное — на стол; Эскейп, что игре не нужен, стол вернёт вопросом о выходе.</summary>
     private void GuestKey(GameKey key)
     {
         var module = _guestModule!;
@@ -147,10 +149,6 @@ public sealed partial class MainWindow
         }
         switch (key.Code)
         {
-            case KeyCode.Escape:
-                _leaving = true;
-                Speak("Выйти из-за стола? Энтер — да, Эскейп — нет.");
-                return;
             case KeyCode.F2 when !KeyMap.Taken(key, module, _store.Profile):
                 Speak(string.Join(". ", module.Actions.Select(a => KeyText(module, a))));
                 return;

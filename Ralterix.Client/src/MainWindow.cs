@@ -221,13 +221,12 @@ public sealed partial class MainWindow : Window
         return modes;
     }
 
-    private void ShowSetup(IGameModule module)
+    private void ShowSetup(IGameModule module, GameSetup? kept = null)
     {
         var info = module.Info;
-        var setup = new GameSetup();
         var modes = Modes(info);
-        setup.Mode = modes.Count > 0 ? modes[0] : "solo";
-        foreach (var o in module.Options) setup.Set(o.Key, o.Default);
+        var setup = kept ?? new GameSetup { Mode = modes.Count > 0 ? modes[0] : "solo" };
+        if (kept is null) foreach (var o in module.Options) setup.Set(o.Key, o.Default);
         string gameId = info.Id;
         Show(new Menu(info.Title, () =>
         {
@@ -243,7 +242,7 @@ public sealed partial class MainWindow : Window
             if (module is IGameSaveSupport save && save.CanResumeSavedGame(setup, _store.Profile.DataGet(gameId)))
                 items.Add(new(() => "Продолжить сохранённую партию: " + (setup.ResumeSavedGame ? "да" : "нет"), () => { setup.ResumeSavedGame = !setup.ResumeSavedGame; Show(_menu, false); Speak(_menu.Items[_menu.Index].Text); }, _ => setup.ResumeSavedGame = !setup.ResumeSavedGame));
             if (module.Actions.Count > 0)
-                items.Add(new(() => "Горячие клавиши", () => ShowKeys(module)));
+                items.Add(new(() => "Горячие клавиши", () => ShowKeys(module, setup)));
             items.Add(new(() => "Правила: " + info.Rules, null));
             return items;
         }, ShowGames, "Вверх и вниз — пункты, влево и вправо — значение, Энтер — начать, Эскейп — назад."));
@@ -265,7 +264,7 @@ public sealed partial class MainWindow : Window
         return $"{a.Title}: {(own ?? a.Default.ToString())}" + (own != null ? " (своя)" : "") + (a.Note.Length > 0 ? ". " + a.Note : "");
     }
 
-    private void ShowKeys(IGameModule module)
+    private void ShowKeys(IGameModule module, GameSetup setup)
     {
         Show(new Menu("Горячие клавиши", () =>
         {
@@ -294,7 +293,7 @@ public sealed partial class MainWindow : Window
                 Speak("Все клавиши игры — по умолчанию.");
             }));
             return items;
-        }, () => ShowSetup(module), "Энтер и клавиша — назначить; влево или вправо — вернуть клавишу по умолчанию."));
+        }, () => ShowSetup(module, setup), "Энтер и клавиша — назначить; влево или вправо — вернуть клавишу по умолчанию."));
     }
 
     // ---------- партия ----------
@@ -314,6 +313,7 @@ public sealed partial class MainWindow : Window
         _title.Text = module.Info.Title;
         _surface.ResetTime();
         _history.Clear();
+        _historyAt = -1;
         try
         {
             _surface.Session = _table?.Begin(host) ?? host.Begin();
@@ -406,7 +406,7 @@ public sealed partial class MainWindow : Window
                 Speak("Выйти из игры? Энтер — да, Эскейп — нет.");
                 return;
         }
-        if (key.Code == KeyCode.Tab)
+        if (key.Code == KeyCode.Tab && (key.Shift || !KeyMap.Taken(key, game.Module, _store.Profile)))
         {
             OpenHistory(key.Shift);
             return;
@@ -424,7 +424,7 @@ public sealed partial class MainWindow : Window
 
     private void OnKey(object? sender, KeyEventArgs e)
     {
-        if (_fieldDone != null) { FieldKey(e); return; }
+        if (_fieldDone != null && e.Key != Key.F12) { FieldKey(e); return; }
         var key = KeyMap.Translate(e.Key, e.KeyModifiers, e.KeySymbol);
         if (key is { Code: KeyCode.Char } || key is null && e.Key == Key.None)
         {

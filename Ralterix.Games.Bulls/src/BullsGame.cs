@@ -388,7 +388,7 @@ public sealed class BullsGame : IGameModule
 				"Открылось окно продолжения: Энтер — новое число, Эскейп — выйти в список игр.");
 			_host.Status(Status);
 			_host.Log("Число " + Number(_secret) + " угадано за " + _tries.Count + " " + Attempts(_tries.Count) + ".");
-			_host.AwardPoints(GameId, points, bits, "угаданное число");
+			_host.AwardPoints(GameId, points, bits, "угаданное число", 1, 0, 0);
 			// The session stays in the over state until the player chooses; declining exits the
 			// game.
 			_host.AskContinue("Загадать новое число?", again =>

@@ -82,6 +82,7 @@ public sealed class SolitaireGame : IGameModule
         GameAction.Letter("deck", "Колода и сброс", 'k', ""),
         GameAction.Letter("homes", "Дома", 'd', "Четыре дома, куда собираются масти."),
         GameAction.Letter("auto", "Автоход", 'a', "Сам раскладывает всё, что можно разложить, и говорит, что получилось."),
+        GameAction.Special("zones", "Области по кругу", KeyCode.Tab, ""),
         GameAction.Special("table", "Весь стол", KeyCode.F2, ""),
         GameAction.Special("moves", "Что можно сделать", KeyCode.F3, ""),
         GameAction.Special("score", "Счёт", KeyCode.F4, ""),

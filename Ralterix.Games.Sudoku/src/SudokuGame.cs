@@ -864,7 +864,7 @@ public sealed class SudokuGame : IGameModule
                 + "Открылось окно продолжения: Энтер — новое, Эскейп — выйти в список игр.", interrupt: true);
             _host.Status(Status);
             _host.Log($"Судоку {_n} на {_n} решено за {_time:0} с, подсказок {_hints}.");
-            _host.AwardPoints(GameId, award, exp, "решённое судоку");
+            _host.AwardPoints(GameId, award, exp, "решённое судоку", 1, 0, 0);
             // Enter or the N keys start a new deal while this flag is set, in addition to the host
             // dialog callback.
             _askNew = true;

@@ -27,6 +27,10 @@ public sealed class NetGuest : IDisposable
     public event Action<string, bool>? Spoken;
     public event Action<string>? Sounded;
     public event Action<string>? StatusChanged;
+    /// <summary>Награда легла в профиль гостя.</summary>
+    public event Action? Awarded;
+    /// <summary>Эскейп гостя игре не нужен: спросить, выйти ли из-за стола.</summary>
+    public event Action? Leaving;
     /// <summary>Стол закрылся или пропала связь: что сказать.</summary>
     public event Action<string>? Closed;
 
@@ -73,7 +77,9 @@ public sealed class NetGuest : IDisposable
                 var said = GameHost.Award(_store.Profile, m.Game ?? "", points, coins, m.Text ?? "", wins, draws, losses);
                 _store.Save();
                 Spoken?.Invoke(said, false);
+                Awarded?.Invoke();
                 break;
+            case "leave": Leaving?.Invoke(); break;
             case "end": End(m.Text ?? "Стол закрыт."); break;
         }
     }

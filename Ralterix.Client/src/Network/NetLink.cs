@@ -8,7 +8,7 @@ namespace Ralterix.Client.Network;
 
 /// <summary>
 /// Строка JSON между столом и гостем. T — что это: join, welcome, refused (гость и стол
-/// знакомятся), key (клавиша гостя), say, sound, status, award (столу гостю), end (стол закрыт).
+/// знакомятся), key (клавиша гостя), say, sound, status, award (столу гостю), leave (Эскейп гостя игре не нужен), end (стол закрыт).
 /// </summary>
 public sealed class NetMessage
 {

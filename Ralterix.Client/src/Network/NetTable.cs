@@ -110,8 +110,15 @@ public sealed class NetTable : IDisposable
 
     private void From(int seat, NetLink link, NetMessage m)
     {
-        if (_links[seat] != link || m.T != "key" || Host?.Session is not { } session) return;
+        if (_links[seat] != link || m.T != "key") return;
         var key = new GameKey(m.Code, m.Ch, m.Shift);
+        // Эскейп, что игре не нужен, спрашивает гостя, выйти ли из-за стола.
+        if (key.Code == KeyCode.Escape && Host?.Session is not IGameInlineEscape { HandlesEscape: true })
+        {
+            link.Send(new NetMessage { T = "leave" });
+            return;
+        }
+        if (Host?.Session is not { } session) return;
         if (key.Code == KeyCode.F1) Host.SayTo(seat, session.Help);
         else Host.Key(key, seat);
         // Щелчок мышью по полю — всегда от места стола.
