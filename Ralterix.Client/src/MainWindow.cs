@@ -393,6 +393,7 @@ public sealed partial class MainWindow : Window
             else Speak("Продолжаем.");
             return;
         }
+        game.Seat = 0;
         switch (key.Code)
         {
             case KeyCode.F1:

@@ -68,7 +68,7 @@ public partial class NetworkTests
         guest.Key(GameKey.Of(KeyCode.Right));
         guest.Key(GameKey.Of(KeyCode.Enter));
         Wait(() => session.TurnSeat == 0);
-        Assert.Contains(heard, t => t.StartsWith("Крестики-нолики по сети."));
+        Wait(() => heard.Any(t => t.StartsWith("Крестики-нолики по сети.")));
 
         lock (_gate)
         {

@@ -112,7 +112,8 @@ public sealed class NetTable : IDisposable
     {
         if (_links[seat] != link || m.T != "key") return;
         var key = new GameKey(m.Code, m.Ch, m.Shift);
-        // Эскейп, что игре не нужен, спрашивает гостя, выйти ли из-за стола.
+        if (Host != null) Host.Seat = seat;
+        // Эскейп, что игре не нужен этому месту, спрашивает гостя, выйти ли из-за стола.
         if (key.Code == KeyCode.Escape && Host?.Session is not IGameInlineEscape { HandlesEscape: true })
         {
             link.Send(new NetMessage { T = "leave" });
