@@ -67,8 +67,8 @@ public sealed partial class DicePokerGame {
         /// </summary>
         int Reader => _online ? Math.Clamp(Host.Seat, 0, 1) : _hot ? Math.Max(_turn, 0) : _human;
 
-        /// <summary>Чьи кубики и фишки зовутся «ваши»: вдвоём — того, чей бросок.</summary>
-        int Mine => _hot ? Reader : _human;
+        /// <summary>Чьи кубики и фишки зовутся «ваши»: вдвоём — того, чей бросок, по сети — спросившего.</summary>
+        int Mine => _hot || _online ? Reader : _human;
 
         /// <summary>Игроков называют по именам: по сети и вдвоём за одним компьютером.</summary>
         bool Named => _online || _hot;
@@ -264,7 +264,7 @@ public sealed partial class DicePokerGame {
             if (winner < 0) { _cash[0]++; _cash[1]++; Talk("Ничья в раунде: каждому по фишке."); }
             else { _cash[winner] += 2; Talk($"Раунд за {(Named ? Name(winner) : winner == _human ? "вами" : "соперником")}: две фишки."); }
             Host.Cue(winner < 0 ? GameCue.Turn : winner == _human ? GameCue.Win : GameCue.Lose);
-            Talk(_hot ? $"Фишки: {Name(0)} — {Numbers.Word(_cash[0])}, {Name(1)} — {Numbers.Word(_cash[1])}."
+            Talk(Named ? $"Фишки: {Name(0)} — {Numbers.Word(_cash[0])}, {Name(1)} — {Numbers.Word(_cash[1])}."
                 : $"Фишки: у вас {Numbers.Word(_cash[_human])}, у соперника {Numbers.Word(_cash[Other(_human)])}.");
             Host.Status(Status);
             // After the last round GameOver awards the result; otherwise the host asks whether to
@@ -285,18 +285,24 @@ public sealed partial class DicePokerGame {
         void GameOver() {
             _over = true;
             _phase = PhaseOver;
-            int mine = _cash[_human], theirs = _cash[Other(_human)];
-            // s, d and l are one-hot flags for win, draw and loss from the human's seat, passed to
-            // AwardPoints.
-            int s = mine > theirs ? 1 : 0, d = mine == theirs ? 1 : 0, l = mine < theirs ? 1 : 0;
-            // Win gives 8 points and 6 coins, a draw 4 and 3, a loss 1 point and no coins.
-            int xp = d == 1 ? 4 : s == 1 ? 8 : 1;
-            int coins = s == 1 ? 6 : d == 1 ? 3 : 0;
-            Host.Cue(s == 1 ? GameCue.Win : d == 1 ? GameCue.Turn : GameCue.Lose);
-            Talk($"Партия окончена. Фишки: {Numbers.Word(mine)} против {Numbers.Word(theirs)}. " +
-                 (d == 1 ? "Ничья." : _hot ? $"Партию выиграл {Name(s == 1 ? _human : Other(_human))}." : s == 1 ? "Вы выиграли партию." : "Вы проиграли партию.") +
-                 (d == 1 || s == 1 ? $" Очков {xp}, монет {coins}." : " Очков за проигранную партию не начисляю."));
-            Host.AwardPoints(GameId, xp, coins, s == 1 ? "выигранный покер на костях" : d == 1 ? "ничья в покер на костях" : "проигранный покер на костях", s, d, l);
+            // Online each seat hears its own result and gets its own award, after the round's lines to all.
+            if (_online) Flush();
+            foreach (int seat in _online ? new[] { 0, 1 } : [_human]) {
+                int mine = _cash[seat], theirs = _cash[Other(seat)];
+                // s, d and l are one-hot flags for win, draw and loss from this seat, passed to
+                // AwardTo.
+                int s = mine > theirs ? 1 : 0, d = mine == theirs ? 1 : 0, l = mine < theirs ? 1 : 0;
+                // Win gives 8 points and 6 coins, a draw 4 and 3, a loss 1 point and no coins.
+                int xp = d == 1 ? 4 : s == 1 ? 8 : 1;
+                int coins = s == 1 ? 6 : d == 1 ? 3 : 0;
+                if (_online) Host.CueTo(seat, s == 1 ? GameCue.Win : d == 1 ? GameCue.Turn : GameCue.Lose);
+                else Host.Cue(s == 1 ? GameCue.Win : d == 1 ? GameCue.Turn : GameCue.Lose);
+                Talk($"Партия окончена. Фишки: {Numbers.Word(mine)} против {Numbers.Word(theirs)}. " +
+                     (d == 1 ? "Ничья." : _hot ? $"Партию выиграл {Name(s == 1 ? _human : Other(_human))}." : s == 1 ? "Вы выиграли партию." : "Вы проиграли партию.") +
+                     (d == 1 || s == 1 ? $" Очков {xp}, монет {coins}." : " Очков за проигранную партию не начисляю."));
+                if (_online) { Host.SayTo(seat, string.Join(" ", _said), false); _said.Clear(); }
+                Host.AwardTo(_online ? seat : Host.Seat, GameId, xp, coins, s == 1 ? "выигранный покер на костях" : d == 1 ? "ничья в покер на костях" : "проигранный покер на костях", s, d, l);
+            }
             Flush();
             // The continue prompt after a finished match starts a new match from round one.
             AskNextRound();
@@ -318,6 +324,8 @@ public sealed partial class DicePokerGame {
                 case KeyCode.F7: DoLast(); break;
                 default: break;
             }
+            // Online the reading keys answer the seat that asked.
+            if (_online && k.Code is KeyCode.Help or KeyCode.F2 or KeyCode.F3 or KeyCode.F4 or KeyCode.F5 or KeyCode.F7) { Tell(Reader, string.Join(" ", _said)); _said.Clear(); }
             Flush();
         }
 

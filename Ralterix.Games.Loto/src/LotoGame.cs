@@ -446,15 +446,17 @@ public sealed class LotoGame : IGameModule
         bool CheckLines(int seat)
         {
             if (!_bank) return false;
+            int bottom = -1;
             for (int i = 0; i < _hand[seat]; i++)
             {
                 Card card = _cards[seat][i];
                 if (RowClosed(card, 0) && !card.TopPaid) { card.TopPaid = true; TopLine(seat, i); }
                 if (RowClosed(card, 1) && !card.MidPaid) { card.MidPaid = true; MidLine(seat, i); }
-                // Returning true tells the caller not to pass the turn on: the game is now waiting
-                // in Choice.
-                if (RowClosed(card, 2)) { BottomLine(seat, i); return true; }
+                if (RowClosed(card, 2) && bottom < 0) bottom = i;
             }
+            // Returning true tells the caller not to pass the turn on: the game is now waiting
+            // in Choice.
+            if (bottom >= 0) { BottomLine(seat, bottom); return true; }
             return false;
         }
 
@@ -700,7 +702,7 @@ public sealed class LotoGame : IGameModule
                 _host.SayTo(AskSeat, "Сейчас отвечает " + Name(TurnSeat) + " — дождитесь своего хода.", true);
                 return;
             }
-            if (_stage == Stage.Deal) { DealKey(k); return; }
+            if (_stage == Stage.Deal && k.Code is not (KeyCode.F2 or KeyCode.F3 or KeyCode.F4 or KeyCode.F7)) { DealKey(k); return; }
             if (_stage == Stage.Choice) { ChoiceKey(k); return; }
             switch (k.Code)
             {
@@ -720,7 +722,7 @@ public sealed class LotoGame : IGameModule
                 case KeyCode.F5: Hint(); break;
                 case KeyCode.F7: SayAllCards(); break;             // все карточки подряд
                 case KeyCode.Help:
-                case KeyCode.F1: _host.Say(Help, true); break;
+                case KeyCode.F1: ToAsk(Help, true); break;
             }
         }
 
