@@ -546,7 +546,7 @@ public sealed class DurakGame : IGameModule
             if (hand.Count == 0) return "В руке нет карт.";
             HandAt = Math.Clamp(HandAt, 0, hand.Count - 1);
             var card = hand[HandAt];
-            return Numbered(card, HandAt, hand.Count) + (IsLegal(card) ? "" : " — сейчас ей не сходить");
+            return Numbered(card, HandAt, hand.Count) + (MyTurn && IsLegal(card) ? "" : " — сейчас ей не сходить");
         }
 
         private string TableEntry()
@@ -723,6 +723,7 @@ public sealed class DurakGame : IGameModule
                 return CardSpeech(c) + " не бьёт " + CardSpeech(target!.Value) + ". Берите карты пробелом или выберите другую карту.";
             }
             if (_table.Count >= MaxTable) return "На столе уже шесть карт — больше подкидывать нельзя.";
+            if (_table.Count >= _handStart) return "Больше не подкинуть: на столе уже столько карт, сколько было у защищающегося.";
             return CardSpeech(c) + " не подкинуть: на столе нет карты того же достоинства.";
         }
 
@@ -855,7 +856,8 @@ public sealed class DurakGame : IGameModule
 
             // These repairs cover seats that CheckOver has just marked out. They also stop the
             // defender from landing on the attacker's own seat.
-            if (_out[_attacker]) _attacker = Next(_attacker);
+            // An attacker gone out after a take hands the attack past the taker, who skips.
+            if (_out[_attacker]) _attacker = took && _players > 2 ? _defender : Next(_attacker);
             if (_out[_defender] || _defender == _attacker) _defender = Next(_attacker);
             _handStart = _hands[_defender].Count;
             SortHands();

@@ -200,7 +200,7 @@ void ToAsk(string text) { if (_online) _host.SayTo(AskSeat, text, true); else _h
 /// Online, the starting seat rotates with each new game: 0, 1, 2, … modulo the player count.
 /// Offline, seat 0, the local human, always starts.
 /// </summary>
-void NewGame() { _over = false; _turn = _online && _n > 0 ? _starts++ % _n : 0; _extraTurns = 0; _bonusTurn = false; Start(); }
+void NewGame() { _over = false; _turn = _online && _n > 0 ? ++_starts % _n : 0; _extraTurns = 0; _bonusTurn = false; Start(); }
  int LandCount => SetOf().Count();
  IEnumerable<LandDef> SetOf() => Landmarks.Where(l =>
     l.Set == 0 || (l.Set == 1 && _harbor) || (l.Set == 2 && _million) || (l.Set == 3 && _fest));
@@ -480,7 +480,7 @@ int[]? _marketCache; int[] MarketList => _marketCache ??= Deck
           _ => "фиолетовое" };
             static string WhenWord(CardDef c) => c.Color switch { Color.Blue => "в любой ход", Color.Green => "в свой ход", Color.Red => "в чужой ход",
           _ => "в свой ход" };
-            string Describe(CardDef c) { int price = PriceFor(_turn, c.Cost);
+            string Describe(CardDef c) { int price = PriceFor(AskSeat, c.Cost);
           return $"{c.Title}, {ColorWord(c)} заведение, срабатывает на {RollsWord(c)}, {WhenWord(c)}, цена — {Ru.Coins(price)}"
           + (price < c.Cost ? " (биржа скинула монету)" : "") + ": " + c.EffectText + ". " + StockWord(c); }
        string DescribeLand(LandDef l) { bool have = _built[_turn].Contains(l.Key);
@@ -622,11 +622,11 @@ void BotRoll(bool two) => Roll(two);
               : "На рынке " + CardsWord(MarketList.Length) + ".");
                ToAsk(string.Join(" ", lines)); }
  void Hint() { string text = _stage switch {
-               Stage.Roll => (Has(_turn, "station") ? "Бросьте кубик: Энтер — один, Тэ — два. Два кубика дают большие числа, но дубль ещё и лишний ход с парком развлечений."
+               Stage.Roll => (Has(AskSeat, "station") ? "Бросьте кубик: Энтер — один, Тэ — два. Два кубика дают большие числа, но дубль ещё и лишний ход с парком развлечений."
                : "Бросьте кубик по Энтеру. Пока кубик один: два кубика разрешает вокзал."),
                        Stage.Port => "На кубиках десять или больше, и порт разрешает прибавить два. Прибавляйте, если от этого сработает ваше заведение.",
                       Stage.Reroll => "Радиовышка перебрасывает кубики один раз за ход. Если выпало мало — перебрасывайте по Эр.",
-               _ => "Стройте то, что сработает на ваши числа. " + (Has(_turn, "station")
+               _ => "Стройте то, что сработает на ваши числа. " + (Has(AskSeat, "station")
                ? "Денег на достопримечательность не хватает? Возьмите заведение подешевле."
                : "Вокзал за четыре монеты открывает второй кубик — с него числа больше.") }; ToAsk(text); }
  public string Help => "Мачи Коро. Ход: Энтер бросает кубик, Тэ бросает два кубика (нужен вокзал). "

@@ -42,4 +42,54 @@ public partial class MendedRulesTests
         t.Press(GameKey.Of(KeyCode.F4), 1);
         Assert.Contains($"у вас {Numbers.Word(t.Get<int[]>("_cash")[1])},", t.To(1));
     }
+
+    [Fact]
+    public void MachiKoroAskerReadsOwnPricesAndHintAndStartingSeatRotates()
+    {
+        var t = new Table("machikoro", "online", ["Аня", "Боря"], ("set", 2));
+        var built = t.Get<HashSet<string>[]>("_built");
+        built[0].Add("exchange");
+        built[1].Add("station");
+        t.Press(GameKey.Of(KeyCode.F4), 1);
+        Assert.DoesNotContain("биржа скинула", t.To(1));
+        t.Press(GameKey.Of(KeyCode.F4), 0);
+        Assert.Contains("биржа скинула", t.To(0));
+        t.Press(GameKey.Of(KeyCode.F7), 1);
+        Assert.Contains("Тэ — два", t.To(1));
+        t.Host.Session!.GetType().GetMethod("Finish", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t.Host.Session, [0]);
+        t.Answer!(true);
+        Assert.Equal(1, ((ITurnGame)t.Host.Session).TurnSeat);
+    }
+
+    [Fact]
+    public void DurakWaitingSeatTakerSkipsAndTableLimit()
+    {
+        var online = new Table("durak", "online", ["Аня", "Боря"]);
+        int waiting = 1 - online.Get<int>("_attacker");
+        online.Press(GameKey.Of(KeyCode.Right), waiting);
+        Assert.Contains("сейчас ей не сходить", online.To(waiting));
+
+        var t = new Table("durak", "bot", null, ("players", 1));
+        var hands = t.Get<List<PlayingCard>[]>("_hands");
+        var table = t.Get<List<(PlayingCard Card, bool Beaten)>>("_table");
+        t.Get<List<PlayingCard>>("_deck").Clear();
+        t.Get<List<PlayingCard>>("_covers").Clear();
+        table.Clear();
+        table.Add((hands[2][0], false));
+        hands[2].Clear();
+        t.Set("_attacker", 2);
+        t.Set("_defender", 0);
+        t.Press(Space);
+        Assert.Equal(1, t.Get<int>("_attacker"));
+
+        var card = hands[1][0];
+        table.Clear();
+        table.Add((card, true));
+        hands[0].Clear();
+        hands[0].Add(new PlayingCard(card.Rank, (card.Suit + 1) % 4));
+        t.Set("_attacker", 0);
+        t.Set("_defender", 1);
+        t.Set("_handStart", 1);
+        Assert.Contains("столько карт, сколько было у защищающегося", t.Press(Enter));
+    }
 }
