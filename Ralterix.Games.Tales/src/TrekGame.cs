@@ -376,7 +376,9 @@ public abstract class TrekGame : IGameModule {
                 Talk($"Теперь ходит {Name(seat)}.");
                 BotLater();
             } else if (_online) {
-                Tell(seat, "Ваш ход: энтер бросает кубики.");
+                // The roll's narration still waiting in _said goes first; the prompt follows it.
+                Flush();
+                _host.SayTo(seat, "Ваш ход: энтер бросает кубики.", false);
                 _host.CueTo(seat, GameCue.Begin);
             } else {
                 _host.Cue(GameCue.Begin);
@@ -924,7 +926,7 @@ public abstract class TrekGame : IGameModule {
                     SayCell();
                     break;
                 case KeyCode.F3:
-                    SayMine(_online ? _host.Seat : _human);
+                    SayMine(_online ? _host.Seat : _hotseat ? _turn : _human);
                     break;
                 case KeyCode.F4:
                     SayScore();
@@ -1023,7 +1025,7 @@ public abstract class TrekGame : IGameModule {
         }
 
         private void DoHint() {
-            int me = _online ? _host.Seat : _human;
+            int me = _online ? _host.Seat : _hotseat ? _turn : _human;
             // In hot seat, the hint speaks for whoever's turn it is. Otherwise it uses this
             // device's seat: the host seat online, or the human seat.
             if (_phase == PhaseChoice && (_turn == me || _hotseat)) {

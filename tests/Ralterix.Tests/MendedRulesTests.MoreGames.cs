@@ -92,4 +92,21 @@ public partial class MendedRulesTests
         t.Set("_handStart", 1);
         Assert.Contains("столько карт, сколько было у защищающегося", t.Press(Enter));
     }
+
+    [Fact]
+    public void TalesNarrationBeforeOnlinePromptAndHotSeatKeysReadTheTurn()
+    {
+        var online = new Table("ringroad", "online", ["Аня", "Боря"]);
+        online.Get<List<int[]>>("Forced").Add([1, 1]);
+        online.Press(Enter, 0);
+        int prompt = online.Said.FindIndex(s => s.Seat == 1 && s.Text.StartsWith("Ваш ход"));
+        Assert.InRange(online.Said.FindIndex(s => s.Seat == -1), 0, prompt - 1);
+
+        var t = new Table("herosquad", "hotseat");
+        t.Get<List<int[]>>("Forced").Add([1, 1]);
+        t.Press(Enter);
+        t.Get<int[]>("_main")[1] = 7;
+        Assert.Contains("Счёт семь", t.Press(GameKey.Of(KeyCode.F5)));
+        Assert.StartsWith("Второй игрок на клетке", t.Press(GameKey.Of(KeyCode.F3)));
+    }
 }
