@@ -167,6 +167,7 @@ public sealed class UnoGame : IGameModule
         private bool _hotseat;
         private bool _online;
         private readonly int[] _look = new int[4];
+        private bool _drawn;       // в этот ход уже брали карту из колоды
         private bool _strict = true;
         private bool _match500;
         private int _botLevel = 2;
@@ -598,6 +599,7 @@ public sealed class UnoGame : IGameModule
             // The selection is pulled back inside the shorter hand: with three cards left and _sel
             // at 3, it becomes 2.
             if (_sel >= hand.Count) _sel = Math.Max(0, hand.Count - 1);
+            if (_look[_turn] >= hand.Count) _look[_turn] = Math.Max(0, hand.Count - 1);
             _top = c;
             _discard.Add(c);
             // The declared colour is clamped to a real colour, so a wild can never leave _color at
@@ -630,7 +632,7 @@ public sealed class UnoGame : IGameModule
                 case 2: _dir = -_dir;
                     // На двоих реверс — то же, что пропуск: после себя снова сам.
                     next = _n == 2 ? from : (from + _dir + _n) % _n;
-                    note = _n == 2 ? " Направление меняется — на двоих это пропуск: ходите ещё раз." : " Направление меняется.";
+                    note = _n == 2 ? " Направление меняется — на двоих это пропуск: " + (Mine && !_online ? "ходите ещё раз." : Skips(1 - from)) : " Направление меняется.";
                     break;
                 // The player who draws also loses the turn, so play moves one seat beyond them.
                 case 3: Give(next, 2); note = " " + Takes(next, 2); next = (next + _dir + _n) % _n; break;
@@ -647,6 +649,7 @@ public sealed class UnoGame : IGameModule
         {
             // A finished round stops the chain, so bots never move after a win.
             if (_over) return;
+            _drawn = false;
             // The turn has moved on: the selection is pulled inside the new seat's hand.
             _sel = Math.Clamp(_sel, 0, Math.Max(0, _hands[_turn].Count - 1));
             if (Mine)
@@ -705,6 +708,7 @@ public sealed class UnoGame : IGameModule
             var card = TakeDeck();
             hand.Add(card);
             hand.Sort(Compare);
+            _drawn = true;
             // After sorting, the cursor is placed on the drawn card. IndexOf finds the first equal
             // card, because Card is a value struct.
             Cursor = hand.IndexOf(card);
@@ -723,9 +727,10 @@ public sealed class UnoGame : IGameModule
             if (_over) { ToAsk("Партия закончена."); return; }
             if (!Mine) { ToAsk(_hotseat ? "Сейчас ход другого игрока." : "Сейчас ход компьютера."); return; }
             if (_askWild >= 0) { ToAsk("Сначала решите, какой цвет объявляется: стрелки перебирают цвета, Энтер подтверждает, пробел отменяет."); return; }
-            // Passing is allowed only when nothing fits, which forces the player to draw until
-            // something does or the deck runs out.
+            // Passing is allowed only when nothing fits and a card was taken from the deck this
+            // turn, or the deck is empty.
             if (Hand.Any(x => Playable(x, AskSeat))) { ToAsk("Ходить есть чем — пропускать незачем. " + HandSpeech()); return; }
+            if (!_drawn && DeckHas()) { ToAsk("Ходить нечем — сначала возьмите карту из колоды, клавиша Бэ."); return; }
             var say = Skips(_turn);
             CueAsk(GameCue.Blocked);
             _host.Log(say);

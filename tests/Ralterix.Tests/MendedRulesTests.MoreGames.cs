@@ -109,4 +109,38 @@ public partial class MendedRulesTests
         Assert.Contains("Счёт семь", t.Press(GameKey.Of(KeyCode.F5)));
         Assert.StartsWith("Второй игрок на клетке", t.Press(GameKey.Of(KeyCode.F3)));
     }
+
+    [Fact]
+    public void UnoPassTakesFirstTwoPlayerReverseAndLookClamped()
+    {
+        var t = new Table("uno");
+        var hand = (IList)t.Get<Array>("_hands").GetValue(0)!;
+        var cardType = hand.GetType().GetGenericArguments()[0];
+        object Card(int color, int kind, int number) => Activator.CreateInstance(cardType, color, kind, number)!;
+        t.Set("_top", Card(0, 0, 5));
+        t.Set("_color", 0);
+        hand.Clear();
+        hand.Add(Card(1, 0, 7));
+        var said = t.Press(GameKey.Letter('п'));
+        Assert.Contains("сначала возьмите карту", said);
+        Assert.DoesNotContain("пропускаете ход", said);
+
+        t.Set("_top", Card(1, 2, 0));
+        t.Set("_turn", 1);
+        t.Said.Clear();
+        t.Host.Session!.GetType().GetMethod("AfterPlay", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t.Host.Session, null);
+        Assert.DoesNotContain("ходите ещё раз", t.All);
+
+        var online = new Table("uno", "online", ["Аня", "Боря"]);
+        var hand1 = (IList)online.Get<Array>("_hands").GetValue(1)!;
+        online.Set("_turn", 1);
+        online.Set("_sel", 0);
+        online.Set("_color", 2);
+        online.Set("_top", Card(2, 0, 9));
+        hand1[0] = Card(2, 0, 3);
+        online.Get<int[]>("_look")[1] = hand1.Count - 1;
+        online.Press(Enter, 1);
+        online.Press(GameKey.Of(KeyCode.Right), 1);
+        Assert.Contains("Конец руки", online.To(1));
+    }
 }
