@@ -526,6 +526,8 @@ public sealed class SolitaireGame : IGameModule
                     return;
                 }
                 _redeals++;
+                // The waste goes back into the stock, so a taken waste card is put down.
+                if (_selFrom == FromWaste) _selFrom = -1;
                 // Reversing puts the oldest waste card at the end of _stock, which is the end
                 // dealt from, so the next pass repeats the same order. Example: waste [A, B, C]
                 // with C on top becomes stock [C, B, A], and the next deal gives A.
@@ -540,6 +542,8 @@ public sealed class SolitaireGame : IGameModule
             // When fewer cards remain than the draw size, only what is left is dealt. Example: 2
             // cards left with draw 3 deals 2.
             var n = Math.Min(_draw, _stock.Count);
+            // A new card covers the waste top, so a taken waste card is put down.
+            if (_selFrom == FromWaste) _selFrom = -1;
             var taken = new List<PlayingCard>(n);
             for (var j = 0; j < n; j++)
             {
@@ -710,8 +714,8 @@ public sealed class SolitaireGame : IGameModule
                     for (var b = 0; b < Cols; b++)
                     {
                         if (b == a || !CanOnColumn(card, b)) continue;
-                        // Перенос ряда из нескольких карт на пустой столбец ходом не считается.
-                        if (run.Count > 1 && _col[b].Count == 0) continue;
+                        // Перенос ряда из нескольких карт со дна столбца на пустой столбец ходом не считается: под ним ничего не откроется.
+                        if (run.Count > 1 && _col[b].Count == 0 && run.Count == _col[a].Count) continue;
                         return true;
                     }
                 }

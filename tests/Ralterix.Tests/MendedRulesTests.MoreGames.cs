@@ -143,4 +143,28 @@ public partial class MendedRulesTests
         online.Press(GameKey.Of(KeyCode.Right), 1);
         Assert.Contains("Конец руки", online.To(1));
     }
+
+    [Fact]
+    public void SolitaireDealPutsDownTakenWasteCardAndKingRunToEmptyColumnIsAMove()
+    {
+        var t = new Table("solitaire");
+        t.Set("_zone", 1);
+        t.Press(Enter);
+        t.Set("_pile", 1);
+        t.Press(Enter);
+        Assert.Equal(7, t.Get<int>("_selFrom"));
+        t.Set("_pile", 0);
+        t.Press(Enter);
+        Assert.Equal(-1, t.Get<int>("_selFrom"));
+
+        var cols = t.Get<List<PlayingCard>[]>("_col");
+        var open = t.Get<List<bool>[]>("_open");
+        foreach (var c in cols) c.Clear();
+        foreach (var o in open) o.Clear();
+        t.Get<List<PlayingCard>>("_stock").Clear();
+        t.Get<List<PlayingCard>>("_waste").Clear();
+        cols[0].AddRange([new PlayingCard(5, Cards.Clubs), new PlayingCard(Cards.King, 0), new PlayingCard(Cards.Queen, Cards.Hearts)]);
+        open[0].AddRange([false, true, true]);
+        Assert.True((bool)t.Host.Session!.GetType().GetMethod("HasMoves", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t.Host.Session, null)!);
+    }
 }
