@@ -646,6 +646,10 @@ public sealed class MahjongGame : IGameModule
 
         public void Key(GameKey k)
         {
+            // Any other key cancels a pending new-deal request. Only a second N in a row, Enter or
+            // Space answers it, because AskNew sees _askNew still set only when nothing else
+            // intervened.
+            if (k.Code is not (KeyCode.Enter or KeyCode.Space) && !(k.Code == KeyCode.Char && k.Ch is 'n' or 'н')) _askNew = false;
             switch (k.Code)
             {
                 case KeyCode.Left: Step(-1, k.Shift); break;
@@ -661,10 +665,6 @@ public sealed class MahjongGame : IGameModule
                 case KeyCode.F1:
                 case KeyCode.Help: host.Say(Help); break;
                 case KeyCode.Char:
-                    // Any other letter key cancels a pending new-deal request. Only a second N in a
-                    // row confirms it, because AskNew sees _askNew still set only when nothing else
-                    // intervened.
-                    if (k.Ch is not ('n' or 'н')) _askNew = false;
                     switch (k.Ch)
                     {
                         case 's' or 'с': SayList(); break;

@@ -167,4 +167,17 @@ public partial class MendedRulesTests
         open[0].AddRange([false, true, true]);
         Assert.True((bool)t.Host.Session!.GetType().GetMethod("HasMoves", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t.Host.Session, null)!);
     }
+
+    [Fact]
+    public void MahjongArrowOrFKeyCancelsPendingNewDeal()
+    {
+        var t = new Table("mahjong");
+        foreach (var key in new[] { GameKey.Of(KeyCode.Right), GameKey.Of(KeyCode.F4) })
+        {
+            t.Press(GameKey.Letter('n'));
+            t.Press(key);
+            Assert.DoesNotContain("Разложил", t.Press(Enter));
+            t.Press(Space);
+        }
+    }
 }
