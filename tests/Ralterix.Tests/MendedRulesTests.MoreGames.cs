@@ -36,6 +36,7 @@ public partial class MendedRulesTests
         t.Press(GameKey.Of(KeyCode.F2), 1);
         Assert.Contains("Ваши кубики: —, —, —, —, —.", t.To(1));
         for (int i = 0; i < 3; i++) t.Press(Enter, 1);
+        Assert.Contains("Фишки: Аня —", t.All);
         Assert.Contains("Вы выиграли партию", t.To(0));
         Assert.Contains("Вы проиграли партию", t.To(1));
         Assert.Contains("За проигранный покер на костях", t.To(1));
@@ -56,6 +57,10 @@ public partial class MendedRulesTests
         Assert.Contains("биржа скинула", t.To(0));
         t.Press(GameKey.Of(KeyCode.F7), 1);
         Assert.Contains("Тэ — два", t.To(1));
+        var stage = t.Host.Session!.GetType().GetField("_stage", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        stage.SetValue(t.Host.Session, Enum.Parse(stage.FieldType, "Build"));
+        t.Press(GameKey.Of(KeyCode.F7), 1);
+        Assert.Contains("Денег на достопримечательность не хватает", t.To(1));
         t.Host.Session!.GetType().GetMethod("Finish", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(t.Host.Session, [0]);
         t.Answer!(true);
         Assert.Equal(1, ((ITurnGame)t.Host.Session).TurnSeat);
@@ -124,6 +129,14 @@ public partial class MendedRulesTests
         var said = t.Press(GameKey.Letter('п'));
         Assert.Contains("сначала возьмите карту", said);
         Assert.DoesNotContain("пропускаете ход", said);
+        ((IList)t.Get<object>("_deck")).Add(Card(1, 0, 8));
+        t.Press(GameKey.Letter('б'));
+        Assert.Contains("Вы пропускаете ход", t.Press(GameKey.Letter('п')));
+        t.Set("_top", Card(0, 0, 5));
+        t.Set("_color", 0);
+        hand.Clear();
+        hand.Add(Card(1, 0, 7));
+        Assert.Contains("сначала возьмите карту", t.Press(GameKey.Letter('п')));
 
         t.Set("_top", Card(1, 2, 0));
         t.Set("_turn", 1);
@@ -153,6 +166,12 @@ public partial class MendedRulesTests
         t.Set("_pile", 1);
         t.Press(Enter);
         Assert.Equal(7, t.Get<int>("_selFrom"));
+        t.Set("_pile", 0);
+        t.Press(Enter);
+        Assert.Equal(-1, t.Get<int>("_selFrom"));
+        t.Set("_pile", 1);
+        t.Press(Enter);
+        t.Get<List<PlayingCard>>("_stock").Clear();
         t.Set("_pile", 0);
         t.Press(Enter);
         Assert.Equal(-1, t.Get<int>("_selFrom"));
