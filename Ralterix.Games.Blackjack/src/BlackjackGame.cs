@@ -833,12 +833,12 @@ public sealed class BlackjackGame : IGameModule
             if (_said.Count > 0)
             {
                 // All shared replies are spoken as one combined message, and personal replies go
-                // out after it, one message per entry.
+                // out after it, one message per seat.
                 _host.Say(string.Join(" ", _said), true);
                 _said.Clear();
             }
-            foreach (var (seat, text) in _whisper)
-                _host.SayTo(seat, text, true);
+            foreach (var lines in _whisper.GroupBy(w => w.Seat))
+                _host.SayTo(lines.Key, string.Join(" ", lines.Select(w => w.Text)), true);
             _whisper.Clear();
         }
 

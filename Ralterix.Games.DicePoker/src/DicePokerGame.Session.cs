@@ -436,10 +436,12 @@ public sealed partial class DicePokerGame {
                     PhaseCompare => "сравнение",
                     _ => _over ? "партия кончена" : "раунд"
                 };
+                // The status goes to every seat: online it shows the table's own seat.
+                int mine = _online ? _human : Mine;
                 return $"Покер на костях. Раунд {_round} из {_rounds}, {phase}. " +
-                       $"Фишки: {_cash[Mine]} — {_cash[Other(Mine)]}. " +
-                       $"Ваши кубики: {string.Join(", ", _dice[Mine].Select(Numbers.Word))}. " +
-                       $"Бросков: {_rolls[Mine]}.";
+                       $"Фишки: {_cash[mine]} — {_cash[Other(mine)]}. " +
+                       $"Ваши кубики: {string.Join(", ", _dice[mine].Select(Numbers.Word))}. " +
+                       $"Бросков: {_rolls[mine]}.";
             }
         }
 

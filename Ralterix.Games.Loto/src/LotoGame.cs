@@ -177,7 +177,7 @@ public sealed class LotoGame : IGameModule
         int AskSeat => _online ? Math.Clamp(_host.Seat, 0, Math.Max(0, _n - 1))
                        : _hotseat ? _turn : 0;            // за столом один — отвечает тот, кто нажимает клавишу
         int Viewer => _online ? AskSeat
-                       : _hotseat ? _turn : 0;            // читать карточку просят того, у кого ответ — за столом он один
+                       : _hotseat ? (_stage == Stage.Deal ? _dealSeat : _turn) : 0;            // читать карточку просят того, у кого ответ — за столом он один
         /// <summary>
         /// Cursor of whoever is looking at the screen. Online that is the asking seat, so one
         /// player's arrows never move another player's cursor.

@@ -275,7 +275,7 @@ public sealed class RashiteliGame : IGameModule
         public int TurnSeat => _over || _pick.Count > 0 ? -1 : _turn;
 
         /// <summary>Эскейп при выборе цели отменяет выбор, а не выходит из игры.</summary>
-        public bool HandlesEscape => _pick.Count > 0;
+        public bool HandlesEscape => _pick.Count > 0 && (!_online || host.Seat == _turn);
 
         // --- Ход ---------------------------------------------------------------
         public void Start()

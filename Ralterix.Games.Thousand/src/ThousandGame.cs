@@ -487,7 +487,7 @@ public sealed class ThousandGame : IGameModule
         private void MoveSel(int delta)
         {
             var hand = _hand[Reader];
-            if (hand.Count == 0) { Talk("Карт на руке нет."); return; }
+            if (hand.Count == 0) { Tell(Reader, "Карт на руке нет."); return; }
             int n = hand.Count;
             // The selection wraps around in both directions. With 12 cards, moving left from index
             // 0 lands on index 11.
@@ -500,7 +500,7 @@ public sealed class ThousandGame : IGameModule
         private void MoveSuit(int dir)
         {
             var hand = _hand[Reader];
-            if (hand.Count == 0) { Talk("Карт на руке нет."); return; }
+            if (hand.Count == 0) { Tell(Reader, "Карт на руке нет."); return; }
             // Moving right skips the rest of the current suit and lands on the first card of the
             // next suit. Moving left stops at the nearest card of the previous suit.
             int cur = hand[Math.Clamp(_sel[Reader], 0, hand.Count - 1)].Suit;
@@ -508,14 +508,14 @@ public sealed class ThousandGame : IGameModule
             if (dir > 0)
             {
                 while (i < hand.Count && hand[i].Suit == cur) i++;
-                if (i >= hand.Count) { Talk("Дальше мастей нет — стрелка вправо идёт по одной карте."); return; }
+                if (i >= hand.Count) { Tell(Reader, "Дальше мастей нет — стрелка вправо идёт по одной карте."); return; }
             }
             else
             {
                 while (i > 0 && hand[i].Suit == cur) i--;
                 // Index 0 still holding the current suit means there is no earlier suit to move
                 // to.
-                if (i == 0 && hand[0].Suit == cur) { Talk("Это первая масть. Дальше стрелка влево идёт по одной карте."); return; }
+                if (i == 0 && hand[0].Suit == cur) { Tell(Reader, "Это первая масть. Дальше стрелка влево идёт по одной карте."); return; }
             }
             _sel[Reader] = i;
             _host.Cue(GameCue.Move);
@@ -886,11 +886,11 @@ public sealed class ThousandGame : IGameModule
         // F5 — подсказка: самая дешёвая из бьющих карт, иначе самая дешёвая из допустимых.
         private void DoHint()
         {
-            if (!InPlay) { Talk("Подсказка бывает в игре, а не в торге."); return; }
+            if (!InPlay) { Tell(Reader, "Подсказка бывает в игре, а не в торге."); return; }
             int me = _online ? _host.Seat : _human;
-            if (me != _turn) { Talk("Сейчас не ваш ход."); return; }
+            if (me != _turn) { Tell(me, "Сейчас не ваш ход."); return; }
             RefreshLegal();
-            if (_legal.Count == 0) { Talk("Ходить нечем."); return; }
+            if (_legal.Count == 0) { Tell(me, "Ходить нечем."); return; }
             _hints[me]++;
             var hand = _hand[me];
             // The hint starts from the cheapest legal card and switches to the cheapest card that

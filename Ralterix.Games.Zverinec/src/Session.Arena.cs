@@ -74,7 +74,7 @@ internal sealed partial class ZverinecSession
     /// <summary>Друг прислал свою коллекцию: его первый зверь выходит на дуэль, когда брошен вызов.</summary>
     public void Pocket(int seat, string data)
     {
-        _guest = (seat, data);
+        _guest ??= (seat, data);
         var guest = ZverinecSave.FromJson(data)?.Zveri.FirstOrDefault();
         if (!_challenge || _zver is null) return;
         if (guest is null)

@@ -388,7 +388,7 @@ internal sealed partial class ZverinecSession : IGameSession, ITurnGame, IPocket
             z.Worn.Add(id);
             said = $"{z.Name} надел {item.Name}: {item.Gear.Text()}.";
         }
-        else if (item.Food > 0 && z.Sytost >= 99.5) { _host.Say($"{z.Name} сыт и от корма отворачивается.", true); return; }
+        else if (item.Food > 0 && item.Joy <= 0 && z.Sytost >= 99.5) { _host.Say($"{z.Name} сыт и от корма отворачивается.", true); return; }
         else if (item.Food > 0) { z.Treat(item.Food, item.Joy); said = $"{z.Name} съел {item.Name}. Сытость {Math.Round(z.Sytost)}."; }
         else if (item.Energy > 0) { z.Energy = Math.Min(100, z.Energy + item.Energy); said = $"Энергия {Math.Round(z.Energy)}."; }
         else { z.AddXp(Zver.XpToNext(z.Level) - z.XpInLevel); said = $"{z.Name} съел {item.Name} и сразу вырос до {z.Level} уровня!"; }

@@ -21,6 +21,8 @@ public partial class MendedRulesTests
         t.Set("_contract", 10);
         t.Press(GameKey.Of(KeyCode.Right), 1);
         Assert.All(t.Said, s => Assert.Equal(1, s.Seat));
+        t.Press(GameKey.Of(KeyCode.F5), 1);
+        Assert.All(t.Said, s => Assert.Equal(1, s.Seat));
         t.Press(Enter, 0);
         Assert.Equal(new PlayingCard(Cards.King, 0), t.Get<List<(int, PlayingCard)>>("_trick")[0].Item2);
         t.Press(GameKey.Of(KeyCode.F5), 1);

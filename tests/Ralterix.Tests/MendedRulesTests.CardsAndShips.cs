@@ -160,6 +160,7 @@ public partial class MendedRulesTests
         dealer.AddRange([new PlayingCard(Cards.Ten, Cards.Clubs), new PlayingCard(8, Cards.Clubs)]);
         t.Get<List<PlayingCard>>("_deck").InsertRange(0, [new PlayingCard(4, Cards.Diamonds), new PlayingCard(5, Cards.Diamonds)]);
         t.Press(Enter, 0);
+        Assert.Single(t.Said, s => s.Seat == 0);
         Assert.Contains("Игрок Аня берёт карту.", t.To(-1));
         Assert.DoesNotContain("9", t.To(-1));
         Assert.Contains("У вас 9, 3 карты.", t.To(0));

@@ -99,6 +99,10 @@ public partial class MendedRulesTests
         t.Press(GameKey.Letter('в'));
         Assert.Contains("сыт и от корма отворачивается", t.Press(GameKey.Of(KeyCode.Num5)));
         Assert.Equal(1, bag.GetValueOrDefault("корм"));
+        bag.Clear();
+        bag["лакомство"] = 1;
+        t.Press(GameKey.Letter('в'));
+        Assert.Contains("съел лакомство", t.Press(GameKey.Of(KeyCode.Num5)));
 
         // Ten hours with two towers: F6 counts them at the towers' ease, as К does.
         var zver = t.Get<object>("_zver");
@@ -110,5 +114,12 @@ public partial class MendedRulesTests
         Assert.Contains("подводный толчок", t.Press(GameKey.Letter('1')));
         t.Press(GameKey.Letter('1'));
         Assert.Contains("подводный толчок ещё не готов: осталось ходов — 1", t.Press(GameKey.Letter('1')));
+
+        // Online the first guest's collection is kept; a guest without a beast is named when the duel is called.
+        t = new Table("zverinec", "online", ["Аня", "Боря", "Вера"]);
+        t.Press(GameKey.Of(KeyCode.Num5));
+        ((IPocketGame)t.Host.Session!).Pocket(1, "");
+        ((IPocketGame)t.Host.Session!).Pocket(2, t.Host.Profile.DataGet("zverinec"));
+        Assert.Contains("У игрока Боря нет зверя", t.Press(GameKey.Letter('д'), GameKey.Of(KeyCode.Num5)));
     }
 }

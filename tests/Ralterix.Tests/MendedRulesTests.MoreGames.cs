@@ -14,7 +14,10 @@ public partial class MendedRulesTests
         online.Press(GameKey.Of(KeyCode.F1), 1);
         Assert.All(online.Said, s => Assert.Equal(1, s.Seat));
 
-        var t = new Table("loto", "bot", null, ("mode", 1));
+        var t = new Table("loto", "hotseat", null, ("mode", 1));
+        t.Press(GameKey.Letter('1'));
+        Assert.Contains("Карточки ещё не разобраны", t.Press(GameKey.Of(KeyCode.F7)));
+        t = new Table("loto", "bot", null, ("mode", 1));
         Assert.Contains("Карточки ещё не разобраны", t.Press(GameKey.Of(KeyCode.F3)));
         t.Press(GameKey.Letter('2'));
         var cards = t.Get<Array>("_cards").GetValue(0) as Array;
@@ -35,6 +38,9 @@ public partial class MendedRulesTests
         for (int i = 0; i < 3; i++) t.Press(Enter, 0);
         t.Press(GameKey.Of(KeyCode.F2), 1);
         Assert.Contains("Ваши кубики: —, —, —, —, —.", t.To(1));
+        var status = t.Host.Session!.Status;
+        t.Host.Seat = 0;
+        Assert.Equal(t.Host.Session.Status, status);
         for (int i = 0; i < 3; i++) t.Press(Enter, 1);
         Assert.Contains("Фишки: Аня —", t.All);
         Assert.Contains("Вы выиграли партию", t.To(0));

@@ -27,6 +27,7 @@ public partial class MendedRulesTests
         Assert.Contains("Бьёте дубинкой", t.Press(GameKey.Letter('б'), 0));
         t.Press(GameKey.Of(KeyCode.F3), 1);
         t.Press(GameKey.Of(KeyCode.Escape), 1);
+        Assert.False(((IGameInlineEscape)t.Host.Session!).HandlesEscape);
         t.Get<List<int[]>>("Forced").AddRange([[6], [1]]);
         Assert.Contains("Каска приняла удар", t.Press(Enter, 0));
         Assert.Equal(0, (int)F(P(0), "Points"));

@@ -45,6 +45,7 @@ public partial class NetworkTests
         lock (_gate) Assert.Equal(1, leaving);
         guest.Key(GameKey.Of(KeyCode.Escape));
         Wait(() => leaving == 2);
+        lock (_gate) Assert.Equal(0, host.Seat);
         // The owner's sounds are off, the guest still hears its own.
         lock (_gate) Assert.Contains(heard, t => t.StartsWith("звук "));
 

@@ -116,6 +116,7 @@ public sealed class NetTable : IDisposable
         // Эскейп, что игре не нужен этому месту, спрашивает гостя, выйти ли из-за стола.
         if (key.Code == KeyCode.Escape && Host?.Session is not IGameInlineEscape { HandlesEscape: true })
         {
+            if (Host != null) Host.Seat = 0;
             link.Send(new NetMessage { T = "leave" });
             return;
         }
@@ -161,7 +162,7 @@ public sealed class NetTable : IDisposable
         var session = host.Begin();
         if (session is IPocketGame pocket)
             for (int seat = 1; seat < _pockets.Length; seat++)
-                if (!string.IsNullOrEmpty(_pockets[seat])) pocket.Pocket(seat, _pockets[seat]);
+                pocket.Pocket(seat, _pockets[seat]);
         return session;
     }
 
