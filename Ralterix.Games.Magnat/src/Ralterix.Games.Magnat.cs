@@ -396,6 +396,9 @@ public sealed class MagnatGame : IGameModule
 
         private ref int Cursor => ref _online && _host.Seat != _turn ? ref _look[_host.Seat] : ref _cursor;
 
+        /// <summary>Кто спрашивает: по сети — своё место, за одним компьютером — тот, чей ход, против компьютера — человек.</summary>
+        private int Asker => _online ? _host.Seat : _hotseat ? _turn : _human;
+
         /// <summary>
         /// Negative balances are spoken as zero, because the number-to-words helper gets nothing
         /// below zero.
@@ -1310,7 +1313,7 @@ public sealed class MagnatGame : IGameModule
                     break;
                 case KeyCode.F1: Talk(Help); break;
                 case KeyCode.F2: SayCell(); break;
-                case KeyCode.F3: SayMine(_online ? _host.Seat : _hotseat ? _turn : _human); break;
+                case KeyCode.F3: SayMine(Asker); break;
                 case KeyCode.F4: SayMoney(); break;
                 case KeyCode.F5: DoHint(); break;
                 case KeyCode.F7: Talk(_last.Length > 0 ? "Последнее: " + _last : "Пока ничего не было."); break;
@@ -1430,7 +1433,7 @@ public sealed class MagnatGame : IGameModule
             for (int i = 0; i < _count; i++)
                 parts.Add(Name(i) + ": " + Money(_money[i]));
             Talk("Капитал — " + string.Join(", ", parts) + ".");
-            var full = FullGroups(_online ? _host.Seat : _hotseat ? _turn : _human);
+            var full = FullGroups(Asker);
             if (full.Count > 0)
                 Talk("Собраны кварталы: "
                     + string.Join(", ", full.Select(g => "«" + Board[GroupCells(g)[0]].Name + "»")) + ".");
@@ -1438,7 +1441,7 @@ public sealed class MagnatGame : IGameModule
 
         private void DoHint()
         {
-            int seat = _online ? _host.Seat : _hotseat ? _turn : _human;
+            int seat = Asker;
             if (_phase == PhaseBuy && _buy >= 0 && (_turn == seat || _hotseat))
             {
                 var c = Board[_buy];
