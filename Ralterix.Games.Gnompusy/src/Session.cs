@@ -91,7 +91,7 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
     }
 
     private bool IsBot(int seat) => !_online && !_hotseat && seat != 0;
-    private bool CanAct() => !_over && (_online ? _host.Seat == _turn : _hotseat || _turn == 0);
+    private bool CanAct() => !_over && !_mobThinking && (_online ? _host.Seat == _turn : _hotseat || _turn == 0);
 
     public int TurnSeat => _over ? -1 : _turn;
 
@@ -869,6 +869,14 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
     private void StepHere()
     {
         var g = _gnomes[_turn];
+        // With no open neighbour the gnome gives up the step and its turn, as the bot does.
+        bool open = false;
+        for (int i = 0; i < 4; i++)
+        {
+            int r = g.Row + (i == 0 ? -1 : i == 1 ? 1 : 0), c = g.Col + (i == 2 ? -1 : i == 3 ? 1 : 0);
+            if (Passable(r, c, g) && Occupied(r, c, _turn) < 0) open = true;
+        }
+        if (!open) { Talk(Name(_turn) + " топчется: идти некуда."); _phase = "roll"; EndTurn(); return; }
         int d = Math.Abs(_stepRow - g.Row) + Math.Abs(_stepCol - g.Col);
         if (d == 0) Talk("Прицел на вашей клетке. Стрелкой выберите соседнюю и нажмите Энтер.");
         else if (d > 1) { Talk("До прицела " + Numbers.Word(d) + " клеток — шагнуть можно только на соседнюю."); _host.Cue(GameCue.Stop); }
@@ -889,7 +897,8 @@ internal sealed class Session : IGameSession, IDisposable, ITurnGame
 
     private void Refused()
     {
-        Talk(_online ? "Сейчас ходит " + Name(_turn) + " — дождитесь своего хода." : "Сейчас ходит " + Name(_turn) + ".");
+        string who = _mobThinking ? _clash!.Mob!.Name : Name(_turn);
+        Talk(_online ? "Сейчас ходит " + who + " — дождитесь своего хода." : "Сейчас ходит " + who + ".");
         _host.Cue(GameCue.Stop);
     }
 
