@@ -1158,7 +1158,7 @@ public sealed class LotoGame : IGameModule
                   $"У вас закрыто {HandClosed(seat)} из {15 * Math.Max(1, _hand[seat])}. " +
                   $"Вынуто бочонков: {_pos}. " + (_strict ? "Правила строгие. " : "Правила мягкие. ") +
                   (_bank ? $"Игра на банк, ставка {ChipWord(_stake)}. В банке {ChipWord(_pot)}. {BankResult(seat)} " : ""), true);
-            ToAsk(InfoCard.Rules, true);
+            ToAsk(InfoCard.Rules, false);
         }
 
         void Hint()
