@@ -381,7 +381,7 @@ public sealed partial class DicePokerGame {
         void SayTable() {
             if (_over) { Talk("Партия кончена."); return; }
             Talk($"{RoundLine(_round, _rounds)} " +
-                 (Named ? $"Бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")) +
+                 (_turn < 0 ? "Раунд сыгран." : Named ? $"Бросает {Name(_turn)}." : (_turn == _human ? "Ваш бросок." : "Бросает соперник.")) +
                  $" Ваши кубики: {DiceSpeech(Mine)}." +
                  (_phase == PhaseCompare ? $" Кубики соперника: {DiceSpeech(Other(Mine))}." : "") +
                  $" Бросков сделано: {Numbers.Word(_rolls[Mine])} из {Numbers.Genitive(MaxRolls, false)}.");

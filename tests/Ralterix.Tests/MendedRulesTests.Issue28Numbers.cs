@@ -15,4 +15,19 @@ public partial class MendedRulesTests
         Assert.Contains("В банке", t.Said[0].Text);
         Assert.Equal([true, false], flags);
     }
+
+    [Fact]
+    public void DicePokerRoundKeyWhileNextRoundIsAskedNamesNoThrower()
+    {
+        var online = new Table("dicepoker", "online", ["Аня", "Боря"]);
+        for (int i = 0; i < 3; i++) online.Press(Enter, 0);
+        for (int i = 0; i < 3; i++) online.Press(Enter, 1);
+        Assert.NotNull(online.Answer);
+        Assert.StartsWith("Раунд один из пяти. Раунд сыгран. Ваши кубики:", online.Press(GameKey.Of(KeyCode.F2), 1));
+        Assert.All(online.Said, s => Assert.Equal(1, s.Seat));
+
+        var hot = new Table("dicepoker", "hotseat");
+        for (int i = 0; i < 6; i++) hot.Press(Enter);
+        Assert.DoesNotContain("Бросает", hot.Press(GameKey.Of(KeyCode.F2)));
+    }
 }
