@@ -780,10 +780,10 @@ public sealed class UnoGame : IGameModule
             var ok = new List<int>();
             // Choose reads Hand. Offline that is the hand of the seat on turn; online it is the
             // hand of the asking seat, so hints use the player's own cards.
-            for (var i = 0; i < Hand.Count; i++) if (Playable(Hand[i])) ok.Add(i);
+            for (var i = 0; i < Hand.Count; i++) if (Playable(Hand[i], AskSeat)) ok.Add(i);
             var next = (_turn + _dir + _n) % _n;
             var nextCards = _hands[next].Count;
-            color = CommonColor(_turn);
+            color = CommonColor(AskSeat);
             // Level 1 picks a random playable card. The caller must make sure at least one card
             // fits, or ok is empty.
             if (_botLevel <= 1) { return ok[Rng.Next(ok.Count)]; }
